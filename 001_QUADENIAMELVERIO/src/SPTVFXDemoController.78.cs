@@ -1,0 +1,559 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace QUADENIA.MELVERIO
+{
+    public sealed partial class SPTVFXDemoController : MonoBehaviour
+    {
+        private sealed partial class ot
+        {
+            /// <summary>
+            /// Appends one folder level of the workspace tree to result in display order, then
+            /// recurses into expanded folders and groups. Depth is capped so a cyclic folder chain
+            /// cannot recurse without end.
+            /// </summary>
+            internal void eqp(string folder, int depth) {
+                FolderScope scope = new FolderScope();
+                scope.owner = this;
+                scope.folder = folder;
+                if (depth > MaximumTimelineHistoryStates) {
+                    return;
+                }
+                List<WorkspaceSceneEntry> level = new List<WorkspaceSceneEntry>();
+                foreach (SceneFolder child in org.Folders.Where(scope.folderFilter ?? (scope.folderFilter = new Func<SceneFolder, bool>(scope.IsChildFolder))).OrderBy(da.crd ?? (da.crd = new Func<SceneFolder, string>(da.bxi.dnm)), StringComparer.OrdinalIgnoreCase)) {
+                    FolderEntryScope folderScope = new FolderEntryScope();
+                    folderScope.parent = scope;
+                    folderScope.child = child;
+                    // Each folder is emitted at most once per build; this is the second guard
+                    // against cycles or duplicate ids.
+                    if (!visited.Add(child.Id)) {
+                        continue;
+                    }
+                    // In the deleted section, folders are listed only if they hold at least one
+                    // shown entry.
+                    if (deleted && !subjects.Any(folderScope.HasShownEntry)) {
+                        continue;
+                    }
+                    // With no search, every folder is listed. With a search, a folder is listed if
+                    // its name matches or it holds a shown entry.
+                    if (query.Length <= 0 || eqm(child.Name) || subjects.Any(folderScope.HasMatchingEntry)) {
+                        level.Add(new WorkspaceSceneEntry() {
+                            Id = "folder:" + child.Id,
+                            Name = child.Name,
+                            ContainerId = child.Id,
+                            Folder = true,
+                            Deleted = deleted,
+                            Depth = depth,
+                            Collapsed = child.Collapsed && query.Length == 0 && !expandAll,
+                            Icon = EditorIcon.Folder
+                        });
+                    }
+                }
+                foreach (SceneGroup group in org.Groups.Where(scope.groupFilter ?? (scope.groupFilter = new Func<SceneGroup, bool>(scope.IsChildGroup))).OrderBy(da.cre ?? (da.cre = new Func<SceneGroup, string>(da.bxi.dnn)), StringComparer.OrdinalIgnoreCase)) {
+                    GroupScope groupScope = new GroupScope();
+                    groupScope.parent = scope;
+                    groupScope.group = group;
+                    WorkspaceSceneEntry[] members = subjects.Where(groupScope.IsMember).OrderBy(da.crg ?? (da.crg = new Func<WorkspaceSceneEntry, string>(da.bxi.dno)), StringComparer.OrdinalIgnoreCase).ToArray();
+                    // Empty groups are left out; the member count is appended to the name.
+                    if (members.Length != 0) {
+                        level.Add(new WorkspaceSceneEntry() {
+                            Id = "group:" + group.Id,
+                            ContainerId = group.Id,
+                            Name = group.Name + "  (" + members.Length.ToString() + ")",
+                            Deleted = deleted,
+                            Depth = depth,
+                            Collapsed = group.Collapsed && query.Length == 0 && !expandAll,
+                            Icon = EditorIcon.Object
+                        });
+                    }
+                }
+                // Loose entries are shown entries directly in this folder that belong to no group.
+                foreach (WorkspaceSceneEntry loose in subjects.Where(scope.looseFilter ?? (scope.looseFilter = new Func<WorkspaceSceneEntry, bool>(scope.IsLooseEntry))).OrderBy(da.crh ?? (da.crh = new Func<WorkspaceSceneEntry, int>(da.bxi.dnp))).ThenBy(da.cri ?? (da.cri = new Func<WorkspaceSceneEntry, string>(da.bxi.dnq)), StringComparer.OrdinalIgnoreCase)) {
+                    loose.Depth = depth;
+                    loose.Linked = false;
+                    level.Add(loose);
+                }
+                // The level is sorted by entry kind first, then by the two secondary keys, so
+                // folders, groups and items stay together.
+                foreach (WorkspaceSceneEntry entry in level.OrderBy(eqk ?? (eqk = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(da.crj ?? (da.crj = new Func<WorkspaceSceneEntry, int>(da.bxi.dnr))).ThenBy(da.crk ?? (da.crk = new Func<WorkspaceSceneEntry, string>(da.bxi.dns)), StringComparer.OrdinalIgnoreCase)) {
+                    LinkedScope linkedScope = new LinkedScope();
+                    linkedScope.parent = scope;
+                    linkedScope.entry = entry;
+                    result.Add(entry);
+                    // A collapsed folder or group is added but its children are skipped.
+                    if (entry.Collapsed) {
+                        continue;
+                    }
+                    if (entry.Folder) {
+                        eqp(entry.ContainerId, depth + 1);
+                    } else if (entry.ContainerId != null) {
+                        // Group members are placed right under their group, one level deeper, and
+                        // flagged Linked. Loose entries reset that flag, so an entry moved out of
+                        // a group is shown as unlinked.
+                        foreach (WorkspaceSceneEntry member in subjects.Where(linkedScope.memberFilter ?? (linkedScope.memberFilter = new Func<WorkspaceSceneEntry, bool>(linkedScope.IsGroupMember))).OrderBy(da.crl ?? (da.crl = new Func<WorkspaceSceneEntry, string>(da.bxi.dnt)), StringComparer.OrdinalIgnoreCase)) {
+                            member.Depth = depth + 1;
+                            member.Linked = true;
+                            result.Add(member);
+                        }
+                    }
+                }
+            }
+            internal int EntryOrder(WorkspaceSceneEntry e) {
+                return eqo(e.Id);
+            }
+        }
+        private sealed class ou
+        {
+            public WorkspaceSceneEntry e;
+            public ot eqr;
+            public ou() {
+            }
+            internal bool eqs(SceneGroup g) {
+                SceneMember member;
+                // Matches when the entry's group is this group and the group's name matches the
+                // search.
+                return eqr.org.Members.TryGetValue(e.Id, out member) && member.Group == g.Id && eqr.eqm(g.Name);
+            }
+            internal bool eqt(SceneFolder f) {
+                // Matches when the folder's name matches the search and the entry is inside this
+                // folder.
+                return eqr.eqm(f.Name) && eqr.org.InFolder(e.Id, f.Id);
+            }
+        }
+        private sealed class FolderScope
+        {
+            public string folder;
+            public ot owner;
+            public Func<SceneFolder, bool> folderFilter;
+            public Func<SceneGroup, bool> groupFilter;
+            public Func<WorkspaceSceneEntry, bool> looseFilter;
+            public FolderScope() {
+            }
+            internal bool IsChildFolder(SceneFolder f) {
+                // Null and empty parents are treated alike, so top-level folders match a null
+                // folder scope.
+                return string.Equals(f.Parent ?? "", folder ?? "", StringComparison.Ordinal);
+            }
+            internal bool IsChildGroup(SceneGroup g) {
+                return string.Equals(g.Folder ?? "", folder ?? "", StringComparison.Ordinal);
+            }
+            internal bool IsLooseEntry(WorkspaceSceneEntry e) {
+                if (owner.shown.Contains(e.Id)) {
+                    if (string.Equals(owner.org.FolderOf(e.Id) ?? "", folder ?? "", StringComparison.Ordinal)) {
+                        SceneMember member;
+                        return !owner.org.Members.TryGetValue(e.Id, out member) || string.IsNullOrEmpty(member.Group);
+                    }
+                }
+                return false;
+            }
+        }
+        private sealed class FolderEntryScope
+        {
+            public SceneFolder child;
+            public FolderScope parent;
+            public FolderEntryScope() {
+            }
+            internal bool HasShownEntry(WorkspaceSceneEntry e) {
+                return parent.owner.shown.Contains(e.Id) && parent.owner.org.InFolder(e.Id, child.Id);
+            }
+            internal bool HasMatchingEntry(WorkspaceSceneEntry e) {
+                return parent.owner.shown.Contains(e.Id) && parent.owner.org.InFolder(e.Id, child.Id);
+            }
+        }
+        private sealed class GroupScope
+        {
+            public SceneGroup group;
+            public FolderScope parent;
+            public GroupScope() {
+            }
+            internal bool IsMember(WorkspaceSceneEntry e) {
+                SceneMember member;
+                return parent.owner.shown.Contains(e.Id) && parent.owner.org.Members.TryGetValue(e.Id, out member) && member.Group == group.Id;
+            }
+        }
+        private sealed class LinkedScope
+        {
+            public WorkspaceSceneEntry entry;
+            public FolderScope parent;
+            public Func<WorkspaceSceneEntry, bool> memberFilter;
+            public LinkedScope() {
+            }
+            internal bool IsGroupMember(WorkspaceSceneEntry e) {
+                SceneMember member;
+                return parent.owner.shown.Contains(e.Id) && parent.owner.org.Members.TryGetValue(e.Id, out member) && member.Group == entry.ContainerId;
+            }
+        }
+
+
+        private sealed class po
+        {
+            public WorkspaceSceneEntry entry;
+            public SPTVFXDemoController etv;
+            public string name;
+            public Func<SceneFolder, bool> etw;
+            public Func<SceneGroup, bool> etx;
+            public po() {
+            }
+            internal bool ety(SceneFolder f) {
+                return f.Id == entry.ContainerId;
+            }
+            internal bool etz(SceneGroup g) {
+                return g.Id == entry.ContainerId;
+            }
+            internal void eua(string value) {
+                // The rename runs inside EditSceneOrganization so that it is recorded under the
+                // given label. The name is cleaned with the old name as fallback. A folder or
+                // group row renames its container, and any other row renames the member.
+                etv.EditSceneOrganization("Rename " + name, (Action<SceneOrganization>)((SceneOrganization o) => {
+                    value = SceneOrganization.CleanName(value, name);
+                    if (entry.Folder) {
+                        System.Collections.Generic.List<SceneFolder> c = o.Folders;
+                        System.Func<SceneFolder, bool> d = etw;
+                        if (d == null) {
+                            d = etw = new System.Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == entry.ContainerId; });
+                        }
+                        // First throws if the container no longer exists in the edited
+                        // organization.
+                        System.Linq.Enumerable.First(c, d).Name = value;
+                        return;
+                    }
+                    if (entry.ContainerId != null) {
+                        System.Collections.Generic.List<SceneGroup> e = o.Groups;
+                        System.Func<SceneGroup, bool> j = etx;
+                        if (j == null) {
+                            j = etx = new System.Func<SceneGroup, bool>(delegate(SceneGroup g) {
+                                return g.Id == entry.ContainerId;
+
+                            });
+                        }
+                        System.Linq.Enumerable.First(e, j).Name = value;
+                        return;
+                    }
+                    o.Member(entry.Id).Name = value;
+                    return;
+                }
+)
+                );
+            }
+        }
+        private sealed class pp
+        {
+            public string value;
+            public po eud;
+            public pp() {
+            }
+            internal void eue(SceneOrganization o) {
+                value = SceneOrganization.CleanName(value, eud.name);
+                if (eud.entry.Folder) {
+                    List<SceneFolder> folders = o.Folders;
+                    Func<SceneFolder, bool> folderMatch = eud.etw;
+                    if (folderMatch == null) {
+                        folderMatch = eud.etw = new Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == eud.entry.ContainerId; });
+                    }
+                    folders.First(folderMatch).Name = value;
+                    return;
+                }
+                if (eud.entry.ContainerId != null) {
+                    List<SceneGroup> groups = o.Groups;
+                    Func<SceneGroup, bool> groupMatch = eud.etx;
+                    if (groupMatch == null) {
+                        groupMatch = eud.etx = new Func<SceneGroup, bool>((SceneGroup g) => { return g.Id == eud.entry.ContainerId; });
+                    }
+                    groups.First(groupMatch).Name = value;
+                    return;
+                }
+                o.Member(eud.entry.Id).Name = value;
+            }
+        }
+        private sealed class pv
+        {
+            public SPTVFXDemoController eus;
+            public string[] keys;
+            public string[] sources;
+            public Action<SceneOrganization> eut;
+            public Action<SceneOrganization> euu;
+            public pv() {
+            }
+            internal bool euv(string id) {
+                // True for ids that are not yet locked.
+                return !eus.Organization.IsLocked(id);
+            }
+            internal void euw() {
+                eus.EditSceneOrganization("Lock scene selection", eut ?? (eut = new Action<SceneOrganization>(eux)));
+            }
+            internal void eux(SceneOrganization org) {
+                org.SetLocked(keys, true);
+            }
+            internal void euy() {
+                eus.EditSceneOrganization("Unlock scene selection", euu ?? (euu = new Action<SceneOrganization>(euz)));
+            }
+            internal void euz(SceneOrganization org) {
+                org.SetLocked(sources, false);
+            }
+        }
+        private sealed class pw
+        {
+            public string id;
+            public pv eva;
+            public Action<SceneOrganization> evb;
+            public pw() {
+            }
+            internal bool evc(SceneFolder f) {
+                // The id carries a seven-character kind prefix, which is stripped to compare
+                // against the folder id.
+                return f.Id == id.Substring(7);
+            }
+            internal bool evd(SceneGroup g) {
+                // The id carries a six-character kind prefix ("group:"), which is stripped to
+                // compare against the group id.
+                return g.Id == id.Substring(6);
+            }
+            internal void eve() {
+                eva.eus.EditSceneOrganization("Unlock scene selection", evb ?? (evb = new Action<SceneOrganization>(evf)));
+            }
+            internal void evf(SceneOrganization org) {
+                org.SetLocked(new string[] { id }, false);
+            }
+        }
+
+        private sealed partial class qg
+        {
+            public SPTVFXDemoController exa;
+            public DemoPoseActor actor;
+            public ActorAnimationPlacement placement;
+            public string joint;
+            public Action refresh;
+            public RectTransform window;
+            public UnityEngine.UI.Button picker;
+            public Func<float, string> number;
+            public UnityEngine.UI.Button layer;
+            public Action<string, Action> edit;
+            public UnityEngine.UI.Button mode;
+            public UnityEngine.UI.Button mask;
+            public string[] masks;
+            public UnityEngine.UI.Button limb;
+            public string[] joints;
+            public string[] names;
+            public float frame;
+            public ActorAnimationContact contact;
+            public Func<KeyValuePair<string, Transform>, bool> exj;
+            public Func<ActorAnimationPlacement, KeyValuePair<string, Action>> exb;
+            public Func<int, KeyValuePair<string, Action>> exc;
+            public Action exd;
+            public Action exe;
+            public Action exf;
+            public Action exg;
+            public Func<string, int, KeyValuePair<string, Action>> exh;
+            public Func<string, int, KeyValuePair<string, Action>> exi;
+            public Action exk;
+            public Func<ActorAnimationContact, bool> exl;
+            public Func<ActorAnimationContact, bool> exm;
+            public qg() {
+            }
+            internal void exn() {
+                exa.ShowTimelineActorRig(actor, placement, joint);
+            }
+            internal void exo(string label, Action change) {
+                exa.EditAnimatorPlacement(placement, label, change);
+                // Every placement edit is followed by a refresh so that the panel shows the new
+                // values.
+                refresh();
+            }
+            internal void exp(string label, string value, float y, float x, Action<float> apply) {
+                exa.Text(label, window, label, 11, FontStyle.Normal, Muted, x, y, 155f, 20f);
+                ((UnityEngine.Events.UnityEvent<string>)exa.Input(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
+                    float a;
+                    // Only finite numbers in invariant culture are applied. Any other text
+                    // triggers a refresh, which puts the stored value back into the field.
+                    if (float.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out a) && ActorAnimationData.Finite(a)) {
+                        apply(a);
+                        return;
+                    }
+                    refresh();
+                    return;
+                }
+                );
+            }
+            internal void exq() {
+                SPTVFXChoiceMenu.Show((RectTransform)picker.transform, exa._font, (from p in actor.AnimationClips
+                    orderby p.Layer, p.Start
+                    select p).Select(exb ?? (exb = new Func<ActorAnimationPlacement, KeyValuePair<string, Action>>(exr))).ToArray());
+            }
+            internal KeyValuePair<string, Action> exr(ActorAnimationPlacement p) {
+                qp pick = new qp();
+                pick.ezi = this;
+                pick.p = p;
+                // Each menu entry reads as layer, clip name and start time. The entries are
+                // ordered by layer and then by start.
+                return Choice("L" + pick.p.Layer.ToString() + " / " + pick.p.Clip.Name + " / " + number(pick.p.Start) + " s", new Action(pick.ezj));
+            }
+            internal void exs() {
+                // The menu offers the base layer and three overlay layers.
+                SPTVFXChoiceMenu.Show((RectTransform)layer.transform, exa._font, Enumerable.Range(0, 4).Select(exc ?? (exc = new Func<int, KeyValuePair<string, Action>>(ext))).ToArray());
+            }
+            internal KeyValuePair<string, Action> ext(int i) {
+                return Choice(i == 0 ? "Base" : "Layer " + i.ToString(), new Action(delegate {
+                    // The layer is changed on the live placement only for the CanPlace test and is
+                    // restored at once, so a rejected choice leaves no trace and creates no undo
+                    // step.
+                    int previous = placement.Layer;
+                    placement.Layer = i;
+                    bool free = ActorAnimationData.CanPlace(actor.AnimationClips, placement);
+                    placement.Layer = previous;
+                    if (!free) {
+                        SPTVFXDemoController.ShowEditorNotification("This layer already has a clip at that time.", true);
+                        return;
+                    }
+                    edit("Change animation layer", new Action(delegate {
+                        placement.Layer = i;
+                        // The base layer is always an override with no mask, so moving a clip to
+                        // layer 0 clears both settings.
+                        if (i == 0) {
+                            placement.Additive = false;
+                            placement.Mask = 0;
+                        }
+                    }));
+                }));
+            }
+            internal void exu() {
+                SPTVFXChoiceMenu.Show((RectTransform)mode.transform, exa._font, new KeyValuePair<string, Action>[] {
+                    Choice("Override", exe ?? (exe = new Action(exv))),
+                    Choice("Additive", exg ?? (exg = new Action(exx)))
+                });
+            }
+            internal void exv() {
+                edit("Layer mode", exd ?? (exd = new Action(exw)));
+            }
+            internal void exw() {
+                placement.Additive = false;
+            }
+            internal void exx() {
+                // Additive mode and masks apply only to overlay layers; on the base layer the
+                // choice is ignored.
+                if (placement.Layer > 0) {
+                    edit("Layer mode", exf ?? (exf = new Action(exy)));
+                }
+            }
+            internal void exy() {
+                placement.Additive = true;
+            }
+            internal void exz() {
+                SPTVFXChoiceMenu.Show((RectTransform)mask.transform, exa._font, masks.Select(exh ?? (exh = new Func<string, int, KeyValuePair<string, Action>>(eya))).ToArray());
+            }
+            internal KeyValuePair<string, Action> eya(string name, int i) {
+                return Choice(name, new Action(delegate {
+                    if (placement.Layer > 0) {
+                        edit("Layer mask", new Action(delegate {
+                            placement.Mask = i;
+                        }));
+                    }
+                }));
+            }
+            internal void eyb(float v) {
+                edit("Layer weight", new Action(delegate {
+                    // Weight is kept in 0..1 and fade-in in 0..10 seconds, whatever number was
+                    // typed.
+                    placement.Weight = Mathf.Clamp01(v);
+                }));
+            }
+            internal void eyc(float v) {
+                edit("Layer fade", new Action(delegate {
+                    placement.BlendIn = Mathf.Clamp(v, 0f, 10f);
+                }));
+            }
+            internal void eyd() {
+                // The copy goes onto the first overlay layer (1 to 3) that is free at its time. It
+                // gets a fresh id and does not match root, so it cannot drive the actor's root
+                // motion.
+                for (int layerIndex = 1; layerIndex <= 3; layerIndex++) {
+                    ActorAnimationPlacement copy = placement.Copy();
+                    copy.Id = System.Guid.NewGuid().ToString("N");
+                    copy.Layer = layerIndex;
+                    copy.MatchRoot = false;
+                    if (ActorAnimationData.CanPlace(actor.AnimationClips, copy)) {
+                        edit("Duplicate animation layer", new Action(delegate {
+                            actor.AnimationClips.Add(copy);
+                        }));
+                        return;
+                    }
+                }
+                SPTVFXDemoController.ShowEditorNotification("No free overlay layer at this time.", true);
+            }
+            internal void eye() {
+                SPTVFXChoiceMenu.Show((RectTransform)limb.transform, exa._font, joints.Select(exi ?? (exi = new Func<string, int, KeyValuePair<string, Action>>(eyf))).ToArray());
+            }
+            internal KeyValuePair<string, Action> eyf(string id, int i) {
+                qv pick = new qv();
+                pick.ezy = this;
+                pick.id = id;
+                return Choice(names[i], new Action(pick.ezz));
+            }
+            internal bool eyg(ActorAnimationContact c) {
+                // End is inclusive, so a frame in the range [Start, End + 1) counts as inside the
+                // contact. This also holds for fractional playhead frames after End.
+                return c.Joint == joint && frame >= c.Start && frame < c.End + 1;
+            }
+            internal void eyh() {
+                qw capture = new qw();
+                capture.faa = this;
+                PoseActorVisual visual;
+                // A contact is captured only while the playhead lies within this placement's time
+                // span and the actor has a spawned visual.
+                if (!exa._poseActorVisuals.TryGetValue(actor.Id, out visual) || exa._playhead < placement.Start || exa._playhead > placement.End) {
+                    return;
+                }
+                Func<KeyValuePair<string, Transform>, bool> match = exj;
+                if (match == null) {
+                    match = exj = new Func<KeyValuePair<string, Transform>, bool>(eyi);
+                }
+                Transform end = visual.Actor.BoneMap.FirstOrDefault(match).Value;
+                Transform root;
+                Transform bend;
+                // The selected joint must resolve to a bone and to a limb chain with a root and a
+                // bend joint; otherwise nothing is recorded.
+                if (end == null || !SPTVFXDemoController.TryPoseLimb(end, out root, out bend)) {
+                    SPTVFXDemoController.ShowEditorNotification("No compatible limb chain.", true);
+                    return;
+                }
+                // Contacts on the base layer are stored relative to the animator contact frame at
+                // this frame; overlay layers store them relative to the actor's base pose, built
+                // from its position, rotation and uniform scale.
+                Matrix4x4 space = placement.Layer == 0 ? SPTVFXDemoController.AnimatorContactFrame(visual.Actor, placement.Clip, frame) : Matrix4x4.TRS((Vector3)actor.BasePose.Position, (Quaternion)actor.BasePose.Rotation, Vector3.one * actor.BasePose.Scale);
+                capture.c = new ActorAnimationContact {
+                    Joint = joint,
+                    Start = Mathf.RoundToInt(frame),
+                    End = placement.Clip.Frames,
+                    Position = (DemoVector3)space.inverse.MultiplyPoint3x4(end.position),
+                    Pole = (DemoVector3)space.inverse.MultiplyPoint3x4(bend.position + (bend.position - (root.position + end.position) * 0.5f).normalized * 0.3f),
+                    Rotation = (DemoQuaternion)(Quaternion.Inverse(space.rotation) * end.rotation)
+                };
+                List<ActorAnimationContact> contacts = placement.Clip.Contacts;
+                ActorAnimationContact next;
+                if (contacts == null) {
+                    next = null;
+                } else {
+                    // The new contact runs until the next contact on the same joint that starts
+                    // later. For example, a capture at frame 12 with a later contact starting at
+                    // 40 ends at 39; with no later contact it runs to the clip's last frame.
+                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.fab)).OrderBy(da.csn ?? (da.csn = new Func<ActorAnimationContact, int>(da.bxi.dov))).FirstOrDefault();
+                }
+                if (next != null) {
+                    capture.c.End = next.Start - 1;
+                }
+                edit("Capture timeline IK", new Action(capture.fac));
+            }
+            internal bool eyi(KeyValuePair<string, Transform> p) {
+                return ActorAnimationData.BoneId(p.Key) == joint;
+            }
+            internal void eyj() {
+                edit("Remove timeline IK", exk ?? (exk = new Action(eyk)));
+            }
+            internal void eyk() {
+                // Removes this exact contact instance from the clip, inside an undoable edit.
+                placement.Clip.Contacts.Remove(contact);
+            }
+        }
+    }
+}

@@ -1,0 +1,2 @@
+namespace QUADENIA.MELVERIO {
+}
