@@ -119,7 +119,9 @@ namespace QUADENIA.MELVERIO
                 {
                     return new FileStream(Path.Combine(library, ".import-name.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
-                catch (IOException ex) when ((ex.HResult & 0xffff) == 32 || (ex.HResult & 0xffff) == 33)
+                // 32 and 33 are the Windows sharing and lock violations; elsewhere a held lock
+                // reports EWOULDBLOCK (11 on Linux).
+                catch (IOException ex) when ((ex.HResult & 0xffff) == 32 || (ex.HResult & 0xffff) == 33 || (!OperatingSystem.IsWindows() && ex.HResult == 11))
                 {
                     if (wait.Elapsed.TotalSeconds >= 30.0) throw new TimeoutException("Another model import is still updating this library. Try again when it finishes.");
                     // WaitOne returns true only when cancellation was signalled. Otherwise it is
@@ -352,7 +354,7 @@ namespace QUADENIA.MELVERIO
                 output.Write(bytes, 0, bytes.Length);
         }
 
-        internal static Task<string[]> DiscoverModelsAsync(string directory, CancellationToken cancellation)
+        internal static Task<string[]> DiscoverModelsAsync(string directory, CancellationToken cancellation = default)
         {
             return Task.Run(() => EnumeratePackageFiles(directory, cancellation).Where(path => Path.GetExtension(path).Equals(".glb", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(path).Equals(".fbx", StringComparison.OrdinalIgnoreCase)).ToArray(), cancellation);
         }
@@ -400,7 +402,7 @@ namespace QUADENIA.MELVERIO
             return found.OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
-        internal static Task<ModelImportInspection> InspectAsync(ModelImportOptions options, string importerDirectory, IProgress<ModelImportProgress> progress, CancellationToken cancellation)
+        internal static Task<ModelImportInspection> InspectAsync(ModelImportOptions options, string importerDirectory, IProgress<ModelImportProgress> progress = null, CancellationToken cancellation = default)
         {
             // A JSON round trip gives the worker its own copy. Caller edits during the run have no
             // effect, and ValidateOptions rewrites the copy, not the caller's options.
@@ -429,7 +431,7 @@ namespace QUADENIA.MELVERIO
             }, cancellation);
         }
 
-        internal static Task<ModelImportResult> ImportAsync(ModelImportOptions options, string libraryDirectory, string importerDirectory, IProgress<ModelImportProgress> progress, CancellationToken cancellation)
+        internal static Task<ModelImportResult> ImportAsync(ModelImportOptions options, string libraryDirectory, string importerDirectory, IProgress<ModelImportProgress> progress = null, CancellationToken cancellation = default)
         {
             ModelImportOptions snapshot = JsonConvert.DeserializeObject<ModelImportOptions>(JsonConvert.SerializeObject(options));
             return Task.Run(() => Import(snapshot, libraryDirectory, importerDirectory, progress, cancellation), cancellation);

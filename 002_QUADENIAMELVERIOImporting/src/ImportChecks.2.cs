@@ -97,9 +97,9 @@ namespace QUADENIA.MELVERIO.Importing
             Check(!Directory.Exists(waited), "removal resumes successfully after the shared library commit lock is released");
 
             string link = System.IO.Path.Combine(sibling, "linked-package");
-            // Flag 3 asks for a directory link with unprivileged creation; when it fails, every
-            // reparse case is skipped instead of failing.
-            if (CreateSymbolicLink(link, outside, 3))
+            // Flag 3 asks for a directory link with unprivileged creation; when it fails, or off
+            // Windows where kernel32 does not exist, every reparse case is skipped instead of failing.
+            if (OperatingSystem.IsWindows() && CreateSymbolicLink(link, outside, 3))
             {
                 try { Check(!ModelImportService.CanDeleteImportedModel(library, "sibling") && InvokeModelDelete(library, "sibling", null) && File.ReadAllBytes(originalTexture).SequenceEqual(originalTextureBytes), "a linked subdirectory blocks removal without traversing into the original package"); }
                 finally { Directory.Delete(link, false); }

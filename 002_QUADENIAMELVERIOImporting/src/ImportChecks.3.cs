@@ -112,6 +112,10 @@ namespace QUADENIA.MELVERIO.Importing
         }
         static void CheckUnboundUdim(string root, string library)
         {
+            // Imports through the helper program into this check's library, with the texture
+            // folder chosen (or none), and reads the installed mesh back.
+            ModelImportResult ImportModel(string path, string? textureDirectory) => ModelImportService.ImportAsync(new ModelImportOptions { SourcePath = path, TextureDirectory = textureDirectory }, library, AppDomain.CurrentDomain.BaseDirectory).GetAwaiter().GetResult();
+            SPTVFXImportedModelData OpenModel(ModelImportResult result) { using var file = File.OpenRead(Path.Combine(library, result.Id, "model.sptmesh")); return SPTVFXImportedModelData.Read(file); }
             string folder = Path.Combine(root, "udim"), source = Path.Combine(folder, "source"), textures = Path.Combine(folder, "textures");
             Directory.CreateDirectory(source); Directory.CreateDirectory(textures);
             string fbx = Path.Combine(source, "unlinked.fbx");

@@ -8,8 +8,6 @@ using Color = System.Drawing.Color;
 
 namespace QUADENIA.MELVERIO.Importing {
     internal static partial class ImportChecks {
-        private static int checks;
-
         internal static void WriteGlb(string path, string externalImage = null, string alphaMode = "MASK", byte imageAlpha = 255,
                                       bool surfaceOnlyUv1 = false, bool visualPattern = false, bool unlinked = false) {
             byte[] png;
@@ -128,6 +126,11 @@ namespace QUADENIA.MELVERIO.Importing {
         private static void CheckDeformedModels(string root) {
             string library, valid = Path.Combine(root, "deformed-panels.glb");
             SPTVFXImportedModelData model;
+            // Imports through the helper program with the given unit and up-axis codes, reads the
+            // installed mesh back and picks a clip by name.
+            ModelImportResult Import(string path, int units, int upAxis) => ModelImportService.ImportAsync(new ModelImportOptions { SourcePath = path, Units = units, UpAxis = upAxis }, library, AppDomain.CurrentDomain.BaseDirectory).GetAwaiter().GetResult();
+            SPTVFXImportedModelData Model(ModelImportResult imported) { using var file = File.OpenRead(Path.Combine(library, imported.Id, "model.sptmesh")); return SPTVFXImportedModelData.Read(file); }
+            SPTVFXImportedModelData.Clip Clip(SPTVFXImportedModelData data, string name) => data.Clips.Single(c => c.Name == name);
             library = Path.Combine(root, "deformation-library");
             WriteDeformedGlb(valid, false, false, false, false, false);
             // This snapshot is compared at the end to prove that importing and exporting fixtures
@@ -228,9 +231,12 @@ namespace QUADENIA.MELVERIO.Importing {
             // and only one instance of each pair carries the skin or the morph tracks.
             WriteDeformedGlb(shared, false, true, false, false, false);
             var sharedModel = Model(Import(shared, 0, 0));
-            var sharedParts = sharedModel.Parts.Select((p, i) => new { p, i }).Where(p => p.p.Skin != null).ToArray();
-            var sharedMorphParts = sharedModel.Parts.Select((p, i) => new { p, i }).Where(p => p.p.MorphTargets.Count == 2).ToArray();
             var sharedCombined = sharedModel.Clips.Single(c => c.Name == "Combined");
+            // Both instances are skinned and carry the mesh's targets, so the pairs are told apart
+            // by the morph tracks: the authored instance receives them, the reused one keeps its
+            // default weights.
+            var sharedParts = sharedModel.Parts.Select((p, i) => new { p, i }).Where(p => p.p.Skin != null && sharedCombined.MorphChannels.Any(c => c.PartIndex == p.i)).ToArray();
+            var sharedMorphParts = sharedModel.Parts.Select((p, i) => new { p, i }).Where(p => p.p.MorphTargets.Count == 2 && sharedCombined.MorphChannels.All(c => c.PartIndex != p.i)).ToArray();
             var reuseSkin = sharedParts.Single(p => p.p.Name.Contains("SkinPaint")).i;
             var reuseMorph = sharedMorphParts.Single(p => p.p.Name.Contains("SkinPaint")).i;
             Check(sharedModel.Parts.Count == 4 && sharedParts.Length == 2 && sharedMorphParts.Length == 2 &&

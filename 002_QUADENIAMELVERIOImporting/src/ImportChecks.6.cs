@@ -176,7 +176,7 @@ namespace QUADENIA.MELVERIO.Importing {
             using var context = new AssimpContext();
             var fbx = Path.Combine(root, "deformed-panels.fbx");
             bool Export(string mode) {
-                using var process = new Process { StartInfo = new ProcessStartInfo(typeof(Program).Assembly.Location, "--export-deformed-fbx-fixture " + ModelImportService.QuoteArgument(source) + " " + ModelImportService.QuoteArgument(fbx) + " " + mode) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } };
+                using var process = new Process { StartInfo = new ProcessStartInfo(Path.ChangeExtension(typeof(Program).Assembly.Location, ".exe"), "--export-deformed-fbx-fixture " + ModelImportService.QuoteArgument(source) + " " + ModelImportService.QuoteArgument(fbx) + " " + mode) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } };
                 // Both pipes are drained asynchronously before waiting. Otherwise a child that
                 // fills either pipe buffer would block, and WaitForExit would time out.
                 process.Start(); var output = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
@@ -221,7 +221,7 @@ namespace QUADENIA.MELVERIO.Importing {
         }
 
         internal static int ExportDeformedFbxFixture(string source, string target, string mode) {
-            SetErrorMode(0x8002); // Suppress Windows crash dialogs in the isolated compatibility exporter.
+            if (OperatingSystem.IsWindows()) SetErrorMode(0x8002); // Suppress Windows crash dialogs in the isolated compatibility exporter.
             using var context = new AssimpContext();
             var scene = context.ImportFile(source, PostProcessSteps.Triangulate);
             void SplitPrimitives(Node node) {

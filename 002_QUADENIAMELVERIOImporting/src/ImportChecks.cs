@@ -11,8 +11,6 @@ using Assimp;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SPTVFX.ModelTool;
-using SPTVFX.Shared;
 using AssimpScene = Assimp.Scene;
 using DrawingBitmap = System.Drawing.Bitmap;
 using DrawingColor = System.Drawing.Color;

@@ -92,7 +92,7 @@ internal sealed class ModelTextures {
         using(var graphics=Graphics.FromImage(target)){if(color!=null)graphics.DrawImageUnscaled(color,0,0);else graphics.Clear(Color.White);}
         // Bytes are in BGRA order, so index i+2 is the opacity map's red channel. For example,
         // alpha 255 times red 128 gives 255*128/255 = 128.
-        if(alpha!=null){using var resized=Resize(alpha,target.Width,target.Height);var pixels=Pixels(target);var alphaPixels=Pixels(resized);for(int i=0;i<pixels.Length;i+=4)pixels[i+3]=(byte)(pixels[i+3]*alphaPixels[i+2]/255);SetPixels(target,pixels);}
+        if(alpha!=null){using var resized=Resize(alpha,target.Width,target.Height);var pixels=Pixels(target);var alphaPixels=Pixels(resized);for(int i=0;i<pixels.Length;i+=4)pixels[i+3]=(byte)(pixels[i+3]*alphaPixels[i+2]/255);using var packed=Packed(target.Width,target.Height,pixels);return converted[key]=Save(packed);}
         return converted[key]=Save(target);
     }
     private string? ConvertNormal(TextureSlot? slot){
@@ -101,17 +101,17 @@ internal sealed class ModelTextures {
         // Repacks in BGRA order: the original red moves to alpha, red is set to 255, green is kept
         // and blue is set to 255.
         for(int i=0;i<pixels.Length;i+=4){pixels[i+3]=pixels[i+2];pixels[i+2]=255;pixels[i]=255;}
-        SetPixels(image,pixels);
-        return converted[key]=Save(image);
+        using var packed=Packed(image.Width,image.Height,pixels);
+        return converted[key]=Save(packed);
     }
     private string? ConvertHeight(TextureSlot? slot)
     {
         if (slot == null) return null; string key="height|"+slot.Value.FilePath; if (converted.TryGetValue(key, out var cached)) return cached;
         using var image=Read(slot); if (image == null) return converted[key] = null;
         // The 0.01 passed here is a fixed depth scale for the approximate normals.
-        SetPixels(image,HeightMapNormals.Pack(Pixels(image),image.Width,image.Height,0.01f));
+        using var packed=Packed(image.Width,image.Height,HeightMapNormals.Pack(Pixels(image),image.Width,image.Height,0.01f));
         warn($"Bump/height map '{Path.GetFileName(slot.Value.FilePath)}' was converted to tangent-space normals with approximate depth; mesh geometry is unchanged.");
-        return converted[key] = Save(image);
+        return converted[key] = Save(packed);
     }
     /// <summary>
     /// Writes metallic to red and smoothness (1 - roughness) to alpha. A packed map reads metallic
@@ -222,6 +222,16 @@ internal sealed class ModelTextures {
         // Rows are copied one at a time because Stride can include padding beyond width*4.
         try { var bytes = new byte[image.Width * image.Height * 4]; for (int y = 0; y < image.Height; y++) Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), bytes, y * image.Width * 4, image.Width * 4); return bytes; }
         finally { image.UnlockBits(data); }
+    }
+    /// <summary>
+    /// Repacked channels go into a bitmap no Graphics has drawn on: GDI+ on Linux (libgdiplus)
+    /// keeps drawn bitmaps premultiplied, which would round colour under partial alpha.
+    /// </summary>
+    private static Bitmap Packed(int width, int height, byte[] bytes)
+    {
+        var result = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+        SetPixels(result, bytes);
+        return result;
     }
     private static void SetPixels(Bitmap image, byte[] bytes)
     {

@@ -51,6 +51,13 @@ internal static partial class NativeFileDialog
         }
     }
 
+    /// <summary>
+    /// The shell's file-open dialog coclass (CLSID_FileOpenDialog). Creating it needs Windows COM;
+    /// elsewhere the runtime refuses it and Pick fails through the caller's error path.
+    /// </summary>
+    [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+    private class FileOpenDialog { }
+
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct Filter { [MarshalAs(UnmanagedType.LPWStr)] public string Name; [MarshalAs(UnmanagedType.LPWStr)] public string Pattern; }
 

@@ -26,8 +26,8 @@ namespace QUADENIA.MELVERIO.Importing
                     string picked = NativeFileDialog.Pick(
                         args[0] == "--pick-folder", args[0] == "--pick-texture", args[0] == "--pick-media");
                     // The picked path goes to the file named by the second argument, as UTF-8
-                    // without a byte order mark.
-                    File.WriteAllText(args[1], JsonConvert.SerializeObject(new { path = picked }), new UTF8Encoding(false));
+                    // without a byte order mark, under the key "Path" that the plug-in reads.
+                    File.WriteAllText(args[1], JsonConvert.SerializeObject(new { Path = picked }), new UTF8Encoding(false));
                     return 0;
                 }
                 if (args.Length == 1 && args[0] == "--self-test")

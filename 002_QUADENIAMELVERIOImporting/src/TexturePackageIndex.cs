@@ -90,9 +90,9 @@ namespace QUADENIA.MELVERIO.Importing
             candidates = Array.Empty<string>();
             if (string.IsNullOrWhiteSpace(reference)) return null;
             string rawPath;
-            // References may be URI-escaped with forward slashes; badly escaped text counts as no
-            // match.
-            try { rawPath = Uri.UnescapeDataString(reference).Replace('/', Path.DirectorySeparatorChar); }
+            // References may be URI-escaped with forward slashes or carry Windows backslashes;
+            // badly escaped text counts as no match.
+            try { rawPath = Uri.UnescapeDataString(reference).Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar); }
             catch (UriFormatException) { return null; }
             string[][] searchRoots = { Files(options.TextureDirectory), Files(options.PackageDirectory ?? Path.GetDirectoryName(options.SourcePath)) };
             string sourceDirectory = Path.GetDirectoryName(options.SourcePath);
