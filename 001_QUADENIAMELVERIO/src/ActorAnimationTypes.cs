@@ -26,5 +26,19 @@ namespace QUADENIA.MELVERIO {
         public DemoQuaternion Rotation=Quaternion.identity;
         public bool LockRotation=true;
         public float Twist, Influence=1;
+        /// <summary>
+        /// Where the contact came from; captured by hand in the editor is the default.
+        /// </summary>
+        public int Source;
+        /// <summary>Space 0 holds a target in the actor's scene frame, 1 in the held weapon's frame.</summary>
+        internal const int KindScene=0, KindWeapon=1;
+        internal const int SourceAuthored=0;
+    }
+    /// <summary>
+    /// Builds the stored vector form of a Unity vector.
+    /// </summary>
+    internal static class Vector3Data
+    {
+        internal static DemoVector3 Create(Vector3 value) { return value; }
     }
 }

@@ -45,6 +45,15 @@ namespace QUADENIA.MELVERIO
         /// Bones are copied into new objects, so editing the copy leaves this state untouched. The
         /// lookup is dropped so it will be rebuilt from the copy's own bones.
         /// </summary>
+        /// <summary>
+        /// The origin pose of a pose actor: a copy of its base pose, or an identity placement when
+        /// it has none.
+        /// </summary>
+        internal static DemoActorPoseState From(DemoPoseActor actor)
+        {
+            if (actor?.BasePose!=null) return actor.BasePose.Copy();
+            return new DemoActorPoseState{Position=actor!=null?actor.Position:Vector3.zero,Rotation=actor!=null?actor.Rotation:Quaternion.identity,Scale=actor!=null?actor.Scale:1f};
+        }
         internal DemoActorPoseState Copy()
         {
             DemoActorPoseState result=(DemoActorPoseState)MemberwiseClone();

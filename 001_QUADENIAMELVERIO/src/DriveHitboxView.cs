@@ -70,9 +70,9 @@ internal sealed class DriveHitboxView : MonoBehaviour
                 DriveWheel wheel = wheels[wheelIndex];
                 DriveTireCapsule shape = DriveWheelCollision.Capsule(wheel.Radius, wheel.Width, outline);
                 // Only the first two wheels turn with steering.
-                Quaternion orientation = rotation * DriveMath.Turn(Vector3.up * (wheelIndex < 2 ? steering : 0));
+                Quaternion tireOrientation = rotation * DriveMath.Turn(Vector3.up * (wheelIndex < 2 ? steering : 0));
                 Vector3 tireCenter = position + rotation * (wheel.Center + Vector3.up * wheel.Compression);
-                TireOutline(shape, segment, tireCenter, orientation);
+                TireOutline(shape, segment, tireCenter, tireOrientation);
                 line.startColor = line.endColor = new Color(.3f, .7f, 1); line.positionCount = _tirePoints.Length;
                 line.SetPositions(_tirePoints); continue;
             }

@@ -79,10 +79,10 @@ namespace QUADENIA.MELVERIO
                 (value.PersonaId != null && !Id(value.PersonaId)) ||
                 !Id(value.Head) || !Id(value.Top) || !Id(value.Bottom) || !Id(value.Hands))
                 throw new InvalidDataException("Choose a persona, face, top and bottom for the driver.");
-            OccupantCosmetics.Validate(value.Cosmetics, OccupantRole.Driver);
+            OccupantCosmetics.Validate(value.Cosmetics);
             PassengerItemData.Validate(value.HeldItem);
             // The weapon is checked with the same driver cosmetic rules as the equipment.
-            if (value.CapturedWeapon != null) OccupantCosmetics.Validate(new[] { value.CapturedWeapon }, OccupantRole.Driver);
+            if (value.CapturedWeapon != null) OccupantCosmetics.Validate(new[] { value.CapturedWeapon });
         }
         private static bool Id(string id)
         {

@@ -12,6 +12,10 @@ namespace QUADENIA.MELVERIO
             internal string[] Names;
             internal int[] Parents;
             internal Vector3[] Positions;
+            /// <summary>
+            /// World rest rotations, parallel to Positions; set where the rest pose is known.
+            /// </summary>
+            internal Quaternion[] Rotations;
             internal Dictionary<string, int> Map = new Dictionary<string, int>();
             internal string Reason;
             internal string Fingerprint;
@@ -39,6 +43,58 @@ namespace QUADENIA.MELVERIO
                 Approved = false;
                 Review = true;
             }
+        }
+
+        private static readonly Dictionary<string, string> RoleNames = new Dictionary<string, string>
+        {
+            { "hips", "Hips" }, { "spine", "Spine" }, { "spinemid", "Mid spine" }, { "chest", "Chest" }, { "neck", "Neck" }, { "head", "Head" },
+            { "shoulder", "shoulder" }, { "upperarm", "upper arm" }, { "forearm", "forearm" }, { "palm", "hand" },
+            { "thigh", "thigh" }, { "calf", "calf" }, { "foot", "foot" }, { "toe", "toe" }
+        };
+
+        /// <summary>
+        /// Display name of a role id, e.g. "lupperarm" gives "Left upper arm". Unknown ids are
+        /// shown as they are.
+        /// </summary>
+        internal static string RoleName(string role)
+        {
+            if (string.IsNullOrEmpty(role)) return "";
+            if (RoleNames.TryGetValue(role, out string name) && char.IsUpper(name[0])) return name;
+            if ((role[0] == 'l' || role[0] == 'r') && RoleNames.TryGetValue(role.Substring(1), out name))
+                return (role[0] == 'l' ? "Left " : "Right ") + name;
+            return role;
+        }
+
+        /// <summary>
+        /// The role a bone name suggests on its own (the same name rules as detection), or null.
+        /// </summary>
+        internal static string Slot(string boneName)
+        {
+            return HumanoidRetargeter.Map(new[] { boneName }).Keys.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// A copy of the result with left and right swapped; the original stays as it was.
+        /// </summary>
+        internal static Result ApplySwap(Result result)
+        {
+            var copy = new Result
+            {
+                Names = result.Names, Parents = result.Parents, Positions = result.Positions, Rotations = result.Rotations,
+                Map = new Dictionary<string, int>(result.Map), Reason = result.Reason, Fingerprint = result.Fingerprint,
+                Structural = result.Structural, Review = result.Review, Approved = result.Approved, Score = result.Score
+            };
+            copy.SwapSides();
+            return copy;
+        }
+
+        /// <summary>
+        /// Saves a mapping the user has accepted in the review window, which approves it.
+        /// </summary>
+        internal static bool SaveMapping(Result result)
+        {
+            result.Approved = true;
+            return HumanoidRetargeter.SaveMapping(result);
         }
 
         internal static bool Descends(int node, int ancestor, int[] parents)

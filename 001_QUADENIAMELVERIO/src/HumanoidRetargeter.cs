@@ -138,7 +138,7 @@ namespace QUADENIA.MELVERIO
                     // A saved map is used only if it matches this fingerprint and format version
                     // and still passes ValidMap against the current skeleton. Otherwise detection
                     // runs again.
-                    if (saved != null && saved.Version == 1 && saved.Fingerprint == fp && saved.Approved && saved.Map != null && HumanoidDetection.ValidMap(saved.Map, parents, wp)) return new HumanoidDetection.Result { Names = names, Parents = parents, Positions = wp, Map = saved.Map, Fingerprint = fp, Approved = true, Reason = "Using the saved mapping for this rest skeleton.", Score = 1f };
+                    if (saved != null && saved.Version == 1 && saved.Fingerprint == fp && saved.Approved && saved.Map != null && HumanoidDetection.ValidMap(saved.Map, parents, wp)) return new HumanoidDetection.Result { Names = names, Parents = parents, Positions = wp, Rotations = wr, Map = saved.Map, Fingerprint = fp, Approved = true, Reason = "Using the saved mapping for this rest skeleton.", Score = 1f };
                 }
             }
             catch (Exception exception)
@@ -148,7 +148,7 @@ namespace QUADENIA.MELVERIO
                 if (exception is IOException || exception is UnauthorizedAccessException || exception is JsonException) { }
                 else throw;
             }
-            var result = HumanoidDetection.Detect(names, parents, wp, active); result.Fingerprint = fp;
+            var result = HumanoidDetection.Detect(names, parents, wp, active); result.Fingerprint = fp; result.Rotations = wr;
             // Only results that are Ready are persisted, so incomplete or unapproved detections
             // are recomputed next time.
             if (result.Ready) SaveMapping(result);

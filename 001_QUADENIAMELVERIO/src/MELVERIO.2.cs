@@ -133,7 +133,9 @@ namespace QUADENIA.MELVERIO
 		A = 0x1000,
 		B = 0x2000,
 		X = 0x4000,
-		Y = 0x8000
+		Y = 0x8000,
+		// B backs out of the drive setup panel.
+		Cancel = B
 	}
 
 	internal enum DrivePadAction
@@ -180,7 +182,10 @@ namespace QUADENIA.MELVERIO
 		Paint,
 		Wheels,
 		Lights,
-		Interior
+		Interior,
+		// The paint page is the car's body, and the vehicle page of the garage.
+		Body = Paint,
+		Vehicle = Paint
 	}
 
 	/// <summary>
@@ -231,7 +236,9 @@ namespace QUADENIA.MELVERIO
 	{
 		Healthy,
 		Limited,
-		Critical
+		Critical,
+		// Normal is the healthy level under the name the budget code uses.
+		Normal = Healthy
 	}
 
 	internal enum VisibilityMemoryLimit

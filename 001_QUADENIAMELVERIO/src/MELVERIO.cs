@@ -116,8 +116,8 @@ public class MELVERIO : MonoBehaviour
         if (!IsActive)
         {
             // Restore only on the active-to-inactive transition, so an inactive camera never
-            // overwrites FOV each frame.
-            if (_wasActive)
+            // overwrites FOV each frame; "Reset FOV On Freecam Disable" off keeps the zoom.
+            if (_wasActive && MELVERIOPlugin.CameraResetFovOnDisable.Value)
                 RestoreOriginalFovImmediate();
 
             _wasActive = false;

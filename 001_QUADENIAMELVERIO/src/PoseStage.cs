@@ -9,6 +9,16 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 namespace QUADENIA.MELVERIO
 {
+    /// <summary>
+    /// The live scene object of a pose actor: its root, whose world matrix is the actor's current
+    /// pose.
+    /// </summary>
+    internal sealed class DemoPoseActorView
+    {
+        internal Transform Root;
+        internal Matrix4x4 Pose => Root != null ? Root.localToWorldMatrix : Matrix4x4.identity;
+    }
+
     [Serializable]
     public sealed class DemoPoseActor
     {
@@ -20,6 +30,19 @@ namespace QUADENIA.MELVERIO
         public List<ActorAnimationPlacement> AnimationClips = new List<ActorAnimationPlacement>();
         public DemoPoseAnimation Animation;
         public DemoActorDefinition Appearance;
+        /// <summary>
+        /// Runtime links to the actor's scene visual, filled in by the demo controller while the
+        /// visual exists; never saved, and not carried over by Copy.
+        /// </summary>
+        [JsonIgnore] internal GameObject Weapon;
+        [JsonIgnore] internal Dictionary<string, Transform> BoneMap = new Dictionary<string, Transform>(StringComparer.Ordinal);
+        [JsonIgnore] internal DemoPoseActorView Visual;
+        /// <summary>
+        /// The authored placement of the base pose; the origin when the actor has no base pose.
+        /// </summary>
+        [JsonIgnore] internal Vector3 Position => BasePose != null ? (Vector3)BasePose.Position : Vector3.zero;
+        [JsonIgnore] internal Quaternion Rotation => BasePose != null ? (Quaternion)BasePose.Rotation : Quaternion.identity;
+        [JsonIgnore] internal float Scale => BasePose != null ? BasePose.Scale : 1f;
         internal DemoPoseActor Copy()
         {
             return new DemoPoseActor
@@ -175,6 +198,54 @@ namespace QUADENIA.MELVERIO
         internal const int CenterHandle = 1000, AxisHandle = 1001;
         internal int TransformHandleStart = 1000;
         internal void Clear() { _strokes.Clear(); }
+        /// <summary>
+        /// Humanoid roles in the mapping window's row order; Configure's selected index counts in
+        /// this list.
+        /// </summary>
+        internal static readonly string[] HumanoidRoleOrder =
+        {
+            "hips", "spine", "head", "lupperarm", "lforearm", "lpalm", "rupperarm",
+            "rforearm", "rpalm", "lthigh", "lcalf", "lfoot", "rthigh", "rcalf", "rfoot"
+        };
+        private static readonly string[][] HumanoidChains =
+        {
+            new[] { "hips", "spine", "head" },
+            new[] { "spine", "lupperarm", "lforearm", "lpalm" }, new[] { "spine", "rupperarm", "rforearm", "rpalm" },
+            new[] { "hips", "lthigh", "lcalf", "lfoot" }, new[] { "hips", "rthigh", "rcalf", "rfoot" }
+        };
+        /// <summary>
+        /// Draws a mapped humanoid rest skeleton seen along the basis' forward axis, fitted into
+        /// this rect: bones between mapped roles, a dot per mapped joint coloured by side, and a
+        /// ring around the joint of the selected role.
+        /// </summary>
+        internal void Configure(Dictionary<string, int> map, Vector3[] positions, int selected,
+            (Vector3 Right, Vector3 Up, Vector3 Forward) basis, Color left, Color right, Color center)
+        {
+            Clear();
+            var points = new Dictionary<string, Vector2>();
+            foreach (var pair in map)
+                if (pair.Value >= 0 && pair.Value < positions.Length)
+                    points[pair.Key] = new Vector2(Vector3.Dot(positions[pair.Value], basis.Right), Vector3.Dot(positions[pair.Value], basis.Up));
+            if (points.Count > 0)
+            {
+                Vector2 min = new Vector2(float.MaxValue, float.MaxValue), max = new Vector2(float.MinValue, float.MinValue);
+                foreach (var point in points.Values) { min = Vector2.Min(min, point); max = Vector2.Max(max, point); }
+                Rect area = rectTransform.rect;
+                // A 16-unit margin; one scale for both axes keeps the body's proportions.
+                float fit = Mathf.Min((area.width - 32f) / Mathf.Max(.0001f, max.x - min.x), (area.height - 32f) / Mathf.Max(.0001f, max.y - min.y));
+                Vector2 middle = (min + max) * .5f;
+                foreach (var key in new List<string>(points.Keys)) points[key] = area.center + (points[key] - middle) * fit;
+                Color Side(string role) => role.StartsWith("l") ? left : role.StartsWith("r") ? right : center;
+                foreach (var chain in HumanoidChains)
+                    for (int i = 1; i < chain.Length; i++)
+                        if (points.TryGetValue(chain[i - 1], out var a) && points.TryGetValue(chain[i], out var b))
+                            Line(a, b, Color.Lerp(Side(chain[i]), Color.black, .35f), 2f);
+                foreach (var pair in points) Dot(pair.Value, 3.5f, Side(pair.Key));
+                if (selected >= 0 && selected < HumanoidRoleOrder.Length && points.TryGetValue(HumanoidRoleOrder[selected], out var chosen))
+                    Circle(chosen, 8f, Color.white, 2f, -1);
+            }
+            SetVerticesDirty();
+        }
         internal void Line(Vector2 a, Vector2 b, Color color, float width = 2f, int handle = -1)
         { _strokes.Add(new Stroke { A = a, B = b, Color = color, Width = width, Handle = handle }); }
         internal void Circle(Vector2 center, float radius, Color color, float width, int handle)

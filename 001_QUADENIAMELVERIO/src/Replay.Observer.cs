@@ -9,5 +9,5 @@ namespace QUADENIA.MELVERIO
     /// </summary>
     public enum DemoRouteEngineProfile { SportsCar, NormalCar, Truck }
 
-    public enum DollyPathInterpolation { Bounded, Linear, CatmullRom }
+    public enum DollyPathInterpolation { Bounded, Linear, CatmullRom, /* bounded Hermite through the keys' own timing */ KeyframedTangents = Bounded }
 }

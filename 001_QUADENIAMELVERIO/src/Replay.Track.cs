@@ -93,7 +93,9 @@ namespace QUADENIA.MELVERIO
     {
         Hudless,
         Gauges,
-        GaugesAndControls
+        GaugesAndControls,
+        // Off is the hudless mode: no gauges and no controls.
+        Off = Hudless
     }
 
     [Flags]

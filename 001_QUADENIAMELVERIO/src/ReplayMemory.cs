@@ -626,6 +626,40 @@ namespace QUADENIA.MELVERIO
         public float Variation = 0.4f;
         public float[] GearRatios = new float[] { 3.40f, 2.30f, 1.70f, 1.30f, 1.00f, 0.80f };
         public DemoDriveSound DriveSound;
+        /// <summary>
+        /// Number of forward gears. Growing the box repeats the last step between ratios; shrinking
+        /// drops the top gears. Internal, so the saved form keeps only GearRatios.
+        /// </summary>
+        internal int GearCount
+        {
+            get { return GearRatios?.Length ?? 0; }
+            set
+            {
+                int count = Math.Max(1, Math.Min(RouteAudioData.MaxGears, value));
+                float[] ratios = GearRatios ?? new float[0];
+                var resized = new float[count];
+                for (int i = 0; i < count; i++)
+                {
+                    if (i < ratios.Length) resized[i] = ratios[i];
+                    else if (i == 0) resized[i] = 3.4f;
+                    else
+                    {
+                        float step = i >= 2 ? resized[i - 1] / resized[i - 2] : 0.7f;
+                        // Ratios must keep decreasing and stay at or above 0.1.
+                        resized[i] = Math.Min(resized[i - 1] - .01f, Math.Max(.1f, resized[i - 1] * step));
+                    }
+                }
+                GearRatios = resized;
+            }
+        }
+        /// <summary>
+        /// The final drive under the name the gearing panel shows.
+        /// </summary>
+        internal float FinalDriveRatio
+        {
+            get { return FinalDrive; }
+            set { FinalDrive = value; }
+        }
         internal DemoRouteAudio Copy()
         {
             // MemberwiseClone is shallow, so GearRatios is cloned separately to keep edits to the

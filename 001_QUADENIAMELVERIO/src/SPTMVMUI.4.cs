@@ -396,7 +396,7 @@ namespace QUADENIA.MELVERIO
             rect.offsetMax = Vector2.zero;
         }
 
-        private static Image AddImage(GameObject target, Color color, bool raycastTarget)
+        private static Image AddImage(GameObject target, Color color, bool raycastTarget = true)
         {
             var image = target.AddComponent<Image>();
             image.color = color;

@@ -254,7 +254,7 @@ namespace QUADENIA.MELVERIO
             return input;
         }
 
-        Button CreateButton(string name, Transform parent, string label, Vector2 offset, Vector2 size, Color color, bool alignTopRight = true)
+        Button CreateButton(string name, Transform parent, string label, Vector2 offset, Vector2 size, Color color, bool alignTopRight = false)
         {
             RectTransform rect;
             if (alignTopRight)

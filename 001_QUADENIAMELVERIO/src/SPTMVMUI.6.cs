@@ -109,7 +109,7 @@ public partial class SPTMVMUI
                 _bindingRows[i].transform.Find("Action").GetComponent<TextMeshProUGUI>().text = binding.Name;
                 // The first other binding that conflicts is named in place of the context line;
                 // the Conflict rule decides what counts.
-                var conflict = _preferenceBindings.FirstOrDefault(other => PreferenceBinding.Conflict(binding, other));
+                var conflict = _preferenceBindings.FirstOrDefault(other => Conflict(binding, other));
                 _bindingRows[i].transform.Find("Context").GetComponent<TextMeshProUGUI>().text =
                     conflict is null ? binding.Context : "Also used by: " + conflict.Name;
                 // The cast compares references, so only the exact binding under capture shows the

@@ -496,7 +496,7 @@ namespace QUADENIA.MELVERIO
             /// until Close sizes the card. With no subtitle, rows start 24 px higher, at 40 in
             /// place of 64.
             /// </summary>
-            public UiSection Card(string title, string subtitle) { Close(); _card = _ui.CreateCard(_root, title, subtitle, _left, Top, _width, 100f); _section = new UiSection(_ui, _card, _width, string.IsNullOrEmpty(subtitle) ? FirstRowY - 24f : FirstRowY); return _section; }
+            public UiSection Card(string title, string subtitle = "") { Close(); _card = _ui.CreateCard(_root, title, subtitle, _left, Top, _width, 100f); _section = new UiSection(_ui, _card, _width, string.IsNullOrEmpty(subtitle) ? FirstRowY - 24f : FirstRowY); return _section; }
             /// <summary>
             /// Removes the last RowGap of 8 and adds bottom padding. For example, a CursorY of 160
             /// gives a height of 160 - 8 + 16 = 168, and the next card starts 168 + 16 = 184

@@ -102,8 +102,8 @@ namespace QUADENIA.MELVERIO
             // copied in here.
             CanvasGroup dirFlashStrengthSlider = damageSection.Slider("flash strength", 0f, 10f, 0.1f, 3.5f, _ => { }, false);
             Button[] hitButtons = damageSection.Buttons(36f,
-                ("BLOOD HIT", new Color(0.16f, 0.045f, 0.04f, 1f), () => TriggerFxWithSlider(SPTVFXDirectorFxController.TriggerBloodOverlay, dirFlashStrengthSlider, false)),
-                ("ARTERIAL BLEED", new Color(0.24f, 0.045f, 0.035f, 1f), () => TriggerFxWithSlider(SPTVFXDirectorFxController.TriggerBloodOverlay, dirFlashStrengthSlider, true)),
+                ("BLOOD HIT", new Color(0.16f, 0.045f, 0.04f, 1f), () => TriggerFxWithSlider(SPTVFXDirectorFxController.TriggerBloodHit, dirFlashStrengthSlider, false)),
+                ("ARTERIAL BLEED", new Color(0.24f, 0.045f, 0.035f, 1f), () => TriggerFxWithSlider(SPTVFXDirectorFxController.TriggerBloodHit, dirFlashStrengthSlider, true)),
                 ("FLASH POP", new Color(0.12f, 0.13f, 0.1f, 1f), () => TriggerFxWithSlider(SPTVFXDirectorFxController.TriggerFlash, dirFlashStrengthSlider, false)));
             // Indexes follow the order of the tuples passed to Buttons, so reordering those tuples
             // moves the tooltips to other buttons.
@@ -117,7 +117,7 @@ namespace QUADENIA.MELVERIO
             // CLEAR, whichever uses it.
             CanvasGroup dirScratchCountSlider = visorSection.Slider("scratch count", 1f, 12f, 1f, 4f, _ => { }, true);
             Button[] visorButtons = visorSection.Buttons(36f,
-                ("SCRATCH", SPTVFXUITheme.Control, () => TriggerFxWithSlider(SPTVFXDirectorFxController.TriggerVisorScratch, dirScratchCountSlider, false)),
+                ("SCRATCH", SPTVFXUITheme.Control, () => TriggerFxWithSlider(count => SPTVFXDirectorFxController.ScratchVisor(Mathf.RoundToInt(count)), dirScratchCountSlider, false)),
                 ("BREAK", new Color(0.20f, 0.065f, 0.055f, 1f), () => TriggerFxWithSlider(SPTVFXDirectorFxController.BreakVisor, dirScratchCountSlider, false)),
                 ("CLEAR", SPTVFXUITheme.Control, () => TriggerFxWithSlider(SPTVFXDirectorFxController.ClearVisor, dirScratchCountSlider, false)));
             AttachTooltip(dirVisorIntensitySlider.gameObject, "Controls EFT's native visor overlay intensity if a VisorEffect exists in the current scene.");
@@ -147,7 +147,7 @@ namespace QUADENIA.MELVERIO
             UiSection shakeSection = right.Card("Camera shake");
             // Read once only, to seed the starting values. Each callback below writes through
             // SPTVFXCameraShakeController.Continuous again rather than through this local.
-            CameraShakePreset continuous = SPTVFXCameraShakeController.Continuous;
+            DemoCameraRigState continuous = SPTVFXCameraShakeController.Continuous;
             Toggle shakeEnabledToggle = shakeSection.Toggle("Continuous shake", continuous.ShakeEnabled, value =>
                 SPTVFXCameraShakeController.Continuous.ShakeEnabled = value);
             AttachTooltip(shakeEnabledToggle.gameObject, "Applies in freecam and replay. Camera shake keys take priority over the continuous preset.");
@@ -168,8 +168,8 @@ namespace QUADENIA.MELVERIO
             UiSection linksSection = right.Card("Related settings");
             Button[] relatedButtons = linksSection.Buttons(36f,
                 ("OPEN POST FX", SPTVFXUITheme.Selected, () => ShowPostFxNavigation().SetActive(true)),
-                ("OPEN ATMOSPHERE", SPTVFXUITheme.Control, () => Select(Tab.WorldWeather)),
-                ("OPEN CAMERA PATHS", SPTVFXUITheme.Control, () => Select(Tab.CameraReplay)));
+                ("OPEN ATMOSPHERE", SPTVFXUITheme.Control, () => { SelectTab(SPTVFXTab.Environment); SelectWorldSection(WorldSection.Atmosphere); }),
+                ("OPEN CAMERA PATHS", SPTVFXUITheme.Control, () => { SelectTab(SPTVFXTab.Camera); SelectCameraSection(CameraSection.Keyframes); }));
             AttachTooltip(relatedButtons[0].gameObject, "Open exposure, depth of field and motion blur.");
             AttachTooltip(relatedButtons[1].gameObject, "Open world settings.");
             AttachTooltip(relatedButtons[2].gameObject, "Open camera paths.");

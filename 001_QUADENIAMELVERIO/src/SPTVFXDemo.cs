@@ -35,6 +35,26 @@ namespace QUADENIA.MELVERIO
         {
             return new Vector3(value.X, value.Y, value.Z);
         }
+
+        /// <summary>
+        /// The difference of two stored vectors, as a Unity vector for further math.
+        /// </summary>
+        public static Vector3 operator -(DemoVector3 a, DemoVector3 b)
+        {
+            return new Vector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        }
+
+        // The mixed forms keep "Vector3 - DemoVector3" unambiguous now that both types define
+        // subtraction.
+        public static Vector3 operator -(DemoVector3 a, Vector3 b) => (Vector3)a - b;
+        public static Vector3 operator -(Vector3 a, DemoVector3 b) => a - (Vector3)b;
+        public static Vector3 operator *(DemoVector3 a, float scale) => (Vector3)a * scale;
+        public static Vector3 operator *(float scale, DemoVector3 a) => (Vector3)a * scale;
+
+        // Read-only Unity-style views; internal, so Json.NET still writes only X, Y and Z.
+        internal float x => X;
+        internal float sqrMagnitude => X * X + Y * Y + Z * Z;
+        internal Vector3 normalized => ((Vector3)this).normalized;
     }
 
     /// <summary>
@@ -88,6 +108,10 @@ namespace QUADENIA.MELVERIO
         public bool SparseWorldState;
         public List<DemoActorDefinition> Actors = new List<DemoActorDefinition>();
         public List<DemoPoseActor> PoseActors = new List<DemoPoseActor>();
+        /// <summary>
+        /// Placement edits over this project's pose actors; not saved.
+        /// </summary>
+        [JsonIgnore] internal DemoProjectPlacements Placements => new DemoProjectPlacements(this);
         public List<DemoGrenadeTrack> Grenades = new List<DemoGrenadeTrack>();
         /// <summary>
         /// The three frame lists are typed as IList, so any IList implementation can be assigned,

@@ -326,7 +326,7 @@ namespace QUADENIA.MELVERIO
                         EndAnimatorEdit();
                         RefreshAnimatorUi();
                     });
-                _animatorPropInputs[index] = Input(_animatorPropPanel, "0",
+                _animatorPropInputs[index] = TextInput(_animatorPropPanel, "0",
                     396, y, 104, AnimatorRowHeight);
                 _animatorPropInputs[index].onEndEdit.AddListener(v =>
                     SetAnimatorTransform(field, v));
@@ -447,7 +447,7 @@ namespace QUADENIA.MELVERIO
                 () => SeekActorAnimator(_animatorClip.Frames));
             Text("Frame entry label", _animatorTimelinePanel, "Frame", 11,
                 FontStyle.Normal, Muted, 346, 16, 48, 20);
-            _animatorFrameInput = Input(_animatorTimelinePanel, "0", 396, 10,
+            _animatorFrameInput = TextInput(_animatorTimelinePanel, "0", 396, 10,
                 68, BoneCamRowHeight);
             _animatorFrameInput.onEndEdit.AddListener(SetAnimatorFrameText);
             _animatorTimeLabel = Text("Clip frame", _animatorTimelinePanel,
@@ -480,11 +480,11 @@ namespace QUADENIA.MELVERIO
             }).GetComponentInChildren<TextMeshProUGUI>();
             Text("Duration label", _animatorTimelinePanel, "Length (s)", 11,
                 FontStyle.Normal, Muted, 1100, 16, 74, 20);
-            _animatorDuration = Input(_animatorTimelinePanel, "Seconds", 1178,
+            _animatorDuration = TextInput(_animatorTimelinePanel, "Seconds", 1178,
                 10, 76, BoneCamRowHeight);
             Text("FPS label", _animatorTimelinePanel, "FPS", 11,
                 FontStyle.Normal, Muted, 1266, 16, 34, 20);
-            _animatorFps = Input(_animatorTimelinePanel, "FPS", 1304, 10, 56,
+            _animatorFps = TextInput(_animatorTimelinePanel, "FPS", 1304, 10, 56,
                 BoneCamRowHeight);
             _animatorDuration.onEndEdit.AddListener(value =>
                 SetAnimatorTiming(value, false));
@@ -514,7 +514,7 @@ namespace QUADENIA.MELVERIO
                 "Delete keys", 864, 48, 106, DeleteAnimatorKeys);
             Text("Key frame label", _animatorTimelinePanel, "First key at", 11,
                 FontStyle.Normal, Muted, 986, 54, 80, 20);
-            _animatorKeyFrameInput = Input(_animatorTimelinePanel, "Frame", 1070,
+            _animatorKeyFrameInput = TextInput(_animatorTimelinePanel, "Frame", 1070,
                 48, 68, BoneCamRowHeight);
             _animatorKeyFrameInput.onEndEdit.AddListener(MoveAnimatorKeysTo);
             _animatorNudgeBack = AnimatorButton(_animatorTimelinePanel, "−1 f",

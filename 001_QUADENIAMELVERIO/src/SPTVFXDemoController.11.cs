@@ -11,7 +11,6 @@ namespace QUADENIA.MELVERIO
 {
     public sealed partial class SPTVFXDemoController : MonoBehaviour
     {
-        readonly List<AnimatorVisibleKey> _animatorVisibleKeys = new List<AnimatorVisibleKey>();
         Vector2 AnimatorLocal(RectTransform rect, PointerEventData e)
         {
             Vector2 p; RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, e.position, e.pressEventCamera, out p);

@@ -129,7 +129,7 @@ namespace QUADENIA.MELVERIO
             Image(_animatorWindow, new Color(0.025f, 0.032f, 0.04f));
             AnimatorButton(_animatorWindow, "Back", 12, 10, 70, () => CloseActorAnimator(true));
             AnimatorButton(_animatorWindow, "Preferences", 1190, 10, 132, SPTMVMUI.OpenAppearancePreferences);
-            _animatorName = Input(_animatorWindow, "Animation name", 92, 10, 250, 30);
+            _animatorName = TextInput(_animatorWindow, "Animation name", 92, 10, 250, 30);
             _animatorName.characterLimit = 100;
             // An empty or whitespace name falls back to "Animation" so a saved clip never has a
             // blank name.
@@ -147,7 +147,7 @@ namespace QUADENIA.MELVERIO
             // The render must not take raycasts, or it would block the tool buttons drawn over it.
             _animatorImage = render.gameObject.AddComponent<RawImage>(); _animatorImage.raycastTarget = false;
             var viewTools = Top("Viewport tools", _animatorViewport, 10, 10, 640, BoneCamRowHeight);
-            BuildRotationSnap(viewTools, 430);
+            BuildRotationSnap(viewTools, 430, 0);
             _animatorToolLabel = AnimatorButton(viewTools, "Move", 0, 0, 92, () => { SetPoseTool(true); RefreshAnimatorUi(); }).GetComponentInChildren<TextMeshProUGUI>();
             _animatorRotateLabel = AnimatorButton(viewTools, "Rotate", 100, 0, 92, () => { SetPoseTool(false); RefreshAnimatorUi(); }).GetComponentInChildren<TextMeshProUGUI>();
             // Any in-progress drag is ended before switching space, so it does not continue under
@@ -164,7 +164,7 @@ namespace QUADENIA.MELVERIO
             _animatorTabs[1] = AnimatorButton(_animatorRight, "Equipment", 120, 8, 102, () => SetAnimatorRightTab(1));
             _animatorTabs[2] = AnimatorButton(_animatorRight, "Clips", 230, 8, 102, () => SetAnimatorRightTab(2));
             _animatorHierarchy = Top("Skeleton hierarchy", _animatorRight, 10, 46, 650, 480);
-            _animatorSearch = Input(_animatorHierarchy, "Search joints or weapon parts…", 0, 0, 420, 28);
+            _animatorSearch = TextInput(_animatorHierarchy, "Search joints or weapon parts…", 0, 0, 420, 28);
             _animatorSearch.onValueChanged.AddListener(_ => { _animatorHierarchyOffset = 0; RebuildAnimatorHierarchy(); });
             _animatorHierarchyCount = Text("Joint list range", _animatorHierarchy, "", 11, FontStyle.Normal, Muted, 310, 4, 150, 22);
             // Ten fixed rows are reused as a scrolling window. Each click resolves offset plus row
@@ -202,7 +202,7 @@ namespace QUADENIA.MELVERIO
                 float x = axis % 3 * 145f;
                 float y = 322 + (axis / 3) * 50;
                 _animatorTransformLabels[axis] = Text("Transform axis", _animatorHierarchy, (axis < 3 ? "Position " : axis < 6 ? "Rotation " : "Scale ") + new[] { "X", "Y", "Z" }[axis % 3] + (axis < 3 ? " (m)" : axis < 6 ? " (°)" : ""), 10, FontStyle.Normal, Muted, x, y, 130, 18);
-                _animatorTransformInputs[axis] = Input(_animatorHierarchy, "0", x, y + 18, 132, 28);
+                _animatorTransformInputs[axis] = TextInput(_animatorHierarchy, "0", x, y + 18, 132, 28);
                 _animatorTransformInputs[axis].onEndEdit.AddListener(value => SetAnimatorTransform(field, value));
             }
             _animatorHelperLabel = AnimatorButton(_animatorHierarchy, "Main joints", 0, 476, 140, () => { _animatorShowHelperBones = !_animatorShowHelperBones; _animatorHelperLabel.text = _animatorShowHelperBones ? "All bones" : "Main joints"; RebuildAnimatorHierarchy(); }).GetComponentInChildren<TextMeshProUGUI>();
@@ -213,7 +213,7 @@ namespace QUADENIA.MELVERIO
             _animatorEquipmentPanel = Top("Equipment", _animatorRight, 10, 46, 650, 480);
             AnimatorButton(_animatorEquipmentPanel, "Actor equipment", 0, 0, 170, () => SetAnimatorEquipment(null, 0));
             AnimatorButton(_animatorEquipmentPanel, "Empty hands", 180, 0, 160, () => SetAnimatorEquipment(null, 1));
-            _animatorEquipmentSearch = Input(_animatorEquipmentPanel, "Search weapons and props…", 0, 40, 440, 28);
+            _animatorEquipmentSearch = TextInput(_animatorEquipmentPanel, "Search weapons and props…", 0, 40, 440, 28);
             _animatorEquipmentSearch.onValueChanged.AddListener(_ => { _animatorItemOffset = 0; RefreshAnimatorEquipmentChoices(); });
             for (int i = 0; i < 8; i++)
             {

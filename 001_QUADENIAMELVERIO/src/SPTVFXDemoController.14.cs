@@ -417,7 +417,7 @@ namespace QUADENIA.MELVERIO
             }
             BuildPoseScalar(_poseRootControls, "Scale", 196f, .05f, 10f,
                 () => _poseDraft.Scale, value => _poseDraft.Scale = value);
-            _poseBoneSearch = Input(_poseBoneControls, "Search bones",
+            _poseBoneSearch = TextInput(_poseBoneControls, "Search bones",
                 WorkspaceInspectorInset, 0f, 332f, BoneCamRowHeight);
             _poseAllBonesLabel = Button(_poseBoneControls, "Rig: main bones",
                 358f, 0f, 164f, BoneCamRowHeight, TogglePoseAllBones).

@@ -425,7 +425,7 @@ namespace QUADENIA.MELVERIO
             Image(_actorSpawnerWindow, EditorPanel, true);
             RectTransform header = BuildWorkspaceWindowHeader(_actorSpawnerWindow, "SPAWN ACTOR", () => CloseWorkspacePanel(_actorSpawnerWindow), 146f);
             Button(header, "Refresh", 410f, 6f, 90f, 30f, ReadActorSpawnChoices, false, true);
-            _actorSpawnerSearch = Input(_actorSpawnerWindow, "Search actors", 18f, 52f, 524f, 30f);
+            _actorSpawnerSearch = TextInput(_actorSpawnerWindow, "Search actors", 18f, 52f, 524f, 30f);
             _actorSpawnerSearch.onValueChanged.AddListener(_ => { _actorSpawnPage = 0; RefreshActorSpawner(); });
             string[] tabs = { "Players", "Bosses", "Custom" };
             for (int i = 0; i < 3; i++)
@@ -502,7 +502,7 @@ namespace QUADENIA.MELVERIO
                 {
                     DemoPrefab prefab = ActorSpawnData.FromAppearance(definition);
                     PrefabData.Validate(prefab);
-                    Add("Players", prefab, prefab.Name + " / Recorded");
+                    AddActorSpawnChoice("Players", prefab, prefab.Name + " / Recorded");
                 }
                 catch (Exception ex)
                 {
@@ -519,7 +519,7 @@ namespace QUADENIA.MELVERIO
                 {
                     DriverAppearance appearance = new DriverAppearance { Persona = persona.Label, PersonaId = persona.Id, Side = persona.Side };
                     catalog.MatchClothes(appearance);
-                    Add("Players", ActorSpawnData.FromAppearance(DriverAppearanceData.Definition(appearance)), persona.Label + " / " + persona.Side.ToUpperInvariant());
+                    AddActorSpawnChoice("Players", ActorSpawnData.FromAppearance(DriverAppearanceData.Definition(appearance)), persona.Label + " / " + persona.Side.ToUpperInvariant());
                 }
             }
             catch (Exception ex)
@@ -536,7 +536,7 @@ namespace QUADENIA.MELVERIO
                     {
                         cosmetic.Enabled = true;
                     }
-                    Add("Bosses", ActorSpawnData.FromAppearance(DriverAppearanceData.Definition(cosmetics)), null);
+                    AddActorSpawnChoice("Bosses", ActorSpawnData.FromAppearance(DriverAppearanceData.Definition(cosmetics)), null);
                 }
             }
             catch (Exception ex)
@@ -552,7 +552,7 @@ namespace QUADENIA.MELVERIO
                 {
                     try
                     {
-                        Add("Custom", ActorSpawnData.ReadCustom(folder));
+                        AddActorSpawnChoice("Custom", ActorSpawnData.ReadCustom(folder));
                     }
                     catch (Exception ex)
                     {

@@ -345,7 +345,7 @@ namespace QUADENIA.MELVERIO
 
         private void OpenWorkspaceRenderingMenu()
         {
-            SPTVFXChoiceMenu.Show(_controlsWindow, _font, new KeyValuePair<string, Action>("Camera filters & post FX", SPTMVMUI.OpenCameraFilters), new KeyValuePair<string, Action>("Scenery visibility & memory", OpenVisibilityInspector));
+            SPTVFXChoiceMenu.Show(_controlsWindow, _font, new[] { new KeyValuePair<string, Action>("Camera filters & post FX", SPTMVMUI.OpenCameraFilters), new KeyValuePair<string, Action>("Scenery visibility & memory", OpenVisibilityInspector) });
         }
 
         /// <summary>
@@ -437,7 +437,7 @@ namespace QUADENIA.MELVERIO
             _shakeFrequencyKey = _cameraRigKeyLabels[DemoCameraRigChannels.ShakeDynamics];
             _shakeRoughnessSlider = BuildCameraRigSlider(_cameraShakeWindow, "ROUGHNESS", 236f, 0f, 1f, DemoCameraRigChannels.ShakeDynamics, "Adjust Shake Roughness", value => _cameraRigDraft.ShakeRoughness = value, out _shakeRoughnessValue);
             Text("Seed label", _cameraShakeWindow, "SEED", 11, FontStyle.Normal, TextColor, 16f, 276f, 126f, BoneCamRowHeight);
-            _shakeSeed = Input(_cameraShakeWindow, "Seed", 148f, 276f, 226f, BoneCamRowHeight);
+            _shakeSeed = TextInput(_cameraShakeWindow, "Seed", 148f, 276f, 226f, BoneCamRowHeight);
             _shakeSeed.contentType = TMP_InputField.ContentType.IntegerNumber;
             _shakeSeed.onEndEdit.AddListener(text =>
             {

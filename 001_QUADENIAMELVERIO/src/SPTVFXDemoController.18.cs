@@ -138,7 +138,7 @@ namespace QUADENIA.MELVERIO
             _carSpawnerWindow = Top("Car spawner", _canvasObject.transform, 0f, 0f, 560f, 450f);
             Image(_carSpawnerWindow, EditorPanel);
             BuildWorkspaceInspectorHeader(_carSpawnerWindow, "CAR SPAWNER", () => CloseWorkspacePanel(_carSpawnerWindow));
-            _carSpawnerSearch = Input(_carSpawnerWindow, "Find a car", WorkspaceInspectorInset, 54f, 524f, BoneCamRowHeight);
+            _carSpawnerSearch = TextInput(_carSpawnerWindow, "Find a car", WorkspaceInspectorInset, 54f, 524f, BoneCamRowHeight);
             _carSpawnerSearch.onValueChanged.AddListener(_ =>
             {
                 // A new search resets to the first page so the visible rows never start past the
@@ -451,7 +451,7 @@ namespace QUADENIA.MELVERIO
             RectTransform sceneHeader = BuildWorkspaceWindowHeader(_workspaceScene, "SCENE", () => CloseWorkspacePanel(_workspaceScene), 84f);
             _workspaceSceneExplorerButton = IconButton(sceneHeader, EditorIcon.Folder, "", 166f, 6f, BoneCamRowHeight,
                 BoneCamRowHeight, ToggleWorldEditorExplorer, "Project object explorer");
-            _workspaceSearch = Input(_workspaceScene, "Search actors and objects", 12f, 46f,
+            _workspaceSearch = TextInput(_workspaceScene, "Search actors and objects", 12f, 46f,
                 AnimatorChannelWidth, BoneCamRowHeight);
             // Changing the search returns the scene list to its first row.
             _workspaceSearch.onValueChanged.AddListener(_ => { _workspaceSceneOffset = 0; RefreshWorkspaceScene(true); });

@@ -127,7 +127,7 @@ namespace QUADENIA.MELVERIO
             IconButton(_timelineWindow, EditorIcon.Curve, "Curves", 502, 60, 104, 28,
                 OpenGraphEditor, "Edit key interpolation");
             _workspaceHelp = Text("Timeline help", _timelineWindow, "LMB drag: select  |  Shift: add / snap  |  Ctrl: toggle  |  Alt-click: cycle keys  |  Wheel: zoom  |  MMB: pan",
-                11, FontStyle.Regular, Muted, 622, 60, 1274, 28);
+                11, FontStyle.Normal, Muted, 622, 60, 1274, 28);
             _workspaceHelp.alignment = TextAlignmentOptions.MidlineRight;
             _trackLabelRows = Top("Track labels", _timelineWindow, 12, 122, 244, 188);
             _timelineViewport = TopStretch("Timeline viewport", _timelineWindow, 266, 90, 12, AnimatorChannelWidth);
@@ -155,7 +155,7 @@ namespace QUADENIA.MELVERIO
             _timelineSnapLabel = Text("Snap", _timelineViewport, string.Empty, 11, FontStyle.Bold,
                 Accent, 0, 2, 120, 24);
             _timelineSnapLabel.gameObject.SetActive(false);
-            _status = Text("Status", _timelineWindow, "Ready", 11, FontStyle.Regular, Muted, 14,
+            _status = Text("Status", _timelineWindow, "Ready", 11, FontStyle.Normal, Muted, 14,
                 314, 1860, 22);
         }
         /// <summary>
@@ -455,7 +455,7 @@ namespace QUADENIA.MELVERIO
             if (_instance == null || string.IsNullOrWhiteSpace(path)) return false;
             if (_instance._workspaceSwitchInProgress)
                 return false;
-            if (_instance.CanSwitchReplay) return _instance.RequestReplaySwitch(path);
+            if (_instance.CanSwitchReplay) return _instance.RequestReplaySwitch(path, false);
             if (!_instance.RequireProjectLoadContext()) return false;
             if (!_instance.RequireEditorReady()) return false;
             // Matches the exact path, ignoring case. A path not in the demo list fails.

@@ -160,7 +160,7 @@ namespace QUADENIA.MELVERIO
 				if (fits) EditAnimatorPlacement(clip, "Restore clip length", () => clip.Duration = 0f); else ShowEditorNotification("The source duration would overlap another clip.", true);
 			}));
 			choices.Add(Choice("Remove from timeline", () => RemoveAnimatorPlacement(actor.Id, clip.Id)));
-			SPTVFXChoiceMenu.Show(block.Button.transform, _font, choices);
+			SPTVFXChoiceMenu.Show((RectTransform)block.Button.transform, _font, choices);
 		}
 		/// <summary>
 		/// An undo state is pushed before the edit. The cached sequences and layer evaluations of
@@ -199,7 +199,7 @@ namespace QUADENIA.MELVERIO
 			{
 				// With no clip at the playhead, a free actor falls back to its origin pose. A
 				// seated actor keeps whatever the seat holds. Timeline layers still apply.
-				if (seat == null) ApplyAuthoredActorPose(visual.Actor, origin, origin); ApplyTimelineLayers(visual, definition, origin, car); return;
+				if (seat == null) ApplyAuthoredActorPose(visual.Actor, origin, origin, 0f); ApplyTimelineLayers(visual, definition, origin, car); return;
 			}
 			var basePosition = seat != null ? seat.Root.position : Vector3.zero; var baseScale = seat != null ? seat.Root.localScale : Vector3.one; var baseRotation = seat != null ? seat.Root.rotation : Quaternion.identity;
 			// During a transition the previous clip is posed first and captured. The current clip
@@ -219,21 +219,21 @@ namespace QUADENIA.MELVERIO
 			AnimatorSequenceBlend returnToOrigin = null;
 			// A placement weight below 1 first poses the origin and captures it, so the clip is
 			// blended back toward the origin by that weight.
-			if (weight < 1f) { if (seat == null) ApplyAuthoredActorPose(visual.Actor, origin, origin); else { seat.Root.SetPositionAndRotation(position, rotation); seat.Root.localScale = scale; foreach (var bone in origin.Bones) ApplyPoseBone(visual.Actor, null, bone.Path, bone, bone); } returnToOrigin = visual.LayerBaseBlend ??= new AnimatorSequenceBlend(); returnToOrigin.Capture(visual); }
+			if (weight < 1f) { if (seat == null) ApplyAuthoredActorPose(visual.Actor, origin, origin, 0f); else { seat.Root.SetPositionAndRotation(position, rotation); seat.Root.localScale = scale; foreach (var bone in origin.Bones) ApplyPoseBone(visual.Actor, null, bone.Path, bone, bone, 0f, origin.Standalone); } returnToOrigin = visual.LayerBaseBlend ??= new AnimatorSequenceBlend(); returnToOrigin.Capture(visual); }
 			ApplySequencePose(visual, evaluation, time, seat, car, position, rotation, scale);
 			returnToOrigin?.Apply(weight);
 		}
 		private void ApplySequencePose(PoseActorVisual visual, ActorAnimationEvaluation evaluation, float time, VehicleDriverRig seat, Transform car, Vector3 position, Quaternion rotation, Vector3 scale)
 		{
 			var state = evaluation.Pose;
-			if (seat == null) ApplyAuthoredActorPose(visual.Actor, state, state);
+			if (seat == null) ApplyAuthoredActorPose(visual.Actor, state, state, 0f);
 			else
 			{
 				// Clip root offsets are in the car's space when seated. They are added to the seat
 				// root's base transform.
 				seat.Root.position = position + car.TransformVector(state.Position);
 				seat.Root.rotation = rotation * state.Rotation; seat.Root.localScale = scale * state.Scale; seat.Root.gameObject.SetActive(state.Visible);
-				foreach (var bone in state.Bones) ApplyPoseBone(visual.Actor, null, bone.Path, bone, bone);
+				foreach (var bone in state.Bones) ApplyPoseBone(visual.Actor, null, bone.Path, bone, bone, 0f, state.Standalone);
 				seat.CloseFaceShields();
 			}
 			ApplyAnimatorRig(visual, evaluation.Clip, time, evaluation.Weapon);

@@ -40,7 +40,7 @@ namespace QUADENIA.MELVERIO
 
         public static void AddSelectedWorldObjectKey()
         {
-            _instance?.AddWorldObjectKeyAtPlayhead();
+            _instance?.AddWorldObjectKeyAtPlayhead(false);
         }
 
         internal static long NextEditorHistorySequence()

@@ -122,7 +122,7 @@ namespace QUADENIA.MELVERIO
             // This guard runs once after leaving a replay world for a live raid. It waits until a
             // MainPlayer exists, then removes leftover demo players, turns off a freecam that is
             // still active, and keeps a single audio listener.
-            if (_audioListenerGuardArmed && !IsReplayWorldActive && _hostMode == DemoHostMode.ReplayWorld)
+            if (_audioListenerGuardArmed && !IsReplayWorldActive && _hostMode == DemoHostMode.DedicatedDemo)
             {
                 GameWorld postDemoGame = Singleton<GameWorld>.Instance;
                 if (postDemoGame?.MainPlayer != null)

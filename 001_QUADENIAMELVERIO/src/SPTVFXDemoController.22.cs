@@ -16,17 +16,10 @@ using EFT.Interactive;
 using EFT.InventoryLogic;
 using EFT.MovingPlatforms;
 using HarmonyLib;
-using QUADENIA.SPTVFX;
-using QUADENIA.MELVERIO.WeaponViewer;
-using QUADENIA.MELVERIO.HitEffectViewer;
-using QUADENIA.MELVERIO.SpawnFx;
-using QUADENIA.MELVERIO.SightEditor;
-using QUADENIA.SPTVFX.EditorModels;
 using TextMesh = UnityEngine.UI.Text;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
-using QUADENIA.SPTVFX.SkillManager;
 
 namespace QUADENIA.MELVERIO
 {

@@ -280,7 +280,7 @@ namespace QUADENIA.MELVERIO
 
                 FindKeys(track, _playhead, out DemoTimelineKey a, out DemoTimelineKey b, out float t);
                 float eased = EvaluateEase(a, t);
-                if (track.Kind == DemoTrackKind.World)
+                if (track.Kind == DemoTrackKind.Raid)
                 {
                     // The World track's value is multiplied by the playback speed, then clamped to
                     // 0.05..4. Example: value 1.5 at speed 3 gives 4, not 4.5.

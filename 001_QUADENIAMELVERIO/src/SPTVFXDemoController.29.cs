@@ -165,7 +165,7 @@ namespace QUADENIA.MELVERIO
                 key.Rotation = cameraComponent.transform.rotation;
                 key.Fov = cameraComponent.fieldOfView;
             }
-            else if (track.Kind == DemoTrackKind.TimeScale)
+            else if (track.Kind == DemoTrackKind.Raid)
             {
                 // The captured time scale is clamped to 0.05–4, so a paused or extreme game speed
                 // keys to a playable value.
@@ -218,6 +218,9 @@ namespace QUADENIA.MELVERIO
             if (!_replayWorldReady)
             {
                 SetStatus("choose ENTER DEMO MODE or DEBUG: PROXY IN CURRENT RAID before playback");
+                if (_controlsWindow != null)
+                    SPTVFXChoiceMenu.Show(_controlsWindow, _font, new[] { Choice("ENTER DEMO MODE", EnterDedicatedDemoMode),
+                        Choice("DEBUG: PROXY IN CURRENT RAID", EnterDebugCurrentRaidHost) });
                 RefreshDiagnosticsOnly();
                 return;
             }
@@ -285,7 +288,7 @@ namespace QUADENIA.MELVERIO
             if (rewind)
                 Seek(0f);
             if (_replayWorldReady)
-                _demoState = _hostMode == DemoHostMode.DebugCurrentRaid ? DemoModeState.DebugReady : DemoModeState.ReplayReady;
+                _demoState = _hostMode == DemoHostMode.DebugCurrentRaid ? DemoModeState.DebugHostReady : DemoModeState.DemoModeReady;
             else if (_project != null && _project.Frames != null && _project.Frames.Count > 1)
                 _demoState = DemoModeState.Loaded;
             RefreshTimeOnly();

@@ -143,7 +143,7 @@ namespace QUADENIA.MELVERIO
             // raises the version to at least 2 and never lowers a higher one. This runs before the
             // "after" snapshot, so a version bump alone counts as a change.
             if (_animatorClip.Channels.Any(channel =>
-                channel.Keys.Any(key => key.Mount == ActorAnimationMountSpace.Lattice)))
+                channel.Keys.Any(key => key.Mount == 2)))
                 _animatorClip.Version = 3;
             else if (ActorAnimationPrecision.HasPrecisionData(_animatorClip))
                 _animatorClip.Version = Math.Max(2, _animatorClip.Version);
@@ -510,7 +510,7 @@ namespace QUADENIA.MELVERIO
                 }
                 _animatorBusy = true;
                 _animatorStatus.text = "Loading clip";
-                if (source.EquipmentMode == ActorAnimationEquipmentMode.MatchClip)
+                if (source.EquipmentMode == 2)
                     await LoadAnimatorEquipment(AnimatorVisual,
                         FindPoseActor(_poseActorId), source,
                         _poseActorCancellation.Token);

@@ -343,8 +343,8 @@ namespace QUADENIA.MELVERIO
             // The primary actor is read from its own frame list when one exists; every other actor
             // is looked up frame by frame in the shared frames.
             foreach (DemoActorState state in string.Equals(actorId, _project.PrimaryActorId, StringComparison.Ordinal) && _project.PrimaryActorFrames != null
-                ? _project.PrimaryActorFrames.Select(frame => frame.State)
-                : _project.Frames.Select(frame => frame.Find(actorId)))
+                ? _project.PrimaryActorFrames.Select(frame => frame.Actor)
+                : _project.Frames.Select(frame => FindActorState(frame, actorId)))
             {
                 if (state == null)
                 {

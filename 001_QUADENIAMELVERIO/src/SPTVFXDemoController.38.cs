@@ -187,7 +187,7 @@ namespace QUADENIA.MELVERIO
             MarkCameraRigPreview(DemoCameraRigChannels.KeepHorizon, null);
         }
 
-        private void MarkCameraRigPreview(DemoCameraRigChannels channels, string notification)
+        private void MarkCameraRigPreview(DemoCameraRigChannels channels, string notification = null)
         {
             // Camera navigation is cancelled first so that an in-progress move does not overwrite
             // the rig result applied below.

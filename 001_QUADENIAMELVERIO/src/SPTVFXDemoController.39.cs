@@ -46,7 +46,7 @@ namespace QUADENIA.MELVERIO
                     // Pose actors take priority over recorded actors when both share an id.
                     if (FindPoseActor(actorId) != null)
                     {
-                        SelectPoseActor(actorId, animateToFocus: false);
+                        SelectPoseActor(actorId);
                         return;
                     }
                     // An id not found gives -1, which SelectActor clamps to the first actor.
@@ -87,7 +87,7 @@ namespace QUADENIA.MELVERIO
             if (_viewerMode == DemoViewerMode.ActorFollow
                 || _viewerMode == DemoViewerMode.BoneCamera)
             {
-                ShowDemoNotification("Following: " + actorName, alreadyScaled: false);
+                ShowDemoNotification("Following: " + actorName);
             }
             RefreshAll("selected replay actor: " + actorName);
         }

@@ -115,7 +115,7 @@ namespace QUADENIA.MELVERIO
                 // Lights are widened to the subject layer so figures stay lit even though the
                 // camera no longer renders the layers the lights normally affect.
                 WidenLightCullingMasks(subjectMask);
-                MELVERIO.SPTVFXCullingController.SuppressTerrainForRenderPass = true;
+                SPTVFXCullingController.SuppressTerrainForRenderPass = true;
                 // Renderers that still draw despite the culling mask are given the matte material,
                 // so anything left over renders as matte instead of as scenery.
                 NukeNonSubjectRendererMaterials();
@@ -168,7 +168,7 @@ namespace QUADENIA.MELVERIO
                 {
                     _renderPassSkybox.enabled = false;
                 }
-                MELVERIO.SPTVFXCullingController.SuppressTerrainForRenderPass = true;
+                SPTVFXCullingController.SuppressTerrainForRenderPass = true;
                 Terrain[] terrains = Terrain.activeTerrains;
                 if (terrains != null)
                 {
@@ -228,7 +228,7 @@ namespace QUADENIA.MELVERIO
                 }
             }
             _renderPassHiddenTerrains.Clear();
-            MELVERIO.SPTVFXCullingController.SuppressTerrainForRenderPass = false;
+            SPTVFXCullingController.SuppressTerrainForRenderPass = false;
             if (_renderPassCameraSaved && Camera.main != null)
             {
                 Camera.main.cullingMask = _renderPassSavedCullingMask;
@@ -593,7 +593,7 @@ namespace QUADENIA.MELVERIO
         /// </summary>
         private static void ShowDemoNotification(string message, bool warning = false)
         {
-            if (!EditorOptionEnabled(warning ? WorkspaceEditorOptions.ShowDemoWarning : WorkspaceEditorOptions.ShowDemoTip))
+            if (!EditorOptionEnabled(warning ? WorkspaceEditorOptions.Warnings : WorkspaceEditorOptions.Tips))
             {
                 return;
             }

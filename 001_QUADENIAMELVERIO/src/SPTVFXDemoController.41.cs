@@ -371,7 +371,7 @@ namespace QUADENIA.MELVERIO
             // something to stop on.
             _demoState = _project?.Frames == null || _project.Frames.Count <= 1
                 ? DemoModeState.None
-                : DemoModeState.Stopped;
+                : DemoModeState.Loaded;
             // An active recording is ended here so that disabling the component doesn't leave
             // capture running.
             if (_recording)

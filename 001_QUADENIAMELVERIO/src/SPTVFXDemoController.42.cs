@@ -10,8 +10,6 @@ using UnityEngine.UI;
 using EFT;
 using Movement;
 using DrakiaXYZ.VersionChecker;
-using QUADENIA.MELVERIO.Audio;
-using QUADENIA.DynamicSoundController;
 #if SPTVFX_HAS_SPT
 using BepInEx.Configuration;
 #endif
@@ -140,7 +138,7 @@ namespace QUADENIA.MELVERIO
             Button(_worldEditorObjectPalette, primitive.ToUpperInvariant(), WorkspaceInspectorInset + i * 132f, 62f, 124f, 28f, () => { SPTVFXWorldEditorController.CreatePrimitiveAt(primitive, _worldEditorContextPosition); CloseWorldEditorPopups(); }, false, true);
         }
         Text("SearchLabel", _worldEditorObjectPalette, "SEARCH", 8, FontStyle.Bold, Muted, WorkspaceInspectorInset, 100f, 56f, 24f);
-        _worldEditorObjectSearch = Input(_worldEditorObjectPalette, "name contains...", 78f, 96f, 604f, 28f);
+        _worldEditorObjectSearch = TextInput(_worldEditorObjectPalette, "name contains...", 78f, 96f, 604f, 28f);
         _worldEditorObjectSearch.onValueChanged.AddListener(delegate(string value) { ResetObjectBrowserScroll(); RebuildWorldObjectPalette(); });
         string[] categories = { "ALL", "IMPORTED", "PROPS", "WEAPONS", "ITEMS", "PARTS", "LIGHTS", "ARCH", "NATURE", "VEHICLES", "PREFABS" };
         Button categoryButton = null;
@@ -164,7 +162,7 @@ namespace QUADENIA.MELVERIO
 
         _worldEditorLightPalette = Rect("World Light Palette", _canvasObject.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(380f, 282f), new Vector2(0f, BoneCamRowHeight));
         Image(_worldEditorLightPalette, EditorPanel, true);
-        BuildWorkspaceInspectorHeader(_worldEditorLightPalette, "NEW CINEMATIC LIGHT");
+        BuildWorkspaceInspectorHeader(_worldEditorLightPalette, "NEW CINEMATIC LIGHT", null);
         Button(_worldEditorLightPalette, "FIXTURE LIGHT  /  POINT + SPOT", 16f, 54f, 348f, 38f, () => CreateContextLight("PointSpot"), false, true);
         Button(_worldEditorLightPalette, "POINT LIGHT", 16f, 100f, 348f, 38f, () => CreateContextLight("Point"), false, true);
         Button(_worldEditorLightPalette, "SPOT LIGHT", 16f, 146f, 348f, 38f, () => CreateContextLight("Spot"), false, true);

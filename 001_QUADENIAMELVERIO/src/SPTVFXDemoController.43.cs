@@ -716,7 +716,7 @@ namespace QUADENIA.MELVERIO
                 // otherwise it can briefly steer the camera as if the replay
                 // were still inside that animation.
                 SPTVFXPrismFxController.NotifyCameraCut();
-                CancelCameraNavigation(returnToFreeAfter: true);
+                CancelCameraNavigation(true);
                 ClearWorldObjectAnimationPreview();
             }
             // Interpolation, audio and particle state are reset even when the time is unchanged. A

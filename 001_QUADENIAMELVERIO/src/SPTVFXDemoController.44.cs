@@ -368,7 +368,7 @@ namespace QUADENIA.MELVERIO
             rt.offsetMin = new Vector2(left, bottom); rt.offsetMax = new Vector2(-right, -top);
             return rt;
         }
-        private static Image Image(RectTransform rect, Color color, bool raycast)
+        private static Image Image(RectTransform rect, Color color, bool raycast = true)
         {
             var image = rect.gameObject.AddComponent<Image>();
             image.color = color;
@@ -431,7 +431,8 @@ namespace QUADENIA.MELVERIO
             if (decorate) DecorateReplayButtonByLabel(button, label);
             return button;
         }
-        private TMP_InputField Input(Transform parent, string placeholder, float left, float top, float width, float height)
+        // Named TextInput so it does not hide UnityEngine.Input inside this class.
+        private TMP_InputField TextInput(Transform parent, string placeholder, float left, float top, float width, float height)
         {
             var rect = Top("Project Name", parent, left, top, width, height);
             var image = Image(rect, SPTVFXUITheme.Inset, true);

@@ -25,7 +25,7 @@ namespace QUADENIA.MELVERIO
             Camera cam = Camera.main;
             bool dollyShown = _activeContextInspector == _dollyCamWindow || _project?.Tracks != null && _selectedTrack >= 0 && _selectedTrack < _project.Tracks.Count && ReferenceEquals(_project.Tracks[_selectedTrack], cameraTrack);
             // Any of these states hides the guide but keeps the graphic for reuse.
-            if (!IsOpen || !_replayWorldReady || !dollyShown || cameraTrack == null || !cameraTrack.Enabled || !cameraTrack.ShowMotionPath || cameraTrack.Keys.Count == 0 || cam == null || _viewerMode != DemoViewerMode.R6 || _playing || _cameraOnlyPlaying || _exporting || _animatorOpen || SPTMVMUI.IsOverlayOpen || _bonePickActive || !EditorOptionEnabled(WorkspaceEditorOptions.Gizmos))
+            if (!IsOpen || !_replayWorldReady || !dollyShown || cameraTrack == null || !cameraTrack.Enabled || !cameraTrack.ShowMotionPath || cameraTrack.Keys.Count == 0 || cam == null || _viewerMode != DemoViewerMode.Freecam || _playing || _cameraOnlyPlaying || _exporting || _animatorOpen || SPTMVMUI.IsOverlayOpen || _bonePickActive || !EditorOptionEnabled(WorkspaceEditorOptions.Gizmos))
             {
                 if (_dollyPathGraphic != null) _dollyPathGraphic.gameObject.SetActive(false);
                 return;

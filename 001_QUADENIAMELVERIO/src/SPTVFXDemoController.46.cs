@@ -65,7 +65,7 @@ namespace QUADENIA.MELVERIO
         {
             foreach (DriveLooseProp prop in _driveLooseProps)
             {
-                SPTVFXWorldEditorController.ProtectLoosePropVisual(prop, prop.Renderers);
+                SPTVFXWorldEditorController.ProtectLoosePropVisual(prop, prop.Renderers, false);
                 // Original collider enabled states are restored from Solid, except for colliders
                 // that the world editor hides.
                 for (int i = 0; i < prop.Colliders.Length; i++) if (prop.Colliders[i] != null && !SPTVFXWorldEditorController.IsCollisionHidden(prop.Colliders[i])) prop.Colliders[i].enabled = prop.Solid[i];
@@ -89,7 +89,7 @@ namespace QUADENIA.MELVERIO
             Image(overlay, EditorPanel, true);
             BuildWorkspaceWindowHeader(overlay, "ADVANCED MATERIALS", () => CloseDriveMaterialMenu(), 48f);
             MakeWorkspaceDialogMovable(overlay);
-            _driveMaterialSearch = Input(overlay, "Search parts or materials", 14f, 56f, 332f, BoneCamRowHeight);
+            _driveMaterialSearch = TextInput(overlay, "Search parts or materials", 14f, 56f, 332f, BoneCamRowHeight);
             _driveMaterialSearch.onValueChanged.AddListener(text => RefreshDriveMaterialMenu(true));
             _driveMaterialAuto = Button(overlay, "Body paint (Auto)", 14f, 132f, 332f, BoneCamRowHeight,
                 () => SelectDriveMaterial(null));

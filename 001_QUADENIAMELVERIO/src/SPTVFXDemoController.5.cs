@@ -80,7 +80,7 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
     /// carries the prop is labelled rather than toggled.
     /// </summary>
     private string AnimatorHandLabel(string joint){ string side=joint=="lpalm"?"Left":"Right"; return AnimatorContactOwnsHand(_animatorClip,joint,_animatorFrame,_animatorWeaponDraft)||AnimatorAutomaticGrip(joint)?"Release "+side.ToLowerInvariant()+" hand":AnimatorPropCarriedBy(_animatorWeaponDraft,joint)?side+" hand carries":"Fit "+side.ToLowerInvariant()+" grip"; }
-    private void ToggleAnimatorHandHold(string joint){ if(_animatorBusy)return; if(AnimatorContactAt(_animatorClip,joint,_animatorFrame)!=null&&AnimatorContactOwnsHand(_animatorClip,joint,_animatorFrame,_animatorWeaponDraft)){ReleaseAnimatorHold(joint);return;} if(AnimatorPropCarriedBy(_animatorWeaponDraft,joint)){SelectAnimatorChannel(joint);SetAnimatorRightTab(AnimatorTab.Pose);return;} EditAnimatorWeaponSetting(k=>{if(joint=="lpalm")k.LeftGrip=!k.LeftGrip;else k.RightGrip=!k.RightGrip;},false); }
+    private void ToggleAnimatorHandHold(string joint){ if(_animatorBusy)return; if(AnimatorContactAt(_animatorClip,joint,_animatorFrame)!=null&&AnimatorContactOwnsHand(_animatorClip,joint,_animatorFrame,_animatorWeaponDraft)){ReleaseAnimatorHold(joint);return;} if(AnimatorPropCarriedBy(_animatorWeaponDraft,joint)){SelectAnimatorChannel(joint);SetAnimatorRightTab(0);return;} EditAnimatorWeaponSetting(k=>{if(joint=="lpalm")k.LeftGrip=!k.LeftGrip;else k.RightGrip=!k.RightGrip;},false); }
     private void ReleaseAnimatorHold(string joint){ var contact=AnimatorContactAt(_animatorClip,joint,_animatorFrame); if(contact==null)return; BeginAnimatorEdit(); RenderActorAnimator(); CaptureReleasedAnimatorGrip(joint);
         // The pending list is a deep copy made by a JSON round trip, so trimming or removing the
         // draft below never touches the clip's own contacts until the edit is committed.
@@ -138,7 +138,7 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
         void Secondary(Transform item){ item.SetParent(_animatorSecondaryControls,false); }
         _animatorSecondaryControls=StretchChild("Secondary animator actions",_animatorWindow,0,0,0,0);
         // Secondary actions are reachable from the File, Help and viewport menus.
-        foreach(string name in new[]{"New","Save new clip","Remove from timeline","Quick guide","Preferences"})Secondary(ans(name).transform);
+        foreach(string name in new[]{"New","Save new clip","Remove from timeline","Quick guide","Preferences"})Secondary(FindAnimatorButton(name).transform);
         var viewportTools=(RectTransform)_animatorViewport.Find("Viewport tools");
         Secondary(viewportTools.Find("Shift rotation snap"));
         // The children are moved out before the tools panel is hidden, so they stay visible in the
@@ -154,10 +154,10 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
         _animatorHelpMenu=AnimatorButton(_animatorWindow,"Help ▾",0,8,72,()=>SPTVFXChoiceMenu.Show(_animatorHelpMenu.transform as RectTransform,_font,new[]{Choice("Quick guide",()=>{_animatorGuide.gameObject.SetActive(true);_animatorGuide.SetAsLastSibling();}),Choice("Preferences",SPTMVMUI.OpenAppearancePreferences)}));
         _animatorRigMenu=AnimatorButton(_animatorViewport,"Rig options ▾",0,0,108,ShowAnimatorRigMenu);
         _animatorMotionMenu=AnimatorButton(_animatorViewport,"Motion ▾",0,0,88,ShowAnimatorMotionMenu);
-        _animatorPrimaryTools=new[]{_animatorToolLabel.transform.parent,_animatorRotateLabel.transform.parent,_animatorSpaceLabel.transform.parent,ans("Frame actor").transform,_animatorFrameJointLabel.transform.parent,_animatorRigLabel.transform.parent,_animatorRigMenu.transform,_animatorMotionMenu.transform}.Cast<RectTransform>().ToArray();
+        _animatorPrimaryTools=new[]{_animatorToolLabel.transform.parent,_animatorRotateLabel.transform.parent,_animatorSpaceLabel.transform.parent,FindAnimatorButton("Frame actor").transform,_animatorFrameJointLabel.transform.parent,_animatorRigLabel.transform.parent,_animatorRigMenu.transform,_animatorMotionMenu.transform}.Cast<RectTransform>().ToArray();
         _animatorStatus.enableWordWrapping=_animatorPersistence.enableWordWrapping=false;
         _animatorHoverJoint.enableWordWrapping=_animatorMotionLegend.enableWordWrapping=false;_animatorSelectionLabel.enableWordWrapping=false;
-        var save=ans("Save clip").GetComponent<Image>();save.color=SPTVFXUITheme.Selected;SPTVFXUITheme.Track(save,save.color);
+        var save=FindAnimatorButton("Save clip").GetComponent<Image>();save.color=SPTVFXUITheme.Selected;SPTVFXUITheme.Track(save,save.color);
         foreach(var field in _animatorTransformInputs){field.textComponent.fontStyle=FontStyles.Normal;field.textComponent.fontSize=12;}
         AnimatorHint(_animatorRigMenu.gameObject,"Skeleton detail, finger joints, bone stretch, overlay opacity and rotation snapping.");
         AnimatorHint(_animatorMotionMenu.gameObject,"Ghost poses, joint trails and ghost frame spacing.");

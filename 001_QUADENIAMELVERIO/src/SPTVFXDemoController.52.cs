@@ -8,7 +8,6 @@ using Comfort.Common;
 using DynamicSoundController;
 using EFT;
 using HarmonyLib;
-using QUADENIA.ActorPackageCodec;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -633,7 +633,7 @@ namespace QUADENIA.MELVERIO
             {
                 // Each node gets a single list of source frames merged from its position, rotation
                 // and scale keys.
-                _importedSourceFrames["node:" + channel.NodeIndex] = MergeSourceFrames(new[]
+                _importedSourceFrames["node:" + channel.NodeIndex] = CollectTrackFrames(new[]
                 {
                     channel.PositionKeys, channel.RotationKeys, channel.ScaleKeys
                 });
@@ -646,7 +646,7 @@ namespace QUADENIA.MELVERIO
                     continue;
                 for (int shape = 0; shape < shapes.Length; shape++)
                     _importedSourceFrames["shape:" + channel.PartIndex + ":" + shape]
-                        = MergeSourceFrames(new[] { channel.WeightKeys });
+                        = CollectTrackFrames(new[] { channel.WeightKeys });
             }
         }
 

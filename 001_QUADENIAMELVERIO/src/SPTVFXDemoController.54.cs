@@ -254,7 +254,7 @@ namespace QUADENIA.MELVERIO
                 BeginLightAttachmentObjectPick,
                 "Attach this light to a map object by clicking it");
 
-            _lightAttachmentSearch = Input(
+            _lightAttachmentSearch = TextInput(
                 _lightAttachmentInspector,
                 "Search attachment targets",
                 6f,

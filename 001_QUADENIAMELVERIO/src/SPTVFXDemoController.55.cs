@@ -23,7 +23,7 @@ public sealed partial class SPTVFXDemoController
         BuildWorkspaceWindowHeader(card, "IMPORT MODEL", CloseModelImporter, 48f);
         MakeWorkspaceDialogMovable(card);
         Text("Model formats", card, "MODEL FILE OR FOLDER  ·  GLB / FBX", 11, FontStyle.Bold, Accent, 22f, 48f, 776f, 22f);
-        _modelImportSource = Input(card, "Choose a model or its folder…", 22f, 74f, 492f, 34f);
+        _modelImportSource = TextInput(card, "Choose a model or its folder…", 22f, 74f, 492f, 34f);
         _modelImportSource.characterLimit = 4096;
         _modelImportSettings.Add(_modelImportSource);
         _modelImportSettings.Add(Button(card, "Model file…", 526f, 74f, AnimatorRulerTop, 34f, () => BrowseModelImport("model")));
@@ -50,7 +50,7 @@ public sealed partial class SPTVFXDemoController
 
         _modelImportNamePanel = Top("Model name", _modelImportContent, 0f, 0f, 752f, 66f);
         Text("Model name label", _modelImportNamePanel, "MODEL NAME", 10, FontStyle.Bold, Muted, 0f, 0f, 752f, 20f);
-        _modelImportName = Input(_modelImportNamePanel, "Model name", 0f, 24f, 752f, 34f);
+        _modelImportName = TextInput(_modelImportNamePanel, "Model name", 0f, 24f, 752f, 34f);
         _modelImportName.characterLimit = 120;
         _modelImportSettings.Add(_modelImportName);
         // Edits to the name are ignored while busy or after an import, when the name is locked to
@@ -90,7 +90,7 @@ public sealed partial class SPTVFXDemoController
         _modelImportSettings.Add(_modelImportAdvanced);
         _modelImportAdvancedPanel = Top("Advanced import options", _modelImportContent, 0f, 192f, 752f, 246f);
         Text("Textures label", _modelImportAdvancedPanel, "TEXTURE FOLDER OVERRIDE  ·  OPTIONAL", 10, FontStyle.Bold, Muted, 0f, 0f, 752f, 20f);
-        _modelImportTextures = Input(_modelImportAdvancedPanel, "Search the selected model folder automatically", 0f, 24f, 664f, 34f);
+        _modelImportTextures = TextInput(_modelImportAdvancedPanel, "Search the selected model folder automatically", 0f, 24f, 664f, 34f);
         _modelImportTextures.characterLimit = 4096;
         _modelImportSettings.Add(_modelImportTextures);
         _modelImportSettings.Add(Button(_modelImportAdvancedPanel, "Browse…", 676f, 24f, 76f, 34f, () => BrowseModelImport("folder")));

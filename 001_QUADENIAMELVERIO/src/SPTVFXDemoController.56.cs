@@ -489,7 +489,7 @@ namespace QUADENIA.MELVERIO
             _motionImportWindow = BuildEditorModal("Animation importer", new Vector2(720f, 480f),
                 "Import character animation", CloseMotionImporter, out var body, true);
             Text("Formats", body, "FBX / GLB · humanoid animation, with or without a mesh", 13, FontStyle.Normal, Muted, 22f, 50f, 676f, AnimatorRowHeight);
-            _motionImportPath = Input(body, "Choose a downloaded animation…", 22f, 86f, 466f, 34f);
+            _motionImportPath = TextInput(body, "Choose a downloaded animation…", 22f, 86f, 466f, 34f);
             _motionImportPath.characterLimit = 4096;
             // Editing the path drops the loaded source so an import can never use data from a
             // different file than the one shown.

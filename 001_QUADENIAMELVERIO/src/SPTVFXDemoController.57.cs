@@ -264,7 +264,7 @@ namespace QUADENIA.MELVERIO
             // Any earlier parked setup is closed first so its hitbox and view state are released.
             CloseParkedVehicleSetup();
             PausePlayback();
-            CancelCameraNavigation();
+            CancelCameraNavigation(true);
             ClearDriveInputFocus();
             // The route's audio is copied into the drive settings before the before-copy is taken,
             // so cancelling restores it too.

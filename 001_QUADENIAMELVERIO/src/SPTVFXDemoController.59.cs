@@ -10,7 +10,6 @@ using EFT.EnvironmentEffect;
 using EFT.InventoryLogic;
 using EFT.UI;
 using EFT.Visual;
-using QUADENIA.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -71,10 +70,9 @@ namespace QUADENIA.MELVERIO
                 visual.Actor.Proxy = custom
                     ? ImportedActorData.Create(
                         definition, descriptor.BasePose.Position, visual.Retains)
-                    : await CreateRecordedVisualGhost(
-                        Singleton<GameWorld>.Instance,
-                        profile,
+                    : await BuildRecordedProfileVisualAsync(
                         definition,
+                        profile,
                         descriptor.BasePose.Position,
                         visual.Retains,
                         cancellation);

@@ -93,9 +93,9 @@ private void BuildAnimatorMotion() {
                         RefreshAnimatorMotionControls();
                 }).GetComponentInChildren<TMPro.TextMeshProUGUI>();
                 AnimatorButton(_animatorTimelinePanel, "In", 1218, 86, 48, () => SetAnimatorRange(UnityEngine.Mathf.RoundToInt(_animatorFrame), true));
-                _animatorRangeInField = Input(_animatorTimelinePanel, "In", 1272, 86, 54, BoneCamRowHeight);
+                _animatorRangeInField = TextInput(_animatorTimelinePanel, "In", 1272, 86, 54, BoneCamRowHeight);
                 AnimatorButton(_animatorTimelinePanel, "Out", 1334, 86, 48, () => SetAnimatorRange(UnityEngine.Mathf.RoundToInt(_animatorFrame), false));
-                _animatorRangeOutField = Input(_animatorTimelinePanel, "Out", 1388, 86, 54, BoneCamRowHeight);
+                _animatorRangeOutField = TextInput(_animatorTimelinePanel, "Out", 1388, 86, 54, BoneCamRowHeight);
                 _animatorRangeInField.onEndEdit.AddListener(t => { if (int.TryParse(t, out int value)) SetAnimatorRange(value, true); RefreshAnimatorMotionControls(); });
                 _animatorRangeOutField.onEndEdit.AddListener(t => { if (int.TryParse(t, out int value)) SetAnimatorRange(value, false); RefreshAnimatorMotionControls(); });
                 AnimatorButton(_animatorTimelinePanel, "From keys", 1452, 86, 112, () => {
@@ -264,7 +264,7 @@ private void DrawAnimatorMotion() {
                                 // Trail points are joined to the previous point only when both
                                 // project; gaps are left where a point is off screen.
                                 if (i > 0 && PoseScreen(_animatorCamera, _animatorTrailPoints[i - 1], out previous)) _animatorMotionGraphic.Line(point, previous, new UnityEngine.Color(1, 0.83f, 0.3f, 0.7f), 2);
-                                _animatorMotionGraphic.Circle(point, 2.5f, new UnityEngine.Color(1, 0.83f, 0.3f, 0.85f));
+                                _animatorMotionGraphic.Circle(point, 2.5f, new UnityEngine.Color(1, 0.83f, 0.3f, 0.85f), 2f, -1);
                         }
                 }
                 // Contact targets are drawn on tab 4 even when ghosts and trail are off, which is
@@ -288,7 +288,7 @@ private void OpenAnimatorNativePresets() {
                         Image(_animatorNativePanel, backing, true);
                         AnimatorButton(_animatorNativePanel, "Saved clips", 0, 0, 116, () => _animatorNativePanel.gameObject.SetActive(false));
                         Text("Native presets heading", _animatorNativePanel, "Native body animations", 12, UnityEngine.FontStyle.Bold, TextColor, 128, 3, 302, AnimatorRowHeight);
-                        _animatorNativeSearch = Input(_animatorNativePanel, "Search idle, walk, aim…", 0, 40, 330, 28);
+                        _animatorNativeSearch = TextInput(_animatorNativePanel, "Search idle, walk, aim…", 0, 40, 330, 28);
                         // A new search goes back to the first page of results.
                         _animatorNativeSearch.onValueChanged.AddListener(_ => { _animatorNativeOffset = 0; RefreshAnimatorNativePresets(); });
                         _animatorNativeLoad = AnimatorButton(_animatorNativePanel, "Load", 338, 40, 96, LoadPoseAnimationCatalog);

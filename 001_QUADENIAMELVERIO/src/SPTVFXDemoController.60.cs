@@ -80,7 +80,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
             yield return new OccupantGearChoice
             {
                 Name = item.Name,
-                Item = WardrobeWeaponSlot(item.Item, slot),
+                Item = ToOccupantCosmetic(item.Item, slot),
             };
         }
     }

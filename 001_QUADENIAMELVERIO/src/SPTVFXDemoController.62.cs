@@ -21,7 +21,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
 		BuildWorkspaceInspectorHeader(_prefabWindow, "PREFAB MANAGER", () => CloseWorkspacePanel(_prefabWindow));
 		for (int i = 0; i < PrefabData.Categories.Length; i++) { string category = PrefabData.Categories[i];
 			_prefabTabs.Add(Button(_prefabWindow, category, 18 + i * 198, 54, 188, BoneCamRowHeight, () => { _prefabCategory = category; _prefabPage = 0; RefreshPrefabManager(); })); }
-		_prefabSearch = Input(_prefabWindow, "Search prefabs", 18, 96, 584, BoneCamRowHeight); _prefabSearch.onValueChanged.AddListener(_ => { _prefabPage = 0; RefreshPrefabManager(); });
+		_prefabSearch = TextInput(_prefabWindow, "Search prefabs", 18, 96, 584, BoneCamRowHeight); _prefabSearch.onValueChanged.AddListener(_ => { _prefabPage = 0; RefreshPrefabManager(); });
 		// The six rows are fixed slots. Clicking one maps the slot onto the current scroll offset,
 		// and clicks past the end of the list are ignored.
 		for (int i = 0; i < 6; i++) { int slot = i; var row = Button(_prefabWindow, "", 18, 140 + i * 38, 584, 34, () => { int real = _prefabPage + slot;
@@ -34,7 +34,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
 		Button(_prefabWindow, "Refresh", 18, 466, 142, 32, ReadPrefabLibrary); Button(_prefabWindow, "Place in front of camera", 170, 466, 274, 32, PlaceSelectedPrefab, done:true);
 		Button(_prefabWindow, "Delete prefab", 454, 466, 148, 32, () => DeleteLibraryPrefab(_prefabFiltered.FirstOrDefault(p => p.Id == _prefabSelected)), true, false);
 		Text("Save label", _prefabWindow, "SAVE SELECTION + ATTACHMENTS", 10, FontStyle.Bold, Accent, WorkspaceInspectorInset, 516, 584, 18);
-		_prefabName = Input(_prefabWindow, "New prefab name", 18, 542, 390, 32); _prefabName.characterLimit = 120;
+		_prefabName = TextInput(_prefabWindow, "New prefab name", 18, 542, 390, 32); _prefabName.characterLimit = 120;
 		Button(_prefabWindow, "Save prefab", 418, 542, 184, 32, SaveSelectedPrefab);
 		Text("Save help", _prefabWindow, "Saves to the selected category. Vehicle takes are excluded.", 10, FontStyle.Normal, Muted, 18, 580, 584, 16);
 		_prefabWindow.gameObject.SetActive(false);
@@ -72,9 +72,9 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
 			}
 			_prefabLibrary = _prefabLibrary.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToList();
 			RefreshPrefabManager();
-			if (skipped > 0) ShowEditorNotification(skipped + " invalid prefab files skipped; see log.", error: true);
+			if (skipped > 0) ShowEditorNotification(skipped + " invalid prefab files skipped; see log.", warning: true);
 		}
-		catch (Exception exception) { ShowEditorNotification("Cannot read prefab library: " + exception.Message, error: true); }
+		catch (Exception exception) { ShowEditorNotification("Cannot read prefab library: " + exception.Message, warning: true); }
 	}
 
 	private void RefreshPrefabManager() {
@@ -267,7 +267,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
 			_bufferFailedWorld = Singleton<GameWorld>.Instance;
 			StopReplayBuffer();
 			DemoError("Replay buffer disk writer failed", failure);
-			ShowDemoNotification("Replay buffer stopped: " + failure.Message, error: true);
+			ShowDemoNotification("Replay buffer stopped: " + failure.Message, warning: true);
 			return;
 		}
 		_recording = false;
@@ -277,7 +277,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
 		_demoState = DemoModeState.Loaded;
 		_lastValidationError = "recording stopped: disk writer failed; captured frames retained. " + failure.Message;
 		DemoError(_lastValidationError, failure);
-		ShowDemoNotification(_lastValidationError, error: true);
+		ShowDemoNotification(_lastValidationError, warning: true);
 		SetStatus(_lastValidationError);
 	}
 

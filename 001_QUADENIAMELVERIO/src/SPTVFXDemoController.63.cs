@@ -233,7 +233,7 @@ namespace QUADENIA.MELVERIO
             if (enabled && !_workspaceSwitchInProgress && !_recording
                 && !_saveInProgress && !_loadInProgress && !_animatorOpen
                 && !_unsavedRecordingProject && !_projectDirty
-                && !IsReplayWorldActive && _hostMode == DemoHostMode.Editor
+                && !IsReplayWorldActive && _hostMode == DemoHostMode.None
                 && gameWorld?.MainPlayer != null
                 && gameWorld != _bufferFailedWorld && Time.unscaledTime >= _nextBufferStart)
             {
@@ -304,9 +304,9 @@ namespace QUADENIA.MELVERIO
             _unsavedRecordingProject = previous?.Unsaved ?? false;
             _projectDirty = previous?.Dirty ?? false;
             _projectEditRevision = previous?.Revision ?? 0;
-            // With no preserved project, a new empty one is used and the state falls back to Idle.
+            // With no preserved project, a new empty one is used and the state falls back to None.
             _demoState = _project.Frames.Count > 1
-                ? DemoModeState.Ready : DemoModeState.Idle;
+                ? DemoModeState.Loaded : DemoModeState.None;
             _nextRecordingHudTextRefresh = 0f;
             RefreshAll(ReplayBufferStatus);
         }
@@ -609,7 +609,7 @@ namespace QUADENIA.MELVERIO
                         && (_instance._dedicatedSessionStarted
                             || _instance._replayWorldReady
                             || _instance._replayWorldLoading
-                            || _instance._hostMode != DemoHostMode.Editor)
+                            || _instance._hostMode != DemoHostMode.None)
                         || SPTVFXReplayExit.Active,
                     IsRecording);
             }

@@ -256,7 +256,7 @@ namespace QUADENIA.MELVERIO
                         .Select(v => Choice(
                             v.ToString("0.##", CultureInfo.InvariantCulture) + "°", () => RotationSnap.Set(v))));
             }, false, false);
-            TMP_InputField input = Input(row, "degrees", 126f, 0f, 60f, 28f);
+            TMP_InputField input = TextInput(row, "degrees", 126f, 0f, 60f, 28f);
             RotationSnapLabel label = row.gameObject.AddComponent<RotationSnapLabel>();
             label.Field = input;
             label.Refresh();

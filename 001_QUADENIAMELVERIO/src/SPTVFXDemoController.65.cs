@@ -109,7 +109,7 @@ namespace QUADENIA.MELVERIO
             CancelRoutePointPick();
             // Toggling the same target turns editing off. Any other target switches editing to it.
             _routeEditingTarget = _routeEditingTarget == track.TargetKey ? null : track.TargetKey;
-            SPTVFXWorldEditorController.SelectAnimationTarget(track.TargetKey, track.TargetPath, track.TargetName);
+            SPTVFXWorldEditorController.SelectAnimationTarget(track.TargetKey, track.TargetPath, track.TargetName, false);
             SPTVFXWorldEditorController.SetEditMode(true);
             SPTVFXWorldEditorController.SetGizmoMode(SPTVFXWorldGizmoMode.Move);
             track.ShowMotionPath = true;
@@ -128,8 +128,8 @@ namespace QUADENIA.MELVERIO
             // Other pick modes are cancelled first so only one mode consumes world clicks.
             CancelActorAttachmentPick();
             CancelLightAttachmentPick();
-            if (_bonePickActive) StopBonePickMode();
-            if (_cameraRigPickActive) StopCameraRigPickMode();
+            if (_bonePickActive) StopBonePickMode(false);
+            if (_cameraRigPickActive) StopCameraRigPickMode(false);
             _routePicking = true;
             _routeEditingTarget = track.TargetKey;
             RefreshRouteMotionWindow();
@@ -360,7 +360,7 @@ namespace QUADENIA.MELVERIO
                     _sceneSubjects.Add(new WorkspaceSceneEntry { Id = "actor:" + actor.Id, Name = Organization.Label("actor:" + actor.Id, FriendlyActorName(actor.Name)), ActorId = actor.Id, Icon = EditorIcon.Actor, Select = () => { SelectActor(actorIndex); OpenActorPoseInspector(); } });
                 }
             foreach (SPTVFXWorldEditorController.ProjectCreatedEntry entry in SPTVFXWorldEditorController.GetSceneEntries())
-                _sceneSubjects.Add(new WorkspaceSceneEntry { Id = SPTVFXWorldEditorController.SceneObjectId(entry.Key, entry.IsLight), Name = entry.Name, Hidden = entry.Hidden, Deleted = entry.Deleted, WorldKey = entry.Key, IsLight = entry.IsLight, Icon = entry.IsLight ? EditorIcon.Light : EditorIcon.PGO });
+                _sceneSubjects.Add(new WorkspaceSceneEntry { Id = SPTVFXWorldEditorController.SceneObjectId(entry.Key, entry.IsLight), Name = entry.Name, Hidden = entry.Hidden, Deleted = entry.Deleted, WorldKey = entry.Key, IsLight = entry.IsLight, Icon = entry.IsLight ? EditorIcon.Light : EditorIcon.Object });
             HashSet<string> live = new HashSet<string>(_sceneSubjects.Select(e => e.Id));
             // Selections whose ids no longer exist in the scene are dropped, so stale ids never
             // linger after deletion.
@@ -368,46 +368,18 @@ namespace QUADENIA.MELVERIO
         }
         private List<WorkspaceSceneEntry> SceneTree(string search, string category, bool expandAll = false)
         {
-            string query = (search ?? "").Trim();
-            SceneOrganization org = Organization;
-            bool deleted = category == "Deleted";
-            // In the Deleted category only deleted entries pass, and the tab rules are bypassed.
-            // Every other category excludes deleted entries. Lights keeps lights only, Objects
-            // keeps everything left, and other categories defer to TabSubject.
-            WorkspaceSceneEntry[] subjects = _sceneSubjects.Where(e => { if (e.Deleted != deleted) return false; if (deleted) return string.IsNullOrEmpty(query) || org.Label(e.Id, e.Name).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 || e.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0; if (category == "Lights" && !e.IsLight) return false; return category == "Objects" || TabSubject(e.Id, e.IsLight, e.ActorId, category, SelectedActor()?.Id); }).ToArray();
-            // The search matches either the organized label or the raw name, case-insensitively.
-            // An empty query shows everything.
-            HashSet<string> shown = new HashSet<string>(subjects.Where(e => query.Length == 0 || org.Label(e.Id, e.Name).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 || e.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0).Select(e => e.Id));
-            List<WorkspaceSceneEntry> result = new List<WorkspaceSceneEntry>();
-            HashSet<string> visited = new HashSet<string>();
-            Dictionary<string, int> order = org.Order.Select((id, index) => new { id, index }).ToDictionary(x => x.id, x => x.index);
-            void Build(string parent, int depth)
-            {
-                // The depth cap of 96 and the visited set stop the recursion if container links
-                // form a cycle. They also stop an entry from appearing twice.
-                if (depth > 96) return;
-                // Children follow the saved organization order first, and unordered ones sort
-                // last. Ties fall back to label, case-insensitively.
-                IEnumerable<WorkspaceSceneEntry> kids = subjects.Where(e => org.Container(e.Id) == parent && shown.Contains(e.Id)).OrderBy(e => order.TryGetValue(e.Id, out int index) ? index : int.MaxValue).ThenBy(e => org.Label(e.Id, e.Name), StringComparer.OrdinalIgnoreCase);
-                foreach (WorkspaceSceneEntry entry in kids)
-                {
-                    if (!visited.Add(entry.Id)) continue;
-                    // While searching, nothing is a container, so matches list flat. Without a
-                    // search, top-level entries, entries with children or linked entries, and all
-                    // entries under expandAll are containers.
-                    bool container = query.Length == 0 && (expandAll || org.Container(entry.Id) == null || subjects.Any(c => org.Container(c.Id) == entry.Id || org.Other(c.Id) == entry.Id));
-                    entry.Depth = depth; entry.Container = container; entry.Expanded = expandAll || container && (_sceneFocusedContainer == entry.Id || _sceneExpanded.Contains(entry.Id)); entry.Org = org;
-                    result.Add(entry);
-                    // A collapsed container hides its subtree. Linked children are listed only
-                    // under non-container entries.
-                    if (container) { if (entry.Expanded) Build(entry.Id, depth + 1); continue; }
-                    // Linked children are placed one level deeper and flagged Linked. The visited
-                    // check keeps a child from being listed under two owners.
-                    foreach (WorkspaceSceneEntry child in subjects.Where(e => org.Other(e.Id) == entry.Id)) { if (!visited.Contains(child.Id)) { child.Depth = depth + 1; child.Linked = true; child.Org = org; result.Add(child); visited.Add(child.Id); } }
-                }
-            }
-            Build(null, 0);
-            return result;
+            // The tree is built by the closure class ot (folders, then groups with their members,
+            // then loose entries, level by level). In the Deleted category only deleted entries
+            // pass; Actors, Lights and Objects keep their own kinds, All keeps everything live.
+            ot tree = new ot { query = (search ?? "").Trim(), category = category, deleted = category == "Deleted", org = Organization, expandAll = expandAll,
+                visited = new HashSet<string>(), result = new List<WorkspaceSceneEntry>() };
+            // Saved organization order first; ids missing from it sort last.
+            tree.order = tree.org.Order.Select((id, index) => new { id, index }).ToDictionary(x => x.id, x => x.index);
+            tree.subjects = _sceneSubjects.Where(tree.eql).ToArray();
+            // The search matches the entry's own name or the name of a group or folder holding it.
+            tree.shown = new HashSet<string>(tree.subjects.Where(tree.eqn).Select(e => e.Id));
+            tree.eqp(null, 0);
+            return tree.result;
         }
         private void RefreshOrganizedScene(bool force)
         {

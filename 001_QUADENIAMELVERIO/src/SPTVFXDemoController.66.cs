@@ -411,7 +411,7 @@ namespace QUADENIA.MELVERIO
             if (_sceneNameDialog == null)
             {
                 RectTransform card; _sceneNameDialog = BuildEditorModal("Scene name", new Vector2(420, 184), "NAME", CloseSceneName, out card, true);
-                _sceneNameInput = Input(card, "Name", 20, 58, 380, 32); _sceneNameInput.characterLimit = 120;
+                _sceneNameInput = TextInput(card, "Name", 20, 58, 380, 32); _sceneNameInput.characterLimit = 120;
                 _sceneNameInput.onSubmit.AddListener(_ => CommitSceneName());
                 Button(card, "Cancel", 20, 122, 184, 34, CloseSceneName, false, true); Button(card, "Apply", 216, 122, 184, 34, CommitSceneName, false, true);
             }

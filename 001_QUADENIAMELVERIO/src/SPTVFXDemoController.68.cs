@@ -52,7 +52,7 @@ namespace QUADENIA.MELVERIO
             var canvas = _screenMediaWindow.gameObject.AddComponent<Canvas>(); canvas.overrideSorting = true; canvas.sortingOrder = 32766;
             _screenMediaWindow.gameObject.AddComponent<GraphicRaycaster>();
             Text("Source help", _screenMediaCard, "Photo, local video, YouTube, or direct video URL", 12, FontStyle.Normal, TextColor, 18, 48, 580, 24);
-            _screenMediaSource = Input(_screenMediaCard, "File path or https://…", 18, 78, 466, 32);
+            _screenMediaSource = TextInput(_screenMediaCard, "File path or https://…", 18, 78, 466, 32);
             _screenMediaSource.text = _screenMediaDraft.Source ?? "";
             // The dialog may be closed or reopened while the picker awaits. The path is written
             // only if the same window is still open.
@@ -77,7 +77,7 @@ namespace QUADENIA.MELVERIO
             var fitLabels = new[] { "X", "Y", "Z", "Pitch", "Yaw", "Roll", "Width", "Height" };
             // field copies i for the closures. Inputs lay out in two columns 292 px apart, in rows
             // 54 px apart.
-            for (var i = 0; i < 8; i++) { var field = i; var x = i % 2 * 292f; var y = i / 2 * 54f; Text(fitLabels[i], _screenRectangleFields, fitLabels[i], 11, FontStyle.Normal, TextColor, x, y, 120, AnimatorRowHeight); var input = _screenFitInputs[i] = Input(_screenRectangleFields, "", x + 128, y, 136, AnimatorRowHeight); input.onEndEdit.AddListener(v => { if (float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && ActorAnimationData.Finite(value)) { SetScreenFitValue(field, value); RefreshScreenFitControls(); } }); _screenFitSliders[i] = BuildInspectorSlider(_screenRectangleFields, x + 4, y + BoneCamRowHeight, 260, -1, 1, () => { }, value => { if (!_screenFitSync) SetScreenFitValue(field, value); }, RefreshScreenFitControls); }
+            for (var i = 0; i < 8; i++) { var field = i; var x = i % 2 * 292f; var y = i / 2 * 54f; Text(fitLabels[i], _screenRectangleFields, fitLabels[i], 11, FontStyle.Normal, TextColor, x, y, 120, AnimatorRowHeight); var input = _screenFitInputs[i] = TextInput(_screenRectangleFields, "", x + 128, y, 136, AnimatorRowHeight); input.onEndEdit.AddListener(v => { if (float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && ActorAnimationData.Finite(value)) { SetScreenFitValue(field, value); RefreshScreenFitControls(); } }); _screenFitSliders[i] = BuildInspectorSlider(_screenRectangleFields, x + 4, y + BoneCamRowHeight, 260, -1, 1, () => { }, value => { if (!_screenFitSync) SetScreenFitValue(field, value); }, RefreshScreenFitControls); }
             // If the path no longer resolves, the fit is left unchanged and only the preview
             // refreshes.
             Button(_screenRectangleFields, "Fit selected surface", 0, 216, 264, AnimatorRowHeight, () => { FitScreenMediaRectangle(ScreenMediaRuntime.Resolve(_screenMediaTarget, _screenMediaDraft.RendererPath)?.GetComponent<Renderer>()); PreviewScreenFit(); RefreshScreenFitControls(); });
@@ -101,7 +101,7 @@ namespace QUADENIA.MELVERIO
         private void MediaNumber(Transform parent, string label, float x, float y, float value, Action<float> change)
         {
             Text(label, parent, label, 11, FontStyle.Normal, TextColor, x, y, 120, 28);
-            var input = Input(parent, "", x + 128, y, 136, 28);
+            var input = TextInput(parent, "", x + 128, y, 136, 28);
             input.text = value.ToString("0.###", CultureInfo.InvariantCulture);
             // Unparsable or non-finite text is ignored. The draft keeps its old value while the
             // box keeps the typed text.

@@ -93,14 +93,14 @@ namespace QUADENIA.MELVERIO
             // Every edit rebuilds the window so labels and closures reflect the new values.
             Action<string, System.Action> edit = (label, act) => { act(); refresh(); };
             Action<string, string, float, float, System.Action<float>> number = (label, value, y, x, apply) =>
-            { Text(label, window, null, 10, default, Muted, x, y); var field = Field(window, value, x, y + 14, 162, 24); 
+            { Text(label, window, label, 10, default, Muted, x, y, 162, 14); var field = TextInput(window, value, x, y + 14, 162, 24); 
               // Text is parsed with the invariant culture. Unparsable text is ignored and triggers
               // no rebuild.
               field.onEndEdit.AddListener(_ => { float v; if (float.TryParse(field.text, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) edit(label, () => apply(v)); });
             };
             Func<float, string> number_ = v => v.ToString("0.###", CultureInfo.InvariantCulture);
 
-            Button(window, "Choose clip / layer / " + placement.Clip.Name + " / L" + placement.Layer, WorkspaceInspectorInset, WorkspaceHeaderHeight, 504, 24, () => create(), false, true);
+            Button(window, "Choose clip / layer / " + placement.Clip.Name + " / L" + placement.Layer, WorkspaceInspectorInset, WorkspaceHeaderHeight, 504, 24, () => ChooseTimelineActorRigClip(window, actor, joint), false, true);
             Button(window, "Layer: " + placement.Layer, WorkspaceInspectorInset, 72, AnimatorBodyTop, BoneCamRowHeight,
                 () => edit("Layer", () => placement.Layer = placement.Layer >= 3 ? 0 : placement.Layer + 1), false, true);
             Button(window, placement.Additive ? "Additive" : "Override",

@@ -10,7 +10,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using QUADENIA.MELVERIO.VisualEditor;
 
 namespace QUADENIA.MELVERIO {
     public sealed partial class SPTVFXDemoController : MonoBehaviour {

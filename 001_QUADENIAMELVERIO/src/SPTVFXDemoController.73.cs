@@ -114,7 +114,7 @@ namespace QUADENIA.MELVERIO
             });
             _workspaceLibraryProjectsTab = Button(_workspaceProjectBrowser, "Projects", WorkspaceInspectorInset, 54f, 288f, BoneCamRowHeight, () => SetWorkspaceLibraryMode(true));
             _workspaceLibraryDemosTab = Button(_workspaceProjectBrowser, "Recordings", 314f, 54f, 288f, BoneCamRowHeight, () => SetWorkspaceLibraryMode(false));
-            _workspaceLibrarySearch = Input(_workspaceProjectBrowser, "Search by name or map", WorkspaceInspectorInset, 94f, 584f, BoneCamRowHeight);
+            _workspaceLibrarySearch = TextInput(_workspaceProjectBrowser, "Search by name or map", WorkspaceInspectorInset, 94f, 584f, BoneCamRowHeight);
             _workspaceLibrarySearch.onValueChanged.AddListener(_ => RefreshWorkspaceProjectBrowser());
             _workspaceLibraryViewport = Top("Library viewport", _workspaceProjectBrowser, WorkspaceInspectorInset, 136f, 584f, 320f);
             Image(_workspaceLibraryViewport, SPTVFXUITheme.Inset, true);
@@ -130,7 +130,7 @@ namespace QUADENIA.MELVERIO
             };
             _workspaceLibraryStatus = Text("Library state", _workspaceProjectBrowser, "", 11, FontStyle.Normal, Muted, WorkspaceInspectorInset, 464f, 584f, 44f);
             _workspaceLibraryStatus.enableWordWrapping = true;
-            _workspaceLibraryName = Input(_workspaceProjectBrowser, "Project name", WorkspaceInspectorInset, 516f, 584f, BoneCamRowHeight);
+            _workspaceLibraryName = TextInput(_workspaceProjectBrowser, "Project name", WorkspaceInspectorInset, 516f, 584f, BoneCamRowHeight);
             EditorTextInput.ConfigureProjectName(_workspaceLibraryName);
             _workspaceLibraryCreate = Button(_workspaceProjectBrowser, "Create project", WorkspaceInspectorInset, 554f, 188f, BoneCamRowHeight, () => LibraryOperation(() => PromoteDemo(_workspaceLibrarySelected, _workspaceLibraryName.text)));
             _workspaceLibraryRename = Button(_workspaceProjectBrowser, "Rename project", 214f, 554f, 188f, BoneCamRowHeight, RenameWorkspaceLibraryProject);

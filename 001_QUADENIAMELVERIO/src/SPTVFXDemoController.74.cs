@@ -434,8 +434,8 @@ namespace QUADENIA.MELVERIO
                 new Dictionary<GameObject, int>();
         private readonly List<Terrain> _renderPassHiddenTerrains =
             new List<Terrain>();
-        private readonly List<ValueTuple<Light, int>> _renderPassLightMasks =
-            new List<ValueTuple<Light, int>>();
+        private readonly List<(Light Light, int Mask)> _renderPassLightMasks =
+            new List<(Light Light, int Mask)>();
         private readonly List<ValueTuple<Renderer, Material[]>>
             _renderPassMaterialOverrides =
                 new List<ValueTuple<Renderer, Material[]>>();

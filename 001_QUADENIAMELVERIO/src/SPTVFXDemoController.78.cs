@@ -363,7 +363,7 @@ namespace QUADENIA.MELVERIO
             }
             internal void exp(string label, string value, float y, float x, Action<float> apply) {
                 exa.Text(label, window, label, 11, FontStyle.Normal, Muted, x, y, 155f, 20f);
-                ((UnityEngine.Events.UnityEvent<string>)exa.Input(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
+                ((UnityEngine.Events.UnityEvent<string>)exa.TextInput(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
                     float a;
                     // Only finite numbers in invariant culture are applied. Any other text
                     // triggers a refresh, which puts the stored value back into the field.

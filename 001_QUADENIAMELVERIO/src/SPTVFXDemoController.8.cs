@@ -138,7 +138,7 @@ namespace QUADENIA.MELVERIO
         void BuildAnimatorPoses()
         {
             _animatorPosesPanel = Top("Reusable poses", _animatorRight, 10, 46, 450, 504);
-            _animatorPoseName = Input(_animatorPosesPanel, "Name this pose", 0, 0, 282, BoneCamRowHeight);
+            _animatorPoseName = TextInput(_animatorPosesPanel, "Name this pose", 0, 0, 282, BoneCamRowHeight);
             AnimatorButton(_animatorPosesPanel, "Save pose", 290, 0, 142, SaveAnimatorPose);
             AnimatorButton(_animatorPosesPanel, "Copy pose", 0, 38, 136, CopyAnimatorPose);
             AnimatorButton(_animatorPosesPanel, "Paste", 144, 38, 136, () => ApplyAnimatorPose(_animatorPoseClipboard, false));
@@ -150,7 +150,7 @@ namespace QUADENIA.MELVERIO
                     () => { _animatorPoseScope = scope; RefreshAnimatorPoseInfo(); });
             }
             _animatorPoseInfo = Text("Pose clipboard", _animatorPosesPanel, "", 11, FontStyle.Normal, Muted, 0, 112, 442, 34);
-            _animatorPoseSearch = Input(_animatorPosesPanel, "Search saved poses…", 0, 150, 312, 28);
+            _animatorPoseSearch = TextInput(_animatorPosesPanel, "Search saved poses…", 0, 150, 312, 28);
             _animatorPoseSearch.onValueChanged.AddListener(_ => { _animatorPoseOffset = 0; RefreshAnimatorPoseRows(); });
             AnimatorButton(_animatorPosesPanel, "Refresh", 320, 150, 112, RefreshAnimatorPoses);
             for (int i = 0; i < 4; i++)
@@ -175,7 +175,7 @@ namespace QUADENIA.MELVERIO
             AnimatorButton(_animatorPosesPanel, "Previous", 232, 432, 96, () => { _animatorPoseOffset -= 4; RefreshAnimatorPoseRows(); });
             AnimatorButton(_animatorPosesPanel, "Next", 336, 432, 96, () => { _animatorPoseOffset += 4; RefreshAnimatorPoseRows(); });
             Text("Pose blend label", _animatorPosesPanel, "Strength %", 11, FontStyle.Normal, Muted, 0, 472, 86, 22);
-            _animatorPoseStrengthField = Input(_animatorPosesPanel, "100", 88, 468, 66, 28);
+            _animatorPoseStrengthField = TextInput(_animatorPosesPanel, "100", 88, 468, 66, 28);
             _animatorPoseStrengthField.SetTextWithoutNotify("100");
             _animatorPoseStrengthField.onEndEdit.AddListener(t =>
             {

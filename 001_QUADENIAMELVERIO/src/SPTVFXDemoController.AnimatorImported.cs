@@ -192,7 +192,7 @@ namespace QUADENIA.MELVERIO
                 new Rect(0, 0, 930, 38),
                 _importedAnimatorTools.Cast<RectTransform>()
                     .Where(c => c.GetComponent<Button>() != null || c.name == "Shift rotation snap").ToArray(),
-                new Vector2(1056, 38), true);
+                new Vector2(1056, 38), true, false);
 
             var skeleton = StretchChild("Model skeleton", _animatorViewport, 0, 0, 0, 0);
             skeleton.SetSiblingIndex(1);

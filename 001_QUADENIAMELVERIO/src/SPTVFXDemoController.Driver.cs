@@ -431,7 +431,7 @@ namespace QUADENIA.MELVERIO {
                 float left = axis % 3 * 138;
                 float top = axis / 3 * 50;
                 Text("Axis", _garageHeldAdjustments, (axis < 3 ? "Position " : "Rotation ") + axisNames[axis % 3] + (axis < 3 ? " (m)" : " (°)"), 10, UnityEngine.FontStyle.Normal, Muted, left, top, AnimatorRulerTop, WorkspaceInspectorInset);
-                _garageHeldAdjustFields[axis] = Input(_garageHeldAdjustments, "0", left, top + WorkspaceInspectorInset, AnimatorRulerTop, 28f);
+                _garageHeldAdjustFields[axis] = TextInput(_garageHeldAdjustments, "0", left, top + WorkspaceInspectorInset, AnimatorRulerTop, 28f);
                 _garageHeldAdjustFields[axis].onEndEdit.AddListener(value => SetGarageHeldAdjustment(field, value));
             }
             _garageHeldAdjustments.gameObject.SetActive(false);

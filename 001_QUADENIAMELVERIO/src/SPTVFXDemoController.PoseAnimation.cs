@@ -67,7 +67,7 @@ namespace QUADENIA.MELVERIO
             var controlsTab = Button(_poseEditingControls, "Animator", 358f, 200f, 164f, BoneCamRowHeight, () => OpenActorAnimator(), false, true);
             _poseAnimationTabLabel = controlsTab.GetComponentInChildren<TextMeshProUGUI>();
             _poseAnimationPanel = Top("Pose animations", _poseEditingControls, 0f, 242f, WorkspaceInspectorWidth, 398f);
-            _poseClipSearch = Input(_poseAnimationPanel, "Search idle, walk, run, crouch...", WorkspaceInspectorInset, 0f, 390f, 28f);
+            _poseClipSearch = TextInput(_poseAnimationPanel, "Search idle, walk, run, crouch...", WorkspaceInspectorInset, 0f, 390f, 28f);
             // Changing the search resets to the first page, so the clamp never lands on a stale
             // page.
             _poseClipSearch.onValueChanged.AddListener(_ => { _poseClipPage = 0; RefreshPoseAnimationPanel(); });

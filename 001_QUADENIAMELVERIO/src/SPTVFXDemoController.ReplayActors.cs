@@ -42,7 +42,7 @@ namespace QUADENIA.MELVERIO
             // The first frame supplies spawn positions, so the project must contain at least one
             // frame. An actor absent from that frame spawns at the origin.
             DemoWorldFrame initial = _project.Frames[0];
-            bool tryNative = _replayMode != DemoReplayMode.ProxyOnly;
+            bool tryNative = _replayMode != DemoReplayMode.ProxyReplay;
             System.Diagnostics.Stopwatch buildTimer = System.Diagnostics.Stopwatch.StartNew();
             foreach (DemoActorDefinition definition in _project.Actors)
             {
@@ -83,7 +83,7 @@ namespace QUADENIA.MELVERIO
                     Transform skeletonRoot = FindCanonicalSkeletonRoot(replayActor.Proxy.transform);
                     replayActor.Animator = ResolveBodyAnimator(replayActor.Proxy, skeletonRoot);
                     _proxyActorCount++;
-                    DemoLog("proxy fallback created | actorId=" + definition.Id + " | name=" + definition.Name + " | reason=" + (string.IsNullOrEmpty(nativeFailure) ? (_replayMode == DemoReplayMode.ProxyOnly ? "proxy replay selected" : "recorded visual unavailable") : nativeFailure));
+                    DemoLog("proxy fallback created | actorId=" + definition.Id + " | name=" + definition.Name + " | reason=" + (string.IsNullOrEmpty(nativeFailure) ? (_replayMode == DemoReplayMode.ProxyReplay ? "proxy replay selected" : "recorded visual unavailable") : nativeFailure));
                 }
 
                 CacheReplayRenderers(replayActor);
@@ -208,7 +208,7 @@ namespace QUADENIA.MELVERIO
                 if (accidentallyMatchedHost)
                     throw new InvalidOperationException("recorded non-primary profile unexpectedly matches the live host profile");
 
-                visualRoot = await CreateRecordedVisualGhost(world, deserializedProfile, definition, position, actorRetains);
+                visualRoot = await BuildRecordedProfileVisualAsync(definition, deserializedProfile, position, actorRetains, System.Threading.CancellationToken.None);
                 if (visualRoot == null) throw new InvalidOperationException("recorded visual ghost factory returned null");
 
                 EFT.PlayerBody body = visualRoot.GetComponentInChildren<EFT.PlayerBody>(true);

@@ -158,7 +158,7 @@ namespace QUADENIA.MELVERIO
             {
                 int range_field = field;
                 Text("Contact range label", _animatorContactsPanel, new[] { "Start frame", "End frame", "Blend in · f", "Blend out · f" }[field], 10, FontStyle.Normal, Muted, field * 108, 286, 104, WorkspaceInspectorInset);
-                _animatorContactFields[field] = Input(_animatorContactsPanel, "0", field * 108, 306, 100, 28);
+                _animatorContactFields[field] = TextInput(_animatorContactsPanel, "0", field * 108, 306, 100, 28);
                 _animatorContactFields[field].onEndEdit.AddListener(text => SetAnimatorContactRange(range_field, text));
             }
             _animatorContactRotation = AnimatorButton(_animatorContactsPanel, "Hold orientation", 0, 344, AnimatorBodyTop, delegate
@@ -365,8 +365,8 @@ namespace QUADENIA.MELVERIO
             AnimatorHint(_animatorCurveTitle.GetComponentInParent<Button>().gameObject, "Choose Position, Scale or rotation timing; choose X/Y/Z directly.");
             Text("Curve frame label", _animatorCurveControls, "Frame", 10, FontStyle.Normal, Muted, 0, 34, 86, 16);
             Text("Curve value label", _animatorCurveControls, "Value", 10, FontStyle.Normal, Muted, 98, 34, 86, 16);
-            _animatorCurveFrame = Input(_animatorCurveControls, "Frame", 0, 52, 88, AnimatorRowHeight);
-            _animatorCurveValue = Input(_animatorCurveControls, "Value", 98, 52, 92, AnimatorRowHeight);
+            _animatorCurveFrame = TextInput(_animatorCurveControls, "Frame", 0, 52, 88, AnimatorRowHeight);
+            _animatorCurveValue = TextInput(_animatorCurveControls, "Value", 98, 52, 92, AnimatorRowHeight);
             _animatorCurveFrame.onEndEdit.AddListener(text => EditAnimatorCurveKey(text, true));
             _animatorCurveValue.onEndEdit.AddListener(text => EditAnimatorCurveKey(text, false));
             for (int mode = 0; mode < 4; ++mode)

@@ -907,8 +907,8 @@ namespace QUADENIA.MELVERIO
             Bounds bounds = renderer.bounds;
             if (!FiniteBounds(bounds)) return false;
             bool throughDeletedOpening = VisibleThroughDeletedOpening(bounds);
-            // In NearAction mode, only scenery seen through a deleted opening qualifies.
-            if (MELVERIOPlugin.ReplayVisibility.Value == VisibilityMode.NearAction && !throughDeletedOpening) return false;
+            // In Native mode, only scenery seen through a deleted opening qualifies.
+            if (MELVERIOPlugin.ReplayVisibility.Value == ReplayVisibilityMode.Native && !throughDeletedOpening) return false;
             bool pinned = false;
             // Runs backwards so that destroyed pins can be removed during the loop.
             for (int i = _pins.Count - 1; i >= 0; i--)

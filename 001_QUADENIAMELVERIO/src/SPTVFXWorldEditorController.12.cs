@@ -96,7 +96,7 @@ namespace QUADENIA.MELVERIO
         /// Ids take the form "light:key" or "object:key"; SetSceneSelection strips these by length,
         /// so the prefixes must stay in step with those lengths.
         /// </summary>
-        internal static string SceneObjectId(string key, bool light)
+        internal static string SceneObjectId(string key, bool light = false)
             => (light ? "light:" : "object:") + key;
         internal static string[] SceneSelection => _instance == null ? Array.Empty<string>() : _instance._selectedTransforms
             .Where(t => t != null)

@@ -496,6 +496,11 @@ namespace QUADENIA.MELVERIO
             DollyCamera,
             ActorPovExperimental,
             Driver,
+            // Modes in which the game's own camera stays in charge: the editor neither places
+            // the camera nor claims it.
+            ThirdPerson,
+            Director,
+            Spectator,
         }
 
         private struct AnimatorVisibleKey
@@ -575,6 +580,27 @@ namespace QUADENIA.MELVERIO
         [JsonIgnore] internal string EquipmentCacheKey;
         public int EquipmentMode;
         public PassengerHeldItem Equipment;
+        /// <summary>
+        /// The clip's own pose of one joint at a time, in the clip's origin space: the joint's
+        /// sampled local transform carried up through its parent channels. Null when the clip has
+        /// no channel for the joint.
+        /// </summary>
+        internal ActorAnimationKey Bone(float seconds, string joint)
+        {
+            ActorAnimationChannel channel = Channels.FirstOrDefault(c => c.Id == joint);
+            if (channel == null) return null;
+            float frame = Math.Max(0, Math.Min(Frames, seconds * Fps));
+            var sample = new ActorAnimationKey();
+            Matrix4x4 pose = Matrix4x4.identity;
+            // The seen set stops a parent cycle in a damaged clip from looping forever.
+            var seen = new HashSet<string>();
+            for (ActorAnimationChannel c = channel; c != null && seen.Add(c.Id); c = Channels.FirstOrDefault(p => p.Id == c.Parent))
+            {
+                ActorAnimationData.Sample(c, frame, sample);
+                pose = Matrix4x4.TRS((Vector3)sample.Position, (Quaternion)sample.Rotation, (Vector3)sample.Scale) * pose;
+            }
+            return new ActorAnimationKey { Frame = (int)frame, Position = (DemoVector3)pose.MultiplyPoint3x4(Vector3.zero), Rotation = (DemoQuaternion)pose.rotation };
+        }
     }
 
     [Serializable]

@@ -346,6 +346,60 @@ namespace QUADENIA.MELVERIO
             }
         }
 
+        public void RenameFolder(string id, string name)
+        {
+            var folder = Folders.FirstOrDefault(f => f.Id == id);
+            if (folder != null) folder.Name = CleanName(name, folder.Name);
+        }
+
+        public void RenameGroup(string id, string name)
+        {
+            var group = Groups.FirstOrDefault(g => g.Id == id);
+            if (group != null) group.Name = CleanName(name, group.Name);
+        }
+
+        /// <summary>
+        /// Completes a drag: the dragged units move into the target folder (placement 0) or into
+        /// the target's own folder (placement -1 before it, 1 after it), and Order becomes the given
+        /// full row order with the dragged rows taken out and put back at the drop point. False,
+        /// with nothing changed, when CanDrop refuses the drop.
+        /// </summary>
+        public bool Drop(IEnumerable<string> keys, string target, int placement, IEnumerable<string> order)
+        {
+            var keyList = keys.ToArray();
+            if (!CanDrop(keyList, target, placement)) return false;
+            var dragged = DragUnits(keyList);
+            string unitTarget = target == null ? null : Unit(target);
+            string folder = unitTarget == null ? null
+                : placement == 0 ? unitTarget.Substring(7) : UnitFolder(unitTarget);
+            foreach (var unit in dragged)
+            {
+                if (unit.StartsWith("folder:", StringComparison.Ordinal)) MoveFolder(unit.Substring(7), folder);
+                else if (unit.StartsWith("group:", StringComparison.Ordinal))
+                {
+                    var group = Groups.FirstOrDefault(g => g.Id == unit.Substring(6));
+                    if (group == null) continue;
+                    group.Folder = folder;
+                    foreach (var member in Members.Values.Where(m => m.Group == group.Id)) member.Folder = folder;
+                }
+                else Move(new[] { unit }, folder);
+            }
+            // Every row key of the dragged units, in their current display order, is re-inserted
+            // as one block.
+            var rows = (order ?? Order).Where(k => !string.IsNullOrEmpty(k)).Distinct().ToList();
+            foreach (var key in Order) if (!rows.Contains(key)) rows.Add(key);
+            var moving = new HashSet<string>(dragged.Concat(keyList).Concat(ExpandGroups(keyList)), StringComparer.Ordinal);
+            var block = rows.Where(moving.Contains).ToList();
+            foreach (var key in moving) if (!block.Contains(key)) block.Add(key);
+            rows.RemoveAll(moving.Contains);
+            int at = target == null ? rows.Count : rows.IndexOf(target);
+            if (at < 0) at = rows.Count;
+            else if (placement >= 0 && target != null) at++;
+            rows.InsertRange(Math.Min(at, rows.Count), block);
+            Order = rows;
+            return true;
+        }
+
         /// <summary>Range selection over currently visible rows.</summary>
         public static HashSet<string> SelectRange(IList<string> visible, string anchor, string clicked, IEnumerable<string> prior, bool add)
         {

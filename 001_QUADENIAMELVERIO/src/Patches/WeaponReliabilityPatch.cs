@@ -9,7 +9,8 @@ using static EFT.InventoryLogic.Weapon;
 namespace QUADENIA.MELVERIO.Patches
 {
     /// <summary>
-    /// Hooks the firearm controller's malfunction state check.
+    /// Hooks the firearm controller's malfunction state check: while "no malfunction" is on, the
+    /// local character's weapon always reports no malfunction.
     /// </summary>
     public sealed class WeaponReliabilityPatch : ModulePatch
     {
@@ -18,6 +19,20 @@ namespace QUADENIA.MELVERIO.Patches
             return typeof(Player.FirearmController).GetMethod(
                 nameof(Player.FirearmController.GetMalfunctionState),
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        }
+
+        [PatchPostfix]
+        public static void PatchPostfix(Player.FirearmController __instance, ref EMalfunctionState __result)
+        {
+            if (!MELVERIOPlugin.CharacterDisableWeaponMalfunctions.Value)
+                return;
+
+            // Bots and other players keep the game's own malfunction roll.
+            Player mainPlayer = Singleton<GameWorld>.Instance?.MainPlayer;
+            if (mainPlayer == null || !ReferenceEquals(mainPlayer.HandsController, __instance))
+                return;
+
+            __result = EMalfunctionState.None;
         }
     }
 
