@@ -31,7 +31,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
 		_prefabScroll = SPTVFXCatalogScroll.Create(prefabStage, 6, offset => { _prefabPage = offset; RefreshPrefabManager(); });
 		_prefabStatus = Text("Page", _prefabWindow, "", 11, FontStyle.Normal, Muted, AnimatorRulerTop, 376, 360, 28); _prefabStatus.alignment = TextAlignmentOptions.Midline;
 		_prefabDetail = Text("Prefab details", _prefabWindow, "", 11, FontStyle.Normal, Muted, 18, 416, 584, 40);
-		Button(_prefabWindow, "Refresh", 18, 466, 142, 32, ReadPrefabLibrary); Button(_prefabWindow, "Place in front of camera", 170, 466, 274, 32, PlaceSelectedPrefab, done:true);
+		Button(_prefabWindow, "Refresh", 18, 466, 142, 32, ReadPrefabLibrary); Button(_prefabWindow, "Place in front of camera", 170, 466, 274, 32, PlaceSelectedPrefab);
 		Button(_prefabWindow, "Delete prefab", 454, 466, 148, 32, () => DeleteLibraryPrefab(_prefabFiltered.FirstOrDefault(p => p.Id == _prefabSelected)), true, false);
 		Text("Save label", _prefabWindow, "SAVE SELECTION + ATTACHMENTS", 10, FontStyle.Bold, Accent, WorkspaceInspectorInset, 516, 584, 18);
 		_prefabName = TextInput(_prefabWindow, "New prefab name", 18, 542, 390, 32); _prefabName.characterLimit = 120;

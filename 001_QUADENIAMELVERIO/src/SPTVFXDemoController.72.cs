@@ -152,7 +152,7 @@ namespace QUADENIA.MELVERIO
             // The panel is at least 420 high. The list fills whatever remains between the 122
             // above it and the 106 reserved for the actions and hint rows below it, so it is at
             // least 192.
-            var panelHeight = Mathf.Max(420f, availableHeight), listHeight = panelHeight - 122f - 106f;
+            float panelHeight = Mathf.Max(420f, availableHeight), listHeight = panelHeight - 122f - 106f;
             return new[] { new Rect(0,0,WorkspaceInspectorWidth,panelHeight), new Rect(panelMargin,122,contentWidth,listHeight), new Rect(panelMargin,panelHeight-94,contentWidth,32), new Rect(panelMargin,panelHeight-52,contentWidth,WorkspaceRowHeight) };
         }
         private void LayoutBoneCamInspector()

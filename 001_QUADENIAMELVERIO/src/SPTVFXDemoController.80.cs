@@ -5,6 +5,7 @@ using EFT.UI;
 using EFT.Interactive;
 using EFT.Visual;
 using HarmonyLib;
+using SPT.Reflection.Patching;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

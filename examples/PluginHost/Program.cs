@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.StandIn;
 
 namespace PluginHost
