@@ -1,4 +1,3 @@
-using DynamicSoundController;
 using System;
 using UnityEngine;
 

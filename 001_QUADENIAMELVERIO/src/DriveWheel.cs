@@ -1,4 +1,3 @@
-using DynamicSoundController;
 using UnityEngine;
 
 namespace QUADENIA.MELVERIO

@@ -1,4 +1,3 @@
-using DynamicSoundController;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

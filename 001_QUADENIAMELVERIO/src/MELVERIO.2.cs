@@ -10,14 +10,12 @@ using UnityEngine.Rendering;
 using EFT;
 using UnityStandardAssets.ImageEffects;
 using TMPro;
-using DynamicSoundController;
 using EFT.SpecialEffects;
 using Comfort.Common;
 using EFT.InputSystem;
 using EFT.EnvironmentEffect;
 using DrakiaXYZ.AnimationSystem.Types;
 using Newtonsoft.Json.Linq;
-using CommandType = DynamicSoundController.SoundController.CommandType;
  
 using Debug = UnityEngine.Debug;
 

@@ -36,7 +36,7 @@ namespace QUADENIA.MELVERIO
     /// Arrays start empty rather than null, so callers can loop without null checks.
     /// </summary>
     internal sealed class ModelImportTextureInspection { public string Channel, ResolvedPath, Status; public string[] Candidates = new string[0]; }
-    internal sealed class ModelImportMaterialInspection { public int MaterialIndex; public string Name; public List<ModelImportTextureInspection> Textures = new List<ModelImportTextureInspection>(); }
+    internal sealed class ModelImportMaterialInspection { public int MaterialIndex, Parts; public string Name; public List<ModelImportTextureInspection> Textures = new List<ModelImportTextureInspection>(); }
     internal sealed class ModelImportInspection { public string SourcePath, PackageDirectory; public string[] Warnings = new string[0]; public List<ModelImportMaterialInspection> Materials = new List<ModelImportMaterialInspection>(); }
     internal sealed class ModelImportProgress { public float Fraction; public string Message; }
     internal sealed class ModelImportResult

@@ -18,7 +18,6 @@ using EFT.InventoryLogic;
 using EFT.Interactive;
 using EFT.Weather;
 using Newtonsoft.Json;
-using DynamicAudio;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

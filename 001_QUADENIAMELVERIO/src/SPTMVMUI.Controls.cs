@@ -152,11 +152,12 @@ namespace QUADENIA.MELVERIO
             CanvasGroup group = row.gameObject.AddComponent<CanvasGroup>();
 
             // The label takes the row up to the 86-unit value field and a 10-unit gap; a unit
-            // caption, when shown, takes the right half of that space.
+            // caption, when shown, takes the right half of that space. Only a single word after
+            // " / " is a unit ("Position / m"); longer tails describe the range and stay in the label.
             string caption = label;
             float labelWidth = width - 96f;
-            int unitSplit = label.IndexOf(" / ", StringComparison.Ordinal);
-            if (showUnit && unitSplit > 0)
+            int unitSplit = label.LastIndexOf(" / ", StringComparison.Ordinal);
+            if (showUnit && unitSplit > 0 && label.IndexOf(' ', unitSplit + 3) < 0)
             {
                 caption = label.Substring(0, unitSplit);
                 labelWidth *= 0.5f;

@@ -75,6 +75,88 @@ internal sealed class SPTVFXChoiceMenu : MonoBehaviour
         field.SetTextWithoutNotify(value.ToString("0.##", CultureInfo.InvariantCulture));
     }
 
+    /// <summary>
+    /// A menu over '/'-separated labels ("path/to/joint [node]"): each level lists its leaves and
+    /// its folders, a folder opens the next level, and a leaf picks its value. It opens at the
+    /// level of the current value; "Clear" picks -1.
+    /// </summary>
+    internal static void ShowNested(Button anchor, string title, int current, KeyValuePair<string, int>[] options,
+        Action<int> pick, Transform owner)
+    {
+        RectTransform rect = owner as RectTransform ?? anchor.transform as RectTransform;
+        TMP_FontAsset font = anchor.GetComponentInChildren<TMP_Text>(true)?.font;
+        string prefix = "";
+        foreach (KeyValuePair<string, int> option in options)
+            if (option.Value == current)
+            {
+                string path = NestedPath(option.Key);
+                prefix = path.Substring(0, path.LastIndexOf('/') + 1);
+            }
+
+        ShowNestedLevel(rect, font, title, prefix, current, options, pick);
+    }
+
+    // The label without its trailing " [node]" part.
+    private static string NestedPath(string label)
+    {
+        int bracket = label.LastIndexOf(" [", StringComparison.Ordinal);
+        return bracket < 0 ? label : label.Substring(0, bracket);
+    }
+
+    private static void ShowNestedLevel(RectTransform anchor, TMP_FontAsset font, string title, string prefix, int current,
+        KeyValuePair<string, int>[] options, Action<int> pick)
+    {
+        var choices = new List<KeyValuePair<string, Action>> { new(prefix.Length == 0 ? title : title + " · " + prefix.TrimEnd('/'), null) };
+        if (prefix.Length > 0)
+        {
+            string up = prefix.Substring(0, prefix.TrimEnd('/').LastIndexOf('/') + 1);
+            choices.Add(new("‹ Back", () => ShowNestedLevel(anchor, font, title, up, current, options, pick)));
+        }
+
+        if (current >= 0)
+            choices.Add(new("Clear", () => pick(-1)));
+        var folders = new Dictionary<string, List<KeyValuePair<string, int>>>();
+        var leaves = new List<KeyValuePair<string, Action>>();
+        foreach (KeyValuePair<string, int> option in options)
+        {
+            if (!option.Key.StartsWith(prefix, StringComparison.Ordinal))
+                continue;
+            string rest = NestedPath(option.Key).Substring(prefix.Length);
+            int slash = rest.IndexOf('/');
+            if (slash < 0)
+            {
+                int value = option.Value;
+                leaves.Add(new((value == current ? "● " : "") + option.Key.Substring(prefix.Length), () => pick(value)));
+                continue;
+            }
+
+            string folder = rest.Substring(0, slash);
+            if (!folders.TryGetValue(folder, out List<KeyValuePair<string, int>> members))
+                folders[folder] = members = new List<KeyValuePair<string, int>>();
+            members.Add(option);
+        }
+
+        choices.AddRange(leaves);
+        foreach (KeyValuePair<string, List<KeyValuePair<string, int>>> folder in folders)
+        {
+            // A folder holding a single joint is shown as that joint, so a deep chain is not one click per level.
+            if (folder.Value.Count == 1)
+            {
+                int value = folder.Value[0].Value;
+                choices.Add(new((value == current ? "● " : "") + folder.Value[0].Key.Substring(prefix.Length), () => pick(value)));
+                continue;
+            }
+
+            string next = prefix + folder.Key + "/";
+            choices.Add(new(folder.Key + " ›", () => ShowNestedLevel(anchor, font, title, next, current, options, pick)));
+        }
+
+        Show(anchor, font, choices);
+        // The title row only names the level.
+        if (_open != null)
+            _open.transform.Find("Choices/Viewport/Items").GetChild(0).GetComponent<Button>().interactable = false;
+    }
+
     internal static void Close()
     {
         if (_open == null)

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using Comfort.Common;
-using DynamicSoundController;
 using EFT;
 using EFT.UI;
 using EFT.UI.Ragfair;

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx;
 using Comfort.Common;
-using DynamicSoundController;
 using EFT;
 using EFT.CameraControl;
 using EFT.Environment;

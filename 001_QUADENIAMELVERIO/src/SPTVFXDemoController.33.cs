@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Comfort.Common;
-using DynamicSoundController;
 using EFT;
 using EFT.CameraControl;
 using EFT.Ballistics;

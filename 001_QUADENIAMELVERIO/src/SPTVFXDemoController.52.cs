@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
 using Comfort.Common;
-using DynamicSoundController;
 using EFT;
 using HarmonyLib;
 using TMPro;

@@ -400,7 +400,7 @@ namespace QUADENIA.MELVERIO
             else if (_sceneDragKeys != null)
                 return;
             foreach (Button button in _workspaceCategoryButtons) ((Graphic)button.GetComponentInChildren<TextMeshProUGUI>()).color = button.name == _workspaceCategory ? Accent : TextColor;
-            foreach (Button button in _explorerCategoryButtons) { TextMeshProUGUI text = button.GetComponentInChildren<TextMeshProUGUI>(); ((Graphic)text).color = string.Equals(text.text, _worldEditorExplorerFilter, StringComparison.OrdinalIgnoreCase) ? Accent : TextColor; }
+            foreach (Button button in _explorerCategoryButtons) { TextMeshProUGUI text = button.GetComponentInChildren<TextMeshProUGUI>(true); ((Graphic)text).color = string.Equals(text.text, _worldEditorExplorerFilter, StringComparison.OrdinalIgnoreCase) ? Accent : TextColor; }
             RenderSceneRows(false); if (_worldEditorExplorer != null && _worldEditorExplorer.gameObject.activeSelf) RenderSceneRows(true);
         }
         /// <summary>

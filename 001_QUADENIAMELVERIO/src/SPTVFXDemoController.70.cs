@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection.Emit;
 using Comfort.Common;
-using DynamicSoundController;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;

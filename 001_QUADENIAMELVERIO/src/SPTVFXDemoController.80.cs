@@ -1,5 +1,4 @@
 using BepInEx.Bootstrap;
-using DynamicSound;
 using EFT;
 using EFT.UI;
 using EFT.Interactive;

@@ -6,7 +6,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Comfort.Common;
-using DynamicSoundController;
 using EFT;
 using EFT.Animations;
 using EFT.Ballistics;

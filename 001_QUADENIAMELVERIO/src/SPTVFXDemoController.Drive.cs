@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
 using Comfort.Common;
-using DynamicSoundController;
 using EFT;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.Rendering;

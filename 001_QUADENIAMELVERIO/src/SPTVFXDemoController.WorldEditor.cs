@@ -47,6 +47,11 @@ namespace QUADENIA.MELVERIO
             BuildLightAttachmentInspector();
             BuildCarObjectInspector();
             BuildImportedAnimationEditor();
+            // Hidden only now: the pages built onto them find their labels with
+            // GetComponentInChildren, which skips inactive objects.
+            _worldEditorTransformInspector.gameObject.SetActive(false);
+            _worldEditorLightInspector.gameObject.SetActive(false);
+            _worldEditorFlickerInspector.gameObject.SetActive(false);
 
             _worldEditorInspectorFooter = Top("Footer", _worldEditorInspector, 0f, 488f, WorkspaceInspectorWidth, 66f);
             Image(TopStretch("Divider", _worldEditorInspectorFooter, 0f, 0f, 0f, 1f), new Color(1f, 1f, 1f, 0.07f), false);
@@ -124,7 +129,6 @@ namespace QUADENIA.MELVERIO
                 _worldEditorScaleButtons.Add(Button(_worldEditorTransformInspector, labels[i], 106f + i * 102f, 300f, 98f, 24f,
                     () => { SPTVFXWorldEditorController.ScaleSelected(multiplier); UpdateWorldEditorInspector(); }, false, true));
             }
-            _worldEditorTransformInspector.gameObject.SetActive(false);
         }
 
         // The BASIC page of a light: type, emitter choice, the light values and colour.
@@ -198,7 +202,6 @@ namespace QUADENIA.MELVERIO
                 SPTVFXWorldEditorController.DeleteSelectedLight();
                 UpdateWorldEditorInspector();
             }, true, true));
-            _worldEditorLightInspector.gameObject.SetActive(false);
         }
 
         private void BuildWorldEditorFlickerInspector()
@@ -226,7 +229,6 @@ namespace QUADENIA.MELVERIO
             _worldEditorFlickerSeedLabel = Text("Seed", _worldEditorFlickerInspector, string.Empty, 10, FontStyle.Normal, Muted, 258f, 124f, 248f, 20f);
             Text("Help", _worldEditorFlickerInspector, "Flicker scales the light over time. Key the light to animate it; the pattern repeats for the same seed.",
                 10, FontStyle.Normal, Muted, 6f, 164f, 500f, 48f).enableWordWrapping = true;
-            _worldEditorFlickerInspector.gameObject.SetActive(false);
         }
 
         // Keys and path options of the selection's own motion track.

@@ -15,7 +15,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;
 using UnityEngine.Video;
-using DynamicSoundController;
 using EFT;
 using Comfort.Common;
 using BepInEx.Configuration;

@@ -45,7 +45,6 @@ using Unity.Profiling;
 using AnimationSystem.Types;
 using AnimationFramework;
 using Comfort.Common;
-using DynamicSound.Controller;
 using TMPro;
 using QUADENIA.MELVERIO;
 

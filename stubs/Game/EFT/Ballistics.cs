@@ -240,7 +240,7 @@ namespace EFT
         public string ProfileId;
         public ThrowWeap WeaponSource;
         public string TemplateId => WeaponSource?.TemplateId;
-        public int CollisionNumber;
+        public byte CollisionNumber;
         public float FuseTime;
         public bool Exploded;
         private float _startTime;
@@ -268,7 +268,8 @@ namespace EFT
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCollisionEnter(Collision collision)
         {
-            CollisionNumber++;
+            if (CollisionNumber < byte.MaxValue)
+                CollisionNumber++;
             Velocity *= 0.4f;
             if (Velocity.sqrMagnitude < 0.01f)
                 Landed = true;

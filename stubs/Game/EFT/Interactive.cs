@@ -47,14 +47,20 @@ namespace EFT.Interactive
     public class LampController : MonoBehaviour
     {
         public Light[] Lights = new Light[0];
-        public Light[] AreaAndTubeLights = new Light[0];
-        public Light[] CustomLights = new Light[0];
+        public BaseLight[] AreaAndTubeLights = new BaseLight[0];
+        public AdvancedLight[] CustomLights = new AdvancedLight[0];
         public bool Enabled = true;
 
         public void Switch(bool on)
         {
             Enabled = on;
-            foreach (Light light in Lights.Concat(AreaAndTubeLights).Concat(CustomLights))
+            foreach (Light light in Lights)
+                if (light != null)
+                    light.enabled = on;
+            foreach (BaseLight light in AreaAndTubeLights)
+                if (light != null)
+                    light.enabled = on;
+            foreach (AdvancedLight light in CustomLights)
                 if (light != null)
                     light.enabled = on;
         }

@@ -51,6 +51,26 @@ namespace EFT.InventoryLogic
     {
     }
 
+    public class BackpackTemplate : ItemTemplate
+    {
+    }
+
+    public class ArmBandTemplate : ItemTemplate
+    {
+    }
+
+    public class KnifeTemplate : ItemTemplate
+    {
+    }
+
+    /// <summary>A melee weapon.</summary>
+    public class Knife : Item
+    {
+        public Knife(string id, ItemTemplate template) : base(id, template)
+        {
+        }
+    }
+
     public class InventoryEquipmentTemplate : ItemTemplate
     {
     }
@@ -474,6 +494,7 @@ namespace EFT
                 case MagazineTemplate _: return new MagazineItemClass(id, template);
                 case AmmoTemplate _: return new Ammo(id, (AmmoTemplate)template);
                 case ThrowWeapTemplate _: return new ThrowWeap(id, template);
+                case KnifeTemplate _: return new Knife(id, template);
                 case InventoryEquipmentTemplate equipment: return new InventoryEquipment(id, equipment);
                 default: return template.Slots.Length > 0 ? new CompoundItem(id, template) : new Item(id, template);
             }

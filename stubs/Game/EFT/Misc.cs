@@ -142,6 +142,33 @@ namespace EFT
         }
     }
 
+    /// <summary>Finds the components of a type in every loaded scene, inactive ones too.</summary>
+    public static class FindObjectsProxy
+    {
+        public static List<T> FindAllObjectsOfTypeOnLoadedScenes<T>() where T : Component
+        {
+            return new List<T>(UnityEngine.Object.FindObjectsOfType<T>(true));
+        }
+    }
+
+    /// <summary>Bundle keys of assets every raid loads.</summary>
+    public static class InGameBundles
+    {
+        public const string PLAYER_ANIMATION_CLIPS_KEEPER = "assets/content/characters/character/animations/character_clips_keeper.bundle";
+    }
+
+    /// <summary>The game's garbage collector heap settings.</summary>
+    public static class InGameMemoryManagement
+    {
+        public sealed class MemorySettings
+        {
+            public bool HeapPreAllocationEnabled;
+            public int HeapPreAllocationMB = 512;
+        }
+
+        public static readonly MemorySettings Settings = new MemorySettings();
+    }
+
     public static class EftJsonConverters
     {
         public static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
@@ -188,7 +215,7 @@ namespace EFT.Interactive
     }
 
     /// <summary>A group of lamps switched by one controller.</summary>
-    public class ControlledLampGroup : MonoBehaviour
+    public class ControlledLampGroup : LampController
     {
         public MeshRenderer[] _meshRenderers = new MeshRenderer[0];
         public Light[] _lights = new Light[0];

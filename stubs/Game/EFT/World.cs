@@ -9,6 +9,7 @@ using EFT.Ballistics;
 using EFT.InventoryLogic;
 using JsonType;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace EFT
 {
@@ -331,6 +332,24 @@ namespace EFT
         }
     }
 
+    /// <summary>Loads and unloads the scenes of a location.</summary>
+    public class ModernLoadScenesFromPreset
+    {
+        public readonly List<string> LoadedScenes = new List<string>();
+
+        /// <summary>Unloads the scene when it is loaded; the progress reports 1 when done.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Task UnloadScene(string sceneName, Action<float> progressCallback)
+        {
+            Scene scene = SceneManager.GetSceneByName(System.IO.Path.GetFileNameWithoutExtension(sceneName ?? string.Empty));
+            if (scene.IsValid() && scene.isLoaded)
+                SceneManager.UnloadSceneAsync(scene);
+            LoadedScenes.Remove(sceneName);
+            progressCallback?.Invoke(1f);
+            return Task.CompletedTask;
+        }
+    }
+
     /// <summary>The game's application: holds the raid settings and starts a local raid.</summary>
     public class TarkovApplication : MonoBehaviour
     {
@@ -343,6 +362,8 @@ namespace EFT
         public Profile Profile = new Profile();
 
         public RaidSettings CurrentRaidSettings => _raidSettings;
+        public readonly ModernLoadScenesFromPreset SceneLoader = new ModernLoadScenesFromPreset();
+        public bool InMainMenu { get; private set; } = true;
 
         public void Awake()
         {
@@ -375,8 +396,21 @@ namespace EFT
             world.LocationId = location.Id ?? locationId;
             bool bots = settings.BotSettings.IsEnabled && settings.BotSettings.BotAmount != EBotAmount.NoBots &&
                 settings.WavesSettings?.BotAmount != EBotAmount.NoBots;
+            InMainMenu = false;
             game.StartGame(Profile, bots);
             return Task.CompletedTask;
+        }
+
+        /// <summary>Leaves the raid: a running game stops, the location's scenes unload and the menu is back.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async Task ComebackToMainMenu()
+        {
+            AbstractGame game = Singleton<AbstractGame>.Instance;
+            if (game != null && game.InRaid)
+                game.Stop(Singleton<GameWorld>.Instance?.MainPlayer?.ProfileId, ExitStatus.Left, "menu", 0f);
+            foreach (string scene in SceneLoader.LoadedScenes.ToArray())
+                await SceneLoader.UnloadScene(scene, null);
+            InMainMenu = true;
         }
     }
 }

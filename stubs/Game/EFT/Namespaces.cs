@@ -1,0 +1,35 @@
+// Stands in for the game's namespaces that the plug-in imports without naming any of their types: each holds one
+// internal marker so the namespace exists.
+namespace EFT.Animations.NewRecoil { internal static class NamespaceMarker { } }
+namespace EFT.AssetsManager { internal static class NamespaceMarker { } }
+namespace EFT.Bots { internal static class NamespaceMarker { } }
+namespace EFT.Camera { internal static class NamespaceMarker { } }
+namespace EFT.Cameras { internal static class NamespaceMarker { } }
+namespace EFT.Console.Core { internal static class NamespaceMarker { } }
+namespace EFT.Counters { internal static class NamespaceMarker { } }
+namespace EFT.Custom { internal static class NamespaceMarker { } }
+namespace EFT.Environment { internal static class NamespaceMarker { } }
+namespace EFT.GameControl { internal static class NamespaceMarker { } }
+namespace EFT.Health { internal static class NamespaceMarker { } }
+namespace EFT.InputSystem.KeyCode { internal static class NamespaceMarker { } }
+namespace EFT.MovingPlatforms { internal static class NamespaceMarker { } }
+namespace EFT.NextObservedPlayer { internal static class NamespaceMarker { } }
+namespace EFT.PostEffects { internal static class NamespaceMarker { } }
+namespace EFT.ScreenEffects { internal static class NamespaceMarker { } }
+namespace EFT.Settings.Graphics { internal static class NamespaceMarker { } }
+namespace EFT.Sound { internal static class NamespaceMarker { } }
+namespace EFT.SpecialAbilities { internal static class NamespaceMarker { } }
+namespace EFT.SpecialEffects { internal static class NamespaceMarker { } }
+namespace EFT.SynchronizableObjects { internal static class NamespaceMarker { } }
+namespace EFT.Trainer.Features.Implementation { internal static class NamespaceMarker { } }
+namespace EFT.UI.DragAndDrop { internal static class NamespaceMarker { } }
+namespace EFT.UI.EditableText { internal static class NamespaceMarker { } }
+namespace EFT.UI.Matchmaker { internal static class NamespaceMarker { } }
+namespace EFT.UI.Ragfair { internal static class NamespaceMarker { } }
+namespace EFT.UI.ScreenEffects { internal static class NamespaceMarker { } }
+namespace EFT.UI.Screens { internal static class NamespaceMarker { } }
+namespace EFT.UI.Settings { internal static class NamespaceMarker { } }
+namespace EFT.UI.Stylization { internal static class NamespaceMarker { } }
+namespace EFT.UI.Workspaces { internal static class NamespaceMarker { } }
+namespace EFT.Universal { internal static class NamespaceMarker { } }
+namespace EFT.World { internal static class NamespaceMarker { } }
