@@ -151,7 +151,12 @@ namespace PluginHost
             Vector3 p = node.position;
             if (p != Vector3.zero) text.Append(" @ (").Append(p.x.ToString("0.##")).Append(", ").Append(p.y.ToString("0.##")).Append(", ").Append(p.z.ToString("0.##")).Append(')');
             Camera camera = node.GetComponent<Camera>();
-            if (camera != null) text.Append(" [camera fov ").Append(camera.fieldOfView.ToString("0.#")).Append(camera.enabled ? "" : ", off").Append(']');
+            if (camera != null)
+            {
+                text.Append(" [camera fov ").Append(camera.fieldOfView.ToString("0.#")).Append(camera.enabled ? "" : ", off");
+                foreach (MonoBehaviour script in node.GetComponents<MonoBehaviour>().Where(b => b.enabled)) text.Append(", ").Append(script.GetType().Name);
+                text.Append(']');
+            }
             text.Append('\n');
             if (node.GetComponent<RectTransform>() != null) return;
             foreach (Transform child in node) Tree(child, depth + 1, text);
