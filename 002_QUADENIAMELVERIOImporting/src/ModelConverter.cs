@@ -128,7 +128,7 @@ namespace QUADENIA.MELVERIO.Importing
                     if (group.Key < 0 || group.Key >= scene.MaterialCount) continue;
                     Material material = scene.Materials[group.Key];
                     UnboundModelTextures.Maps[] resolved = group.Select(mesh => resolver.Resolve(mesh, material, group.Key, true)).ToArray();
-                    ModelImportMaterialInspection item = new ModelImportMaterialInspection { MaterialIndex = group.Key, Name = material.Name };
+                    ModelImportMaterialInspection item = new ModelImportMaterialInspection { MaterialIndex = group.Key, Name = material.Name, Parts = group.Count() };
                     foreach (string channel in MaterialTextureResolver.Channels)
                     {
                         ModelImportTextureInspection[] candidates = resolved.Select(p => p.Inspection[channel]).ToArray();
