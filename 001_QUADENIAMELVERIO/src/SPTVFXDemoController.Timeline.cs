@@ -43,8 +43,9 @@ namespace QUADENIA.MELVERIO
         {
             ClearWorkspaceTimelineBindings();
             UpdateTimelineMetrics();
-            _workspaceTimelineDirty = false;
-            RenderWorkspaceTimeline();
+            // A hidden timeline stays dirty; the workspace update draws it once it shows again.
+            _workspaceTimelineDirty = _timelineWindow == null || !_timelineWindow.gameObject.activeInHierarchy;
+            if (!_workspaceTimelineDirty) RenderWorkspaceTimeline();
             RefreshTimeOnly();
         }
 

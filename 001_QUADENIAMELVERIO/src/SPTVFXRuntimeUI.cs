@@ -270,7 +270,9 @@ namespace QUADENIA.MELVERIO
             {
                 _nextRaidToolsRefresh = Time.unscaledTime + 1f;
                 RefreshRaidToolsUi();
-                RefreshReplayBufferControls();
+                // The buffer controls live on the Capture page; its labels are only found while it is shown.
+                if (_activeTab == SPTVFXTab.Capture)
+                    RefreshReplayBufferControls();
             }
         }
 

@@ -352,7 +352,7 @@ namespace QUADENIA.MELVERIO
                         // stops early once a newer build generation exists.
                         await WaitForDedicatedHostStartup(
                             startGameTask,
-                            () => buildGeneration != _replayBuildGeneration,
+                            () => buildGeneration == _replayBuildGeneration,
                             () => GameWorld.Instance?.MainPlayer != null,
                             () => Task.Delay(100),
                             iteration => DemoProgress(
