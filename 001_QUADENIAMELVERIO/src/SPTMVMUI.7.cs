@@ -189,7 +189,7 @@ public partial class SPTMVMUI : MonoBehaviour {
         _bufferHint.text = "Save replay: " + MELVERIOPlugin.SaveReplayBuffer.Value + "   |   Toggle buffer: " + MELVERIOPlugin.ToggleReplayBuffer.Value;
         int selected = (int)MELVERIOPlugin.ReplayBufferPreset.Value;
         // The clamp keeps an out-of-range stored preset from indexing past the five labels.
-        _bufferDurationButton.GetComponentInChildren<TextMeshProUGUI>().text = BufferDurationLabels[Mathf.Clamp(selected, 0, 4)];
+        _bufferDurationButton.GetComponentInChildren<TextMeshProUGUI>(true).text = BufferDurationLabels[Mathf.Clamp(selected, 0, 4)];
         bool custom = MELVERIOPlugin.ReplayBufferPreset.Value == ReplayBufferDuration.Custom;
         _bufferCustomGroup.interactable = _bufferCustomGroup.blocksRaycasts = custom;
         _bufferCustomGroup.alpha = custom ? 1f : .45f;

@@ -406,6 +406,8 @@ namespace QUADENIA.MELVERIO
                     // Auto-play always starts from 0. Otherwise the playhead the user left in
                     // place is kept.
                     Seek(autoPlayAfterLoad ? 0f : _playhead);
+                    // The world is ready: the studio refuses to open while loading is still set.
+                    _replayWorldLoading = false;
                     if (windowWasOpenBeforeLoad)
                     {
                         SetWindowVisible(true);

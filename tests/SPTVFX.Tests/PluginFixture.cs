@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using BepInEx;
+using PluginHost;
+using QUADENIA.MELVERIO;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SPTVFX.Tests
+{
+    /// <summary>All tests that drive the plug-in share one started plug-in, since the engine stand-in is global state.</summary>
+    [CollectionDefinition(Name)]
+    public sealed class PluginCollection : ICollectionFixture<PluginFixture>
+    {
+        public const string Name = "Plug-in";
+    }
+
+    /// <summary>
+    /// Starts the plug-in once per run the way examples/PluginHost does: the working folder is a fresh temp folder (BepInEx/ lies
+    /// under it), a GameObject gets the [BepInPlugin] class, a raid starts through the game stand-in, frames run through the
+    /// engine driver. Everything touching the engine runs on one thread of its own (Run), because the engine installs its frame
+    /// context on the thread that runs frames.
+    /// </summary>
+    public sealed class PluginFixture : IDisposable
+    {
+        private readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter console = Console.Out;
+        private readonly string previousDirectory = Directory.GetCurrentDirectory();
+
+        public string Root { get; } = Path.Combine(Path.GetTempPath(), "sptvfx-plugin-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>What the plug-in logged while it started and the raid began.</summary>
+        public string StartLog { get; private set; }
+
+        public PluginFixture()
+        {
+            Directory.CreateDirectory(Root);
+            Directory.SetCurrentDirectory(Root);
+            new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Engine" }.Start();
+            Run(() =>
+            {
+                Console.SetOut(TextWriter.Synchronized(log));
+                Directory.CreateDirectory(Paths.ConfigPath);
+                Directory.CreateDirectory(Paths.CachePath);
+                Type pluginType = typeof(MELVERIOPlugin).Assembly.GetTypes()
+                    .Single(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
+                var loader = new GameObject("BepInEx_Manager");
+                Object.DontDestroyOnLoad(loader);
+                loader.AddComponent(pluginType);
+                Engine.Frames(2);
+                GameHost.StartRaid();
+                Engine.Frames(2);
+                StartLog = Log;
+            });
+        }
+
+        /// <summary>Everything logged so far.</summary>
+        public string Log
+        {
+            get { lock (log) return log.ToString(); }
+        }
+
+        /// <summary>Runs the action on the engine thread and waits for it; its exception (a failed assertion too) is thrown here.</summary>
+        public void Run(Action action)
+        {
+            ExceptionDispatchInfo failure = null;
+            using var done = new ManualResetEventSlim();
+            work.Add(() =>
+            {
+                try { action(); }
+                catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e); }
+                finally { done.Set(); }
+            });
+            if (!done.Wait(TimeSpan.FromSeconds(120))) throw new TimeoutException("the engine thread did not finish in 120 s");
+            failure?.Throw();
+        }
+
+        /// <summary>Presses a key for one frame, then runs the given number of frames in all.</summary>
+        public static void Press(KeyCode key, int frames = 2)
+        {
+            Engine.PressKey(key);
+            Engine.Frames(frames);
+        }
+
+        /// <summary>Holds keys for some frames, then lets them go.</summary>
+        public static void Hold(int frames, params KeyCode[] keys)
+        {
+            foreach (KeyCode key in keys) Engine.SetKey(key, true);
+            Engine.Frames(frames);
+            foreach (KeyCode key in keys) Engine.SetKey(key, false);
+            Engine.Frame();
+        }
+
+        /// <summary>Clicks the visible UI text reading the label and runs a frame; returns what took the click.</summary>
+        public static GameObject Click(string label)
+        {
+            GameObject target = StandInPointer.FindByLabel(label);
+            Assert.True(target != null, "no visible UI text reads \"" + label + "\"");
+            GameObject hit = StandInPointer.Click(target);
+            Engine.Frame();
+            return hit;
+        }
+
+        public void Dispose()
+        {
+            Run(() => Console.SetOut(console));
+            work.CompleteAdding();
+            Directory.SetCurrentDirectory(previousDirectory);
+            try { Directory.Delete(Root, true); }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        }
+    }
+}
