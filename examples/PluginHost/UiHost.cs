@@ -38,8 +38,8 @@ namespace PluginHost
 
         internal static void Type(string text)
         {
-            // \n in a script line stands for Enter.
-            if (!StandInPointer.Type(text.Replace("\\n", "\n"))) Console.WriteLine("[Host] No input field has focus.");
+            // In a script line \n stands for Enter, \b for Backspace and \e for Escape.
+            if (!StandInPointer.Type(text.Replace("\\n", "\n").Replace("\\b", "\b").Replace("\\e", "\u001b"))) Console.WriteLine("[Host] No input field has focus.");
         }
 
         internal static void Describe(StringBuilder text)
