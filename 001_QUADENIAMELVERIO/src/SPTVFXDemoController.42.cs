@@ -343,7 +343,7 @@ namespace QUADENIA.MELVERIO
 
         if (instance._catalogIndexButton != null)
         {
-            instance._catalogIndexButton.GetComponentInChildren<TextMeshProUGUI>().text = SceneObjectCatalog.Building
+            instance._catalogIndexButton.GetComponentInChildren<TextMeshProUGUI>(true).text = SceneObjectCatalog.Building
                 ? "Stop indexing"
                 : "Index all maps…";
         }
@@ -354,8 +354,8 @@ namespace QUADENIA.MELVERIO
         if (_worldEditorObjectRows == null) return;
         ClearObjectBrowserCells();
 
-        if (_catalogCategoryButton != null) _catalogCategoryButton.GetComponentInChildren<TextMeshProUGUI>().text = "Category: " + _worldEditorObjectCategory + " ▾";
-        if (_catalogSourceButton != null) _catalogSourceButton.GetComponentInChildren<TextMeshProUGUI>().text = _catalogSource + " ▾";
+        if (_catalogCategoryButton != null) _catalogCategoryButton.GetComponentInChildren<TextMeshProUGUI>(true).text = "Category: " + _worldEditorObjectCategory + " ▾";
+        if (_catalogSourceButton != null) _catalogSourceButton.GetComponentInChildren<TextMeshProUGUI>(true).text = _catalogSource + " ▾";
         RefreshCatalogProgress();
         foreach (KeyValuePair<string, UnityEngine.UI.Button> pair in _objectBrowserTabs) pair.Value.targetGraphic.color = pair.Key == _worldEditorObjectCategory ? SPTVFXUITheme.Selected : EditorControl;
         TextMeshProUGUI label = _worldEditorObjectPalette.GetComponentsInChildren<TextMeshProUGUI>(true)

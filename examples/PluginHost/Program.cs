@@ -70,6 +70,15 @@ namespace PluginHost
                     Engine.SetKey(Key(parts[0]), false);
                     Engine.Frame();
                     break;
+                case "down":
+                    // A key or mouse button (Mouse0) kept held over the following lines, until `up`.
+                    Engine.SetKey(Key(parts[0]), true);
+                    Engine.Frame();
+                    break;
+                case "up":
+                    Engine.SetKey(Key(parts[0]), false);
+                    Engine.Frame();
+                    break;
                 case "mouse":
                     Engine.SetMousePosition(float.Parse(parts[0]), float.Parse(parts[1]));
                     Engine.Frame();

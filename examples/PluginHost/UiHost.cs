@@ -54,7 +54,7 @@ namespace PluginHost
                         TMP_Text t when StandInPointer.Visible(t) && !string.IsNullOrWhiteSpace(t.text) => "\"" + t.text.Replace("\n", " ") + "\"",
                         Text t when StandInPointer.Visible(t) && !string.IsNullOrWhiteSpace(t.text) => "\"" + t.text.Replace("\n", " ") + "\"",
                         Toggle t => "[toggle " + (t.isOn ? "on" : "off") + "]",
-                        Slider s => "[slider " + s.value.ToString("0.###") + "]",
+                        Slider s => "[slider " + s.value.ToString("0.###") + " @ " + StandInPointer.CenterOf(s.gameObject).ToString("0") + "]",
                         TMP_InputField f => "[input \"" + f.text + "\"]",
                         TMP_Dropdown d => "[dropdown " + d.value + "]",
                         _ => null,
