@@ -401,6 +401,12 @@ namespace EFT
             return Task.CompletedTask;
         }
 
+        /// <summary>The session's end callback, given the raid's outcome: the game goes back to the main menu.</summary>
+        private void OnSessionEnded(string profileId, Profile profile, LocationSettings.Location location, Result<ExitStatus, TimeSpan, object> result)
+        {
+            _ = ComebackToMainMenu();
+        }
+
         /// <summary>Leaves the raid: a running game stops, the location's scenes unload and the menu is back.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task ComebackToMainMenu()
