@@ -54,8 +54,8 @@ namespace UnityEngine
         {
             get
             {
-                Sync();
-                Vector2 size = Size();
+                // A finished Sync has just read the parent's size; reading it again would walk the parents twice a level.
+                Vector2 size = Sync() ? SizeIn(_parentSize) : Size();
                 return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
             }
         }
@@ -85,9 +85,10 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
 
-        private Vector2 Size()
+        private Vector2 Size() => SizeIn(ParentSize());
+
+        private Vector2 SizeIn(Vector2 parent)
         {
-            Vector2 parent = ParentSize();
             return new Vector2(parent.x * (_anchorMax.x - _anchorMin.x) + _sizeDelta.x, parent.y * (_anchorMax.y - _anchorMin.y) + _sizeDelta.y);
         }
 
@@ -98,11 +99,12 @@ namespace UnityEngine
         /// <summary>
         /// Brings the local position in line with the anchored position in the parent's current rect,
         /// first taking over any move the code made through the Transform itself. A root canvas first
-        /// takes the screen's size.
+        /// takes the screen's size. False when called again while syncing (nothing done then); true after syncing, with the
+        /// parent's rect size it used in _parentSize.
         /// </summary>
-        internal void Sync()
+        internal bool Sync()
         {
-            if (_syncing) return;
+            if (_syncing) return false;
             _syncing = true;
             try
             {
@@ -116,22 +118,27 @@ namespace UnityEngine
                 {
                     canvas.FitScreen(this, ref _anchorMin, ref _anchorMax, ref _pivot, ref _sizeDelta, ref _anchoredPosition);
                     _applied = localPosition; _hasApplied = true;
-                    return;
+                    _parentSize = ParentSize();
+                    return true;
                 }
                 Vector2 reference = Vector2.zero;
+                _parentSize = Vector2.zero;
                 if (parent is RectTransform p)
                 {
                     Rect pr = p.rect;
+                    _parentSize = pr.size;
                     Vector2 anchor = new Vector2(Mathf.LerpUnclamped(_anchorMin.x, _anchorMax.x, _pivot.x), Mathf.LerpUnclamped(_anchorMin.y, _anchorMax.y, _pivot.y));
                     reference = new Vector2(pr.xMin + pr.width * anchor.x, pr.yMin + pr.height * anchor.y);
                 }
                 Vector3 placed = new Vector3(reference.x + _anchoredPosition.x, reference.y + _anchoredPosition.y, localPosition.z);
                 if (placed != local) localPosition = placed;
                 _applied = placed; _hasApplied = true;
+                return true;
             }
             finally { _syncing = false; }
         }
         private bool _syncing;
+        private Vector2 _parentSize;
 
         // A copy keeps the original's rect values: it is placed from them, wherever Instantiate put it.
         internal override void OnCloned() => _hasApplied = false;
