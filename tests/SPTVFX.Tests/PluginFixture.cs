@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using BepInEx;
+using Newtonsoft.Json.Linq;
 using PluginHost;
 using QUADENIA.MELVERIO;
 using UnityEngine;
@@ -108,6 +109,96 @@ namespace SPTVFX.Tests
             GameObject hit = StandInPointer.Click(target);
             Engine.Frame();
             return hit;
+        }
+
+        /// <summary>The shared project of the studio tests (its name in the Library), made once.</summary>
+        public string StudioProject { get; private set; }
+
+        /// <summary>
+        /// Opens the studio on the shared project as a user does, unless it is open: the first time it records two seconds of the
+        /// raid from the overlay's Capture page (Stop And Save key) and, from the main menu, makes a project of it in the Library;
+        /// then Library > PROJECTS > the project > Open project. Studio tests share this one project. Call it on the engine thread.
+        /// </summary>
+        public void OpenStudio()
+        {
+            if (SPTVFXDemoController.IsOpen && SPTVFXDemoController.IsReplayWorldReady) return;
+            if (StudioProject == null)
+            {
+                InRaid();
+                JObject meta = RecordDemo(60);
+                GameHost.MainMenu();
+                Engine.Frames(2);
+                OpenOverlay();
+                Click("Library");
+                Click("RECORDINGS");
+                Click((string)meta["ProjectName"]);
+                Click("Create project");
+                Engine.Frames(30);
+                StudioProject = (string)meta["ProjectName"];
+            }
+            else
+            {
+                GameHost.MainMenu();
+                Engine.Frames(2);
+                OpenOverlay();
+                Click("Library");
+            }
+            Click("PROJECTS");
+            Click(StudioProject);
+            Click("Open project");
+            for (int i = 0; i < 600 && !(SPTVFXDemoController.IsOpen && SPTVFXDemoController.IsReplayWorldReady); i++) Engine.Frame();
+            Assert.True(SPTVFXDemoController.IsOpen && SPTVFXDemoController.IsReplayWorldReady, "the studio did not open");
+            Engine.Frames(10);
+        }
+
+        /// <summary>Leaves the studio without saving, if it is open, and makes sure a raid runs. Call it on the engine thread.</summary>
+        public void InRaid()
+        {
+            if (SPTVFXDemoController.IsOpen)
+            {
+                ShowCommandBar();
+                Click("Exit");
+                Click("Exit without saving");
+                Engine.Frames(10);
+            }
+            GameHost.StartRaid();
+            Engine.Frames(2);
+        }
+
+        /// <summary>Records the raid from the overlay's Capture page for the given frames and waits for the saved demo's meta.</summary>
+        public static JObject RecordDemo(int frames)
+        {
+            string demos = Path.Combine(Paths.ConfigPath, "SPTVFX", "Demos");
+            string[] Saved() => Directory.Exists(demos) ? Directory.GetFiles(demos, "*.raid.meta.json") : new string[0];
+            string[] before = Saved();
+            OpenOverlay();
+            Click("Capture");
+            Click("Start recording");
+            Press(KeyCode.Keypad8);
+            Engine.Frames(frames);
+            Press(KeyCode.Keypad3);
+            // The demo is written by a background save; frames go on meanwhile.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            string[] added;
+            while ((added = Saved().Except(before).ToArray()).Length == 0 && clock.Elapsed.TotalSeconds < 20)
+            {
+                Engine.Frame();
+                Thread.Sleep(5);
+            }
+            return JObject.Parse(File.ReadAllText(Assert.Single(added)));
+        }
+
+        /// <summary>Shows the studio's command bar (its toggle's label tells whether it is shown) and lets it slide in.</summary>
+        public static void ShowCommandBar()
+        {
+            if (StandInPointer.FindByLabel("SHOW BAR") == null && StandInPointer.FindByLabel("Exit") != null) return;
+            Click(StandInPointer.FindByLabel("SHOW BAR") != null ? "SHOW BAR" : "HIDE BAR");
+            Engine.Frames(30);
+        }
+
+        public static void OpenOverlay()
+        {
+            if (!SPTMVMUI.IsOverlayOpen) Press(KeyCode.Keypad8);
         }
 
         public void Dispose()

@@ -25,25 +25,11 @@ namespace SPTVFX.Tests
         [Fact]
         public void OverlayRecordsRaidAndSavesReplayableDemo() => host.Run(() =>
         {
-            string demos = Path.Combine(Paths.ConfigPath, "SPTVFX", "Demos");
-            PluginFixture.Press(KeyCode.Keypad8);
-            PluginFixture.Click("Capture");
-            PluginFixture.Click("Start recording");
-            PluginFixture.Press(KeyCode.Keypad8);
+            host.InRaid();
             try
             {
                 // Two seconds of raid at the default 20 samples a second, then the Stop And Save key.
-                Engine.Frames(120);
-                PluginFixture.Press(KeyCode.Keypad3);
-                // The demo is written by a background save; frames go on meanwhile.
-                var clock = Stopwatch.StartNew();
-                string[] saved;
-                while ((saved = Directory.Exists(demos) ? Directory.GetFiles(demos, "*.raid.meta.json") : new string[0]).Length == 0 && clock.Elapsed.TotalSeconds < 20)
-                {
-                    Engine.Frame();
-                    Thread.Sleep(5);
-                }
-                JObject meta = JObject.Parse(File.ReadAllText(Assert.Single(saved)));
+                JObject meta = PluginFixture.RecordDemo(120);
                 Assert.True((bool)meta["Replayable"], (string)meta["InvalidReason"]);
                 Assert.Equal("factory4_day", (string)meta["Map"]);
                 Assert.InRange((float)meta["Duration"], 1.8f, 2.2f);
@@ -51,6 +37,7 @@ namespace SPTVFX.Tests
                 Assert.True(File.Exists((string)meta["Path"]));
                 PluginFixture.Press(KeyCode.Keypad8);
                 PluginFixture.Click("Library");
+                PluginFixture.Click("RECORDINGS");
                 Assert.NotNull(StandInPointer.FindByLabel((string)meta["ProjectName"]));
             }
             finally

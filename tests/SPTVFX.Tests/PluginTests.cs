@@ -23,7 +23,11 @@ namespace SPTVFX.Tests
     {
         private readonly PluginFixture host;
 
-        public PluginTests(PluginFixture host) => this.host = host;
+        public PluginTests(PluginFixture host)
+        {
+            this.host = host;
+            host.Run(host.InRaid);
+        }
 
         private static Player MainPlayer => Singleton<GameWorld>.Instance.MainPlayer;
 
