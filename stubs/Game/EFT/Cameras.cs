@@ -1,7 +1,9 @@
-// Stands in for the game's camera control: the camera manager that owns the main camera and moves it, the optic
-// (scope) camera manager with its reticle and pivot updater, optic sights, and the scope zoom handler.
+// Stands in for the game's camera control: the camera manager that owns the main camera and moves it (with the effect
+// components the game's raid camera carries), the optic (scope) camera manager with its reticle and pivot updater, optic
+// sights, and the scope zoom handler.
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 
 namespace EFT.CameraControl
 {
@@ -21,6 +23,41 @@ namespace EFT.CameraControl
         {
             _instance = new CameraManager { Camera = camera };
             return _instance;
+        }
+
+        /// <summary>
+        /// Gives the main camera the components the game's raid camera has (post effects, sky scattering, screen blood,
+        /// flash, visor, thermal); ones it already has are kept with their state.
+        /// </summary>
+        internal void AddRaidComponents()
+        {
+            if (Camera == null)
+                return;
+            GameObject go = Camera.gameObject;
+            PrismEffects prism = go.GetComponent<PrismEffects>();
+            if (prism == null)
+                prism = go.AddComponent<PrismEffects>();
+            if (go.GetComponent<PostProcessLayer>() == null)
+            {
+                var resources = ScriptableObject.CreateInstance<PostProcessResources>();
+                resources.shaders.motionBlur = Shader.Find("Hidden/PostProcessing/MotionBlur");
+                go.AddComponent<PostProcessLayer>().Init(resources);
+            }
+            if (go.GetComponent<TOD_Scattering>() == null)
+                go.AddComponent<TOD_Scattering>();
+            if (go.GetComponent<BloodOnScreen>() == null)
+                go.AddComponent<BloodOnScreen>();
+            if (go.GetComponent<GrenadeFlashScreenEffect>() == null)
+            {
+                GrenadeFlashScreenEffect flash = go.AddComponent<GrenadeFlashScreenEffect>();
+                flash.PrismEffects = prism;
+                flash.FlashMaterial = new Material(Shader.Find("Hidden/GrenadeFlash"));
+                flash.WhiteBlack = new Material(Shader.Find("Hidden/WhiteBlack"));
+            }
+            if (go.GetComponent<VisorEffect>() == null)
+                go.AddComponent<VisorEffect>();
+            if (go.GetComponent<ThermalVision>() == null)
+                go.AddComponent<ThermalVision>();
         }
 
         /// <summary>Distance from the camera to a point (infinite without a camera).</summary>

@@ -146,9 +146,12 @@ public class DisablerCullingObject : DisablerCullingObjectBase
             SetComponentsEnabled(true);
     }
 
+    /// <summary>Holds the current state; unlocking ends a forced state, so the next update follows the occupancy again.</summary>
     public void LockState(bool locked)
     {
         _locked = locked;
+        if (!locked)
+            _forceEnabled = false;
     }
 
     public void ForceUpdate()

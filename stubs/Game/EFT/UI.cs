@@ -133,7 +133,7 @@ namespace EFT.Communications
     public enum ENotificationDurationType { Default, Short, Long, Infinite }
     public enum ENotificationIconType { Default, Alert, Note, Quest, Achievement, WishlistQuest }
 
-    /// <summary>The notifications shown at the screen corner; the shown ones are kept.</summary>
+    /// <summary>The notifications shown at the screen corner; the shown ones are kept and printed to stdout.</summary>
     public static class NotificationManager
     {
         public sealed class Notification
@@ -151,11 +151,13 @@ namespace EFT.Communications
             ENotificationIconType iconType = ENotificationIconType.Default, Color? textColor = null)
         {
             Shown.Add(new Notification { Message = message, Duration = duration, Icon = iconType, TextColor = textColor ?? Color.white });
+            System.Console.WriteLine("[Notification] " + message);
         }
 
         public static void DisplayWarningNotification(string message, ENotificationDurationType duration = ENotificationDurationType.Default)
         {
             Shown.Add(new Notification { Message = message, Warning = true, Duration = duration, Icon = ENotificationIconType.Alert, TextColor = Color.yellow });
+            System.Console.WriteLine("[Notification] Warning: " + message);
         }
     }
 }

@@ -397,6 +397,9 @@ namespace EFT
             bool bots = settings.BotSettings.IsEnabled && settings.BotSettings.BotAmount != EBotAmount.NoBots &&
                 settings.WavesSettings?.BotAmount != EBotAmount.NoBots;
             InMainMenu = false;
+            if (EFT.CameraControl.CameraManager.Exist)
+                EFT.CameraControl.CameraManager.Instance.AddRaidComponents();
+            TOD_Sky.CreateForRaid(world);
             game.StartGame(Profile, bots);
             return Task.CompletedTask;
         }

@@ -1,8 +1,9 @@
 // Stands in for the time-of-day sky library the game ships (global TOD_* types): the sky, its clock, atmosphere and fog
-// scattering hold their values; nothing is drawn.
+// scattering hold their values; nothing is drawn. A raid's sky runs on the raid clock and is handed to the weather code.
+using EFT.Weather;
 using UnityEngine;
 
-public class TOD_Sky : MonoBehaviourSingleton<TOD_Sky>
+public class TOD_Sky : MonoBehaviourSingleton<TOD_Sky>, ITODSky
 {
     public TOD_AtmosphereParameters Atmosphere = new TOD_AtmosphereParameters();
     public TOD_FogParameters Fog = new TOD_FogParameters();
@@ -10,6 +11,26 @@ public class TOD_Sky : MonoBehaviourSingleton<TOD_Sky>
 
     /// <summary>The sun/moon light the sky drives.</summary>
     public Light LightObject;
+
+    TOD_AtmosphereParameters ITODSky.Atmosphere => Atmosphere;
+    TOD_Time ITODSky.CurrentTime => GetComponent<TOD_Time>();
+
+    /// <summary>Makes the sky of a raid under the world, its clock on the raid's game time, and registers it with the provider.</summary>
+    internal static void CreateForRaid(EFT.GameWorld world)
+    {
+        var go = new GameObject("Sky");
+        go.transform.SetParent(world.transform, false);
+        go.AddComponent<TOD_Time>().GameDateTime = world.GameDateTime;
+        var sky = go.AddComponent<TOD_Sky>();
+        TODSkyProvider.Register(sky);
+    }
+
+    protected override void OnDestroy()
+    {
+        if (ReferenceEquals(TODSkyProvider.Instance, this))
+            TODSkyProvider.Register(null);
+        base.OnDestroy();
+    }
 }
 
 public class TOD_AtmosphereParameters
