@@ -329,21 +329,22 @@ namespace UnityEngine
             return source.Cast<T>();
         }
 
+        // The object searched on is always searched; below it (or above it) only an object switched off itself is skipped.
         private static IEnumerable<Component> CollectTree(GameObject go, Type type, bool includeInactive)
         {
-            if (!includeInactive && !go.activeInHierarchy) yield break;
             foreach (Component c in go.m_Components.ToArray())
                 if (type.IsInstanceOfType(c) && IsAlive(c)) yield return c;
             foreach (Transform child in go.m_Transform.m_Children.ToArray())
-                foreach (Component c in CollectTree(child.gameObject, type, includeInactive))
-                    yield return c;
+                if (includeInactive || child.gameObject.m_ActiveSelf)
+                    foreach (Component c in CollectTree(child.gameObject, type, includeInactive))
+                        yield return c;
         }
 
         private IEnumerable<Component> CollectParents(Type type, bool includeInactive)
         {
             for (Transform t = m_Transform; (object)t != null; t = t.m_Parent)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                if (!includeInactive && (object)t != m_Transform && !t.gameObject.m_ActiveSelf) continue;
                 foreach (Component c in t.gameObject.m_Components.ToArray())
                     if (type.IsInstanceOfType(c) && IsAlive(c)) yield return c;
             }
