@@ -1,0 +1,174 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BepInEx;
+using BepInEx.Configuration;
+using QUADENIA.MELVERIO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SPTVFX.Tests
+{
+    /// <summary>
+    /// The studio's shell and the overlay's Preferences as a user drives them: windows that open while hidden and read their
+    /// labels (model import), a key rebinding applied to the cfg, a window moved by its header, a blocked command's reason.
+    /// </summary>
+    [Collection(PluginCollection.Name)]
+    public class StudioShellTests
+    {
+        private readonly PluginFixture host;
+
+        public StudioShellTests(PluginFixture host) => this.host = host;
+
+        /// <summary>Whether a visible label reads exactly this text.</summary>
+        private static bool Shows(string text)
+        {
+            GameObject label = StandInPointer.FindByLabel(text);
+            return label != null && string.Equals(label.GetComponent<TMP_Text>()?.text?.Trim(), text, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Runs frames until the condition holds (background work goes on meanwhile), at most 60 s.</summary>
+        private static void Until(Func<bool> condition, string what)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed.TotalSeconds < 60)
+            {
+                Engine.Frame();
+                Thread.Sleep(5);
+            }
+            Assert.True(condition(), what);
+        }
+
+        [Fact]
+        public void ImportedModelIsAddedToSceneAndDeleted() => host.Run(() =>
+        {
+            host.OpenStudio();
+            PluginFixture.ShowCommandBar();
+            // The host installs the importer under BepInEx/plugins/SPTVFX/Importer; here the build put it beside the tests.
+            string importer = Path.Combine(Paths.PluginPath, "SPTVFX", "Importer", "SPTVFX.ModelImporter.exe");
+            if (!File.Exists(importer))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(importer));
+                File.CreateSymbolicLink(importer, Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "SPTVFX.ModelImporter.exe" : "SPTVFX.ModelImporter"));
+            }
+            string fixture = Path.Combine(host.Root, "model-fixture");
+            using (Process write = Process.Start(new ProcessStartInfo(importer) { ArgumentList = { "--check-fixture", fixture }, RedirectStandardOutput = true }))
+            {
+                write.StandardOutput.ReadToEnd();
+                Assert.True(write.WaitForExit(120000) && write.ExitCode == 0, "the importer wrote no check model");
+            }
+            string library = SPTVFXWorldEditorController.UserModelsDirectory;
+            string[] before = Directory.Exists(library) ? Directory.GetDirectories(library) : new string[0];
+            try
+            {
+                // The dialog is built hidden and reads its option labels before it shows.
+                PluginFixture.Click("Add");
+                PluginFixture.Click("Import model…");
+                PluginFixture.Click("Choose a model or its folder…");
+                Assert.True(StandInPointer.Type(Path.Combine(fixture, "import-check.glb") + "\n"));
+                Until(() => Shows("Import"), "the model was not reviewed");
+                PluginFixture.Click("Import");
+                Until(() => Shows("Add to scene"), "the model was not imported");
+                Assert.True(Shows("import-check · 2 triangles · 2 surfaces"));
+                PluginFixture.Click("Add to scene");
+                Engine.Frames(5);
+                SPTVFXImportedModelRoot placed = Assert.Single(Object.FindObjectsOfType<SPTVFXImportedModelRoot>());
+                Assert.Equal("import-check", placed.name);
+                Assert.True(Shows("import-check"), "the scene list does not show the model");
+                PluginFixture.Click("Delete");
+                Engine.Frames(5);
+                Assert.Empty(Object.FindObjectsOfType<SPTVFXImportedModelRoot>());
+                Assert.False(Shows("import-check"));
+            }
+            finally
+            {
+                if (Shows("Cancel")) PluginFixture.Click("Cancel");
+                if (Shows("Finish editing")) PluginFixture.Click("Finish editing");
+                if (Directory.Exists(library))
+                    foreach (string added in Directory.GetDirectories(library).Except(before)) Directory.Delete(added, true);
+            }
+        });
+
+        [Fact]
+        public void RebindingOverlayKeyAppliesAndWritesConfig() => host.Run(() =>
+        {
+            host.InRaid();
+            try
+            {
+                PluginFixture.OpenOverlay();
+                PluginFixture.Click("Preferences");
+                PluginFixture.Click("Keybindings");
+                PluginFixture.Click("Search actions…");
+                StandInPointer.Type("Toggle Overlay");
+                PluginFixture.Click("Keypad8");
+                PluginFixture.Press(KeyCode.F6);
+                PluginFixture.Click("Apply");
+                Assert.True(Shows("Preferences applied and saved."));
+                string config = File.ReadAllText(Path.Combine(Paths.ConfigPath, "com.quadenia.melverio.cfg"));
+                Assert.Contains("Toggle Overlay = F6", config);
+                PluginFixture.Press(KeyCode.Escape);
+                PluginFixture.Press(KeyCode.F6);
+                Assert.False(SPTMVMUI.IsOverlayOpen);
+                PluginFixture.Press(KeyCode.Keypad8);
+                Assert.False(SPTMVMUI.IsOverlayOpen);
+                PluginFixture.Press(KeyCode.F6);
+                Assert.True(SPTMVMUI.IsOverlayOpen);
+            }
+            finally
+            {
+                MELVERIOPlugin.ToggleOverlay.Value = new KeyboardShortcut(KeyCode.Keypad8);
+                if (Shows("Cancel")) PluginFixture.Click("Cancel");
+                if (SPTMVMUI.IsOverlayOpen) PluginFixture.Press(KeyCode.Keypad8);
+            }
+        });
+
+        [Fact]
+        public void PanelMovesByHeaderAndClosesAndBlockedCommandTellsWhy() => host.Run(() =>
+        {
+            host.OpenStudio();
+            PluginFixture.ShowCommandBar();
+            try
+            {
+                PluginFixture.Click("View");
+                PluginFixture.Click("All panels…");
+                PluginFixture.Click("Camera shake");
+                GameObject title = StandInPointer.FindByLabel("CAMERA SHAKE");
+                Assert.NotNull(title);
+                Transform panel = title.transform.parent.parent;
+                Vector2 start = StandInPointer.CenterOf(panel.gameObject);
+                // Grab the header, move a little (the drag starts there), then 200 px left and 100 px down.
+                Vector2 grab = StandInPointer.CenterOf(title);
+                StandInPointer.MoveTo(grab);
+                StandInPointer.Press();
+                StandInPointer.MoveTo(grab + new Vector2(0f, 10f));
+                StandInPointer.MoveTo(grab + new Vector2(-200f, -90f));
+                StandInPointer.Release();
+                Engine.Frame();
+                Vector2 moved = StandInPointer.CenterOf(panel.gameObject) - start;
+                Assert.True(Vector2.Distance(moved, new Vector2(-200f, -100f)) < 1f, "moved by " + moved);
+                StandInPointer.Click(panel.Find("Header").GetComponentInChildren<Button>().gameObject);
+                Engine.Frame();
+                Assert.False(panel.gameObject.activeSelf);
+
+                // A second Save in the same frame, while the first one's background write runs, is refused with its reason.
+                GameObject save = StandInPointer.FindByLabel("Save project");
+                StandInPointer.Click(save);
+                StandInPointer.Click(save);
+                Assert.NotNull(StandInPointer.FindByLabel("A save is already in progress."));
+                Until(() => StandInPointer.FindByLabel("Project saved") != null, "the project was not saved");
+            }
+            finally
+            {
+                PluginFixture.Click("View");
+                PluginFixture.Click("Reset panel layout");
+            }
+        });
+    }
+}
