@@ -20,6 +20,9 @@ public partial class SPTMVMUI : MonoBehaviour {
         // on _raidNavigationButtons being filled in the same order as _raidDestinations.
         _raidTree.Current = () => _raidNavigationButtons[Array.IndexOf(_raidDestinations, _activeTab)];
         _raidTree.Expand = ExpandRaidTree;
+        // Tab reaches the tree through the overlay's keyboard focus, as in the studio; a null
+        // scope turns it off while the overlay is hidden or preferences own the keys.
+        _canvasObject.AddComponent<SPTVFXKeyboardFocus>().Scope = () => _visible && !PreferencesOwnInput ? _canvasObject.transform : null;
         // labels, icons and the first labels.Length entries of _raidDestinations are matched by
         // index, so they must stay the same length and in the same order.
         string[] labels = { "Capture", "Camera", "World", "Player & actors", "Effects", "Library", "Diagnostics" };

@@ -415,6 +415,8 @@ namespace QUADENIA.MELVERIO
 
         public static void NotifyWorldObjectTransformCommitted()
         {
+            // The inspector's values follow the committed transform, as after its own steps.
+            _instance?.UpdateWorldEditorInspector();
             // A transform commit is handled by the first consumer that claims it: a route waypoint
             // edit, then parked car placement, then the object animation preview.
             if (_instance?.CommitRouteWaypointEdit() == true)

@@ -319,6 +319,7 @@ namespace QUADENIA.MELVERIO
                     items.Add(Choice("Delete", () => RunSceneWorldAction(ids, () => SPTVFXWorldEditorController.DeleteSelection())));
                 }
                 if (ids.Length == 1) items.Add(Choice("Focus camera", BringCameraToSelectedTarget));
+                if (ids.Length == 1 && allWorld) items.Add(Choice("Screen media…", () => RunSceneWorldAction(ids, OpenScreenMedia)));
                 if (entry?.ActorId != null && ids.Length == 1 && !Organization.IsLocked(entry.Id))
                 {
                     items.Add(Choice("Open actor pose", () => entry.Select?.Invoke()));

@@ -251,7 +251,7 @@ namespace QUADENIA.MELVERIO
             RectTransform window = _dollyCamWindow = BuildSmallWindow("Dollycam", "DOLLYCAM", Vector2.zero, WorkspaceInspectorWidth, 268f, CloseContextInspector);
             _dollyCamStatus = Text("Status", window, string.Empty, 11, FontStyle.Normal, Muted, WorkspaceInspectorInset, 50f, 504f, 44f);
             Button(window, "Add camera key", WorkspaceInspectorInset, 104f, 246f, BoneCamRowHeight, AddCameraKeyFromDollyWindow, false, true);
-            Button(window, "Easing…", 276f, 104f, 246f, BoneCamRowHeight, CycleEase, false, true);
+            Button(window, "Easing…", 276f, 104f, 246f, BoneCamRowHeight, CycleNearestCameraKeyEase, false, true);
             _dollyPathLabel = Button(window, "Path: shown", WorkspaceInspectorInset, 142f, 246f, BoneCamRowHeight, ToggleDollyPath, false, true).GetComponentInChildren<TextMeshProUGUI>();
             Button interpolation = null;
             interpolation = Button(window, "Path: Catmull-Rom", 276f, 142f, 246f, BoneCamRowHeight, () => ShowWorkspaceChoices(interpolation.transform as RectTransform,

@@ -38,10 +38,17 @@ namespace QUADENIA.MELVERIO
             return Mathf.Clamp(time, 0f, _project != null ? Mathf.Max(0f, _project.Duration) : 0f);
         }
 
-        // Drops the view and rebuilds it for the current project: metrics, rows and playhead.
+        // Drops the view and rebuilds it for the current project: metrics, rows and playhead. The
+        // key and track selection its callers just made is kept, less keys that are gone.
         private void RebuildTimeline()
         {
+            SyncTimelineSelection();
+            var selection = _timelineSelection.ToArray();
+            DemoTimelineKey primary = _timelineSelectionPrimary;
+            int track = _selectedTrack;
             ClearWorkspaceTimelineBindings();
+            SetTimelineSelection(selection, primary);
+            _selectedTrack = track;
             UpdateTimelineMetrics();
             // A hidden timeline stays dirty; the workspace update draws it once it shows again.
             _workspaceTimelineDirty = _timelineWindow == null || !_timelineWindow.gameObject.activeInHierarchy;
