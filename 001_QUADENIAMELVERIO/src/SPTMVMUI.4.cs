@@ -91,6 +91,8 @@ namespace QUADENIA.MELVERIO
             MELVERIOPlugin.EnvironmentApplySkyAtmosphere.Value = preset.EnvironmentApplySkyAtmosphere;
             MELVERIOPlugin.EnvironmentSkyRayleigh.Value = hasSkyAtmosphere ? preset.EnvironmentSkyRayleigh : 1f;
             MELVERIOPlugin.EnvironmentSkyMie.Value = hasSkyAtmosphere ? preset.EnvironmentSkyMie : 1f;
+            MELVERIOPlugin.EnvironmentSkyBrightness.Value = hasSkyAtmosphere ? preset.EnvironmentSkyBrightness : 1f;
+            MELVERIOPlugin.EnvironmentSkyScattering.Value = hasSkyAtmosphere ? preset.EnvironmentSkyScattering : 1f;
             MELVERIOPlugin.EnvironmentSkyContrast.Value = hasSkyAtmosphere ? preset.EnvironmentSkyContrast : 1f;
             MELVERIOPlugin.EnvironmentSkyDirectionality.Value = hasSkyAtmosphere ? preset.EnvironmentSkyDirectionality : 0.75f;
             // Fogginess is kept in [0, 0.35]: 0.5 loads as 0.35 and -0.1 loads as 0.
