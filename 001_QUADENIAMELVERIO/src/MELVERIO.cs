@@ -20,6 +20,7 @@ public class MELVERIO : MonoBehaviour
 
     // Movement State
     private bool _wasActive;
+    private bool _wasTracking;
     /// <summary>
     /// Set each frame from mouse axes and read by RebaseYawIfNeeded, which skips rebasing while it
     /// is true.
@@ -135,6 +136,11 @@ public class MELVERIO : MonoBehaviour
             InitializeFov();
             _wasActive = true;
         }
+
+        // Tracking moves the camera without this target, so the view it leaves is adopted when it
+        // ends (untracked, stopped or the actor died) instead of snapping back.
+        if (_wasTracking && !SPTVFXGameplayToolsController.IsTracking) AdoptExternalCameraPose();
+        _wasTracking = SPTVFXGameplayToolsController.IsTracking;
 
         // Don't process input when menu is open or tools are tracking
         if (SPTMVMUI.IsOverlayOpen || SPTVFXGameplayToolsController.IsTracking ||
