@@ -147,7 +147,7 @@ namespace QUADENIA.MELVERIO
                     // the raw capture duration keeps growing.
                     return "Buffering " + Math.Min(
                             ReplayBufferSeconds,
-                            _instance._project.Duration).ToString("0.0")
+                            _instance._project.Duration - (_instance._project.Frames.Count > 0 ? _instance._project.Frames[0].Time : 0f)).ToString("0.0")
                         + " / " + ReplayBufferSeconds.ToString("0.#")
                         + " seconds";
                 }
@@ -441,9 +441,9 @@ namespace QUADENIA.MELVERIO
         {
             // Window arithmetic: with 200 seconds captured and a 60 second buffer, start is 140,
             // end is 200, and the clip lasts 60. With only 20 seconds captured, start is 0 and the
-            // clip lasts 20.
+            // clip lasts 20. Start is never before the first frame the buffer still holds.
             float end = source.Duration;
-            float start = Math.Max(0f, end - duration);
+            float start = Math.Max(source.Frames.Count > 0 ? source.Frames[0].Time : 0f, end - duration);
             SPTVFXDemoProject clip = CreateEditorSaveSnapshot(source);
             clip.ProjectName = source.MapId + "_clip_"
                 + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")
