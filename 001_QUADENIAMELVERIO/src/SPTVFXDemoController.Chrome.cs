@@ -11,7 +11,7 @@ namespace QUADENIA.MELVERIO
         {
             RectTransform widget = Rect("Command bar toggle", _canvasObject.transform, Vector2.one, Vector2.one, new Vector2(120f, 24f), new Vector2(-80f, -14f));
             Image(widget, EditorPanel, true);
-            _controlWidgetLabel = Button(widget, "HIDE BAR", 0f, 0f, 120f, 24f, ToggleControlsExpanded, false, false).GetComponentInChildren<TextMeshProUGUI>();
+            _controlWidgetLabel = Button(widget, _controlsExpanded ? "HIDE BAR" : "SHOW BAR", 0f, 0f, 120f, 24f, ToggleControlsExpanded, false, false).GetComponentInChildren<TextMeshProUGUI>();
             _controlWidget = widget.gameObject;
             _controlWidget.SetActive(false);
         }

@@ -280,6 +280,7 @@ namespace QUADENIA.MELVERIO
             if (autoPlayAfterLoad)
             {
                 _controlsExpanded = false;
+                if (_controlWidgetLabel != null) _controlWidgetLabel.text = "SHOW BAR";
                 _playhead = 0f;
             }
             ShowDemoLoading("PREPARING REPLAY", FriendlyMapName(_project.MapId) + " | " +
