@@ -173,7 +173,7 @@ namespace QUADENIA.MELVERIO
             else if (track.Kind == DemoTrackKind.Weather)
             {
                 SPTVFXEnvironmentState state = MELVERIOEnvironmentController.CaptureCurrentState();
-                key.Payload = JsonConvert.SerializeObject(state);
+                key.Payload = JsonConvert.SerializeObject(state, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
                 // Without a captured state, the hour comes from config; for example, 14h30 gives
                 // 14 + 30/60 = 14.5.
                 key.Value = state != null
