@@ -11,7 +11,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace SPTVFX.Tests
 {
