@@ -1,7 +1,9 @@
-// The game's part: the application object, a raid started the way the game starts one (GameWorld with the main player,
-// the freecam patch's game-started call), the main camera, weather, and the main menu state between raids.
+// The game's part: the application object (with its asset store, customization data and player profile), a raid started the
+// way the game starts one (GameWorld with the main player, the freecam patch's game-started call), the main camera, weather,
+// and the main menu state between raids.
 using System;
 using Comfort.Common;
+using Diz.Resources;
 using EFT;
 using EFT.CameraControl;
 using EFT.Weather;
@@ -21,6 +23,11 @@ namespace PluginHost
             var app = new GameObject("Application", typeof(TarkovApplication)).GetComponent<TarkovApplication>();
             Object.DontDestroyOnLoad(app.gameObject);
             app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId };
+            // The game's asset store and customization data; the player's profile names and dresses the main player.
+            Singleton<IEasyAssets>.Create(new EasyAssets());
+            Singleton<CustomizationSolver>.Create(ClothingCatalog.CreateSolver());
+            app.Profile.Info.Nickname = "Player";
+            app.Profile.Customization = ClothingCatalog.Outfit(Singleton<CustomizationSolver>.Instance, app.Profile.Side);
             var camera = new GameObject("Main Camera", typeof(Camera)).GetComponent<Camera>();
             camera.tag = "MainCamera";
             camera.transform.position = new Vector3(0f, 1.7f, -3f);

@@ -65,26 +65,66 @@ namespace EFT
         public EPointOfView PointOfView = EPointOfView.ThirdPerson;
         public BindableState<Item> ItemInHands;
 
-        /// <summary>Dresses the body from its customization.</summary>
+        // The bones each body part's skin is bound to, by the start of the name after "Base Human" and its side letter.
+        private static readonly Dictionary<EBodyModelPart, string[]> PartBones = new Dictionary<EBodyModelPart, string[]>
+        {
+            { EBodyModelPart.Head, new[] { "Neck", "Head" } },
+            { EBodyModelPart.Body, new[] { "Spine", "Ribcage", "Collarbone", "Upperarm", "Forearm" } },
+            { EBodyModelPart.Hands, new[] { "Palm", "Digit" } },
+            { EBodyModelPart.Feet, new[] { "Pelvis", "Thigh", "Calf", "Foot", "Toe" } }
+        };
+
+        /// <summary>Dresses the body from its customization: one skin per part, skinned to that part's bones.</summary>
         public Task Init(BodyCustomization customization, int layer, EPlayerSide side)
         {
             Customization = customization;
             Side = side;
             gameObject.layer = layer;
+            foreach (LoddedSkin old in BodySkins.Values)
+                if (old != null)
+                    DestroyImmediate(old.gameObject);
             BodySkins.Clear();
+            Transform[] skeleton = GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("Base Human")).ToArray();
             if (customization != null)
             {
                 foreach (KeyValuePair<EBodyModelPart, MongoID> part in customization)
                 {
                     LoddedSkin skin = new GameObject(part.Key.ToString()).AddComponent<LoddedSkin>();
                     skin.transform.SetParent(transform, false);
+                    skin.gameObject.layer = layer;
                     skin.Template = part.Value;
                     BodySkins[part.Key] = skin;
+                    if (PartBones.TryGetValue(part.Key, out string[] endings))
+                        Skin(skin, skeleton.Where(b => endings.Any(e => BonePart(b.name).StartsWith(e))).ToArray());
                 }
             }
             SkeletonRootJoint = new Skeleton(transform);
             SkeletonHands = new Skeleton(transform);
             return Task.CompletedTask;
+        }
+
+        /// <summary>"Base HumanLPalm" gives "Palm", "Base HumanRibcage" gives "Ribcage".</summary>
+        private static string BonePart(string bone)
+        {
+            string rest = bone.Substring("Base Human".Length);
+            return rest.Length > 1 && (rest[0] == 'L' || rest[0] == 'R') && char.IsUpper(rest[1]) ? rest.Substring(1) : rest;
+        }
+
+        /// <summary>A skinned renderer over the bones: a vertex at each bone, bound in the pose the bones have now.</summary>
+        private void Skin(LoddedSkin skin, Transform[] bones)
+        {
+            if (bones.Length == 0)
+                return;
+            Matrix4x4 bodyToWorld = transform.localToWorldMatrix;
+            Mesh mesh = new Mesh { name = skin.name };
+            mesh.vertices = bones.Select(b => transform.InverseTransformPoint(b.position)).ToArray();
+            mesh.boneWeights = bones.Select((b, i) => new BoneWeight { boneIndex0 = i, weight0 = 1f }).ToArray();
+            mesh.bindposes = bones.Select(b => b.worldToLocalMatrix * bodyToWorld).ToArray();
+            mesh.RecalculateBounds();
+            SkinnedMeshRenderer renderer = skin.gameObject.AddComponent<SkinnedMeshRenderer>();
+            renderer.sharedMesh = mesh;
+            renderer.bones = bones;
+            renderer.rootBone = bones[0];
         }
 
         /// <summary>Dresses the body and shows the equipped items and the item in hands.</summary>
@@ -138,12 +178,14 @@ namespace EFT
         public Transform Head;
         public Transform WeaponRoot;
 
+        /// <summary>Finds the head and weapon root bones of the body's skeleton (the body itself when it has none).</summary>
         public void Build(PlayerBody body)
         {
             PlayableAnimator = body.gameObject.GetComponent<FastAnimatorSystem.PlayableAnimator>() ??
                 body.gameObject.AddComponent<FastAnimatorSystem.PlayableAnimator>();
-            Head = body.transform;
-            WeaponRoot = body.transform;
+            Transform[] bones = body.GetComponentsInChildren<Transform>(true);
+            Head = bones.FirstOrDefault(b => b.name == "Base HumanHead") ?? body.transform;
+            WeaponRoot = bones.FirstOrDefault(b => b.name == "Weapon_root") ?? body.transform;
         }
     }
 }

@@ -99,19 +99,17 @@ namespace EFT
         public bool IsSprintEnabled => MovementContext?.IsSprintEnabled ?? false;
         public bool IsInPronePose => Pose == EPlayerPose.Prone;
 
-        /// <summary>Builds a player object: body, bones, health, hands with a weapon.</summary>
+        /// <summary>Builds a player object from the player model: body dressed from the profile, bones, health, hands with a weapon.</summary>
         public static Player Create(Profile profile, Vector3 position, Quaternion rotation, bool isYourPlayer)
         {
-            GameObject root = new GameObject(isYourPlayer ? "PlayerSuperior" : "Bot");
+            GameObject root = PlayerModel.Create(isYourPlayer ? "PlayerSuperior" : "Bot");
             root.transform.SetPositionAndRotation(position, rotation);
             Player player = root.AddComponent<Player>();
             player.Profile = profile;
             player.IsYourPlayer = isYourPlayer;
-            player.PlayerBody = new GameObject("PlayerBody").AddComponent<PlayerBody>();
-            player.PlayerBody.transform.SetParent(root.transform, false);
+            player.PlayerBody = root.GetComponentInChildren<PlayerBody>(true);
             player.PlayerBody.Init(profile?.Customization, profile?.Side ?? EPlayerSide.Savage);
-            player.PlayerBones = player.PlayerBody.gameObject.AddComponent<PlayerBones>();
-            player.PlayerBones.Build(player.PlayerBody);
+            player.PlayerBones = player.PlayerBody.GetComponent<PlayerBones>();
             player.ActiveHealthController = new PlayerHealthController(player);
             FirearmController hands = new GameObject("Hands").AddComponent<FirearmController>();
             hands.transform.SetParent(root.transform, false);

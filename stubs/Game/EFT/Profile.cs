@@ -6,6 +6,7 @@ using System.Linq;
 using EFT.InventoryLogic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Converters;
 
 namespace EFT
 {
@@ -89,14 +90,15 @@ namespace EFT
 
     public class InfoSettings
     {
-        public WildSpawnType Role = WildSpawnType.pmcBot;
-        public BotDifficulty BotDifficulty = BotDifficulty.normal;
+        [JsonConverter(typeof(StringEnumConverter))] public WildSpawnType Role = WildSpawnType.pmcBot;
+        [JsonConverter(typeof(StringEnumConverter))] public BotDifficulty BotDifficulty = BotDifficulty.normal;
     }
 
+    /// <summary>Who the character is; saved by name in a profile's JSON.</summary>
     public class ProfileInfo
     {
         public string Nickname;
-        public EPlayerSide Side = EPlayerSide.Usec;
+        [JsonConverter(typeof(StringEnumConverter))] public EPlayerSide Side = EPlayerSide.Usec;
         public InfoSettings Settings = new InfoSettings();
     }
 
@@ -125,9 +127,7 @@ namespace EFT
             if (descriptor == null)
                 return;
             Id = descriptor.Id ?? Id;
-            Info.Nickname = descriptor.Nickname;
-            Info.Side = descriptor.Side;
-            Info.Settings.Role = descriptor.Role;
+            Info = descriptor.Info ?? Info;
             foreach (KeyValuePair<EBodyModelPart, string> part in descriptor.Customization)
                 Customization[part.Key] = part.Value;
         }
@@ -164,9 +164,7 @@ namespace EFT
     public class ProfileDescriptor
     {
         [JsonProperty("_id")] public string Id;
-        public string Nickname;
-        public EPlayerSide Side;
-        public WildSpawnType Role;
+        public ProfileInfo Info = new ProfileInfo();
         public Dictionary<EBodyModelPart, string> Customization = new Dictionary<EBodyModelPart, string>();
         public Dictionary<string, bool> Encyclopedia = new Dictionary<string, bool>();
         public JsonType.InsuredProfileItems[] InsuredItems = Array.Empty<JsonType.InsuredProfileItems>();
@@ -188,9 +186,7 @@ namespace EFT
         public ProfileDescriptor(Profile profile, FullySearchedSearchController searchController)
         {
             Id = profile.Id;
-            Nickname = profile.Info?.Nickname;
-            Side = profile.Side;
-            Role = profile.Info?.Settings?.Role ?? WildSpawnType.pmcBot;
+            Info = profile.Info ?? Info;
             foreach (KeyValuePair<EBodyModelPart, MongoID> part in profile.Customization)
                 Customization[part.Key] = part.Value;
         }

@@ -1,12 +1,14 @@
 // Stands in for the game library's asset-bundle system (Diz.Resources.IEasyAssets, IEasyBundle and
-// Diz.DependencyManager.DependencyGraph<T>.Token): retaining bundles and loading them completes at once, and an asset
-// asked for comes back as an empty object of its type (missing art is a blank placeholder).
+// Diz.DependencyManager.DependencyGraph<T>.Token): retaining bundles and loading them completes at once. A model asked for
+// is the bundle's plain prefab (the player model for the base player bundle, a box prop named after the asset for any other
+// bundle); any other asset comes back as an empty object of its type (missing art is a blank placeholder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Diz.DependencyManager;
+using EFT;
 using UnityEngine;
 
 namespace Diz.Resources
@@ -41,18 +43,22 @@ namespace Diz.Resources
             return new DependencyGraph<IEasyBundle>.Token(bundles, progress);
         }
 
-        /// <summary>The asset stored under the key, or a blank one of the asked type made on first request.</summary>
+        /// <summary>The asset stored under the key, or the bundle's prefab or a blank one of the asked type made on first request.</summary>
         public T GetAsset<T>(string key, string assetName = null) where T : class
         {
             string id = key + "|" + assetName;
-            if (_assets.TryGetValue(id, out object stored) && stored is T typed)
+            if (_assets.TryGetValue(id, out object stored) && stored is T typed && !(stored is UnityEngine.Object asset && asset == null))
                 return typed;
             T created;
             if (typeof(T) == typeof(GameObject))
             {
-                var placeholder = new GameObject(assetName ?? System.IO.Path.GetFileNameWithoutExtension(key ?? "asset"));
-                placeholder.SetActive(false);
-                created = placeholder as T;
+                // Kept switched off and across scene changes, as a loaded bundle's prefab is.
+                GameObject prefab = string.Equals(key, PlayerModel.BaseBundle, StringComparison.OrdinalIgnoreCase)
+                    ? PlayerModel.Create("PlayerSuperior")
+                    : Prop(assetName ?? System.IO.Path.GetFileNameWithoutExtension(key ?? "asset"));
+                prefab.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(prefab);
+                created = prefab as T;
             }
             else if (typeof(ScriptableObject).IsAssignableFrom(typeof(T)))
                 created = ScriptableObject.CreateInstance(typeof(T)) as T;
@@ -62,6 +68,14 @@ namespace Diz.Resources
                 return null;
             _assets[id] = created;
             return created;
+        }
+
+        /// <summary>A one-metre box with its renderer and collider, as a placed object of the bundle.</summary>
+        private static GameObject Prop(string name)
+        {
+            GameObject prop = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            prop.name = name;
+            return prop;
         }
     }
 }
