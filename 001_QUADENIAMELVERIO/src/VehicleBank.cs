@@ -105,7 +105,7 @@ namespace QUADENIA.MELVERIO {
             if ((parts.Length != 2 && parts.Length != 3) || !SPTVFXImportedModelData.ValidId(parts[0])) return false;
             if (parts.Length == 2)
                 return new[] { "model.json", "model.sptmesh", "vehicle.json", "vehicle.sptmesh",
-                               "lights.json", "collision.json" }.Contains(parts[1]);
+                               "lamps.json", "collision.json" }.Contains(parts[1]);
             var name = parts[2];
             return parts[1] == "textures" && name.Length > 4 && name.Length <= 160 &&
                    !name.Contains("..") && (name.EndsWith(".png", StringComparison.Ordinal) ||

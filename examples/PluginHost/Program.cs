@@ -125,13 +125,20 @@ namespace PluginHost
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
         /// <summary>
-        /// Lays out BepInEx/ under the working folder as the loader would, and copies the importer (built beside this program
+        /// Lays out BepInEx/ under the working folder as the loader would, copies the car bank (vehicles.bin, beside this
+        /// program) to BepInEx/plugins/SPTVFX, beside the plug-in's Models folder, and the importer (built beside this program
         /// into Importer/) to BepInEx/plugins/SPTVFX/Importer, where the plug-in starts it.
         /// </summary>
-        private static void InstallPlugin()
+        internal static void InstallPlugin()
         {
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.CachePath);
+            string bank = Path.Combine(AppContext.BaseDirectory, "vehicles.bin");
+            if (File.Exists(bank))
+            {
+                Directory.CreateDirectory(Path.Combine(Paths.PluginPath, "SPTVFX"));
+                File.Copy(bank, Path.Combine(Paths.PluginPath, "SPTVFX", "vehicles.bin"), true);
+            }
             string source = Path.Combine(AppContext.BaseDirectory, "Importer");
             string target = Path.Combine(Paths.PluginPath, "SPTVFX", "Importer");
             if (!Directory.Exists(source)) return;
