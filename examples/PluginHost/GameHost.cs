@@ -1,4 +1,5 @@
-// The game's part: the application object, a raid started the way the game starts one (GameWorld with the main player,
+// The game's part: the application object with the game's installed content (location scene, bundle manifest), a raid
+// started the way the game starts one (the location's scene, GameWorld with the main player,
 // the freecam patch's game-started call), the main camera, weather, and the main menu state between raids.
 using System;
 using Comfort.Common;
@@ -20,7 +21,8 @@ namespace PluginHost
             if (Singleton<TarkovApplication>.Instance != null) return Singleton<TarkovApplication>.Instance;
             var app = new GameObject("Application", typeof(TarkovApplication)).GetComponent<TarkovApplication>();
             Object.DontDestroyOnLoad(app.gameObject);
-            app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId };
+            LocationContent.Install();
+            app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId, Scenes = { LocationContent.ScenePath } };
             var camera = new GameObject("Main Camera", typeof(Camera)).GetComponent<Camera>();
             camera.tag = "MainCamera";
             camera.transform.position = new Vector3(0f, 1.7f, -3f);
@@ -49,7 +51,7 @@ namespace PluginHost
             Application();
             AbstractGame game = Singleton<AbstractGame>.Instance;
             if (game == null) return;
-            game.Stop(Singleton<GameWorld>.Instance?.MainPlayer?.ProfileId, ExitStatus.Left, "host", 0f);
+            _ = Singleton<TarkovApplication>.Instance.ComebackToMainMenu();
             Console.WriteLine("[Host] Raid ended; main menu.");
         }
     }

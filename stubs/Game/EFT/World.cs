@@ -337,6 +337,17 @@ namespace EFT
     {
         public readonly List<string> LoadedScenes = new List<string>();
 
+        /// <summary>Loads the build scene beside the loaded ones; the progress reports 1 when done.</summary>
+        public async Task LoadScene(string sceneName, Action<float> progressCallback)
+        {
+            AsyncOperation operation = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive)
+                ?? throw new InvalidOperationException("Scene " + sceneName + " is not in the build.");
+            while (!operation.isDone)
+                await Task.Yield();
+            LoadedScenes.Add(sceneName);
+            progressCallback?.Invoke(1f);
+        }
+
         /// <summary>Unloads the scene when it is loaded; the progress reports 1 when done.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Task UnloadScene(string sceneName, Action<float> progressCallback)
@@ -378,8 +389,8 @@ namespace EFT
             return true;
         }
 
-        /// <summary>Starts a local raid on the location: a new GameWorld with the main player.</summary>
-        public Task InternalStartGame(string locationId, bool timeHasComeScreen, bool isTransition)
+        /// <summary>Starts a local raid on the location: its scenes load, then a new GameWorld with the main player.</summary>
+        public async Task InternalStartGame(string locationId, bool timeHasComeScreen, bool isTransition)
         {
             if (Singleton<GameWorld>.Instance != null || Singleton<AbstractGame>.Instance != null)
                 throw new InvalidOperationException("A raid is already running.");
@@ -388,6 +399,8 @@ namespace EFT
             if (location == null && locationId != null)
                 Locations.TryGetValue(locationId, out location);
             location = location ?? new LocationSettings.Location { Id = locationId };
+            foreach (string scene in location.Scenes)
+                await SceneLoader.LoadScene(scene, null);
             GameObject worldObject = new GameObject("GameWorld");
             GameWorld world = worldObject.AddComponent<GameWorld>();
             Singleton<GameWorld>.Create(world);
@@ -398,7 +411,6 @@ namespace EFT
                 settings.WavesSettings?.BotAmount != EBotAmount.NoBots;
             InMainMenu = false;
             game.StartGame(Profile, bots);
-            return Task.CompletedTask;
         }
 
         /// <summary>The session's end callback, given the raid's outcome: the game goes back to the main menu.</summary>
@@ -434,6 +446,8 @@ namespace JsonType
             public string Name;
             public int EscapeTimeLimit = 40;
             public EFT.LootData Loot = new EFT.LootData();
+            /// <summary>The build scenes of the location, loaded for a raid.</summary>
+            public List<string> Scenes = new List<string>();
         }
     }
 }

@@ -219,10 +219,11 @@ namespace UnityEngine.StandIn
             foreach (MonoBehaviour mb in MonoBehaviour.s_All.ToArray()) mb.CallMessage("OnApplicationFocus", focused);
         }
 
-        /// <summary>Lists a scene path in the build settings, so SceneManager can load it.</summary>
-        public static void AddBuildScene(string path)
+        /// <summary>Lists a scene path in the build settings, so SceneManager can load it; content (the scene file's part) makes its objects as it loads.</summary>
+        public static void AddBuildScene(string path, Action content = null)
         {
             if (!SceneManagement.SceneManager.s_BuildScenes.Contains(path)) SceneManagement.SceneManager.s_BuildScenes.Add(path);
+            if (content != null) SceneManagement.SceneManager.s_BuildContent[path] = content;
         }
 
         // Runs what async code posts back (await continuations) inside the frame, as the engine's own context does.

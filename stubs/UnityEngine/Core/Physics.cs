@@ -19,6 +19,9 @@ namespace UnityEngine
         {
             var names = new string[32];
             names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI";
+            // The game's own collider layers, by the names its callers use.
+            names[11] = "Terrain"; names[12] = "HighPolyCollider"; names[13] = "TransparentCollider"; names[14] = "DoorLowPolyCollider";
+            names[15] = "Interactive"; names[16] = "Loot";
             return names;
         }
 

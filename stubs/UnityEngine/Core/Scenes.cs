@@ -1,5 +1,6 @@
 // Stands in for the Unity engine's UnityEngine.SceneManagement (Scene, SceneManager, LoadSceneMode, SceneUtility): scenes held
-// in memory with their root objects. A scene "loads" empty (the stand-in has no scene files) and finishes on the next frame.
+// in memory with their root objects. A scene loads on the next frame with the objects its build entry makes (the stand-in has no
+// scene files; StandIn.Engine.AddBuildScene), or empty.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,6 +55,7 @@ namespace UnityEngine.SceneManagement
     {
         internal static readonly List<SceneData> s_Loaded = new List<SceneData>();
         internal static readonly List<string> s_BuildScenes = new List<string>();
+        internal static readonly Dictionary<string, Action> s_BuildContent = new Dictionary<string, Action>();
         private static SceneData s_Active;
         private static SceneData s_DontDestroy;
 
@@ -121,6 +123,14 @@ namespace UnityEngine.SceneManagement
                     foreach (SceneData old in s_Loaded.Where(s => s.m_Loaded).ToArray()) Unload(old);
                 var data = new SceneData { m_Name = Path.GetFileNameWithoutExtension(path), m_Path = path, m_BuildIndex = s_BuildScenes.IndexOf(path) };
                 s_Loaded.Add(data);
+                if (s_BuildContent.TryGetValue(path, out Action content))
+                {
+                    // The scene's objects are made in it, as they come from its file.
+                    SceneData active = ActiveSceneData;
+                    s_Active = data;
+                    try { content(); }
+                    finally { s_Active = active; }
+                }
                 if (mode == LoadSceneMode.Single) SetActiveScene(new Scene(data));
                 sceneLoaded?.Invoke(new Scene(data), mode);
                 operation.Complete();
