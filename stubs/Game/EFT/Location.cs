@@ -2,7 +2,6 @@
 // scenery, a culling volume, a baked culling group, a screen-distance switcher and bot spawn zones), listed in the build
 // settings, and the bundle manifest of its content (StreamingAssets/Windows/Windows.json) with the bundle files it names.
 // Plain objects: meshes are boxes, nothing is drawn; a bundle file here is a text list of its asset names.
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EFT.Game.Spawning;
