@@ -1,6 +1,6 @@
-// The game's part: the application object (with its asset store, customization data and player profile), a raid started the
-// way the game starts one (GameWorld with the main player, the freecam patch's game-started call), the main camera, weather,
-// and the main menu state between raids.
+// The game's part: the application object (with its asset store, customization data, player profile and the game's installed
+// content: location scene, bundle manifest), a raid started the way the game starts one (the location's scene, GameWorld with
+// the main player, the freecam patch's game-started call), the main camera, weather, and the main menu state between raids.
 using System;
 using Comfort.Common;
 using Diz.Resources;
@@ -22,7 +22,8 @@ namespace PluginHost
             if (Singleton<TarkovApplication>.Instance != null) return Singleton<TarkovApplication>.Instance;
             var app = new GameObject("Application", typeof(TarkovApplication)).GetComponent<TarkovApplication>();
             Object.DontDestroyOnLoad(app.gameObject);
-            app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId };
+            LocationContent.Install();
+            app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId, Scenes = { LocationContent.ScenePath } };
             // The game's asset store and customization data; the player's profile names and dresses the main player.
             Singleton<IEasyAssets>.Create(new EasyAssets());
             Singleton<CustomizationSolver>.Create(ClothingCatalog.CreateSolver());
@@ -56,7 +57,7 @@ namespace PluginHost
             Application();
             AbstractGame game = Singleton<AbstractGame>.Instance;
             if (game == null) return;
-            game.Stop(Singleton<GameWorld>.Instance?.MainPlayer?.ProfileId, ExitStatus.Left, "host", 0f);
+            _ = Singleton<TarkovApplication>.Instance.ComebackToMainMenu();
             Console.WriteLine("[Host] Raid ended; main menu.");
         }
     }
