@@ -6,6 +6,7 @@ using PluginHost;
 using QUADENIA.MELVERIO;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -91,6 +92,9 @@ namespace SPTVFX.Tests
             finally
             {
                 if (SPTVFXDemoController.DriveActive) PluginFixture.Press(KeyCode.BackQuote, 10);
+                // The prefab manager stays open across studio visits; its header's close button closes it.
+                GameObject prefabs = StandInPointer.FindByLabel("PREFAB MANAGER");
+                if (prefabs != null) StandInPointer.Click(prefabs.transform.parent.GetComponentInChildren<Button>().gameObject);
                 host.InRaid();
                 // The shared project autosaved the car and its take: it is put back as it was.
                 foreach (string file in Directory.GetFiles(project, "*", SearchOption.AllDirectories).Except(saved.Keys)) File.Delete(file);
