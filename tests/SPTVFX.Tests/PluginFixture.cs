@@ -201,6 +201,15 @@ namespace SPTVFX.Tests
             if (!SPTMVMUI.IsOverlayOpen) Press(KeyCode.Keypad8);
         }
 
+        /// <summary>Opens the overlay on a tab's section (a click on the active tab folds its sections, so Capture comes first).</summary>
+        public static void OpenOverlaySection(string tab, string section)
+        {
+            OpenOverlay();
+            Click("Capture");
+            Click(tab);
+            Click(section);
+        }
+
         public void Dispose()
         {
             Run(() => Console.SetOut(console));
