@@ -157,7 +157,7 @@ namespace SPTVFX.Tests
                 Engine.Frames(10);
                 Transform actor = Object.FindObjectsOfType<Transform>().Single(t => t.name.StartsWith("SPTVFX Replay Proxy"));
 
-                // Paused, at the start, then stepped frame by frame (Right arrow): a step is one 60 fps export frame.
+                // Paused, at the start, then stepped frame by frame (Right arrow, Left back): a step is one 60 fps export frame.
                 SeekFrames(15);
                 Assert.Equal(0.25f, SPTVFXDemoController.CurrentPlayhead, 3);
                 Vector3 early = actor.position;
@@ -168,6 +168,8 @@ namespace SPTVFX.Tests
                 Assert.InRange(early.x, walkStartX, walkEndX);
                 Assert.InRange(late.x - early.x, WalkSpeed / 2f - 0.03f, WalkSpeed / 2f + 0.03f);
                 Assert.Equal(early.z, late.z, 3);
+                PluginFixture.Press(KeyCode.LeftArrow, 1);
+                Assert.Equal(0.75f - 1f / 60f, SPTVFXDemoController.CurrentPlayhead, 3);
 
                 // Timescale 0.5x: half a second of playing moves the playhead a quarter second.
                 for (int i = 0; i < 5; i++) ClickTimescaleStep("-");
@@ -265,17 +267,17 @@ namespace SPTVFX.Tests
                 PluginFixture.Click("Export");
                 Frames(() => StandInPointer.FindByLabel("exported ") != null || StandInPointer.FindByLabel("FFmpeg failed") != null, 60);
                 Assert.True(File.Exists(video), "no video was written");
-                var probe = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=nb_read_frames,width,height -of csv=p=0 \"" + video + "\"")
+                var probe = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=width,height,r_frame_rate,nb_read_frames -of csv=p=0 \"" + video + "\"")
                     { RedirectStandardOutput = true, UseShellExecute = false });
                 string streams = probe.StandardOutput.ReadToEnd().Trim();
                 probe.WaitForExit();
                 // 0.25 s at 24 fps is 6 frames, scaled to the chosen 1280 x 720.
-                Assert.Equal("1280,720,6", streams);
+                Assert.Equal("1280,720,24/1,6", streams);
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
-                File.Delete(video);
+                if (File.Exists(video)) File.Delete(video);
                 host.InRaid();
             }
         });
