@@ -23,8 +23,9 @@ namespace PluginHost
             var app = new GameObject("Application", typeof(TarkovApplication)).GetComponent<TarkovApplication>();
             Object.DontDestroyOnLoad(app.gameObject);
             app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId };
-            // The game's asset store and customization data; the player's profile names and dresses the main player.
+            // The game's asset store, item templates and customization data; the player's profile names and dresses the main player.
             Singleton<IEasyAssets>.Create(new EasyAssets());
+            Singleton<ItemFactory>.Create(ItemCatalog.CreateFactory());
             Singleton<CustomizationSolver>.Create(ClothingCatalog.CreateSolver());
             app.Profile.Info.Nickname = "Player";
             app.Profile.Customization = ClothingCatalog.Outfit(Singleton<CustomizationSolver>.Instance, app.Profile.Side);

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Comfort.Common;
 using Diz.Binding;
 using UnityEngine;
 
@@ -421,12 +422,15 @@ namespace EFT.InventoryLogic
             });
         }
 
-        /// <summary>A plain rifle with a full magazine, for players made without equipment.</summary>
+        /// <summary>A plain rifle with a full magazine, for players made without equipment, made by the item factory.</summary>
         public static Weapon CreateDefault()
         {
-            Weapon weapon = new Weapon(MongoID.Generate(), new WeaponTemplate { _id = "weapon", _name = "weapon", ShortName = "weapon" });
-            MagazineItemClass magazine = new MagazineItemClass(MongoID.Generate(), new MagazineTemplate { _id = "magazine", Capacity = 30 });
-            magazine.Cartridges.Add(new Ammo(MongoID.Generate(), new AmmoTemplate { _id = "ammo", ShortName = "ammo" }) { StackObjectsCount = 30 });
+            ItemFactory factory = Singleton<ItemFactory>.Instance ?? ItemCatalog.CreateFactory();
+            Weapon weapon = (Weapon)factory.CreateItem(MongoID.Generate(), ItemCatalog.Weapon, null);
+            MagazineItemClass magazine = (MagazineItemClass)factory.CreateItem(MongoID.Generate(), ItemCatalog.Magazine, null);
+            Item ammo = factory.CreateItem(MongoID.Generate(), ItemCatalog.Ammo, null);
+            ammo.StackObjectsCount = magazine.Cartridges.MaxCount;
+            magazine.Cartridges.Add(ammo);
             weapon.Magazine = magazine;
             return weapon;
         }

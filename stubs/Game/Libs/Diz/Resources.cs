@@ -1,7 +1,8 @@
 // Stands in for the game library's asset-bundle system (Diz.Resources.IEasyAssets, IEasyBundle and
 // Diz.DependencyManager.DependencyGraph<T>.Token): retaining bundles and loading them completes at once. A model asked for
 // is the bundle's plain prefab (the player model for the base player bundle, a box prop named after the asset for any other
-// bundle); any other asset comes back as an empty object of its type (missing art is a blank placeholder).
+// bundle, with the hand grips for a bundle under a weapons folder); any other asset comes back as an empty object of its
+// type (missing art is a blank placeholder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,7 +56,7 @@ namespace Diz.Resources
                 // Kept switched off and across scene changes, as a loaded bundle's prefab is.
                 GameObject prefab = string.Equals(key, PlayerModel.BaseBundle, StringComparison.OrdinalIgnoreCase)
                     ? PlayerModel.Create("PlayerSuperior")
-                    : Prop(assetName ?? System.IO.Path.GetFileNameWithoutExtension(key ?? "asset"));
+                    : Prop(assetName ?? System.IO.Path.GetFileNameWithoutExtension(key ?? "asset"), key?.Contains("/weapons/") == true);
                 prefab.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(prefab);
                 created = prefab as T;
@@ -70,11 +71,19 @@ namespace Diz.Resources
             return created;
         }
 
-        /// <summary>A one-metre box with its renderer and collider, as a placed object of the bundle.</summary>
-        private static GameObject Prop(string name)
+        /// <summary>A one-metre box with its renderer and collider, as a placed object of the bundle; a weapon's has the
+        /// grips of the firing and the support hand (rear and front of the box).</summary>
+        private static GameObject Prop(string name, bool weapon)
         {
             GameObject prop = GameObject.CreatePrimitive(PrimitiveType.Cube);
             prop.name = name;
+            if (weapon)
+                foreach ((string grip, float z) in new[] { ("weapon_R_IK_marker", -0.25f), ("weapon_L_IK_marker", 0.25f) })
+                {
+                    Transform marker = new GameObject(grip).transform;
+                    marker.SetParent(prop.transform, false);
+                    marker.localPosition = new Vector3(0f, -0.5f, z);
+                }
             return prop;
         }
     }
