@@ -22,10 +22,16 @@ namespace PluginHost
             if (Singleton<TarkovApplication>.Instance != null) return Singleton<TarkovApplication>.Instance;
             var app = new GameObject("Application", typeof(TarkovApplication)).GetComponent<TarkovApplication>();
             Object.DontDestroyOnLoad(app.gameObject);
+<<<<<<< HEAD
             LocationContent.Install();
             app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId, Scenes = { LocationContent.ScenePath } };
             // The game's asset store and customization data; the player's profile names and dresses the main player.
+=======
+            app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId };
+            // The game's asset store, item templates and customization data; the player's profile names and dresses the main player.
+>>>>>>> h9
             Singleton<IEasyAssets>.Create(new EasyAssets());
+            Singleton<ItemFactory>.Create(ItemCatalog.CreateFactory());
             Singleton<CustomizationSolver>.Create(ClothingCatalog.CreateSolver());
             app.Profile.Info.Nickname = "Player";
             app.Profile.Customization = ClothingCatalog.Outfit(Singleton<CustomizationSolver>.Instance, app.Profile.Side);
