@@ -1,4 +1,4 @@
-// The game's part: the application object (with its asset store, customization data, player profile and the game's installed
+// The game's part: the application object (with its asset store, item templates, customization data, player profile and the game's installed
 // content: location scene, bundle manifest), a raid started the way the game starts one (the location's scene, GameWorld with
 // the main player, the freecam patch's game-started call), the main camera, weather, and the main menu state between raids.
 using System;
@@ -22,14 +22,9 @@ namespace PluginHost
             if (Singleton<TarkovApplication>.Instance != null) return Singleton<TarkovApplication>.Instance;
             var app = new GameObject("Application", typeof(TarkovApplication)).GetComponent<TarkovApplication>();
             Object.DontDestroyOnLoad(app.gameObject);
-<<<<<<< HEAD
             LocationContent.Install();
             app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId, Scenes = { LocationContent.ScenePath } };
-            // The game's asset store and customization data; the player's profile names and dresses the main player.
-=======
-            app.Locations[LocationId] = new JsonType.LocationSettings.Location { Id = LocationId };
             // The game's asset store, item templates and customization data; the player's profile names and dresses the main player.
->>>>>>> h9
             Singleton<IEasyAssets>.Create(new EasyAssets());
             Singleton<ItemFactory>.Create(ItemCatalog.CreateFactory());
             Singleton<CustomizationSolver>.Create(ClothingCatalog.CreateSolver());
