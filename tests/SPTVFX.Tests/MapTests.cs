@@ -60,6 +60,14 @@ namespace SPTVFX.Tests
             }
         }
 
+        /// <summary>Picks a category of the Scene panel by its tooltip (the map explorer and the timeline have filters of the same names).</summary>
+        private static void SceneCategory(string category)
+        {
+            StandInPointer.Click(Object.FindObjectsOfType<EditorTooltip>()
+                .Single(t => t.Message == "Show " + category + " scene items" && t.gameObject.activeInHierarchy).gameObject);
+            Engine.Frame();
+        }
+
         private static void Undo()
         {
             Engine.SetKey(KeyCode.LeftControl, true);
@@ -100,12 +108,12 @@ namespace SPTVFX.Tests
                 PluginFixture.Click("Hide");
                 Assert.False(renderer.enabled);
                 PluginFixture.Click("Delete");
-                PluginFixture.Click("Deleted");
+                SceneCategory("deleted");
                 Assert.NotNull(StandInPointer.FindByLabel(name + "  [deleted]"));
                 // Undo (Ctrl+Z) restores the deleted object, still moved and hidden.
                 Undo();
                 Assert.Null(StandInPointer.FindByLabel(name + "  [deleted]"));
-                PluginFixture.Click("All");
+                SceneCategory("all");
                 PluginFixture.Click("Save project");
                 Engine.Frames(60);
 

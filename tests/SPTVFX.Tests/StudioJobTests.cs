@@ -61,6 +61,10 @@ namespace SPTVFX.Tests
             return walk;
         }
 
+        /// <summary>The recording's one actor: the recorded player's body, or a capsule where no body could be made.</summary>
+        private static GameObject ReplayActor() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
+            .Single(g => g.name.StartsWith("SPTVFX Visual Replay Actor") || g.name.StartsWith("SPTVFX Replay Proxy"));
+
         private static string ProjectsFolder => Path.Combine(Paths.ConfigPath, "SPTVFX", "Projects");
 
         private static void Frames(Func<bool> until, double seconds)
@@ -155,7 +159,7 @@ namespace SPTVFX.Tests
                 Frames(() => SPTVFXDemoController.IsOpen && SPTVFXDemoController.IsReplayWorldReady, 20);
                 Assert.True(SPTVFXDemoController.IsReplayWorldReady, "the recording did not open in the studio");
                 Engine.Frames(10);
-                Transform actor = Object.FindObjectsOfType<Transform>().Single(t => t.name.StartsWith("SPTVFX Replay Proxy"));
+                Transform actor = ReplayActor().transform;
 
                 // Paused, at the start, then stepped frame by frame (Right arrow, Left back): a step is one 60 fps export frame.
                 SeekFrames(15);
@@ -290,8 +294,10 @@ namespace SPTVFX.Tests
             int mask = camera.cullingMask;
             CameraClearFlags clear = camera.clearFlags;
             Color background = camera.backgroundColor;
-            GameObject actor = Object.FindObjectsOfType<Transform>().Single(t => t.name.StartsWith("SPTVFX Replay Proxy")).gameObject;
-            int layer = actor.layer;
+            // The actor's drawn parts (its renderers) are what move between layers.
+            GameObject[] parts = ReplayActor().GetComponentsInChildren<Renderer>(true).Select(r => r.gameObject).ToArray();
+            int[] layers = parts.Select(p => p.layer).ToArray();
+            Assert.NotEmpty(parts);
             const int subject = 1 << 3;
             try
             {
@@ -301,17 +307,17 @@ namespace SPTVFX.Tests
                 Assert.Equal(subject, camera.cullingMask);
                 Assert.Equal(CameraClearFlags.SolidColor, camera.clearFlags);
                 Assert.Equal(new Color(0f, 1f, 0f, 1f), camera.backgroundColor);
-                Assert.Equal(3, actor.layer);
+                Assert.All(parts, p => Assert.Equal(3, p.layer));
                 // World only: everything but the subject layer, cleared as before.
                 PluginFixture.Click("WORLD ONLY");
                 Assert.Equal(mask & ~subject, camera.cullingMask);
                 Assert.Equal(clear, camera.clearFlags);
-                Assert.Equal(3, actor.layer);
+                Assert.All(parts, p => Assert.Equal(3, p.layer));
                 PluginFixture.Click("NORMAL");
                 Assert.Equal(mask, camera.cullingMask);
                 Assert.Equal(clear, camera.clearFlags);
                 Assert.Equal(background, camera.backgroundColor);
-                Assert.Equal(layer, actor.layer);
+                Assert.Equal(layers, parts.Select(p => p.layer));
             }
             finally
             {

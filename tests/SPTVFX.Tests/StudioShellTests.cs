@@ -93,6 +93,8 @@ namespace SPTVFX.Tests
                 if (Shows("Finish editing")) PluginFixture.Click("Finish editing");
                 if (Directory.Exists(library))
                     foreach (string added in Directory.GetDirectories(library).Except(before)) Directory.Delete(added, true);
+                // The object library reads the model library again, so it no longer lists the removed model.
+                SPTVFXWorldEditorController.RefreshImportedModelLibrary();
             }
         });
 

@@ -193,14 +193,11 @@ namespace UnityEngine.EventSystems
 
         public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
 
-        /// <summary>True while the mouse (Input.mousePosition) is over a raycast target of the UI.</summary>
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            var data = new PointerEventData(this) { pointerId = pointerId, position = Input.mousePosition };
-            var hits = new List<RaycastResult>();
-            RaycastAll(data, hits);
-            return hits.Count > 0;
-        }
+        /// <summary>
+        /// True while the mouse pointer has entered a UI element, as the pointer processing last found it (the engine's input
+        /// module answers from its last pointer event, so a click that closes its panel still counts as over the UI).
+        /// </summary>
+        public bool IsPointerOverGameObject(int pointerId) => pointerId >= -3 && pointerId <= -1 && this == current && StandInPointer.Entered != null;
     }
 
     /// <summary>Hands events to the handler components of a GameObject, as the engine does.</summary>

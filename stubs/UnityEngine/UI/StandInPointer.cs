@@ -21,6 +21,9 @@ namespace UnityEngine.EventSystems
         /// <summary>Where the pointer is, in screen pixels from the bottom left.</summary>
         public static Vector2 Position => _position;
 
+        /// <summary>The UI element the mouse pointer last entered, or null.</summary>
+        internal static GameObject Entered => _system == EventSystem.current ? Buttons[0]?.pointerEnter : null;
+
         private static PointerEventData Data(int button)
         {
             EventSystem system = EventSystem.current;
