@@ -1,7 +1,6 @@
 using System.Linq;
 using Comfort.Common;
 using EFT;
-using EFT.Game.Spawning;
 using PluginHost;
 using QUADENIA.MELVERIO;
 using QUADENIA.MELVERIO.Patches;
@@ -9,7 +8,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace SPTVFX.Tests
 {
@@ -50,11 +48,9 @@ namespace SPTVFX.Tests
         public void FreezePinsSpawnedBotAndKillKillsIt() => host.Run(() =>
         {
             host.InRaid();
-            // Manual bots apply at raid start, and a spawn needs a map spawn point 10-500 m from the camera: a new raid with one.
+            // Manual bots apply at raid start (a new raid); a spawn takes one of the map's spawn points 10-500 m from the camera.
             MELVERIOPlugin.ManualBots.Value = true;
             GameHost.MainMenu();
-            var zone = new GameObject("Test bot zone").AddComponent<BotZone>();
-            zone.SpawnPoints.Add(new SpawnPoint { Id = "test", Position = new Vector3(20f, 0f, 10f), Categories = ESpawnCategoryMask.Bot });
             try
             {
                 host.InRaid();
@@ -87,7 +83,6 @@ namespace SPTVFX.Tests
                 MELVERIOPlugin.ManualBots.Value = false;
                 if (SPTMVMUI.IsOverlayOpen) PluginFixture.Press(KeyCode.Keypad8);
                 GameHost.MainMenu();
-                Object.Destroy(zone.gameObject);
                 host.InRaid();
             }
         });
