@@ -88,7 +88,12 @@ namespace SPTVFX.Tests
         /// <summary>Pauses playback and seeks to the start (Shift+Left), then steps frames forward (Right).</summary>
         private static void SeekFrames(int frames)
         {
-            if (SPTVFXDemoController.IsPlaying) PluginFixture.Click("Pause");
+            if (SPTVFXDemoController.IsPlaying)
+            {
+                // The transport's label follows playback a tenth of a second later.
+                for (int i = 0; i < 10 && StandInPointer.FindByLabel("Pause") == null; i++) Engine.Frame();
+                PluginFixture.Click("Pause");
+            }
             Engine.SetKey(KeyCode.LeftShift, true);
             PluginFixture.Press(KeyCode.LeftArrow);
             Engine.SetKey(KeyCode.LeftShift, false);

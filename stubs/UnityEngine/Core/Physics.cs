@@ -307,7 +307,21 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every live collider, so that a query need not walk every object of the scene.
+        internal static readonly List<Collider> s_All = new List<Collider>();
         private bool m_Enabled = true;
+
+        internal override void Attach(GameObject go)
+        {
+            base.Attach(go);
+            s_All.Add(this);
+        }
+
+        internal override void MarkDestroyed()
+        {
+            base.MarkDestroyed();
+            s_All.Remove(this);
+        }
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
@@ -517,7 +531,10 @@ namespace UnityEngine
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
         {
             bool hitTriggers = triggers == QueryTriggerInteraction.Collide || triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            return Object.FindObjectsOfType<Collider>().Where(c => c.Queryable && (layerMask & (1 << c.gameObject.layer)) != 0 && (hitTriggers || !c.isTrigger));
+            // The colliders in loaded scenes, in the order FindObjectsOfType gives them: their GameObjects' creation order, then
+            // the order of the components on each.
+            return Collider.s_All.Where(c => c.Queryable && c.gameObject.scene.isLoaded && (layerMask & (1 << c.gameObject.layer)) != 0 && (hitTriggers || !c.isTrigger))
+                .OrderBy(c => c.gameObject.GetInstanceID()).ThenBy(c => c.gameObject.m_Components.IndexOf(c)).ToArray();
         }
 
         private static List<RaycastHit> RayHits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)

@@ -102,7 +102,10 @@ namespace UnityEngine
         /// takes the screen's size. False when called again while syncing (nothing done then); true after syncing, with the
         /// parent's rect size it used in _parentSize.
         /// </summary>
-        internal bool Sync()
+        internal bool Sync() => Sync(null);
+
+        // parentRect: the parent's rect when the caller has just brought the parent in place (a tree sync), else null.
+        private bool Sync(Rect? parentRect)
         {
             if (_syncing) return false;
             _syncing = true;
@@ -125,7 +128,7 @@ namespace UnityEngine
                 _parentSize = Vector2.zero;
                 if (parent is RectTransform p)
                 {
-                    Rect pr = p.rect;
+                    Rect pr = parentRect ?? p.rect;
                     _parentSize = pr.size;
                     Vector2 anchor = new Vector2(Mathf.LerpUnclamped(_anchorMin.x, _anchorMax.x, _pivot.x), Mathf.LerpUnclamped(_anchorMin.y, _anchorMax.y, _pivot.y));
                     reference = new Vector2(pr.xMin + pr.width * anchor.x, pr.yMin + pr.height * anchor.y);
@@ -150,11 +153,19 @@ namespace UnityEngine
         // A changed rect moves this transform and, through their parent's rect, its child rects.
         private void Changed() => SyncTree();
 
-        internal void SyncTree()
+        internal void SyncTree() => SyncTree(null);
+
+        // Each rect is placed once: its children take the rect it has just got instead of walking up the parents again.
+        private void SyncTree(Rect? parentRect)
         {
-            Sync();
+            Rect? own = null;
+            if (Sync(parentRect))
+            {
+                Vector2 size = SizeIn(_parentSize);
+                own = new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+            }
             for (int i = 0; i < childCount; i++)
-                if (GetChild(i) is RectTransform child) child.SyncTree();
+                if (GetChild(i) is RectTransform child) child.SyncTree(own);
         }
     }
 
