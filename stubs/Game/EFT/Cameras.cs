@@ -1,7 +1,8 @@
 // Stands in for the game's camera control: the camera manager that owns the main camera and moves it (with the effect
-// components the game's raid camera carries), the optic (scope) camera manager with its reticle and pivot updater, optic
-// sights, and the scope zoom handler.
+// and culling components the game's raid camera carries), the optic (scope) camera manager with its reticle and pivot
+// updater, optic sights, and the scope zoom handler.
 using System.Runtime.CompilerServices;
+using Koenigz.PerfectCulling;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 
@@ -27,7 +28,7 @@ namespace EFT.CameraControl
 
         /// <summary>
         /// Gives the main camera the components the game's raid camera has (post effects, sky scattering, screen blood,
-        /// flash, visor, thermal); ones it already has are kept with their state.
+        /// flash, visor, thermal, the baked culling of the location); ones it already has are kept with their state.
         /// </summary>
         internal void AddRaidComponents()
         {
@@ -58,6 +59,8 @@ namespace EFT.CameraControl
                 go.AddComponent<VisorEffect>();
             if (go.GetComponent<ThermalVision>() == null)
                 go.AddComponent<ThermalVision>();
+            if (go.GetComponent<PerfectCullingCamera>() == null)
+                go.AddComponent<PerfectCullingCamera>();
         }
 
         /// <summary>Distance from the camera to a point (infinite without a camera).</summary>

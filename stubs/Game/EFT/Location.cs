@@ -1,5 +1,5 @@
 // Stands in for what the game's install holds beside its code: the scene of its location (ground and road colliders, named
-// scenery, a culling volume, a baked culling group, a screen-distance switcher and bot spawn zones), listed in the build
+// scenery, a culling volume, baked culling groups, a screen-distance switcher and bot spawn zones), listed in the build
 // settings, and the bundle manifest of its content (StreamingAssets/Windows/Windows.json) with the bundle files it names.
 // Plain objects: meshes are boxes, nothing is drawn; a bundle file here is a text list of its asset names.
 using System.IO;
@@ -48,10 +48,11 @@ namespace EFT
             Collider("Road", "HighPolyCollider", new Vector3(0f, 0f, 40f), new Vector3(600f, 0.1f, 8f));
 
             Renderer crate = Prop("Crate", PrimitiveType.Cube, new Vector3(-3f, 0.5f, 20f), Vector3.one, "crate_wood");
-            Renderer barrel = Prop("Barrel", PrimitiveType.Cylinder, new Vector3(4f, 0.6f, 24f), new Vector3(0.6f, 0.6f, 0.6f), "barrel_metal");
+            Renderer barrel = Prop("Barrel", PrimitiveType.Cylinder, new Vector3(11f, 0.6f, 24f), new Vector3(0.6f, 0.6f, 0.6f), "barrel_metal");
             Renderer bench = Prop("Bench", PrimitiveType.Cube, new Vector3(-6f, 0.25f, 30f), new Vector3(2f, 0.5f, 0.6f), "bench_wood");
             Prop("Television", PrimitiveType.Cube, new Vector3(5f, 1.2f, 16f), new Vector3(1.2f, 0.8f, 0.2f), "tv_body", "tv_screen");
-            Prop("Concrete block", PrimitiveType.Cube, new Vector3(10f, 1f, 40f), new Vector3(2f, 2f, 2f), "concrete");
+            // A block ahead on the right: from the start it stands before the barrel and the tower.
+            Prop("Concrete block", PrimitiveType.Cube, new Vector3(5.5f, 1.5f, 9f), new Vector3(2f, 3f, 2f), "concrete");
 
             // A culling volume: its two walls are drawn while a player is inside its box.
             GameObject volume = new GameObject("Culling volume");
@@ -68,12 +69,16 @@ namespace EFT
                 disabler.ComponentsToTurnOff.Add(wall);
             }
 
-            // A far tower switched by screen size between its detail mesh and its baked LOD.
+            // A far tower switched by screen size between its detail mesh and its baked LOD (shown once a little farther
+            // than from the start), on a base that no culling hides.
             GameObject tower = new GameObject("Tower");
             tower.SetActive(false);
-            tower.transform.position = new Vector3(20f, 0f, 90f);
-            Renderer detail = Prop("Tower_detail", PrimitiveType.Cube, new Vector3(20f, 5f, 90f), new Vector3(4f, 10f, 4f), "tower_detail");
-            Renderer baked = Prop("Tower_baked", PrimitiveType.Cube, new Vector3(20f, 5f, 90f), new Vector3(4f, 10f, 4f), "tower_baked_lod");
+            tower.transform.position = new Vector3(32f, 0f, 68f);
+            Renderer towerBase = Prop("Tower_base", PrimitiveType.Cube, new Vector3(32f, 0.25f, 68f), new Vector3(6f, 0.5f, 6f), "concrete");
+            towerBase.transform.SetParent(tower.transform, true);
+            Renderer detail = Prop("Tower_detail", PrimitiveType.Cube, new Vector3(32f, 5f, 68f), new Vector3(4f, 10f, 4f), "tower_detail");
+            Renderer baked = Prop("Tower_baked", PrimitiveType.Cube, new Vector3(32f, 5f, 68f), new Vector3(4f, 10f, 4f), "tower_baked_lod");
+            baked.enabled = false;
             detail.transform.SetParent(tower.transform, true);
             baked.transform.SetParent(tower.transform, true);
             LODGroup lod = tower.AddComponent<LODGroup>();
@@ -82,18 +87,20 @@ namespace EFT
             ScreenDistanceSwitcher switcher = tower.AddComponent<ScreenDistanceSwitcher>();
             switcher._controlLodGroup = lod;
             switcher._bakedLodRenderers = new[] { (MeshRenderer)baked };
-            switcher.CenterPoint = new Vector3(20f, 5f, 90f);
+            switcher.CenterPoint = new Vector3(32f, 5f, 68f);
             switcher.Size = 10f;
             PerfectCullingBakeGroup towerGroup = new PerfectCullingBakeGroup { renderers = new[] { detail }, screenDistanceSwitcher = switcher };
             tower.AddComponent<PerfectCullingCrossSceneContent>().BakeGroups = new[] { towerGroup };
             tower.SetActive(true);
 
-            // The baked culling of the scene: one group of the props, and the tower's detail.
+            // The baked culling of the scene: a group for each prop, and the tower's detail.
             GameObject culling = new GameObject("Culling");
             culling.SetActive(false);
             culling.AddComponent<PerfectCullingCrossSceneGroup>().bakeGroups = new[]
             {
-                new PerfectCullingBakeGroup { renderers = new[] { crate, barrel, bench } },
+                new PerfectCullingBakeGroup { renderers = new[] { crate } },
+                new PerfectCullingBakeGroup { renderers = new[] { barrel } },
+                new PerfectCullingBakeGroup { renderers = new[] { bench } },
                 towerGroup,
             };
             culling.SetActive(true);

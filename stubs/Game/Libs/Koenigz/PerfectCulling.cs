@@ -1,6 +1,8 @@
 // Stands in for the baked occlusion-culling library the game ships (Koenigz.PerfectCulling): bake groups of renderers that
-// the culling camera toggles by distance from its observe position, cross-scene groups and their runtime volumes.
+// the culling camera toggles by what its observe position sees (within reach, not behind the scene's static geometry as it
+// stood at the bake), cross-scene groups and their runtime volumes.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Koenigz.PerfectCulling.EFT;
 using UnityEngine;
@@ -49,7 +51,10 @@ namespace Koenigz.PerfectCulling
         }
     }
 
-    /// <summary>The camera's culling: each frame its bake groups within the far clip distance of the observe position are shown, the rest hidden.</summary>
+    /// <summary>
+    /// The camera's culling: each frame a bake group is shown when one of its renderers lies within the far clip distance of
+    /// the observe position and is seen from it past the baked occluders; the rest are hidden.
+    /// </summary>
     public class PerfectCullingCamera : MonoBehaviour
     {
         private bool _observeSet;
@@ -75,7 +80,11 @@ namespace Koenigz.PerfectCulling
                     if (group == null) continue;
                     bool visible = false;
                     foreach (Renderer renderer in group.renderers)
-                        if (renderer != null && renderer.bounds.SqrDistance(observe) <= reach * reach) { visible = true; break; }
+                        if (renderer != null && renderer.bounds.SqrDistance(observe) <= reach * reach && set.Sees(observe, renderer.bounds))
+                        {
+                            visible = true;
+                            break;
+                        }
                     if (visible != group.IsEnabled) group.Toggle(visible);
                 }
             }
@@ -92,8 +101,15 @@ namespace Koenigz.PerfectCulling
         public bool disableOnRuntime;
         public bool lightsOnly;
 
+        // The bake's occluders: the bounds of the scene's static mesh renderers when the set first came up; removing one
+        // later leaves the baked visibility as it was.
+        private Bounds[] _occluders;
+
         private void OnEnable()
         {
+            if (_occluders == null)
+                _occluders = gameObject.scene.GetRootGameObjects().SelectMany(root => root.GetComponentsInChildren<MeshRenderer>(true))
+                    .Where(renderer => renderer.gameObject.isStatic).Select(renderer => renderer.bounds).ToArray();
             foreach (PerfectCullingBakeGroup group in bakeGroups)
                 if (group != null && group.RuntimeGroupData.Length == 0) group.PrepareRuntime();
             if (!AllCrossGroups.Contains(this)) AllCrossGroups.Add(this);
@@ -102,6 +118,30 @@ namespace Koenigz.PerfectCulling
         private void OnDisable()
         {
             AllCrossGroups.Remove(this);
+        }
+
+        /// <summary>
+        /// Whether the box is seen from the position: its centre or a corner (drawn a little in) with no baked occluder in
+        /// between; an occluder around the position or the point hides nothing of it.
+        /// </summary>
+        internal bool Sees(Vector3 position, Bounds target)
+        {
+            for (int i = 0; i < 9; i++)
+            {
+                Vector3 point = i == 8 ? target.center : target.center + Vector3.Scale(target.extents * 0.9f,
+                    new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
+                Vector3 path = point - position;
+                bool hidden = false;
+                foreach (Bounds occluder in _occluders ?? new Bounds[0])
+                    if (!occluder.Contains(position) && !occluder.Contains(point)
+                        && occluder.IntersectRay(new Ray(position, path), out float distance) && distance < path.magnitude)
+                    {
+                        hidden = true;
+                        break;
+                    }
+                if (!hidden) return true;
+            }
+            return false;
         }
     }
 
