@@ -192,19 +192,23 @@ namespace SPTVFX.Tests
             host.OpenStudio();
             PluginFixture.ShowCommandBar();
             Renderer[] walls = { MapObject("Wall A").GetComponent<Renderer>(), MapObject("Wall B").GetComponent<Renderer>() };
+            // From the studio's camera the concrete block hides the barrel's bake group from the game's baked culling.
+            Renderer barrel = MapObject("Barrel").GetComponent<Renderer>();
             PluginFixture.Click("Tools");
             PluginFixture.Click("Rendering");
             try
             {
-                // Memory safe: the bake group's three props and the volume's two walls are indexed, and the walls the
-                // volume hides while the camera is outside it are held visible.
-                FramesUntil(() => walls.All(wall => wall.enabled));
+                // Memory safe: the bake groups' props and the volume's two walls are indexed, and what the volume and the
+                // baked culling hide is held visible.
+                FramesUntil(() => walls.All(wall => wall.enabled) && barrel.enabled);
                 Assert.Contains("Indexed 5", SPTVFXReplayVisibility.Status);
                 Assert.All(walls, wall => Assert.True(wall.enabled));
+                Assert.True(barrel.enabled);
                 PluginFixture.Click("Native");
-                FramesUntil(() => !walls.Any(wall => wall.enabled));
+                FramesUntil(() => !walls.Any(wall => wall.enabled) && !barrel.enabled);
                 Assert.Contains("Native culling", SPTVFXReplayVisibility.Status);
                 Assert.All(walls, wall => Assert.False(wall.enabled));
+                Assert.False(barrel.enabled);
             }
             finally
             {
