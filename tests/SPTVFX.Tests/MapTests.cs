@@ -51,14 +51,7 @@ namespace SPTVFX.Tests
         }
 
         /// <summary>Runs frames until the condition holds, for at most about three seconds (the visibility budget samples twice a second).</summary>
-        private static void FramesUntil(System.Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++)
-            {
-                Engine.Frame();
-                System.Threading.Thread.Sleep(10);
-            }
-        }
+        private static void FramesUntil(System.Func<bool> condition) => PluginFixture.Until(condition, 10);
 
         /// <summary>Picks a category of the Scene panel by its tooltip (the map explorer and the timeline have filters of the same names).</summary>
         private static void SceneCategory(string category)

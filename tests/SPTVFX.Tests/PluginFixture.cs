@@ -85,6 +85,18 @@ namespace SPTVFX.Tests
             failure?.Throw();
         }
 
+        /// <summary>Runs frames until the condition holds (background work goes on meanwhile), at most the given seconds; returns it.</summary>
+        public static bool Until(Func<bool> condition, double seconds = 60)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed.TotalSeconds < seconds)
+            {
+                Engine.Frame();
+                Thread.Sleep(5);
+            }
+            return condition();
+        }
+
         /// <summary>Presses a key for one frame, then runs the given number of frames in all.</summary>
         public static void Press(KeyCode key, int frames = 2)
         {
@@ -178,13 +190,8 @@ namespace SPTVFX.Tests
             Engine.Frames(frames);
             Press(KeyCode.Keypad3);
             // The demo is written by a background save; frames go on meanwhile.
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            string[] added;
-            while ((added = Saved().Except(before).ToArray()).Length == 0 && clock.Elapsed.TotalSeconds < 20)
-            {
-                Engine.Frame();
-                Thread.Sleep(5);
-            }
+            string[] added = null;
+            Until(() => (added = Saved().Except(before).ToArray()).Length > 0, 20);
             return JObject.Parse(File.ReadAllText(Assert.Single(added)));
         }
 

@@ -67,15 +67,7 @@ namespace SPTVFX.Tests
 
         private static string ProjectsFolder => Path.Combine(Paths.ConfigPath, "SPTVFX", "Projects");
 
-        private static void Frames(Func<bool> until, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!until() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                Engine.Frame();
-                Thread.Sleep(2);
-            }
-        }
+        private static void Frames(Func<bool> until, double seconds) => PluginFixture.Until(until, seconds);
 
         /// <summary>Clicks a timescale step button of the transport (the minus has no text, only a bar).</summary>
         private static void ClickTimescaleStep(string symbol)

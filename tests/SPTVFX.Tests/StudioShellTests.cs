@@ -34,17 +34,7 @@ namespace SPTVFX.Tests
             return label != null && string.Equals(label.GetComponent<TMP_Text>()?.text?.Trim(), text, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>Runs frames until the condition holds (background work goes on meanwhile), at most 60 s.</summary>
-        private static void Until(Func<bool> condition, string what)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed.TotalSeconds < 60)
-            {
-                Engine.Frame();
-                Thread.Sleep(5);
-            }
-            Assert.True(condition(), what);
-        }
+        private static void Until(Func<bool> condition, string what) => Assert.True(PluginFixture.Until(condition), what);
 
         [Fact]
         public void ImportedModelIsAddedToSceneAndDeleted() => host.Run(() =>
