@@ -34,7 +34,6 @@ namespace SPTVFX.Tests
         [Fact]
         public void BossSeatsWithShippedGearAndHeldItem() => host.Run(() =>
         {
-            Program.InstallPlugin();
             host.OpenStudio();
             string project = Path.Combine(Paths.ConfigPath, "SPTVFX", "Projects", host.StudioProject);
             Dictionary<string, byte[]> saved = Directory.GetFiles(project, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);

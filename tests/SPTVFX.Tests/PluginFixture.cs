@@ -50,8 +50,15 @@ namespace SPTVFX.Tests
             Run(() =>
             {
                 Console.SetOut(TextWriter.Synchronized(log));
-                Directory.CreateDirectory(Paths.ConfigPath);
-                Directory.CreateDirectory(Paths.CachePath);
+                // The loader's folders and the plug-in's files (the car bank; the importer, which the build put beside the
+                // tests rather than under Importer/), as the host installs them.
+                Program.InstallPlugin();
+                string importer = Path.Combine(Paths.PluginPath, "SPTVFX", "Importer", "SPTVFX.ModelImporter.exe");
+                if (!File.Exists(importer))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(importer));
+                    File.CreateSymbolicLink(importer, Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "SPTVFX.ModelImporter.exe" : "SPTVFX.ModelImporter"));
+                }
                 Type pluginType = typeof(MELVERIOPlugin).Assembly.GetTypes()
                     .Single(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
                 var loader = new GameObject("BepInEx_Manager");

@@ -41,13 +41,7 @@ namespace SPTVFX.Tests
         {
             host.OpenStudio();
             PluginFixture.ShowCommandBar();
-            // The host installs the importer under BepInEx/plugins/SPTVFX/Importer; here the build put it beside the tests.
             string importer = Path.Combine(Paths.PluginPath, "SPTVFX", "Importer", "SPTVFX.ModelImporter.exe");
-            if (!File.Exists(importer))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(importer));
-                File.CreateSymbolicLink(importer, Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "SPTVFX.ModelImporter.exe" : "SPTVFX.ModelImporter"));
-            }
             string fixture = Path.Combine(host.Root, "model-fixture");
             using (Process write = Process.Start(new ProcessStartInfo(importer) { ArgumentList = { "--check-fixture", fixture }, RedirectStandardOutput = true }))
             {

@@ -52,8 +52,6 @@ namespace SPTVFX.Tests
         [Fact]
         public void ShippedCarPlacesDrivesWithEngineSoundAndLampsAndRecordsTake() => host.Run(() =>
         {
-            // The loader's plug-in folder holds the car bank (vehicles.bin beside Models/), as the host installs it.
-            Program.InstallPlugin();
             host.OpenStudio();
             string project = Path.Combine(Paths.ConfigPath, "SPTVFX", "Projects", host.StudioProject);
             Dictionary<string, byte[]> saved = Directory.GetFiles(project, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);

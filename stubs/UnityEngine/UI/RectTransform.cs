@@ -55,8 +55,7 @@ namespace UnityEngine
             get
             {
                 // A finished Sync has just read the parent's size; reading it again would walk the parents twice a level.
-                Vector2 size = Sync() ? SizeIn(_parentSize) : Size();
-                return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+                return LocalRect(Sync() ? SizeIn(_parentSize) : Size());
             }
         }
 
@@ -86,6 +85,8 @@ namespace UnityEngine
         }
 
         private Vector2 Size() => SizeIn(ParentSize());
+
+        private Rect LocalRect(Vector2 size) => new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
 
         private Vector2 SizeIn(Vector2 parent)
         {
@@ -158,12 +159,7 @@ namespace UnityEngine
         // Each rect is placed once: its children take the rect it has just got instead of walking up the parents again.
         private void SyncTree(Rect? parentRect)
         {
-            Rect? own = null;
-            if (Sync(parentRect))
-            {
-                Vector2 size = SizeIn(_parentSize);
-                own = new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
-            }
+            Rect? own = Sync(parentRect) ? LocalRect(SizeIn(_parentSize)) : (Rect?)null;
             for (int i = 0; i < childCount; i++)
                 if (GetChild(i) is RectTransform child) child.SyncTree(own);
         }
