@@ -447,7 +447,7 @@ namespace QUADENIA.MELVERIO
                     // The filter is recomputed at click time so the row maps to the same sorted
                     // list that is currently shown.
                     int index = _actorSpawnPage * 8 + slot;
-                    if (index < filtered.Length && PlaceLibraryPrefab(filtered[index].Prefab, _worldEditorContextPosition))
+                    if (index < filtered.Length && PlaceLibraryPrefab(filtered[index].Prefab, _worldEditorContextPosition, actorSpawn: true))
                     {
                         CloseWorldEditorPopups();
                     }
