@@ -330,9 +330,9 @@ namespace QUADENIA.MELVERIO
                 {
                     if (_recordingHudStripe != null)
                         _recordingHudStripe.color = SPTVFXUITheme.Accent;
-                    // The buffer shows filled seconds up to its capacity. For example, with a
-                    // 30-second capacity and a 12.34-second project it reads "12.3 / 30 sec".
-                    _recordingHudText.text = "REPLAY BUFFER  " + Math.Min(ReplayBufferSeconds, _project.Duration).ToString("0.0")
+                    // The buffer shows held seconds (from the first retained frame) up to its capacity. For
+                    // example, with a 30-second capacity and 12.34 seconds held it reads "12.3 / 30 sec".
+                    _recordingHudText.text = "REPLAY BUFFER  " + Math.Min(ReplayBufferSeconds, _project.Duration - (_project.Frames.Count > 0 ? _project.Frames[0].Time : 0f)).ToString("0.0")
                         + " / " + ReplayBufferSeconds.ToString("0.#") + " sec\n"
                         + (_bufferSaveInProgress
                             ? "Saving clip; capture continues"
