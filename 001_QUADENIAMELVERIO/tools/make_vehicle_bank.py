@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Writes the plug-in's car bank (VehicleBank.cs, "SPTCAR1"): one plain car under the model id that
-Resources/Prefabs/satari-ferrari.json places. A box body, four box wheels (wheel-fl::tyre, ... wheel-rr::tyre),
+Resources/Prefabs/satari-ferrari.json places. A box body, four box wheels (wheel-fl::tire, ... wheel-rr::tire),
 a headlight and a taillight part; vehicle.json with the wheels, cockpit, steering wheel and seats;
 lamps.json with the two lamps. The bank is read from <plugins>/SPTVFX/vehicles.bin, beside Models/.
 Usage: python3 make_vehicle_bank.py [OUT]   (default: ../Resources/Vehicles/vehicles.bin)"""
@@ -34,7 +34,7 @@ def box(lo, hi):
 # Parts: name, colour, box. The car faces +Z; its tyres touch y = 0.
 parts = [('body', (0.55, 0.05, 0.04, 1), box((-0.9, 0.3, -2.2), (0.9, 1.25, 2.2)))]
 for wheel, (x, z) in WHEELS.items():
-    parts.append(('wheel-' + wheel + '::tyre', (0.05, 0.05, 0.05, 1), box((x - 0.12, 0, z - RADIUS), (x + 0.12, 2 * RADIUS, z + RADIUS))))
+    parts.append(('wheel-' + wheel + '::tire', (0.05, 0.05, 0.05, 1), box((x - 0.12, 0, z - RADIUS), (x + 0.12, 2 * RADIUS, z + RADIUS))))
 parts.append(('headlight', (1, 1, 0.95, 1), box((-0.75, 0.75, 2.2), (0.75, 0.9, 2.24))))
 parts.append(('taillight', (0.8, 0.02, 0.02, 1), box((-0.75, 0.8, -2.24), (0.75, 0.95, -2.2))))
 
