@@ -1,7 +1,8 @@
 // Stands in for the Unity engine's animation (Animator, RuntimeAnimatorController, AnimatorControllerParameter, AnimatorStateInfo,
 // AnimationClip, AnimationCurve, Keyframe, Gradient) and UnityEngine.Playables / UnityEngine.Animations (PlayableGraph,
-// AnimationClipPlayable, AnimationPlayableOutput): animators keep their parameters, layer weights and settings; clips hold
-// nothing to sample, so no pose changes. Curves and gradients evaluate for real.
+// AnimationClipPlayable, AnimationPlayableOutput): animators keep their parameters, layer weights and settings; clips keep
+// Transform rotation curves, which a playable graph samples onto its output animators' bones. Curves and gradients evaluate
+// for real.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,28 @@ namespace UnityEngine
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop;
         public bool empty => length <= 0f;
+
+        // Curves by bone path (relative to the animator) and Transform property ("localRotation.x" … "localRotation.w").
+        private readonly Dictionary<(string Path, string Property), AnimationCurve> m_Curves = new Dictionary<(string, string), AnimationCurve>();
+
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            m_Curves[(relativePath ?? string.Empty, propertyName)] = curve;
+            if (curve.length > 0) length = Mathf.Max(length, curve[curve.length - 1].time);
+        }
+
+        // Sets each bone the rotation curves reach under the root to its rotation at the time.
+        internal void Sample(Transform root, float time)
+        {
+            foreach (var bone in m_Curves.Where(c => c.Key.Property.StartsWith("localRotation.")).GroupBy(c => c.Key.Path))
+            {
+                Transform target = bone.Key.Length == 0 ? root : root.Find(bone.Key);
+                if (target == null) continue;
+                Quaternion rotation = target.localRotation;
+                foreach (var curve in bone) rotation["xyzw".IndexOf(curve.Key.Property[^1])] = curve.Value.Evaluate(time);
+                target.localRotation = rotation.normalized;
+            }
+        }
     }
 
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
@@ -246,7 +269,7 @@ namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
 
-    // A graph of playables; evaluating it advances the clip playables' time (the clips hold nothing to sample).
+    // A graph of playables; evaluating it advances the clip playables' time, then samples each output's clip onto its animator.
     public struct PlayableGraph
     {
         internal Graph m_Graph;
@@ -273,6 +296,7 @@ namespace UnityEngine.Playables
         {
             if (m_Graph == null) return;
             foreach (var p in m_Graph.m_Playables) p.Advance(deltaTime);
+            foreach (var o in m_Graph.m_Outputs) o.Evaluate();
         }
         public void Destroy()
         {
@@ -313,6 +337,11 @@ namespace UnityEngine.Animations
             if (m_Clip != null) m_Clip.m_Time += deltaTime * m_Clip.m_Speed;
         }
 
+        internal void Sample(Transform root)
+        {
+            if (IsValid() && m_Clip.m_Source != null) m_Clip.m_Source.Sample(root, (float)m_Clip.m_Time);
+        }
+
         public bool IsValid() => m_Clip != null && m_Clip.m_Valid;
         public void SetTime(double value) { if (m_Clip != null) m_Clip.m_Time = value; }
         public void SetSpeed(double value) { if (m_Clip != null) m_Clip.m_Speed = value; }
@@ -338,6 +367,12 @@ namespace UnityEngine.Animations
             graph.m_Graph?.m_Outputs.Add(output);
             if (target != null) target.hasBoundPlayables = true;
             return output;
+        }
+
+        // Samples the source clip onto the target animator's hierarchy.
+        internal void Evaluate()
+        {
+            if (m_Output.m_Target != null) m_Output.m_Source.Sample(m_Output.m_Target.transform);
         }
 
         public void SetTarget(Animator value) { if (m_Output != null) m_Output.m_Target = value; }

@@ -1,13 +1,14 @@
 // Stands in for the game library's asset-bundle system (Diz.Resources.IEasyAssets, IEasyBundle and
 // Diz.DependencyManager.DependencyGraph<T>.Token): retaining bundles and loading them completes at once. A model asked for
 // is the bundle's plain prefab (the player model for the base player bundle, a box prop named after the asset for any other
-// bundle, with the hand grips for a bundle under a weapons folder); any other asset comes back as an empty object of its
-// type (missing art is a blank placeholder).
+// bundle, with the hand grips for a bundle under a weapons folder); the player's clips keeper holds its body clips; any other
+// asset comes back as an empty object of its type (missing art is a blank placeholder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using AnimationSystem.RootMotionTable;
 using Diz.DependencyManager;
 using EFT;
 using UnityEngine;
@@ -61,6 +62,8 @@ namespace Diz.Resources
                 UnityEngine.Object.DontDestroyOnLoad(prefab);
                 created = prefab as T;
             }
+            else if (typeof(T) == typeof(CharacterClipsKeeper) && key == InGameBundles.PLAYER_ANIMATION_CLIPS_KEEPER)
+                created = CharacterClipsKeeper.Player() as T;
             else if (typeof(ScriptableObject).IsAssignableFrom(typeof(T)))
                 created = ScriptableObject.CreateInstance(typeof(T)) as T;
             else if (typeof(T).GetConstructor(Type.EmptyTypes) != null)
