@@ -1,10 +1,12 @@
 using System.Linq;
+using System.Reflection;
 using QUADENIA.MELVERIO;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace SPTVFX.Tests
 {
@@ -72,11 +74,47 @@ namespace SPTVFX.Tests
             }
             finally
             {
-                if (StandInPointer.FindByLabel("Back") != null)
-                {
-                    PluginFixture.Click("Back");
-                    if (StandInPointer.FindByLabel("Discard") != null) PluginFixture.Click("Discard");
-                }
+                CloseAnimator();
+                LeaveStudio();
+            }
+        });
+
+        [Fact]
+        public void NativeBodyClipKeysAndPlaysOnTheActor() => host.Run(() =>
+        {
+            host.OpenStudio();
+            try
+            {
+                GameObject actor = SpawnAndPose();
+                Transform calf = Bone(actor, "Base HumanLCalf"), rightCalf = Bone(actor, "Base HumanRCalf");
+                // The game's knee bend turns the left calf 90° about X at its middle (0.5 s) and back to rest at its end.
+                Quaternion bent = Quaternion.Euler(90f, 0f, 0f);
+                PluginFixture.Click("Animator");
+                PluginFixture.Click("Clips");
+                PluginFixture.Click("Native presets");
+                Assert.True(PluginFixture.Until(() => StandInPointer.FindByLabel("knee bend  ·  1 s") != null, 5), "the native presets list no knee bend");
+                Assert.NotNull(StandInPointer.FindByLabel("spine turn  ·  2 s"));
+                PluginFixture.Click("knee bend  ·  1 s");
+                PluginFixture.Click("Insert at playhead");
+                for (int i = 0; i < 15; i++) PluginFixture.Click("+1 f");
+                Assert.True(Quaternion.Angle(calf.localRotation, bent) < 1f, "frame 15 of the inserted keys: " + calf.localRotation.eulerAngles);
+                Assert.True(Quaternion.Angle(rightCalf.localRotation, Quaternion.identity) < 1f, "the right knee moved: " + rightCalf.localRotation.eulerAngles);
+                CloseAnimator();
+                // Actor pose's body animation: no button opens its panel (the tab beside Bones opens the animator), so the test calls its opener.
+                typeof(SPTVFXDemoController).GetMethod("SelectPoseAnimationTab", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(Object.FindObjectOfType<SPTVFXDemoController>(), null);
+                Engine.SetKey(KeyCode.LeftShift, true);
+                PluginFixture.Press(KeyCode.LeftArrow);
+                Engine.SetKey(KeyCode.LeftShift, false);
+                PluginFixture.Click("knee bend");
+                Engine.Frames(2);
+                Assert.True(Quaternion.Angle(calf.localRotation, Quaternion.identity) < 1f, "the clip's start: " + calf.localRotation.eulerAngles);
+                for (int i = 0; i < 30; i++) PluginFixture.Press(KeyCode.RightArrow, 1);
+                Assert.True(Quaternion.Angle(calf.localRotation, bent) < 1f, "half a second on: " + calf.localRotation.eulerAngles);
+            }
+            finally
+            {
+                CloseAnimator();
                 LeaveStudio();
             }
         });
@@ -118,6 +156,14 @@ namespace SPTVFX.Tests
             StandInPointer.Click(field.gameObject);
             Assert.True(StandInPointer.Type(value + "\n"), "the field of \"" + label + "\" took no typing");
             Engine.Frame();
+        }
+
+        /// <summary>Leaves the actor animator, if it is open, dropping its clip.</summary>
+        private static void CloseAnimator()
+        {
+            if (StandInPointer.FindByLabel("Back") == null) return;
+            PluginFixture.Click("Back");
+            if (StandInPointer.FindByLabel("Discard") != null) PluginFixture.Click("Discard");
         }
 
         /// <summary>Leaves the studio without saving, which drops the spawned actor; the next studio test reopens the project.</summary>
