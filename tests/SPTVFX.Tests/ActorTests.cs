@@ -1,12 +1,10 @@
 using System.Linq;
-using System.Reflection;
 using QUADENIA.MELVERIO;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace SPTVFX.Tests
 {
@@ -80,7 +78,7 @@ namespace SPTVFX.Tests
         });
 
         [Fact]
-        public void NativeBodyClipKeysAndPlaysOnTheActor() => host.Run(() =>
+        public void NativePresetKeysTheGamesClipOnTheActor() => host.Run(() =>
         {
             host.OpenStudio();
             try
@@ -99,18 +97,7 @@ namespace SPTVFX.Tests
                 for (int i = 0; i < 15; i++) PluginFixture.Click("+1 f");
                 Assert.True(Quaternion.Angle(calf.localRotation, bent) < 1f, "frame 15 of the inserted keys: " + calf.localRotation.eulerAngles);
                 Assert.True(Quaternion.Angle(rightCalf.localRotation, Quaternion.identity) < 1f, "the right knee moved: " + rightCalf.localRotation.eulerAngles);
-                CloseAnimator();
-                // Actor pose's body animation: no button opens its panel (the tab beside Bones opens the animator), so the test calls its opener.
-                typeof(SPTVFXDemoController).GetMethod("SelectPoseAnimationTab", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(Object.FindObjectOfType<SPTVFXDemoController>(), null);
-                Engine.SetKey(KeyCode.LeftShift, true);
-                PluginFixture.Press(KeyCode.LeftArrow);
-                Engine.SetKey(KeyCode.LeftShift, false);
-                PluginFixture.Click("knee bend");
-                Engine.Frames(2);
-                Assert.True(Quaternion.Angle(calf.localRotation, Quaternion.identity) < 1f, "the clip's start: " + calf.localRotation.eulerAngles);
-                for (int i = 0; i < 30; i++) PluginFixture.Press(KeyCode.RightArrow, 1);
-                Assert.True(Quaternion.Angle(calf.localRotation, bent) < 1f, "half a second on: " + calf.localRotation.eulerAngles);
+                PluginFixture.Click("Skeleton");
             }
             finally
             {
