@@ -398,10 +398,10 @@ namespace QUADENIA.MELVERIO
         public static bool CameraInputLatched => _instance != null && IsOpen && _instance.EditorCameraGestureActive;
         /// <summary>
         /// True only with a ready replay world, and then only when recording, in session setup,
-        /// navigating, or in a viewer mode other than third person or actor POV.
+        /// navigating, or in a viewer mode other than the free camera or actor POV.
         /// </summary>
         public static bool OwnsCamera => _instance != null && _instance._replayWorldReady &&
-            (DriveRecording || _instance.sessionSetupVisible() || _instance._cameraNavigationActive || (_instance._viewerMode != DemoViewerMode.ThirdPerson && _instance._viewerMode != DemoViewerMode.ActorPovExperimental));
+            (DriveRecording || _instance.sessionSetupVisible() || _instance._cameraNavigationActive || (_instance._viewerMode != DemoViewerMode.Freecam && _instance._viewerMode != DemoViewerMode.ActorPovExperimental));
         public static string CurrentProjectName => _instance?._project?.ProjectName ?? "(no demo loaded)";
         public static float CurrentDuration => _instance?._project?.Duration ?? 0f;
 

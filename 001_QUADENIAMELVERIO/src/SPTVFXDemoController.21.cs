@@ -441,7 +441,7 @@ namespace QUADENIA.MELVERIO
             ApplyActorAttachments();
             // Refresh attached lights after the final transforms are applied.
             SPTVFXWorldEditorController.RefreshFinalAttachedLights();
-            if (!sessionSetupVisible() && _viewerMode != DemoViewerMode.Director && _viewerMode != DemoViewerMode.ActorPovExperimental) ApplyViewerCamera();
+            if (!sessionSetupVisible() && _viewerMode != DemoViewerMode.Freecam && _viewerMode != DemoViewerMode.ActorPovExperimental) ApplyViewerCamera();
             if (!sessionSetupVisible()) UpdateCameraNavigation();
             if (!DriveRecording && !sessionSetupVisible()) ApplyCameraRig(Camera.main);
             ApplyDriveCamera();

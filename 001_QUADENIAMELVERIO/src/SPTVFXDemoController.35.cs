@@ -484,7 +484,7 @@ namespace QUADENIA.MELVERIO
             // Leaving driver mode always gives the driver camera back before any other mode takes
             // over.
             RestoreDriverReplayCamera();
-            if (_viewerMode == DemoViewerMode.Spectator || _viewerMode == DemoViewerMode.ActorPovExperimental)
+            if (_viewerMode == DemoViewerMode.Freecam || _viewerMode == DemoViewerMode.ActorPovExperimental)
             {
                 return;
             }

@@ -498,11 +498,6 @@ namespace QUADENIA.MELVERIO
             DollyCamera,
             ActorPovExperimental,
             Driver,
-            // Modes in which the game's own camera stays in charge: the editor neither places
-            // the camera nor claims it.
-            ThirdPerson,
-            Director,
-            Spectator,
         }
 
         private struct AnimatorVisibleKey

@@ -181,6 +181,19 @@ namespace SPTVFX.Tests
                 PluginFixture.Click("Pause");
                 Assert.InRange(SPTVFXDemoController.CurrentPlayhead, 0.24f, 0.26f);
                 for (int i = 0; i < 5; i++) ClickTimescaleStep("+");
+
+                // Freecam: right mouse held + W flies the camera forward, and playing on does not pull it back.
+                PluginFixture.Click("POV");
+                PluginFixture.Click("FREECAM");
+                Transform view = Camera.main.transform;
+                Vector3 start = view.position;
+                Engine.SetMousePosition(960f, 540f);
+                PluginFixture.Hold(30, KeyCode.Mouse1, KeyCode.W);
+                Vector3 flown = view.position;
+                Assert.True(Vector3.Dot(flown - start, view.forward) > 1f, "the camera did not fly forward: " + start + " -> " + flown);
+                PluginFixture.Click("Play");
+                Engine.Frames(60);
+                Assert.Equal(flown, view.position);
             }
             finally
             {
