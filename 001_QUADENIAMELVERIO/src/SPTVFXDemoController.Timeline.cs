@@ -231,6 +231,9 @@ namespace QUADENIA.MELVERIO
             if (SPTVFXWorldEditorController.IsEditMode) return;
             if (ShortcutInput.Down(MELVERIOPlugin.AnimatorKey.Value)) AddKeyToSelectedTrack();
             if (ShortcutInput.Down(MELVERIOPlugin.WorldEditorDelete.Value)) DeleteSelectedKey();
+            // While the keyboard focus owns the keys this returned above, and its own commands undo and redo.
+            if (ShortcutInput.Down(MELVERIOPlugin.WorldEditorUndo.Value)) UndoFocusedEditor(false);
+            if (ShortcutInput.Down(MELVERIOPlugin.WorldEditorRedo.Value)) UndoFocusedEditor(true);
             bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             if (ShortcutInput.Down(MELVERIOPlugin.AnimatorPreviousFrame.Value))
             {

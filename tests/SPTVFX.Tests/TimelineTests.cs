@@ -50,6 +50,11 @@ namespace SPTVFX.Tests
                 PluginFixture.Click("Add key");
                 Engine.Frames(3);
                 float added = Assert.Single(CameraKeys()).Key.Time;
+                // After that mouse click, without Tab, Ctrl+Z takes the key away and Ctrl+Y brings it back.
+                PluginFixture.Hold(3, KeyCode.LeftControl, KeyCode.Z);
+                Assert.Empty(CameraKeys());
+                PluginFixture.Hold(3, KeyCode.LeftControl, KeyCode.Y);
+                Assert.Equal(added, Assert.Single(CameraKeys()).Key.Time, 3);
                 // Once the playhead moves on, the window edits only a selected key.
                 PluginFixture.Press(KeyCode.RightArrow, 3);
                 PluginFixture.Press(KeyCode.RightArrow, 3);
