@@ -63,7 +63,8 @@ namespace UnityEngine.UI
 
         protected RectTransform viewRect => viewport != null ? viewport : transform as RectTransform;
 
-        /// <summary>The content's rect in the viewport's local space.</summary>
+        /// <summary>The content's rect in the viewport's local space, grown about the content's pivot to at least the
+        /// view's size, as the engine does: content shorter than the view cannot scroll and stays where it is.</summary>
         private Bounds ContentBounds()
         {
             if (content == null) return new Bounds();
@@ -73,7 +74,14 @@ namespace UnityEngine.UI
             Vector3 first = view.InverseTransformPoint(corners[0]);
             var bounds = new Bounds(first, Vector3.zero);
             for (int i = 1; i < 4; i++) bounds.Encapsulate(view.InverseTransformPoint(corners[i]));
-            return bounds;
+            Vector3 size = bounds.size, center = bounds.center, viewSize = ViewBounds().size;
+            for (int axis = 0; axis < 2; axis++)
+                if (viewSize[axis] > size[axis])
+                {
+                    center[axis] -= (viewSize[axis] - size[axis]) * (content.pivot[axis] - 0.5f);
+                    size[axis] = viewSize[axis];
+                }
+            return new Bounds(center, size);
         }
 
         private Bounds ViewBounds()
