@@ -145,6 +145,7 @@ namespace UnityEngine
             return m_A + ab * t;
         }
         internal override Vector3 Closest(Vector3 p) => new SphereShape(Axis(p), m_Radius).Closest(p);
+        internal CapsuleShape Core => new CapsuleShape(m_A, m_B, 0f);
         internal override bool Raycast(Vector3 origin, Vector3 dir, float max, out float distance, out Vector3 normal)
         {
             // March to the surface; the capsule is convex, so the signed distance never overshoots.
@@ -667,7 +668,7 @@ namespace UnityEngine
             => Fill(Sweep(new BoxShape(center, orientation, halfExtents), (p, r) => new BoxShape(center + p, orientation, halfExtents), direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         // Penetration of collider A (at a given pose) into collider B (at a given pose): the shortest push of A out of B, found
-        // over the face directions of both and the line between their centres.
+        // over the face directions of both, the line between their centres and, for a capsule, the line from B to its axis.
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB,
             out Vector3 direction, out float distance)
         {
@@ -685,13 +686,16 @@ namespace UnityEngine
                 }
             Vector3 between = a.Center - b.Center;
             if (between.sqrMagnitude > 1e-12f) axes.Add(between.normalized);
+            // A capsule over an edge or a corner of B leaves along the line from B's nearest point to its axis.
+            if (a is CapsuleShape capsule && Shape.Gap(capsule.Core, b, out Vector3 onAxis, out Vector3 onB) > 1e-4f) axes.Add((onAxis - onB).normalized);
             float best = float.MaxValue;
             foreach (Vector3 axis in axes)
             {
                 float hi = 1f;
                 while (Shape.Overlaps(colliderA.ShapeAt(positionA + axis * hi, rotationA), b) && hi < 1e4f) hi *= 2f;
-                if (hi >= best) continue;
-                float lo = 0f;
+                // The push along this axis lies between lo and hi; skip the axis only when even lo is no shorter.
+                float lo = hi > 1f ? hi * 0.5f : 0f;
+                if (lo >= best) continue;
                 for (int i = 0; i < 24; i++)
                 {
                     float mid = (lo + hi) * 0.5f;
