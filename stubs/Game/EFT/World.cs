@@ -76,17 +76,19 @@ namespace EFT
     {
     }
 
-    /// <summary>The raid clock: a date that runs at TimeFactor x TimeFactorMod of real time.</summary>
+    /// <summary>The raid clock: a date that runs at TimeFactor x TimeFactorMod of real time; a changed factor counts
+    /// from the change on, so the time run before it stays.</summary>
     public class GameDateTime
     {
         private DateTime _start;
         private float _startRealTime;
-        public float TimeFactor = 7f;
-        public float TimeFactorMod = 1f;
+        private float _timeFactor = 7f, _timeFactorMod = 1f;
+        public float TimeFactor { get => _timeFactor; set { if (value != _timeFactor) { ResetForce(Calculate()); _timeFactor = value; } } }
+        public float TimeFactorMod { get => _timeFactorMod; set { if (value != _timeFactorMod) { ResetForce(Calculate()); _timeFactorMod = value; } } }
 
         public GameDateTime(DateTime start, float timeFactor)
         {
-            TimeFactor = timeFactor;
+            _timeFactor = timeFactor;
             ResetForce(start);
         }
 
