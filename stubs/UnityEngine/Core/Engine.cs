@@ -46,7 +46,8 @@ namespace UnityEngine.StandIn
         public static void Frame() => Frame(Time.captureFramerate > 0 ? 1f / Time.captureFramerate : DefaultFrameSeconds);
 
         /// <summary>
-        /// Runs one frame lasting the given real seconds: time advances; FixedUpdate steps; Start for new scripts, Update, coroutines
+        /// Runs one frame lasting the given real seconds: time advances; FixedUpdate steps; Start for new scripts, Update (each in
+        /// the behaviours' execution order, so the EventSystem first), coroutines
         /// and awaited continuations, LateUpdate, OnGUI, end-of-frame coroutines; then pending Destroy calls take effect and the
         /// per-frame input (keys gone down or up, scroll, typed mouse moves) is cleared.
         /// </summary>
@@ -118,7 +119,18 @@ namespace UnityEngine.StandIn
             }
         }
 
-        private static IEnumerable<MonoBehaviour> Running() => MonoBehaviour.s_All.ToArray();
+        private static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
+
+        // Behaviours in their execution order (DefaultExecutionOrder, 0 without it), in the order they were added within one order.
+        private static IEnumerable<MonoBehaviour> Running() => MonoBehaviour.s_All.OrderBy(Order).ToArray();
+
+        private static int Order(MonoBehaviour mb)
+        {
+            Type type = mb.GetType();
+            if (!s_Order.TryGetValue(type, out int order))
+                s_Order[type] = order = (Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder)) as DefaultExecutionOrder)?.order ?? 0;
+            return order;
+        }
 
         private static void Call(string message)
         {

@@ -110,6 +110,8 @@ namespace UnityEngine.EventSystems
         public override void Process() => StandInPointer.FollowInput();
     }
 
+    // The engine updates the EventSystem (its input module) at execution order -1000, before the default order's behaviours.
+    [DefaultExecutionOrder(-1000)]
     public class EventSystem : UIBehaviour
     {
         private static readonly List<EventSystem> Systems = new List<EventSystem>();
