@@ -30,8 +30,9 @@ namespace PluginHost
 
         internal static void Click(string label)
         {
+            // What took the press, named even when the click has destroyed it (a menu row that closes its menu).
             GameObject hit = StandInPointer.Click(Find(label));
-            Console.WriteLine("[Host] click " + label + " -> " + (hit != null ? hit.name : "nothing"));
+            Console.WriteLine("[Host] click " + label + " -> " + (hit is null ? "nothing" : hit.name));
         }
 
         internal static void Drag(string label, float dx, float dy) => StandInPointer.Drag(Find(label), new Vector2(dx, dy));

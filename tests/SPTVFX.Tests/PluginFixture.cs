@@ -120,7 +120,7 @@ namespace SPTVFX.Tests
             Engine.Frame();
         }
 
-        /// <summary>Clicks the visible UI text reading the label and runs a frame; returns what took the click.</summary>
+        /// <summary>Clicks the visible UI text reading the label (down one frame, up the next), runs a frame more; returns what took the press.</summary>
         public static GameObject Click(string label)
         {
             GameObject target = StandInPointer.FindByLabel(label);
@@ -128,6 +128,14 @@ namespace SPTVFX.Tests
             GameObject hit = StandInPointer.Click(target);
             Engine.Frame();
             return hit;
+        }
+
+        /// <summary>Moves the mouse to a screen point and puts the left button down (or lets it up), then runs a frame.</summary>
+        public static void Mouse(Vector2 at, bool down)
+        {
+            Engine.SetMousePosition(at.x, at.y);
+            Engine.SetMouseButton(0, down);
+            Engine.Frame();
         }
 
         /// <summary>The shared project of the studio tests (its name in the Library), made once.</summary>

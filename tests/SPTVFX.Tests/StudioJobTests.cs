@@ -176,8 +176,10 @@ namespace SPTVFX.Tests
                 for (int i = 0; i < 5; i++) ClickTimescaleStep("-");
                 Assert.NotNull(StandInPointer.FindByLabel("Timescale: 0.5x"));
                 SeekFrames(0);
+                // Play and Pause act as their buttons come up, before the studio's update: Play's last two frames, 27 frames and
+                // the frame Pause goes down in make 30 frames of play.
                 PluginFixture.Click("Play");
-                Engine.Frames(29);
+                Engine.Frames(27);
                 PluginFixture.Click("Pause");
                 Assert.InRange(SPTVFXDemoController.CurrentPlayhead, 0.24f, 0.26f);
                 for (int i = 0; i < 5; i++) ClickTimescaleStep("+");

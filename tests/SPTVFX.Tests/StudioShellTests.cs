@@ -116,7 +116,7 @@ namespace SPTVFX.Tests
         });
 
         [Fact]
-        public void PanelMovesByHeaderAndClosesAndBlockedCommandTellsWhy() => host.Run(() =>
+        public void PanelMovesByHeaderAndClosesAndSaveKeepsStudioBusy() => host.Run(() =>
         {
             host.OpenStudio();
             PluginFixture.ShowCommandBar();
@@ -131,24 +131,25 @@ namespace SPTVFX.Tests
                 Vector2 start = StandInPointer.CenterOf(panel.gameObject);
                 // Grab the header, move a little (the drag starts there), then 200 px left and 100 px down.
                 Vector2 grab = StandInPointer.CenterOf(title);
-                StandInPointer.MoveTo(grab);
-                StandInPointer.Press();
-                StandInPointer.MoveTo(grab + new Vector2(0f, 10f));
-                StandInPointer.MoveTo(grab + new Vector2(-200f, -90f));
-                StandInPointer.Release();
-                Engine.Frame();
+                PluginFixture.Mouse(grab, true);
+                PluginFixture.Mouse(grab + new Vector2(0f, 10f), true);
+                PluginFixture.Mouse(grab + new Vector2(-200f, -90f), true);
+                PluginFixture.Mouse(grab + new Vector2(-200f, -90f), false);
                 Vector2 moved = StandInPointer.CenterOf(panel.gameObject) - start;
                 Assert.True(Vector2.Distance(moved, new Vector2(-200f, -100f)) < 1f, "moved by " + moved);
                 StandInPointer.Click(panel.Find("Header").GetComponentInChildren<Button>().gameObject);
                 Engine.Frame();
                 Assert.False(panel.gameObject.activeSelf);
 
-                // A second Save in the same frame, while the first one's background write runs, is refused with its reason.
-                GameObject save = StandInPointer.FindByLabel("Save project");
-                StandInPointer.Click(save);
-                StandInPointer.Click(save);
-                Assert.NotNull(StandInPointer.FindByLabel("A save is already in progress."));
+                // While a save's background write runs the studio is busy (its controls take no clicks), so no second Save can
+                // start; once the save ends, Save works again.
+                Button save = StandInPointer.FindByLabel("Save project").GetComponentInParent<Button>();
+                Engine.SetKey(KeyCode.LeftControl, true);
+                PluginFixture.Press(KeyCode.S, 1);
+                Engine.SetKey(KeyCode.LeftControl, false);
+                Assert.False(save.IsInteractable(), "the studio took clicks while it saved");
                 Until(() => StandInPointer.FindByLabel("Project saved") != null, "the project was not saved");
+                Assert.True(save.IsInteractable());
             }
             finally
             {

@@ -1,8 +1,9 @@
 // Stands in for the engine's pointer processing (what StandaloneInputModule does with the mouse each
 // frame): pointer moves, presses, releases and the wheel are raycast against the live UI and turned
 // into the same handler calls the engine makes (enter/exit, down/up/click, potential drag, begin/drag/
-// end/drop, scroll, select/deselect). The host example calls it directly (click a GameObject or a label,
-// drag, scroll, type into the focused field); the module also feeds it from Input every frame.
+// end/drop, scroll, select/deselect). The module feeds it from Input every frame; the host example's click
+// and drag set Input and run the frames (the button down in one frame, up in a later one), and it scrolls
+// and types into the focused field directly.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -235,35 +236,54 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>
-        /// Clicks at the middle of a UI element: the pointer moves there, presses and releases, and the
-        /// element the raycast finds on top there gets the events (as with a real click, a covering
-        /// element takes it). Returns the object that took the press, or null.
+        /// Clicks at the middle of a UI element: the pointer moves there and the button goes down in one frame and comes up in
+        /// the next, as the engine sees a click (the input module sends down, then up and click); the element the raycast finds
+        /// on top there gets the events (as with a real click, a covering element takes it). Returns the object that took the
+        /// press, or null.
         /// </summary>
         public static GameObject Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
             => Click(CenterOf(target), button);
 
         public static GameObject Click(Vector2 screenPoint, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
-            Canvas.ForceUpdateCanvases();
-            MoveTo(screenPoint);
-            GameObject pressed = Press(button);
-            Release(button);
+            GameObject pressed = Down(screenPoint, (int)button);
+            Up((int)button);
             return pressed;
         }
 
-        /// <summary>Presses at the middle of a UI element, moves by delta in steps (drag events), then releases.</summary>
+        /// <summary>Presses at the middle of a UI element, moves by delta in steps (a frame each), then releases in a later frame.</summary>
         public static GameObject Drag(GameObject target, Vector2 delta, int steps = 5, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
             => Drag(CenterOf(target), delta, steps, button);
 
         public static GameObject Drag(Vector2 from, Vector2 delta, int steps = 5, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
-            Canvas.ForceUpdateCanvases();
-            MoveTo(from);
-            GameObject pressed = Press(button);
+            GameObject pressed = Down(from, (int)button);
             steps = Math.Max(1, steps);
-            for (int i = 1; i <= steps; i++) MoveTo(from + delta * ((float)i / steps));
-            Release(button);
+            for (int i = 1; i <= steps; i++)
+            {
+                Vector2 to = from + delta * ((float)i / steps);
+                StandIn.Engine.SetMousePosition(to.x, to.y);
+                StandIn.Engine.Frame();
+            }
+            Up((int)button);
             return pressed;
+        }
+
+        // The mouse moves to the point and its button goes down for a frame; returns what the input module's press took.
+        private static GameObject Down(Vector2 screenPoint, int b)
+        {
+            Canvas.ForceUpdateCanvases();
+            if (!Ready()) return null;
+            StandIn.Engine.SetMousePosition(screenPoint.x, screenPoint.y);
+            StandIn.Engine.SetMouseButton(b, true);
+            StandIn.Engine.Frame();
+            return Buttons[b] != null ? Buttons[b].pointerPress : null;
+        }
+
+        private static void Up(int b)
+        {
+            StandIn.Engine.SetMouseButton(b, false);
+            StandIn.Engine.Frame();
         }
 
         /// <summary>Turns the wheel over the middle of a UI element by some notches (up positive).</summary>
