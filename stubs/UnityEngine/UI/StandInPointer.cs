@@ -315,15 +315,15 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>
-        /// The visible UI label (TMP or UI text) reading the given text, without rich-text tags and
-        /// ignoring case; an exact match first, else the first label containing it. Topmost canvases
-        /// are searched first. Null when none is visible.
+        /// The visible UI label (TMP or UI text) reading the given text, without rich-text tags: an exact
+        /// match first, else one differing only in case, else the first label containing it (ignoring case).
+        /// Topmost canvases are searched first. Null when none is visible.
         /// </summary>
         public static GameObject FindByLabel(string label)
         {
             Canvas.ForceUpdateCanvases();
             string wanted = label.Trim();
-            GameObject partial = null;
+            GameObject ignoringCase = null, partial = null;
             foreach (Canvas root in Canvas.Roots())
             {
                 foreach (Graphic g in root.GetComponentsInChildren<Graphic>())
@@ -331,11 +331,12 @@ namespace UnityEngine.EventSystems
                     string shown = g is TMP_Text tmp ? TextMetrics.Plain(tmp.text, tmp.richText) : g is Text text ? TextMetrics.Plain(text.text, text.supportRichText) : null;
                     if (string.IsNullOrEmpty(shown) || !Visible(g)) continue;
                     shown = shown.Trim();
-                    if (string.Equals(shown, wanted, StringComparison.OrdinalIgnoreCase)) return g.gameObject;
+                    if (shown == wanted) return g.gameObject;
+                    if (ignoringCase == null && string.Equals(shown, wanted, StringComparison.OrdinalIgnoreCase)) ignoringCase = g.gameObject;
                     if (partial == null && shown.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0) partial = g.gameObject;
                 }
             }
-            return partial;
+            return ignoringCase ?? partial;
         }
 
         /// <summary>Shown: enabled, not transparent, not faded out by a CanvasGroup, on screen and inside its masks.</summary>
