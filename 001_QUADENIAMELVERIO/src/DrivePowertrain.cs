@@ -59,7 +59,7 @@ namespace QUADENIA.MELVERIO
             var demand = DriveTireResponse.Smooth((Math.Max(Omega, axle) - idle * .7f) / Math.Max(1, idle * .8f));
             _capacity = pull * 2.4f * clutch * demand * dt;
             if (axle > limit * 1.02f && axle > Omega) _capacity *= 1 - DriveTireResponse.Smooth((axle / limit - 1.02f) / .1f);
-            if (!ignition || age < .9f) _capacity = 0;
+            if (!ignition || age < .9f || gear == 0) _capacity = 0;
             _differentialCapacity = (18f + Math.Abs(AxleTorque) * .28f) * dt;
             // Accumulated impulses reset each step, so Solve must run after Begin in every step.
             ClutchImpulse = DifferentialImpulse = 0; AxleTorque = 0;
