@@ -194,7 +194,6 @@ namespace QUADENIA.MELVERIO
         {
             RenderTexture oldTarget = _camera.targetTexture;
             Rect oldRect = _camera.rect;
-            float oldAspect = _camera.aspect;
             RenderTexture oldRender = RenderTexture.active;
             try
             {
@@ -227,7 +226,7 @@ namespace QUADENIA.MELVERIO
                 _output.Target = null;
                 _camera.targetTexture = oldTarget;
                 _camera.rect = oldRect;
-                _camera.aspect = oldAspect;
+                _camera.ResetAspect();
                 RenderTexture.active = oldRender;
             }
         }

@@ -72,7 +72,6 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
         string audioPath = Path.Combine(frameDirectory, "replay_audio.wav");
         Camera camera = Camera.main;
         RenderTexture previousTarget = camera != null ? camera.targetTexture : null;
-        float previousAspect = camera != null ? camera.aspect : 1f;
         RenderTexture renderTexture = null;
         Texture2D texture = null;
         ExportFrameCapture frameCapture = null;
@@ -321,7 +320,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
             audioStream?.Dispose();
             frameCapture?.Dispose();
             if (camera != null) camera.targetTexture = previousTarget;
-            if (camera != null) camera.aspect = previousAspect;
+            if (camera != null) camera.ResetAspect();
             if (renderTexture != null)
             {
                 renderTexture.Release();

@@ -283,16 +283,24 @@ namespace SPTVFX.Tests
                 PluginFixture.Click("Export");
                 Frames(() => StandInPointer.FindByLabel("exported ") != null || StandInPointer.FindByLabel("FFmpeg failed") != null, 60);
                 Assert.True(File.Exists(video), "no video was written");
-                var probe = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=width,height,r_frame_rate,nb_read_frames -of csv=p=0 \"" + video + "\"")
-                    { RedirectStandardOutput = true, UseShellExecute = false });
-                string streams = probe.StandardOutput.ReadToEnd().Trim();
-                probe.WaitForExit();
+                string Probe(string entries)
+                {
+                    var probe = Process.Start(new ProcessStartInfo("ffprobe", "-v error " + entries + " -of csv=p=0 \"" + video + "\"")
+                        { RedirectStandardOutput = true, UseShellExecute = false });
+                    string streams = probe.StandardOutput.ReadToEnd().Trim();
+                    probe.WaitForExit();
+                    return streams;
+                }
                 // 0.25 s at 24 fps is 6 frames, scaled to the chosen 1280 x 720.
-                Assert.Equal("1280,720,24/1,6", streams);
+                Assert.Equal("1280,720,24/1,6", Probe("-count_frames -select_streams v:0 -show_entries stream=width,height,r_frame_rate,nb_read_frames"));
+                // Once the export is done the camera follows the window's shape again.
+                Screen.SetResolution(1280, 1024, false);
+                Assert.Equal(1.25f, Camera.main.aspect, 3);
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
+                Screen.SetResolution(1920, 1080, false);
                 if (File.Exists(video)) File.Delete(video);
                 host.InRaid();
             }

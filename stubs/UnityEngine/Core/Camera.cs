@@ -93,6 +93,7 @@ namespace UnityEngine
             set => m_Projection = value;
         }
         public void ResetProjectionMatrix() => m_Projection = null;
+        public void ResetAspect() => m_Aspect = null;
 
         // View space looks down -Z, as the engine's (OpenGL) convention.
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
