@@ -98,8 +98,7 @@ namespace QUADENIA.MELVERIO
                         {
                             _renderCamera = render;
                             _perfect = render.GetComponent<PerfectCullingCamera>();
-                            DiscoverBakedBounds();
-                            _discover = false;
+                            Discover();
                         }
                         if (_perfect != null && _perfect.enabled)
                             _perfect.ObservePosition = BakedObserver(render.transform.position);
