@@ -112,10 +112,10 @@ namespace QUADENIA.MELVERIO
             if (!_animatorOpen || _animatorSelected
                 != "@weapon" || target == null)
                 return target == null ? Vector3.zero : target.position;
-            // Disabled renderers are dropped so hidden meshes do not shift the pivot. Inactive
-            // children are still included because of the true argument.
+            // Disabled renderers are dropped so hidden meshes do not shift the pivot. Renderers on
+            // inactive children are dropped as well.
             Renderer[] renderers = target.GetComponentsInChildren<Renderer>(true)
-                .Where(r => r.enabled).ToArray();
+                .Where(r => r.enabled && r.gameObject.activeInHierarchy).ToArray();
             if (renderers.Length == 0) return target.position;
             // Encapsulation starts from the first renderer's bounds rather than an empty Bounds at
             // the origin, which would drag the centre toward the world origin.
