@@ -188,7 +188,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
                     int samples = AudioRenderer.GetSampleCountForCaptureFrame();
                     if (samples > 0)
                     {
-                        using (NativeArray<float> mix = new NativeArray<float>(samples, Allocator.Temp, NativeArrayOptions.ClearMemory))
+                        using (NativeArray<float> mix = new NativeArray<float>(samples * audioChannels, Allocator.Temp, NativeArrayOptions.ClearMemory))
                         {
                             if (AudioRenderer.Render(mix))
                             {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -293,6 +294,8 @@ namespace SPTVFX.Tests
                 }
                 // 0.25 s at 24 fps is 6 frames, scaled to the chosen 1280 x 720.
                 Assert.Equal("1280,720,24/1,6", Probe("-count_frames -select_streams v:0 -show_entries stream=width,height,r_frame_rate,nb_read_frames"));
+                // The stereo sound track is as long as the picture, not half of it.
+                Assert.InRange(double.Parse(Probe("-select_streams a:0 -show_entries stream=duration"), CultureInfo.InvariantCulture), .24, .3);
                 // Once the export is done the camera follows the window's shape again.
                 Screen.SetResolution(1280, 1024, false);
                 Assert.Equal(1.25f, Camera.main.aspect, 3);

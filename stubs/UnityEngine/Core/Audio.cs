@@ -120,9 +120,9 @@ namespace UnityEngine
         public static int GetSampleCountForCaptureFrame()
         {
             if (!s_Running) return 0;
-            int channels = (int)AudioSettings.speakerMode == 1 ? 1 : (int)AudioSettings.speakerMode == 3 ? 4 : (int)AudioSettings.speakerMode == 4 ? 5 : 2;
+            // Sample frames, one per output sample time; the caller's buffer holds one value per channel of each.
             float seconds = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : Time.unscaledDeltaTime;
-            return (int)(seconds * AudioSettings.outputSampleRate) * channels;
+            return (int)(seconds * AudioSettings.outputSampleRate);
         }
 
         public static bool Render(NativeArray<float> buffer)
