@@ -644,7 +644,7 @@ namespace QUADENIA.MELVERIO
             foreach (Renderer renderer in _povFirstPersonRenderers)
             {
                 if (renderer != null)
-                    renderer.enabled = false;
+                    renderer.enabled = _povOriginalEnabled.TryGetValue(renderer, out bool wasEnabled) && wasEnabled;
             }
             _povFirstPersonRenderers.Clear();
             _povThirdPersonRenderers.Clear();
