@@ -131,7 +131,7 @@ namespace QUADENIA.MELVERIO
             if (s.Take == null) { return; }
             // Duration is extended and the clock re-anchored at the take's end before Stop, while
             // the take is still reachable through s.Take.
-            _project.Duration = DriveTimelineClock.IncludeTake(_project.Duration, s.Take);
+            if (_project != null) { _project.Duration = DriveTimelineClock.IncludeTake(_project.Duration, s.Take); }
             s.Timeline.Anchor(s.Take.EndTime, s.Frame.Time); SaveDriveRecovery(s, true);
             s.Capture.Stop(); _driveRecoveryTake = null;
             UpdateDriveTimelineMarkers(s.Track); MarkProjectEdited();
@@ -231,7 +231,7 @@ namespace QUADENIA.MELVERIO
             // index is cleared below.
             bool kept = s.Take != null;
             StopDriveCapture(s);
-            UpdateDrivePlayhead(s, s.Frame.Time);
+            if (_project != null) { UpdateDrivePlayhead(s, s.Frame.Time); }
             // The parked pose is the last frame with motion values zeroed and its time moved to
             // the final playhead.
             DemoDriveFrame end = s.Frame; end.Time = _playhead;
