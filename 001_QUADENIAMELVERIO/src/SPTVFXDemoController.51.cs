@@ -211,13 +211,15 @@
 									reason = "A center bone is too close to left / right ambiguity.";
 							}
 							// Hips must be joint 0. Every other role needs a valid parent, and
-							// head, neck and the rest must hang from neck, torso and hips when
-							// those are mapped.
+							// head, neck and the spine (torso) must hang from neck, torso and hips
+							// when those are mapped; limbs are left to the chain test below.
 							int parent = index >= 0 && index < draft.Parents.Length
 								? draft.Parents[index] : -1;
 							if ((HumanoidRoles[i] == "hips" && index != 0)
 								|| (HumanoidRoles[i] != "hips" && (parent < 0
-								|| parent >= draft.Positions.Length || (draft.Map.TryGetValue(
+								|| parent >= draft.Positions.Length || ((HumanoidRoles[i] == "head"
+									|| HumanoidRoles[i] == "neck" || HumanoidRoles[i] == "spine")
+									&& draft.Map.TryGetValue(
 									HumanoidRoles[i] == "head" ? "neck"
 									: HumanoidRoles[i] == "neck" ? "torso" : "hips",
 									out int expected) && parent != expected))))
