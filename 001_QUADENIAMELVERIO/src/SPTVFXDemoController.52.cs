@@ -194,7 +194,7 @@ namespace QUADENIA.MELVERIO
                 var player = SPTVFXWorldEditorController.VisibilitySelection?
                     .GetComponent<SPTVFXImportedAnimationPlayer>();
                 SetVehicleChoices(_importedSequenceMotionNode,
-                    new[] { "Automatic" }.Concat(player.Data.Nodes.Select((n, i) =>
+                    new[] { "Automatic" }.Concat(player == null ? Enumerable.Empty<string>() : player.Data.Nodes.Select((n, i) =>
                         i + " · " + n.Name)).ToArray(),
                     playback.MotionNode + 1);
             }
@@ -429,6 +429,7 @@ namespace QUADENIA.MELVERIO
             // The project duration grows to the latest clip end on any lane, but never shrinks
             // below the duration at press time.
             float duration = SPTVFXWorldEditorController.ImportedAnimationLanes()
+                .Where(s => s.Playback.Sequence != null)
                 .SelectMany(s => s.Playback.Sequence).Select(c => c.End).DefaultIfEmpty(0f).Max();
             _project.Duration = Mathf.Max(_importedSequenceDragDuration, duration);
             _timelineZoom = Mathf.Clamp(_project.Duration / _importedSequenceDragView, 1f, 512f);
