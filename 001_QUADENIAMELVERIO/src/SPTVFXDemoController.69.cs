@@ -131,7 +131,7 @@ namespace QUADENIA.MELVERIO
                     // With a weapon and a mapped limb bone, the bone's world position is captured
                     // as a weapon-kind target.
                     if (actor.Weapon != null && actor.BoneMap.TryGetValue(joint + (joint.EndsWith("palm") ? "01" : "_03"), out var bone))
-                        target = bone.position;
+                        target = actor.Weapon.transform.InverseTransformPoint(bone.position);
                     else
                     {
                         space = ActorAnimationContact.KindScene;
@@ -154,7 +154,7 @@ namespace QUADENIA.MELVERIO
                         frame >= c.Start && frame <= c.End);
                     placement.Clip.Contacts.Add(new ActorAnimationContact()
                     {
-                        Joint = joint, Space = space, Start = Mathf.RoundToInt(frame), End = Mathf.FloorToInt(frame),
+                        Joint = joint, Space = space, Start = Mathf.FloorToInt(frame), End = Mathf.CeilToInt(frame),
                         Influence = 1, Position = Vector3Data.Create(space == ActorAnimationContact.KindWeapon ? target : local),
                         Pole = Vector3Data.Create(space == ActorAnimationContact.KindWeapon ? target - Vector3.right * 0.25f : -Vector3.forward),
                     });
