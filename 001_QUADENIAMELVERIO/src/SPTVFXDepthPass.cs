@@ -29,7 +29,7 @@ namespace QUADENIA.MELVERIO
         /// <summary>
         /// The last enabled instance wins, and the static calls act on it alone.
         /// </summary>
-        private void Awake()
+        private void OnEnable()
         {
             _instance = this;
         }
