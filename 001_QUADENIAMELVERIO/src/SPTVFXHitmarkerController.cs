@@ -132,7 +132,8 @@ namespace QUADENIA.MELVERIO
 		[UsedImplicitly]
 		private void OnDestroy()
 		{
-			if (_instance == this) _instance = null;
+			if (_instance != this) return;
+			_instance = null;
 			if (_pixel != null) Destroy(_pixel);
 			_pixel = null;
 		}
