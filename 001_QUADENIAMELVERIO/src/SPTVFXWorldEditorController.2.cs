@@ -318,7 +318,7 @@ namespace QUADENIA.MELVERIO
             };
             foreach (LampController lamp in UnityEngine.Object.FindObjectsByType<LampController>(
                 FindObjectsInactive.Include, FindObjectsSortMode.None)
-                .Where(CatalogSceneIsolation.Contains))
+                .Where(c => !CatalogSceneIsolation.Contains(c)))
             {
                 foreach (MeshRenderer renderer in lamp.GetComponentsInChildren<MeshRenderer>(true))
                 {
@@ -334,7 +334,7 @@ namespace QUADENIA.MELVERIO
             }
             foreach (ControlledLampGroup group in UnityEngine.Object.FindObjectsByType<ControlledLampGroup>(
                 FindObjectsInactive.Include, FindObjectsSortMode.None)
-                .Where(CatalogSceneIsolation.Contains))
+                .Where(c => !CatalogSceneIsolation.Contains(c)))
             {
                 FixtureSurface[] local = (group._meshRenderers ?? Array.Empty<MeshRenderer>())
                     .Select(add).Where(s => s.Renderer != null).ToArray();
@@ -347,7 +347,7 @@ namespace QUADENIA.MELVERIO
                 foreach (Component emitter in (group._lights ?? Array.Empty<Light>()).Cast<Component>()
                     .Concat(group._baseLights ?? Array.Empty<BaseLight>())
                     .Concat(group.GetComponentsInChildren<AdvancedLight>(true))
-                    .Where(CatalogSceneIsolation.Contains))
+                    .Where(c => !CatalogSceneIsolation.Contains(c)))
                 {
                     // Later groups overwrite earlier ones for a light listed in more than one
                     // group.
