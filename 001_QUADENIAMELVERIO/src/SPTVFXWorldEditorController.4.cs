@@ -790,7 +790,8 @@ namespace QUADENIA.MELVERIO
             // separate copy and is trimmed/restored independently.
             retains.Add(_instance.LoadImportedModel(id).Retain());
             actor.transform.position = position;
-            actor.GetComponent<SPTVFXImportedAnimationPlayer>().ActorDriven = true;
+            SPTVFXImportedAnimationPlayer player = actor.GetComponent<SPTVFXImportedAnimationPlayer>();
+            if (player != null) player.ActorDriven = true;
             return actor;
         }
 
