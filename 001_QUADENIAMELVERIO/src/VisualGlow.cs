@@ -78,7 +78,7 @@ namespace QUADENIA.MELVERIO
             _commands.SetRenderTarget(_mask);
             _commands.ClearRenderTarget(true,true,Color.clear);
             _commands.SetViewport(new Rect(0,0,width,height));
-            _commands.SetViewProjectionMatrices(camera.worldToCameraMatrix,GL.GetGPUProjectionMatrix(camera.projectionMatrix,false));
+            _commands.SetViewProjectionMatrices(camera.worldToCameraMatrix,GL.GetGPUProjectionMatrix(camera.projectionMatrix,true));
             return true;
         }
         private static Material StencilMaterial(Shader shader,int reference,CompareFunction compare,StencilOp op,int colorMask,bool clip)
