@@ -598,8 +598,7 @@ namespace QUADENIA.MELVERIO
                 return;
             }
             Vector3 focus = bone.position;
-            // CameraNavigationDuration is used here as the pull-back distance behind the bone.
-            Vector3 position = focus - bone.forward * CameraNavigationDuration + bone.up * 0.12f;
+            Vector3 position = focus - bone.forward * 0.85f + bone.up * 0.12f;
             Quaternion rotation = Quaternion.LookRotation(focus - position, Vector3.up);
             camera.transform.SetPositionAndRotation(position, rotation);
             CaptureBoneCamAnchor(camera, bone);

@@ -298,7 +298,7 @@ namespace QUADENIA.MELVERIO
                 session.Centers[i] = wheelRig?.Centers?.Length == 4
                     ? session.ModelBasis * wheelRig.Centers[i]
                     : new Vector3(
-                        session.BodyBounds.center.x + (i % 2 == 0 ? -0.5f : 0.5f) * session.BodyBounds.size.x * CameraNavigationDuration,
+                        session.BodyBounds.center.x + (i % 2 == 0 ? -0.5f : 0.5f) * session.BodyBounds.size.x * 0.85f,
                         session.Radii[i] + session.BodyBounds.min.y,
                         (i < 2 ? 0.5f : -0.5f) * session.BodyBounds.size.z * 0.6f + session.BodyBounds.center.z);
             }

@@ -560,7 +560,7 @@ namespace QUADENIA.MELVERIO
             Vector3 halfSize = session.BodyBounds.extents * session.Scale;
             _customizationOrbit.Distance = VehicleGarageFraming.Distance(halfSize.x, halfSize.y, halfSize.z, 145f,
                 _garageShowroom ? 9 : 10, 45f, aspect,
-                (right - left) * (_garageEditing ? .9f : CameraNavigationDuration), _garageEditing ? .69f : (_garageShowroom ? .8f : .65f));
+                (right - left) * (_garageEditing ? .9f : .85f), _garageEditing ? .69f : (_garageShowroom ? .8f : .65f));
             _garageFocusTarget = GarageCarCenter();
             // The yaw and pitch must match the 145 degrees and 9 or 10 passed to the distance
             // calculation, or the framing distance wouldn't fit the view.
