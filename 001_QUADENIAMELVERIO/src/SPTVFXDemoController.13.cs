@@ -134,7 +134,7 @@ public sealed partial class SPTVFXDemoController : MonoBehaviour
     /// Helper bones are hidden unless the toggle is on; special @ channels, the pelvis and fingers
     /// always show.
     /// </summary>
-    private bool AnimatorMainChannel(ActorAnimationChannel channel) => _animatorShowHelperBones || channel.Id.StartsWith("@", StringComparison.Ordinal) || channel.Id == "$root" || channel.Id.Contains("digit") || channel.Id.Contains("finger") || IsPoseHelperBone(FriendlyBoneName(channel.Path));
+    private bool AnimatorMainChannel(ActorAnimationChannel channel) => _animatorShowHelperBones || channel.Id.StartsWith("@", StringComparison.Ordinal) || channel.Id == "$root" || channel.Id.Contains("digit") || channel.Id.Contains("finger") || IsMainJoint(FriendlyBoneName(channel.Path));
     private void ToggleAnimatorGroup(string id)
     {
         _animatorExpandedGroup = _animatorExpandedGroup == id ? null : id;

@@ -285,7 +285,7 @@ namespace QUADENIA.MELVERIO
                 if (t == null || t == actor.Proxy.transform) continue;
                 // Unless all bones are shown, only recognised joints or detail paths get gizmos,
                 // and weapon bones are always left out.
-                if (!_poseShowAllBones && (!(IsPoseHelperBone(t.name) ||
+                if (!_poseShowAllBones && (!(IsMainJoint(t.name) ||
                     ShowPoseDetail(pair.Key)) ||
                     pair.Key.IndexOf("weapon", StringComparison.OrdinalIgnoreCase) >= 0))
                     continue;
@@ -309,7 +309,7 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private static bool IsPoseHelperBone(string name)
+        private static bool IsMainJoint(string name)
         {
             string[] keep = { "Head", "Neck", "Pelvis", "Spine", "Spine1", "Spine2", "Spine3",
                 "Ribcage", "Collarbone", "UpperArm", "Forearm", "Forearm1", "LowerArm", "Hand", "Palm",
