@@ -1179,7 +1179,7 @@ namespace QUADENIA.MELVERIO
         private TextMeshProUGUI _worldEditorTransformTabLabel;
         private bool _worldObjectPreviewIsLight;
 
-        // Delegate caches of the lambda holder class da (SPTVFXDemoController.77.cs).
+        // Delegate caches of the lambda holder class da (SPTVFXDemoController.LambdaClosures.cs).
         private sealed partial class da
         {
             internal static Func<SceneFolder, string> crd;
