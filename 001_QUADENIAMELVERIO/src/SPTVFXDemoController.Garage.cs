@@ -127,7 +127,7 @@ namespace QUADENIA.MELVERIO
         {
             VehicleDriverSetup setup = session?.Target != null ? session.Target.GetComponent<SPTVFXRouteWheelRig>()?.Driver : null;
             VehiclePassengerSeat[] seats = setup?.Passengers ?? Array.Empty<VehiclePassengerSeat>();
-            names = new[] { "Driver" }.Concat(seats.Select(da.bxi.dgo)).ToArray();
+            names = new[] { "Driver" }.Concat(seats.Select(Lambdas.Instance.SeatName)).ToArray();
             return new[] { VehicleDriverData.Kind }.Concat(seats.Select(s => VehicleSeatData.Kind(s.Id))).ToArray();
         }
 

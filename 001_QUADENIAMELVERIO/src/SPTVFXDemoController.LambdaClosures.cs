@@ -13,247 +13,247 @@ namespace QUADENIA.MELVERIO
 {
     public sealed partial class SPTVFXDemoController : MonoBehaviour
     {
-        private sealed partial class da
+        private sealed partial class Lambdas
         {
-            public static readonly SPTVFXDemoController.da bxi = new();
-            public da()
+            public static readonly SPTVFXDemoController.Lambdas Instance = new();
+            public Lambdas()
             {
             }
 
-            internal float cvi(ActorAnimationKey k)
+            internal float KeyFrame(ActorAnimationKey k)
             {
                 return k.Frame;
             }
-            internal float cvj(ActorAnimationKey k)
+            internal float KeyFrameForSort(ActorAnimationKey k)
             {
                 return k.Frame;
             }
-            internal bool cxy(Player value)
+            internal bool IsPlayerPresent(Player value)
             {
                 return value != null;
             }
-            internal bool cxz(DemoTimelineTrack value)
+            internal bool IsRaidTrack(DemoTimelineTrack value)
             {
                 return value.Kind == DemoTrackKind.Raid;
             }
-            internal bool cyo(Transform value)
+            internal bool IsWeaponRoot(Transform value)
             {
                 return value != null && (value.name.Equals("Weapon_root", StringComparison.OrdinalIgnoreCase) || value.name.Equals("WeaponRoot", StringComparison.OrdinalIgnoreCase));
             }
-            internal bool cys(EFT.InventoryLogic.Item item)
+            internal bool IsItemPresent(EFT.InventoryLogic.Item item)
             {
                 return item != null;
             }
-            internal bool cyw(AudioClip clip)
+            internal bool IsGunshotClip(AudioClip clip)
             {
                 // A clip counts as a gunshot sound only if it is longer than 0.025 s, shorter than
                 // 6 s, and its name contains "shot" or "fire" in any case.
                 return clip != null && clip.length > 0.025f && clip.length < 6f && (clip.name.IndexOf("shot", StringComparison.OrdinalIgnoreCase) >= 0 || clip.name.IndexOf("fire", StringComparison.OrdinalIgnoreCase) >= 0);
             }
-            internal Task czj()
+            internal Task ShortDelay()
             {
                 return Task.Delay(100);
             }
-            internal bool czk(DemoWorldFrame frame)
+            internal bool HasCameraFov(DemoWorldFrame frame)
             {
                 return frame != null && frame.CameraFov > 0f;
             }
-            internal bool czm(Renderer renderer)
+            internal bool IsRendererPresent(Renderer renderer)
             {
                 return renderer != null;
             }
-            internal DemoActorState czr(DemoPoseFrame frame)
+            internal DemoActorState FrameActor(DemoPoseFrame frame)
             {
                 return frame == null ? null : frame.Actor;
             }
-            internal bool czs(DemoBonePose value)
+            internal bool BonePoseHasWorldPose(DemoBonePose value)
             {
                 return value.HasWorldPose;
             }
-            internal bool czt(DemoBonePose value)
+            internal bool BonePoseHasPath(DemoBonePose value)
             {
                 return !string.IsNullOrEmpty(value.Path);
             }
-            internal string czu(DemoBonePose value)
+            internal string BonePosePath(DemoBonePose value)
             {
                 return value.Path;
             }
-            internal string czv(IGrouping<string, DemoBonePose> group)
+            internal string BonePoseGroupPath(IGrouping<string, DemoBonePose> group)
             {
                 return group.Key;
             }
-            internal DemoBonePose czw(IGrouping<string, DemoBonePose> group)
+            internal DemoBonePose FirstBonePoseInGroup(IGrouping<string, DemoBonePose> group)
             {
                 return group.First();
             }
-            internal bool dbg(ScopeReticle value)
+            internal bool IsDrawableReticle(ScopeReticle value)
             {
                 return value != null && value.Mesh != null && value.Material != null;
             }
-            internal bool dbh(ScopeReticle value)
+            internal bool IsDrawableWeaponReticle(ScopeReticle value)
             {
                 return value != null && value.Mesh != null && value.Material != null;
             }
-            internal string dgo(VehiclePassengerSeat s)
+            internal string SeatName(VehiclePassengerSeat s)
             {
                 return s.Name;
             }
-            internal string dgp(VehiclePassengerSeat s)
+            internal string SeatKind(VehiclePassengerSeat s)
             {
                 return VehicleSeatData.Kind(s.Id);
             }
-            internal bool dkr(Light light)
+            internal bool IsTacticalDeviceLight(Light light)
             {
                 // Picks enabled lights under a tactical device, leaving out the ones that belong
                 // to a laser beam.
                 return light.enabled && light.GetComponentInParent<TacticalComboVisualController>() != null && light.GetComponentInParent<LaserBeam>() == null;
             }
-            internal bool dks(MultiFlare.FlareLight flare)
+            internal bool IsTacticalDeviceFlare(MultiFlare.FlareLight flare)
             {
                 return flare.GetComponentInParent<TacticalComboVisualController>() != null;
             }
-            internal void dll(DemoRouteMotion r)
+            internal void ToggleRouteAudio(DemoRouteMotion r)
             {
                 r.Audio.Enabled = !r.Audio.Enabled;
             }
-            internal void dlm(DemoRouteMotion r)
+            internal void ToggleRouteGearChanges(DemoRouteMotion r)
             {
                 r.Audio.GearChanges = !r.Audio.GearChanges;
             }
-            internal float dln(DemoRouteMotion r)
+            internal float RouteAudioVolume(DemoRouteMotion r)
             {
                 return r.Audio.Volume;
             }
-            internal void dlo(DemoRouteMotion r, float v)
+            internal void SetRouteAudioVolume(DemoRouteMotion r, float v)
             {
                 r.Audio.Volume = v;
             }
-            internal float dlp(DemoRouteMotion r)
+            internal float RouteAudioEngine(DemoRouteMotion r)
             {
                 return r.Audio.Engine;
             }
-            internal void dlq(DemoRouteMotion r, float v)
+            internal void SetRouteAudioEngine(DemoRouteMotion r, float v)
             {
                 r.Audio.Engine = v;
             }
-            internal float dlr(DemoRouteMotion r)
+            internal float RouteAudioWind(DemoRouteMotion r)
             {
                 return r.Audio.Wind;
             }
-            internal void dls(DemoRouteMotion r, float v)
+            internal void SetRouteAudioWind(DemoRouteMotion r, float v)
             {
                 r.Audio.Wind = v;
             }
-            internal float dlt(DemoRouteMotion r)
+            internal float RouteAudioPitch(DemoRouteMotion r)
             {
                 return r.Audio.Pitch;
             }
-            internal void dlu(DemoRouteMotion r, float v)
+            internal void SetRouteAudioPitch(DemoRouteMotion r, float v)
             {
                 r.Audio.Pitch = v;
             }
-            internal float dlv(DemoRouteMotion r)
+            internal float RouteAudioRange(DemoRouteMotion r)
             {
                 return r.Audio.Range;
             }
-            internal void dlw(DemoRouteMotion r, float v)
+            internal void SetRouteAudioRange(DemoRouteMotion r, float v)
             {
                 r.Audio.Range = v;
             }
-            internal float dlx(DemoRouteMotion r)
+            internal float RouteAudioGearCount(DemoRouteMotion r)
             {
                 // The gear count is returned as a float so it can drive the same float slider as
                 // the other sound settings.
                 return r.Audio.GearRatios.Length;
             }
-            internal void dly(DemoRouteMotion r, float v)
+            internal void SetRouteAudioGearCount(DemoRouteMotion r, float v)
             {
                 // The slider value is a float, so it is rounded to the nearest whole gear count
                 // before resizing; 4.6 resizes to 5 gears.
                 RouteAudioData.ResizeGears(r.Audio, (int)Math.Round(v));
             }
-            internal float dlz(DemoRouteMotion r)
+            internal float RouteAudioFinalDrive(DemoRouteMotion r)
             {
                 return r.Audio.FinalDrive;
             }
-            internal void dma(DemoRouteMotion r, float v)
+            internal void SetRouteAudioFinalDrive(DemoRouteMotion r, float v)
             {
                 r.Audio.FinalDrive = v;
             }
-            internal float dmb(DemoRouteMotion r)
+            internal float RouteAudioTireRadius(DemoRouteMotion r)
             {
                 return r.Audio.TireRadius;
             }
-            internal void dmc(DemoRouteMotion r, float v)
+            internal void SetRouteAudioTireRadius(DemoRouteMotion r, float v)
             {
                 r.Audio.TireRadius = v;
             }
-            internal float dmd(DemoRouteMotion r)
+            internal float RouteAudioIdleRpm(DemoRouteMotion r)
             {
                 return r.Audio.IdleRpm;
             }
-            internal void dme(DemoRouteMotion r, float v)
+            internal void SetRouteAudioIdleRpm(DemoRouteMotion r, float v)
             {
                 r.Audio.IdleRpm = v;
                 // Raising idle RPM pushes shift RPM up so it always stays at least 500 above idle;
                 // idle 1200 with shift 1500 moves shift to 1700.
                 r.Audio.ShiftRpm = Math.Max(v + 500, r.Audio.ShiftRpm);
             }
-            internal float dmf(DemoRouteMotion r)
+            internal float RouteAudioShiftRpm(DemoRouteMotion r)
             {
                 return r.Audio.ShiftRpm;
             }
-            internal void dmg(DemoRouteMotion r, float v)
+            internal void SetRouteAudioShiftRpm(DemoRouteMotion r, float v)
             {
                 // Shift RPM is clamped to at least idle plus 500, so with idle 900 a requested
                 // 1000 is stored as 1400.
                 r.Audio.ShiftRpm = Math.Max(r.Audio.IdleRpm + 500, v);
             }
-            internal float dmh(DemoRouteMotion r)
+            internal float RouteAudioShiftTime(DemoRouteMotion r)
             {
                 return r.Audio.ShiftTime;
             }
-            internal void dmi(DemoRouteMotion r, float v)
+            internal void SetRouteAudioShiftTime(DemoRouteMotion r, float v)
             {
                 r.Audio.ShiftTime = v;
             }
-            internal string dnm(SceneFolder f)
+            internal string FolderName(SceneFolder f)
             {
                 return f.Name;
             }
-            internal string dnn(SceneGroup g)
+            internal string GroupName(SceneGroup g)
             {
                 return g.Name;
             }
-            internal string dno(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal string GroupMemberName(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 return e.Name;
             }
-            internal int dnp(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal int CameraFirstRank(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 // Ranks the camera entry 0 and every other entry 1, so the camera sorts ahead of
                 // the rest.
                 return e.Id != "camera" ? 1 : 0;
             }
-            internal string dnq(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal string LooseEntryName(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 return e.Name;
             }
-            internal int dnr(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal int EntryKindRank(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 // Sort rank: folders first, then contained entries, then the camera, then
                 // everything else.
                 return e.Folder ? 0 : e.ContainerId != null ? 1 : e.Id == "camera" ? 2 : 3;
             }
-            internal string dns(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal string EntryName(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 return e.Name;
             }
-            internal string dnt(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal string LinkedMemberName(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 return e.Name;
             }
-            internal int dov(ActorAnimationContact k)
+            internal int ContactStart(ActorAnimationContact k)
             {
                 return k.Start;
             }

@@ -83,9 +83,9 @@ namespace QUADENIA.MELVERIO
             try
             {
                 GameObject hands = actor?.HandsController?.ControllerGameObject;
-                Transform root = hands != null ? hands.GetComponentsInChildren<Transform>(true).FirstOrDefault(da.bxi.cyo) : null;
+                Transform root = hands != null ? hands.GetComponentsInChildren<Transform>(true).FirstOrDefault(Lambdas.Instance.IsWeaponRoot) : null;
                 if (root != null) return root;
-                return actor != null ? actor.transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(da.bxi.cyo) : null;
+                return actor != null ? actor.transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(Lambdas.Instance.IsWeaponRoot) : null;
             }
             catch
             {
@@ -102,8 +102,8 @@ namespace QUADENIA.MELVERIO
             if (renderer == null || sight == null) return;
             if (forceRebind || _replayGhostReticle == null)
             {
-                _replayGhostReticle = sight.GetComponentsInChildren<ScopeReticle>(true).FirstOrDefault(da.bxi.dbg)
-                    ?? sight.GetComponentInParent<WeaponPrefab>()?.GetComponentsInChildren<ScopeReticle>(true).FirstOrDefault(da.bxi.dbh);
+                _replayGhostReticle = sight.GetComponentsInChildren<ScopeReticle>(true).FirstOrDefault(Lambdas.Instance.IsDrawableReticle)
+                    ?? sight.GetComponentInParent<WeaponPrefab>()?.GetComponentsInChildren<ScopeReticle>(true).FirstOrDefault(Lambdas.Instance.IsDrawableWeaponReticle);
             }
             if (_replayGhostReticle == null) return;
             if (renderer.sharedMesh != _replayGhostReticle.Mesh) renderer.sharedMesh = _replayGhostReticle.Mesh;

@@ -1179,8 +1179,8 @@ namespace QUADENIA.MELVERIO
         private TextMeshProUGUI _worldEditorTransformTabLabel;
         private bool _worldObjectPreviewIsLight;
 
-        // Delegate caches of the lambda holder class da (SPTVFXDemoController.LambdaClosures.cs).
-        private sealed partial class da
+        // Delegate caches of the lambda holder class Lambdas (SPTVFXDemoController.LambdaClosures.cs).
+        private sealed partial class Lambdas
         {
             internal static Func<SceneFolder, string> crd;
             internal static Func<SceneGroup, string> cre;
