@@ -22,7 +22,7 @@ namespace QUADENIA.MELVERIO
                     return;
                 }
                 List<WorkspaceSceneEntry> level = new List<WorkspaceSceneEntry>();
-                foreach (SceneFolder child in org.Folders.Where(scope.folderFilter ?? (scope.folderFilter = new Func<SceneFolder, bool>(scope.IsChildFolder))).OrderBy(Lambdas.crd ?? (Lambdas.crd = new Func<SceneFolder, string>(Lambdas.Instance.FolderName)), StringComparer.OrdinalIgnoreCase)) {
+                foreach (SceneFolder child in org.Folders.Where(scope.folderFilter ?? (scope.folderFilter = new Func<SceneFolder, bool>(scope.IsChildFolder))).OrderBy(Lambdas.FolderNameKey ?? (Lambdas.FolderNameKey = new Func<SceneFolder, string>(Lambdas.Instance.FolderName)), StringComparer.OrdinalIgnoreCase)) {
                     FolderEntryScope folderScope = new FolderEntryScope();
                     folderScope.parent = scope;
                     folderScope.child = child;
@@ -51,11 +51,11 @@ namespace QUADENIA.MELVERIO
                         });
                     }
                 }
-                foreach (SceneGroup group in org.Groups.Where(scope.groupFilter ?? (scope.groupFilter = new Func<SceneGroup, bool>(scope.IsChildGroup))).OrderBy(Lambdas.cre ?? (Lambdas.cre = new Func<SceneGroup, string>(Lambdas.Instance.GroupName)), StringComparer.OrdinalIgnoreCase)) {
+                foreach (SceneGroup group in org.Groups.Where(scope.groupFilter ?? (scope.groupFilter = new Func<SceneGroup, bool>(scope.IsChildGroup))).OrderBy(Lambdas.GroupNameKey ?? (Lambdas.GroupNameKey = new Func<SceneGroup, string>(Lambdas.Instance.GroupName)), StringComparer.OrdinalIgnoreCase)) {
                     GroupScope groupScope = new GroupScope();
                     groupScope.parent = scope;
                     groupScope.group = group;
-                    WorkspaceSceneEntry[] members = subjects.Where(groupScope.IsMember).OrderBy(Lambdas.crg ?? (Lambdas.crg = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.GroupMemberName)), StringComparer.OrdinalIgnoreCase).ToArray();
+                    WorkspaceSceneEntry[] members = subjects.Where(groupScope.IsMember).OrderBy(Lambdas.GroupMemberNameKey ?? (Lambdas.GroupMemberNameKey = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.GroupMemberName)), StringComparer.OrdinalIgnoreCase).ToArray();
                     // Empty groups are left out; the member count is appended to the name.
                     if (members.Length != 0) {
                         level.Add(new WorkspaceSceneEntry() {
@@ -70,14 +70,14 @@ namespace QUADENIA.MELVERIO
                     }
                 }
                 // Loose entries are shown entries directly in this folder that belong to no group.
-                foreach (WorkspaceSceneEntry loose in subjects.Where(scope.looseFilter ?? (scope.looseFilter = new Func<WorkspaceSceneEntry, bool>(scope.IsLooseEntry))).OrderBy(Lambdas.crh ?? (Lambdas.crh = new Func<WorkspaceSceneEntry, int>(Lambdas.Instance.CameraFirstRank))).ThenBy(Lambdas.cri ?? (Lambdas.cri = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.LooseEntryName)), StringComparer.OrdinalIgnoreCase)) {
+                foreach (WorkspaceSceneEntry loose in subjects.Where(scope.looseFilter ?? (scope.looseFilter = new Func<WorkspaceSceneEntry, bool>(scope.IsLooseEntry))).OrderBy(Lambdas.CameraFirstRankKey ?? (Lambdas.CameraFirstRankKey = new Func<WorkspaceSceneEntry, int>(Lambdas.Instance.CameraFirstRank))).ThenBy(Lambdas.LooseEntryNameKey ?? (Lambdas.LooseEntryNameKey = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.LooseEntryName)), StringComparer.OrdinalIgnoreCase)) {
                     loose.Depth = depth;
                     loose.Linked = false;
                     level.Add(loose);
                 }
                 // The level is sorted by entry kind first, then by the two secondary keys, so
                 // folders, groups and items stay together.
-                foreach (WorkspaceSceneEntry entry in level.OrderBy(eqk ?? (eqk = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(Lambdas.crj ?? (Lambdas.crj = new Func<WorkspaceSceneEntry, int>(Lambdas.Instance.EntryKindRank))).ThenBy(Lambdas.crk ?? (Lambdas.crk = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.EntryName)), StringComparer.OrdinalIgnoreCase)) {
+                foreach (WorkspaceSceneEntry entry in level.OrderBy(eqk ?? (eqk = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(Lambdas.EntryKindRankKey ?? (Lambdas.EntryKindRankKey = new Func<WorkspaceSceneEntry, int>(Lambdas.Instance.EntryKindRank))).ThenBy(Lambdas.EntryNameKey ?? (Lambdas.EntryNameKey = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.EntryName)), StringComparer.OrdinalIgnoreCase)) {
                     LinkedScope linkedScope = new LinkedScope();
                     linkedScope.parent = scope;
                     linkedScope.entry = entry;
@@ -92,7 +92,7 @@ namespace QUADENIA.MELVERIO
                         // Group members are placed right under their group, one level deeper, and
                         // flagged Linked. Loose entries reset that flag, so an entry moved out of
                         // a group is shown as unlinked.
-                        foreach (WorkspaceSceneEntry member in subjects.Where(linkedScope.memberFilter ?? (linkedScope.memberFilter = new Func<WorkspaceSceneEntry, bool>(linkedScope.IsGroupMember))).OrderBy(Lambdas.crl ?? (Lambdas.crl = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.LinkedMemberName)), StringComparer.OrdinalIgnoreCase)) {
+                        foreach (WorkspaceSceneEntry member in subjects.Where(linkedScope.memberFilter ?? (linkedScope.memberFilter = new Func<WorkspaceSceneEntry, bool>(linkedScope.IsGroupMember))).OrderBy(Lambdas.LinkedMemberNameKey ?? (Lambdas.LinkedMemberNameKey = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.LinkedMemberName)), StringComparer.OrdinalIgnoreCase)) {
                             member.Depth = depth + 1;
                             member.Linked = true;
                             result.Add(member);
@@ -537,7 +537,7 @@ namespace QUADENIA.MELVERIO
                     // The new contact runs until the next contact on the same joint that starts
                     // later. For example, a capture at frame 12 with a later contact starting at
                     // 40 ends at 39; with no later contact it runs to the clip's last frame.
-                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.fab)).OrderBy(Lambdas.csn ?? (Lambdas.csn = new Func<ActorAnimationContact, int>(Lambdas.Instance.ContactStart))).FirstOrDefault();
+                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.fab)).OrderBy(Lambdas.ContactStartKey ?? (Lambdas.ContactStartKey = new Func<ActorAnimationContact, int>(Lambdas.Instance.ContactStart))).FirstOrDefault();
                 }
                 if (next != null) {
                     capture.c.End = next.Start - 1;

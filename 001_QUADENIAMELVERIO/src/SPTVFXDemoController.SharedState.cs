@@ -1182,11 +1182,11 @@ namespace QUADENIA.MELVERIO
         // Delegate caches of the lambda holder class Lambdas (SPTVFXDemoController.LambdaClosures.cs).
         private sealed partial class Lambdas
         {
-            internal static Func<SceneFolder, string> crd;
-            internal static Func<SceneGroup, string> cre;
-            internal static Func<WorkspaceSceneEntry, string> crg, cri, crk, crl;
-            internal static Func<WorkspaceSceneEntry, int> crh, crj;
-            internal static Func<ActorAnimationContact, int> csn;
+            internal static Func<SceneFolder, string> FolderNameKey;
+            internal static Func<SceneGroup, string> GroupNameKey;
+            internal static Func<WorkspaceSceneEntry, string> GroupMemberNameKey, LooseEntryNameKey, EntryNameKey, LinkedMemberNameKey;
+            internal static Func<WorkspaceSceneEntry, int> CameraFirstRankKey, EntryKindRankKey;
+            internal static Func<ActorAnimationContact, int> ContactStartKey;
         }
 
         // Demo (continued)
