@@ -259,28 +259,28 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private sealed class dz
+        private sealed class AnimatorCurveFieldEdit
         {
             public bool frame;
-            public SPTVFXDemoController drb;
+            public SPTVFXDemoController owner;
             public ActorAnimationKey key;
             public float value;
 
-            public dz()
+            public AnimatorCurveFieldEdit()
             {
             }
 
-            internal void drc()
+            internal void RefreshCurveField()
             {
-                (frame ? drb._animatorCurveFrame : drb._animatorCurveValue).SetTextWithoutNotify(
+                (frame ? owner._animatorCurveFrame : owner._animatorCurveValue).SetTextWithoutNotify(
                     key == null ? "" :
                     frame ? key.Frame.ToString() :
-                    drb._animatorCurveProperty == 6 ? "" : ActorAnimationPrecision.Value(key, drb._animatorCurveProperty).ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture));
+                    owner._animatorCurveProperty == 6 ? "" : ActorAnimationPrecision.Value(key, owner._animatorCurveProperty).ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture));
                 // Marks the timeline dirty so the edited key is redrawn.
-                drb._animatorTimelineDirty = true;
+                owner._animatorTimelineDirty = true;
             }
 
-            internal bool drd(ActorAnimationKey k)
+            internal bool IsOtherKeyOnTypedFrame(ActorAnimationKey k)
             {
                 // Matches another key on the same frame as the rounded typed value, skipping the
                 // key being edited so it does not clash with itself; a value of 11.6 checks frame
@@ -289,20 +289,20 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private sealed class er
+        private sealed class ProjectPromotionStart
         {
-            public SPTVFXDemoController dsb;
+            public SPTVFXDemoController owner;
             public string sourcePath;
-            public er()
+            public ProjectPromotionStart()
             {
             }
 
-            internal void dsc(string message)
+            internal void ReportFailure(string message)
             {
-                dsb._lastOperationMessage = message;
-                dsb.SetStatus(message);
+                owner._lastOperationMessage = message;
+                owner.SetStatus(message);
             }
-            internal bool dsd(SPTVFXDemoController.DemoFileMetadata value)
+            internal bool IsSourceDemoFile(SPTVFXDemoController.DemoFileMetadata value)
             {
                 return string.Equals(value.Path, sourcePath, StringComparison.OrdinalIgnoreCase);
             }
