@@ -308,32 +308,32 @@ namespace QUADENIA.MELVERIO
             }
         }
         
-        private sealed class ez
+        private sealed class ReplayMapLoadWait
         {
             public int buildGeneration;
-            public SPTVFXDemoController dsn;
-            public ez()
+            public SPTVFXDemoController owner;
+            public ReplayMapLoadWait()
             {
             }
 
-            internal bool dso()
+            internal bool IsCurrentDedicatedBuild()
             {
                 // A captured generation that no longer matches the controller's current build
                 // generation means a newer replay build has started, so this wait reports false
                 // and the older one can stop.
-                return buildGeneration == dsn._replayBuildGeneration &&
-                    dsn._hostMode == SPTVFXDemoController.DemoHostMode.DedicatedDemo;
+                return buildGeneration == owner._replayBuildGeneration &&
+                    owner._hostMode == SPTVFXDemoController.DemoHostMode.DedicatedDemo;
             }
-            internal bool dsp()
+            internal bool IsMapReady()
             {
                 GameWorld world = Singleton<GameWorld>.Instance;
                 // The map is treated as ready only when a main player exists, the world's location
                 // matches the project map ignoring case, and the game status is Started.
                 return world?.MainPlayer != null &&
-                    string.Equals(world.LocationId, dsn._project.MapId, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(world.LocationId, owner._project.MapId, StringComparison.OrdinalIgnoreCase) &&
                     Singleton<AbstractGame>.Instance?.Status == GameStatus.Started;
             }
-            internal void dsq(int attempt)
+            internal void ShowMapLoadingProgress(int attempt)
             {
                 // The loading screen is refreshed only on every 20th attempt (0, 20, 40 and so
                 // on), so the message is not rebuilt on every poll.
@@ -345,39 +345,39 @@ namespace QUADENIA.MELVERIO
                 // Progress runs from 0.24 and rises by 0.31 over 3000 attempts, then holds at
                 // 0.55; attempt 1500 gives 0.24 + 0.155 = 0.395.
                 float progress = 0.24f + Mathf.Min(0.31f, attempt / 3000f * 0.31f);
-                dsn.ShowDemoLoading(
+                owner.ShowDemoLoading(
                     "LOADING MAP",
-                    FriendlyMapName(dsn._project.MapId) + " | finishing raid initialization",
+                    FriendlyMapName(owner._project.MapId) + " | finishing raid initialization",
                     progress,
-                    dsn._project.MapId);
+                    owner._project.MapId);
             }
         }
 
-        private sealed class fa
+        private sealed class WeaponItemMatch
         {
             public string weaponItemId;
             public string weaponTemplate;
-            public fa()
+            public WeaponItemMatch()
             {
             }
 
-            internal bool dsr(EFT.InventoryLogic.Item item)
+            internal bool HasWeaponItemId(EFT.InventoryLogic.Item item)
             {
                 return item != null && string.Equals(item.Id, weaponItemId, StringComparison.Ordinal);
             }
-            internal bool dss(EFT.InventoryLogic.Item item)
+            internal bool HasWeaponTemplate(EFT.InventoryLogic.Item item)
             {
                 return item != null && string.Equals(item.StringTemplateId, weaponTemplate, StringComparison.Ordinal);
             }
         }
-        private sealed class fi
+        private sealed class ActorStateLookup
         {
             public string actorId;
-            public fi()
+            public ActorStateLookup()
             {
             }
 
-            internal DemoActorState dta(DemoWorldFrame frame)
+            internal DemoActorState FindActorStateInFrame(DemoWorldFrame frame)
             {
                 return FindActorState(frame, actorId);
             }
