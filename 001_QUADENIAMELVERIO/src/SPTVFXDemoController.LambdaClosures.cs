@@ -382,33 +382,33 @@ namespace QUADENIA.MELVERIO
                 return FindActorState(frame, actorId);
             }
         }
-        private sealed class iy
+        private sealed class VehicleSeatSetup
         {
             public string[] seatKinds;
-            public SPTVFXDemoController ebu;
-            public iy()
+            public SPTVFXDemoController owner;
+            public VehicleSeatSetup()
             {
             }
 
-            internal bool ebv(DemoActorDefinition a)
+            internal bool IsGarageDriver(DemoActorDefinition a)
             {
-                return a.Id == ebu._garageDriverActorId;
+                return a.Id == owner._garageDriverActorId;
             }
         }
 
-        private sealed class iz
+        private sealed class VehicleSeatTrackMatch
         {
             public int i;
-            public SPTVFXDemoController.iy ebw;
-            public iz()
+            public SPTVFXDemoController.VehicleSeatSetup seatSetup;
+            public VehicleSeatTrackMatch()
             {
             }
 
-            internal bool ebx(DemoTimelineTrack t)
+            internal bool IsSeatPoseTrack(DemoTimelineTrack t)
             {
                 // A pose track fits this seat when its seat kind matches and it is attached either
                 // to the setup target or to the drive source.
-                return t.Kind == DemoTrackKind.ActorPose && VehicleSeatData.SameSeat(t.ActorAttachment?.Kind, ebw.seatKinds[i]) && (t.ActorAttachment.ObjectKey == ebw.ebu.VehicleSetupSession.Track.TargetKey || t.ActorAttachment.ObjectKey == ebw.ebu.VehicleSetupSession.Track.Drive.SourceKey);
+                return t.Kind == DemoTrackKind.ActorPose && VehicleSeatData.SameSeat(t.ActorAttachment?.Kind, seatSetup.seatKinds[i]) && (t.ActorAttachment.ObjectKey == seatSetup.owner.VehicleSetupSession.Track.TargetKey || t.ActorAttachment.ObjectKey == seatSetup.owner.VehicleSetupSession.Track.Drive.SourceKey);
             }
         }
         private sealed class jn
