@@ -411,7 +411,7 @@ namespace QUADENIA.MELVERIO
                 return t.Kind == DemoTrackKind.ActorPose && VehicleSeatData.SameSeat(t.ActorAttachment?.Kind, seatSetup.seatKinds[i]) && (t.ActorAttachment.ObjectKey == seatSetup.owner.VehicleSetupSession.Track.TargetKey || t.ActorAttachment.ObjectKey == seatSetup.owner.VehicleSetupSession.Track.Drive.SourceKey);
             }
         }
-        private sealed class jn
+        private sealed class HumanoidMappingPanel
         {
             public HumanoidDetection.Result draft;
             public Button accept;
@@ -420,18 +420,18 @@ namespace QUADENIA.MELVERIO
             public Vector3 right;
             public Vector3 up;
             public int selected;
-            public SPTVFXDemoController ecx;
+            public SPTVFXDemoController owner;
             public TextMeshProUGUI status;
             public HumanoidDetection.Result result;
             public Action next;
-            public jn()
+            public HumanoidMappingPanel()
             {
             }
 
-            internal void ecy()
+            internal void RefreshMappingView()
             {
-                SPTVFXDemoController.jo a = new SPTVFXDemoController.jo();
-                a.edc = this;
+                SPTVFXDemoController.HumanoidDiagramLayout a = new SPTVFXDemoController.HumanoidDiagramLayout();
+                a.mappingPanel = this;
                 // The accept button stays disabled until the draft map passes validation.
                 bool b = HumanoidDetection.ValidMap(draft.Map, draft.Parents, draft.Positions);
                 accept.interactable = b;
@@ -451,7 +451,7 @@ namespace QUADENIA.MELVERIO
                 // diagram points.
                 a.points = draft.Positions.Select(p => new Vector2(Vector3.Dot(p, right), Vector3.Dot(p, up))).ToArray();
                 // Out-of-range node indices are dropped and shared joints are counted once.
-                int[] visible = draft.Map.Values.Where(a.edd).Distinct().ToArray();
+                int[] visible = draft.Map.Values.Where(a.IsValidPointIndex).Distinct().ToArray();
                 // With nothing visible there is no bounding box to scale against, so the diagram
                 // is just cleared and redrawn empty.
                 if (visible.Length == 0)
@@ -460,8 +460,8 @@ namespace QUADENIA.MELVERIO
                     return;
                 }
 
-                Vector2 min = new(visible.Min(a.ede), visible.Min(a.edf));
-                Vector2 max = new(visible.Max(a.edg), visible.Max(a.edh));
+                Vector2 min = new(visible.Min(a.PointXForMin), visible.Min(a.PointYForMin));
+                Vector2 max = new(visible.Max(a.PointXForMax), visible.Max(a.PointYForMax));
                 a.center = (min + max) * .5f;
                 // Fits the bounding box into 280 by 320 units keeping the aspect ratio; the 0.001
                 // floor avoids dividing by zero when all points line up on one axis.
@@ -481,21 +481,21 @@ namespace QUADENIA.MELVERIO
                         item.Key.StartsWith("r") ? new Color(1f, .7f, .3f) : TextColor;
                     if (parent >= 0)
                     {
-                        diagram.Line(a.edi(parent), a.edi(item.Value), color, 2f, -1);
+                        diagram.Line(a.DiagramPosition(parent), a.DiagramPosition(item.Value), color, 2f, -1);
                     }
                     // The selected joint gets a larger dot.
-                    diagram.Dot(a.edi(item.Value), item.Value == selected ? 7 : 4, color, -1);
+                    diagram.Dot(a.DiagramPosition(item.Value), item.Value == selected ? 7 : 4, color, -1);
                 }
                 diagram.SetVerticesDirty();
             }
 
-            internal void eda()
+            internal void SwapSidesAndRefresh()
             {
                 draft.SwapSides();
-                ecy();
+                RefreshMappingView();
                 status.text = "Left/right assignments swapped. Review the highlighted body chains before saving.";
             }
-            internal void edb()
+            internal void SaveApprovedMapping()
             {
                 // An invalid draft is never saved, even if the button is triggered.
                 if (!HumanoidDetection.ValidMap(draft.Map, draft.Parents, draft.Positions))
@@ -507,84 +507,84 @@ namespace QUADENIA.MELVERIO
                 result.Map = new Dictionary<string, int>(draft.Map);
                 result.Approved = true;
                 bool saved = HumanoidRetargeter.SaveMapping(result);
-                ecx.CloseHumanoidMapping();
+                owner.CloseHumanoidMapping();
                 // When the cache write fails the mapping still applies for this session only.
-                ecx._animatorStatus.text = saved ?
+                owner._animatorStatus.text = saved ?
                     "Humanoid mapping saved" :
                     "Mapping applied for this session; could not write the mapping cache.";
                 next?.Invoke();
             }
         }
-        private sealed class jo
+        private sealed class HumanoidDiagramLayout
         {
             public Vector2[] points;
             public Vector2 center;
             public float scale;
-            public SPTVFXDemoController.jn edc;
-            public jo()
+            public SPTVFXDemoController.HumanoidMappingPanel mappingPanel;
+            public HumanoidDiagramLayout()
             {
             }
 
-            internal bool edd(int i)
+            internal bool IsValidPointIndex(int i)
             {
                 return i >= 0 && i < points.Length;
             }
-            internal float ede(int i)
+            internal float PointXForMin(int i)
             {
                 return points[i].x;
             }
-            internal float edf(int i)
+            internal float PointYForMin(int i)
             {
                 return points[i].y;
             }
-            internal float edg(int i)
+            internal float PointXForMax(int i)
             {
                 return points[i].x;
             }
-            internal float edh(int i)
+            internal float PointYForMax(int i)
             {
                 return points[i].y;
             }
-            internal Vector2 edi(int i)
+            internal Vector2 DiagramPosition(int i)
             {
                 // Maps a diagram point into panel space, centred on the rect and scaled by the fit
                 // factor.
-                return edc.diagram.rectTransform.rect.center + (points[i] - center) * scale;
+                return mappingPanel.diagram.rectTransform.rect.center + (points[i] - center) * scale;
             }
         }
 
-        private sealed class jp
+        private sealed class HumanoidRoleRow
         {
             public int row;
             public Button button;
-            public SPTVFXDemoController.jn edj;
-            public Func<string, int, KeyValuePair<string, Action>> edk;
-            public jp()
+            public SPTVFXDemoController.HumanoidMappingPanel mappingPanel;
+            public Func<string, int, KeyValuePair<string, Action>> cachedJointChoice;
+            public HumanoidRoleRow()
             {
             }
 
-            internal void edl()
+            internal void ShowJointChoices()
             {
                 // Highlights the joint the row currently uses, or none when the role is unmapped.
-                edj.selected = edj.draft.Map.TryGetValue(HumanoidRoles[row], out int current) ? current : -1;
-                edj.ecy();
-                SPTVFXChoiceMenu.Show((RectTransform)button.transform, edj.ecx._font,
-                    edj.draft.Names.Select(edk ?? (edk = new Func<string, int, KeyValuePair<string, Action>>(edm))));
+                mappingPanel.selected = mappingPanel.draft.Map.TryGetValue(HumanoidRoles[row], out int current) ? current : -1;
+                mappingPanel.RefreshMappingView();
+                SPTVFXChoiceMenu.Show((RectTransform)button.transform, mappingPanel.owner._font,
+                    mappingPanel.draft.Names.Select(cachedJointChoice ?? (cachedJointChoice = new Func<string, int, KeyValuePair<string, Action>>(JointChoice))));
             }
-            internal KeyValuePair<string, Action> edm(string name, int node)
+            internal KeyValuePair<string, Action> JointChoice(string name, int node)
             {
                 return Choice(name + " [" + node + "]", () =>
                 {
                     // Clears any non-standard role keys pointing at the chosen node before
                     // assigning it, so that node is not claimed by a stray key as well.
-                    foreach (string role in edj.draft.Map.Where(p => p.Value == node && !HumanoidRoles.Contains(p.Key)).Select(p => p.Key).ToArray())
+                    foreach (string role in mappingPanel.draft.Map.Where(p => p.Value == node && !HumanoidRoles.Contains(p.Key)).Select(p => p.Key).ToArray())
                     {
-                        edj.draft.Map.Remove(role);
+                        mappingPanel.draft.Map.Remove(role);
                     }
-                    edj.draft.Map[HumanoidRoles[row]] = node;
-                    edj.selected = node;
-                    edj.ecy();
-                    edj.status.text = HumanoidDetection.ValidMap(edj.draft.Map, edj.draft.Parents, edj.draft.Positions) ?
+                    mappingPanel.draft.Map[HumanoidRoles[row]] = node;
+                    mappingPanel.selected = node;
+                    mappingPanel.RefreshMappingView();
+                    mappingPanel.status.text = HumanoidDetection.ValidMap(mappingPanel.draft.Map, mappingPanel.draft.Parents, mappingPanel.draft.Positions) ?
                         "Mapping is complete. Save to use it for retargeting." :
                         "Choose distinct joints in connected pelvis, spine, arm and leg chains.";
                 });
