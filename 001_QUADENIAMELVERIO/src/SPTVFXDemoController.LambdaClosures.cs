@@ -591,63 +591,63 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private sealed class lc
+        private sealed class MaterialLabeling
         {
             public List<ModelImportMaterialInspection> materials;
-            public lc()
+            public MaterialLabeling()
             {
             }
 
-            internal string egh(ModelImportMaterialInspection m, int index)
+            internal string MaterialLabel(ModelImportMaterialInspection m, int index)
             {
                 // A numeric suffix, counted from 1, is added only when another material shares the
                 // name ignoring case, so duplicates can be told apart.
                 return materials.Count(other => string.Equals(other.Name, m.Name, StringComparison.OrdinalIgnoreCase)) <= 1 ? m.Name : $"{m.Name} · {index + 1}";
             }
         }
-        private sealed class le
+        private sealed class TextureChannelMatch
         {
             public int i;
-            public le()
+            public TextureChannelMatch()
             {
             }
 
-            internal bool egj(ModelImportTextureInspection t)
+            internal bool IsChannelTexture(ModelImportTextureInspection t)
             {
                 return string.Equals(t.Channel, SPTVFXDemoController.ModelImportChannels[i], StringComparison.OrdinalIgnoreCase);
             }
         }
-        private sealed class lf
+        private sealed class CurrentPathMatch
         {
             public string current;
-            public lf()
+            public CurrentPathMatch()
             {
             }
 
-            internal bool egk(string p)
+            internal bool IsCurrentPath(string p)
             {
                 return string.Equals(p, current, StringComparison.OrdinalIgnoreCase);
             }
         }
-        private sealed class np
+        private sealed class AnimatorRestRotationCache
         {
-            public SPTVFXDemoController env;
+            public SPTVFXDemoController owner;
             public ReplayActor actor;
             public Dictionary<Transform, Quaternion> result;
             public Dictionary<Transform, DemoActorPoseBone> rest;
-            public np()
+            public AnimatorRestRotationCache()
             {
             }
 
-            internal bool enw(KeyValuePair<string, Transform> p)
+            internal bool IsMappedRestBone(KeyValuePair<string, Transform> p)
             {
-                return p.Value != null && env.AnimatorVisual.AnimatorRest.ContainsKey(p.Key);
+                return p.Value != null && owner.AnimatorVisual.AnimatorRest.ContainsKey(p.Key);
             }
-            internal DemoActorPoseBone enx(IGrouping<Transform, KeyValuePair<string, Transform>> g)
+            internal DemoActorPoseBone GroupRestBone(IGrouping<Transform, KeyValuePair<string, Transform>> g)
             {
-                return env.AnimatorVisual.AnimatorRest[g.First().Key];
+                return owner.AnimatorVisual.AnimatorRest[g.First().Key];
             }
-            internal Quaternion eny(Transform t)
+            internal Quaternion RestWorldRotation(Transform t)
             {
                 // Recursion stops at the proxy root or a missing parent, which counts as identity
                 // rotation.
@@ -664,7 +664,7 @@ namespace QUADENIA.MELVERIO
                 // World rotation is the parent's world rotation times the rest-pose local
                 // rotation, or the live local rotation when no rest pose exists; results are
                 // cached so each transform is computed once.
-                r = eny(t.parent) * (rest.TryGetValue(t, out DemoActorPoseBone pose) ? (Quaternion)pose.Rotation : t.localRotation);
+                r = RestWorldRotation(t.parent) * (rest.TryGetValue(t, out DemoActorPoseBone pose) ? (Quaternion)pose.Rotation : t.localRotation);
                 result[t] = r;
                 return r;
             }
