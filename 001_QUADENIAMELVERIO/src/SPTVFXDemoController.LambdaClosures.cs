@@ -669,64 +669,64 @@ namespace QUADENIA.MELVERIO
                 return r;
             }
         }
-        private sealed class oa
+        private sealed class RouteAudioButtons
         {
-            public SPTVFXDemoController eoy;
+            public SPTVFXDemoController owner;
             public string[] labels;
-            public oa()
+            public RouteAudioButtons()
             {
             }
 
-            internal void eoz()
+            internal void ToggleRouteSound()
             {
-                eoy.EditRouteSetting("Toggle route sound", r => r.Audio.Enabled = !r.Audio.Enabled);
+                owner.EditRouteSetting("Toggle route sound", r => r.Audio.Enabled = !r.Audio.Enabled);
             }
-            internal void epa()
+            internal void ToggleGearChanges()
             {
-                eoy.EditRouteSetting("Toggle sound gear changes", r => r.Audio.GearChanges = !r.Audio.GearChanges);
+                owner.EditRouteSetting("Toggle sound gear changes", r => r.Audio.GearChanges = !r.Audio.GearChanges);
             }
-            internal void epb()
+            internal void ShowMixPage()
             {
-                eoy.SetRouteSoundPage(false);
+                owner.SetRouteSoundPage(false);
             }
-            internal void epc()
+            internal void ShowGearingPage()
             {
-                eoy.SetRouteSoundPage(true);
+                owner.SetRouteSoundPage(true);
             }
         }
 
-        private sealed class ob
+        private sealed class RouteEnginePresetButton
         {
             public DemoRouteEngineProfile profile;
-            public SPTVFXDemoController.oa epd;
-            public Action<DemoRouteMotion> epe;
-            public ob()
+            public SPTVFXDemoController.RouteAudioButtons routeAudioButtons;
+            public Action<DemoRouteMotion> cachedApplyPreset;
+            public RouteEnginePresetButton()
             {
             }
 
-            internal void epf()
+            internal void ApplyGearingPreset()
             {
-                epd.eoy.EditRouteSetting("Apply " + RouteAudioData.ProfileName(profile) + " gearing preset", epe ?? (epe = new Action<DemoRouteMotion>(epg)));
+                routeAudioButtons.owner.EditRouteSetting("Apply " + RouteAudioData.ProfileName(profile) + " gearing preset", cachedApplyPreset ?? (cachedApplyPreset = new Action<DemoRouteMotion>(ApplyPresetToRoute)));
             }
-            internal void epg(DemoRouteMotion r)
+            internal void ApplyPresetToRoute(DemoRouteMotion r)
             {
                 RouteAudioData.ApplyPreset(r.Audio, profile);
             }
         }
 
-        private sealed class oc
+        private sealed class RouteGearRatioField
         {
             public int gear;
-            public SPTVFXDemoController.oa eph;
-            public oc()
+            public SPTVFXDemoController.RouteAudioButtons routeAudioButtons;
+            public RouteGearRatioField()
             {
             }
 
-            internal void epi(string value)
+            internal void OnGearRatioChanged(string value)
             {
                 // Ignores change events raised while the fields are being filled in by code, so
                 // syncing does not record edits.
-                if (eph.eoy._routeFieldsSyncing)
+                if (routeAudioButtons.owner._routeFieldsSyncing)
                 {
                     return;
                 }
@@ -734,22 +734,22 @@ namespace QUADENIA.MELVERIO
                 // ignored.
                 if (float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) && RouteMotionData.Finite(v))
                 {
-                    eph.eoy.EditRouteSetting("Change " + eph.labels[gear], r => RouteAudioData.SetGearRatio(r.Audio, gear, v));
+                    routeAudioButtons.owner.EditRouteSetting("Change " + routeAudioButtons.labels[gear], r => RouteAudioData.SetGearRatio(r.Audio, gear, v));
                 }
             }
         }
 
-        private sealed class od
+        private sealed class GearRatioEdit
         {
             public float v;
-            public SPTVFXDemoController.oc epj;
-            public od()
+            public SPTVFXDemoController.RouteGearRatioField gearRatioField;
+            public GearRatioEdit()
             {
             }
 
-            internal void epk(DemoRouteMotion r)
+            internal void ApplyGearRatio(DemoRouteMotion r)
             {
-                RouteAudioData.SetGearRatio(r.Audio, epj.gear, v);
+                RouteAudioData.SetGearRatio(r.Audio, gearRatioField.gear, v);
             }
         }
         private sealed partial class ot
