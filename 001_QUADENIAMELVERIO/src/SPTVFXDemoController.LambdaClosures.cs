@@ -259,28 +259,28 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private sealed class dz
+        private sealed class AnimatorCurveFieldEdit
         {
             public bool frame;
-            public SPTVFXDemoController drb;
+            public SPTVFXDemoController owner;
             public ActorAnimationKey key;
             public float value;
 
-            public dz()
+            public AnimatorCurveFieldEdit()
             {
             }
 
-            internal void drc()
+            internal void RefreshCurveField()
             {
-                (frame ? drb._animatorCurveFrame : drb._animatorCurveValue).SetTextWithoutNotify(
+                (frame ? owner._animatorCurveFrame : owner._animatorCurveValue).SetTextWithoutNotify(
                     key == null ? "" :
                     frame ? key.Frame.ToString() :
-                    drb._animatorCurveProperty == 6 ? "" : ActorAnimationPrecision.Value(key, drb._animatorCurveProperty).ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture));
+                    owner._animatorCurveProperty == 6 ? "" : ActorAnimationPrecision.Value(key, owner._animatorCurveProperty).ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture));
                 // Marks the timeline dirty so the edited key is redrawn.
-                drb._animatorTimelineDirty = true;
+                owner._animatorTimelineDirty = true;
             }
 
-            internal bool drd(ActorAnimationKey k)
+            internal bool IsOtherKeyOnTypedFrame(ActorAnimationKey k)
             {
                 // Matches another key on the same frame as the rounded typed value, skipping the
                 // key being edited so it does not clash with itself; a value of 11.6 checks frame
@@ -289,51 +289,51 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private sealed class er
+        private sealed class ProjectPromotionStart
         {
-            public SPTVFXDemoController dsb;
+            public SPTVFXDemoController owner;
             public string sourcePath;
-            public er()
+            public ProjectPromotionStart()
             {
             }
 
-            internal void dsc(string message)
+            internal void ReportFailure(string message)
             {
-                dsb._lastOperationMessage = message;
-                dsb.SetStatus(message);
+                owner._lastOperationMessage = message;
+                owner.SetStatus(message);
             }
-            internal bool dsd(SPTVFXDemoController.DemoFileMetadata value)
+            internal bool IsSourceDemoFile(SPTVFXDemoController.DemoFileMetadata value)
             {
                 return string.Equals(value.Path, sourcePath, StringComparison.OrdinalIgnoreCase);
             }
         }
         
-        private sealed class ez
+        private sealed class ReplayMapLoadWait
         {
             public int buildGeneration;
-            public SPTVFXDemoController dsn;
-            public ez()
+            public SPTVFXDemoController owner;
+            public ReplayMapLoadWait()
             {
             }
 
-            internal bool dso()
+            internal bool IsCurrentDedicatedBuild()
             {
                 // A captured generation that no longer matches the controller's current build
                 // generation means a newer replay build has started, so this wait reports false
                 // and the older one can stop.
-                return buildGeneration == dsn._replayBuildGeneration &&
-                    dsn._hostMode == SPTVFXDemoController.DemoHostMode.DedicatedDemo;
+                return buildGeneration == owner._replayBuildGeneration &&
+                    owner._hostMode == SPTVFXDemoController.DemoHostMode.DedicatedDemo;
             }
-            internal bool dsp()
+            internal bool IsMapReady()
             {
                 GameWorld world = Singleton<GameWorld>.Instance;
                 // The map is treated as ready only when a main player exists, the world's location
                 // matches the project map ignoring case, and the game status is Started.
                 return world?.MainPlayer != null &&
-                    string.Equals(world.LocationId, dsn._project.MapId, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(world.LocationId, owner._project.MapId, StringComparison.OrdinalIgnoreCase) &&
                     Singleton<AbstractGame>.Instance?.Status == GameStatus.Started;
             }
-            internal void dsq(int attempt)
+            internal void ShowMapLoadingProgress(int attempt)
             {
                 // The loading screen is refreshed only on every 20th attempt (0, 20, 40 and so
                 // on), so the message is not rebuilt on every poll.
@@ -345,73 +345,73 @@ namespace QUADENIA.MELVERIO
                 // Progress runs from 0.24 and rises by 0.31 over 3000 attempts, then holds at
                 // 0.55; attempt 1500 gives 0.24 + 0.155 = 0.395.
                 float progress = 0.24f + Mathf.Min(0.31f, attempt / 3000f * 0.31f);
-                dsn.ShowDemoLoading(
+                owner.ShowDemoLoading(
                     "LOADING MAP",
-                    FriendlyMapName(dsn._project.MapId) + " | finishing raid initialization",
+                    FriendlyMapName(owner._project.MapId) + " | finishing raid initialization",
                     progress,
-                    dsn._project.MapId);
+                    owner._project.MapId);
             }
         }
 
-        private sealed class fa
+        private sealed class WeaponItemMatch
         {
             public string weaponItemId;
             public string weaponTemplate;
-            public fa()
+            public WeaponItemMatch()
             {
             }
 
-            internal bool dsr(EFT.InventoryLogic.Item item)
+            internal bool HasWeaponItemId(EFT.InventoryLogic.Item item)
             {
                 return item != null && string.Equals(item.Id, weaponItemId, StringComparison.Ordinal);
             }
-            internal bool dss(EFT.InventoryLogic.Item item)
+            internal bool HasWeaponTemplate(EFT.InventoryLogic.Item item)
             {
                 return item != null && string.Equals(item.StringTemplateId, weaponTemplate, StringComparison.Ordinal);
             }
         }
-        private sealed class fi
+        private sealed class ActorStateLookup
         {
             public string actorId;
-            public fi()
+            public ActorStateLookup()
             {
             }
 
-            internal DemoActorState dta(DemoWorldFrame frame)
+            internal DemoActorState FindActorStateInFrame(DemoWorldFrame frame)
             {
                 return FindActorState(frame, actorId);
             }
         }
-        private sealed class iy
+        private sealed class VehicleSeatSetup
         {
             public string[] seatKinds;
-            public SPTVFXDemoController ebu;
-            public iy()
+            public SPTVFXDemoController owner;
+            public VehicleSeatSetup()
             {
             }
 
-            internal bool ebv(DemoActorDefinition a)
+            internal bool IsGarageDriver(DemoActorDefinition a)
             {
-                return a.Id == ebu._garageDriverActorId;
+                return a.Id == owner._garageDriverActorId;
             }
         }
 
-        private sealed class iz
+        private sealed class VehicleSeatTrackMatch
         {
             public int i;
-            public SPTVFXDemoController.iy ebw;
-            public iz()
+            public SPTVFXDemoController.VehicleSeatSetup seatSetup;
+            public VehicleSeatTrackMatch()
             {
             }
 
-            internal bool ebx(DemoTimelineTrack t)
+            internal bool IsSeatPoseTrack(DemoTimelineTrack t)
             {
                 // A pose track fits this seat when its seat kind matches and it is attached either
                 // to the setup target or to the drive source.
-                return t.Kind == DemoTrackKind.ActorPose && VehicleSeatData.SameSeat(t.ActorAttachment?.Kind, ebw.seatKinds[i]) && (t.ActorAttachment.ObjectKey == ebw.ebu.VehicleSetupSession.Track.TargetKey || t.ActorAttachment.ObjectKey == ebw.ebu.VehicleSetupSession.Track.Drive.SourceKey);
+                return t.Kind == DemoTrackKind.ActorPose && VehicleSeatData.SameSeat(t.ActorAttachment?.Kind, seatSetup.seatKinds[i]) && (t.ActorAttachment.ObjectKey == seatSetup.owner.VehicleSetupSession.Track.TargetKey || t.ActorAttachment.ObjectKey == seatSetup.owner.VehicleSetupSession.Track.Drive.SourceKey);
             }
         }
-        private sealed class jn
+        private sealed class HumanoidMappingPanel
         {
             public HumanoidDetection.Result draft;
             public Button accept;
@@ -420,18 +420,18 @@ namespace QUADENIA.MELVERIO
             public Vector3 right;
             public Vector3 up;
             public int selected;
-            public SPTVFXDemoController ecx;
+            public SPTVFXDemoController owner;
             public TextMeshProUGUI status;
             public HumanoidDetection.Result result;
             public Action next;
-            public jn()
+            public HumanoidMappingPanel()
             {
             }
 
-            internal void ecy()
+            internal void RefreshMappingView()
             {
-                SPTVFXDemoController.jo a = new SPTVFXDemoController.jo();
-                a.edc = this;
+                SPTVFXDemoController.HumanoidDiagramLayout a = new SPTVFXDemoController.HumanoidDiagramLayout();
+                a.mappingPanel = this;
                 // The accept button stays disabled until the draft map passes validation.
                 bool b = HumanoidDetection.ValidMap(draft.Map, draft.Parents, draft.Positions);
                 accept.interactable = b;
@@ -451,7 +451,7 @@ namespace QUADENIA.MELVERIO
                 // diagram points.
                 a.points = draft.Positions.Select(p => new Vector2(Vector3.Dot(p, right), Vector3.Dot(p, up))).ToArray();
                 // Out-of-range node indices are dropped and shared joints are counted once.
-                int[] visible = draft.Map.Values.Where(a.edd).Distinct().ToArray();
+                int[] visible = draft.Map.Values.Where(a.IsValidPointIndex).Distinct().ToArray();
                 // With nothing visible there is no bounding box to scale against, so the diagram
                 // is just cleared and redrawn empty.
                 if (visible.Length == 0)
@@ -460,8 +460,8 @@ namespace QUADENIA.MELVERIO
                     return;
                 }
 
-                Vector2 min = new(visible.Min(a.ede), visible.Min(a.edf));
-                Vector2 max = new(visible.Max(a.edg), visible.Max(a.edh));
+                Vector2 min = new(visible.Min(a.PointXForMin), visible.Min(a.PointYForMin));
+                Vector2 max = new(visible.Max(a.PointXForMax), visible.Max(a.PointYForMax));
                 a.center = (min + max) * .5f;
                 // Fits the bounding box into 280 by 320 units keeping the aspect ratio; the 0.001
                 // floor avoids dividing by zero when all points line up on one axis.
@@ -481,21 +481,21 @@ namespace QUADENIA.MELVERIO
                         item.Key.StartsWith("r") ? new Color(1f, .7f, .3f) : TextColor;
                     if (parent >= 0)
                     {
-                        diagram.Line(a.edi(parent), a.edi(item.Value), color, 2f, -1);
+                        diagram.Line(a.DiagramPosition(parent), a.DiagramPosition(item.Value), color, 2f, -1);
                     }
                     // The selected joint gets a larger dot.
-                    diagram.Dot(a.edi(item.Value), item.Value == selected ? 7 : 4, color, -1);
+                    diagram.Dot(a.DiagramPosition(item.Value), item.Value == selected ? 7 : 4, color, -1);
                 }
                 diagram.SetVerticesDirty();
             }
 
-            internal void eda()
+            internal void SwapSidesAndRefresh()
             {
                 draft.SwapSides();
-                ecy();
+                RefreshMappingView();
                 status.text = "Left/right assignments swapped. Review the highlighted body chains before saving.";
             }
-            internal void edb()
+            internal void SaveApprovedMapping()
             {
                 // An invalid draft is never saved, even if the button is triggered.
                 if (!HumanoidDetection.ValidMap(draft.Map, draft.Parents, draft.Positions))
@@ -507,147 +507,147 @@ namespace QUADENIA.MELVERIO
                 result.Map = new Dictionary<string, int>(draft.Map);
                 result.Approved = true;
                 bool saved = HumanoidRetargeter.SaveMapping(result);
-                ecx.CloseHumanoidMapping();
+                owner.CloseHumanoidMapping();
                 // When the cache write fails the mapping still applies for this session only.
-                ecx._animatorStatus.text = saved ?
+                owner._animatorStatus.text = saved ?
                     "Humanoid mapping saved" :
                     "Mapping applied for this session; could not write the mapping cache.";
                 next?.Invoke();
             }
         }
-        private sealed class jo
+        private sealed class HumanoidDiagramLayout
         {
             public Vector2[] points;
             public Vector2 center;
             public float scale;
-            public SPTVFXDemoController.jn edc;
-            public jo()
+            public SPTVFXDemoController.HumanoidMappingPanel mappingPanel;
+            public HumanoidDiagramLayout()
             {
             }
 
-            internal bool edd(int i)
+            internal bool IsValidPointIndex(int i)
             {
                 return i >= 0 && i < points.Length;
             }
-            internal float ede(int i)
+            internal float PointXForMin(int i)
             {
                 return points[i].x;
             }
-            internal float edf(int i)
+            internal float PointYForMin(int i)
             {
                 return points[i].y;
             }
-            internal float edg(int i)
+            internal float PointXForMax(int i)
             {
                 return points[i].x;
             }
-            internal float edh(int i)
+            internal float PointYForMax(int i)
             {
                 return points[i].y;
             }
-            internal Vector2 edi(int i)
+            internal Vector2 DiagramPosition(int i)
             {
                 // Maps a diagram point into panel space, centred on the rect and scaled by the fit
                 // factor.
-                return edc.diagram.rectTransform.rect.center + (points[i] - center) * scale;
+                return mappingPanel.diagram.rectTransform.rect.center + (points[i] - center) * scale;
             }
         }
 
-        private sealed class jp
+        private sealed class HumanoidRoleRow
         {
             public int row;
             public Button button;
-            public SPTVFXDemoController.jn edj;
-            public Func<string, int, KeyValuePair<string, Action>> edk;
-            public jp()
+            public SPTVFXDemoController.HumanoidMappingPanel mappingPanel;
+            public Func<string, int, KeyValuePair<string, Action>> cachedJointChoice;
+            public HumanoidRoleRow()
             {
             }
 
-            internal void edl()
+            internal void ShowJointChoices()
             {
                 // Highlights the joint the row currently uses, or none when the role is unmapped.
-                edj.selected = edj.draft.Map.TryGetValue(HumanoidRoles[row], out int current) ? current : -1;
-                edj.ecy();
-                SPTVFXChoiceMenu.Show((RectTransform)button.transform, edj.ecx._font,
-                    edj.draft.Names.Select(edk ?? (edk = new Func<string, int, KeyValuePair<string, Action>>(edm))));
+                mappingPanel.selected = mappingPanel.draft.Map.TryGetValue(HumanoidRoles[row], out int current) ? current : -1;
+                mappingPanel.RefreshMappingView();
+                SPTVFXChoiceMenu.Show((RectTransform)button.transform, mappingPanel.owner._font,
+                    mappingPanel.draft.Names.Select(cachedJointChoice ?? (cachedJointChoice = new Func<string, int, KeyValuePair<string, Action>>(JointChoice))));
             }
-            internal KeyValuePair<string, Action> edm(string name, int node)
+            internal KeyValuePair<string, Action> JointChoice(string name, int node)
             {
                 return Choice(name + " [" + node + "]", () =>
                 {
                     // Clears any non-standard role keys pointing at the chosen node before
                     // assigning it, so that node is not claimed by a stray key as well.
-                    foreach (string role in edj.draft.Map.Where(p => p.Value == node && !HumanoidRoles.Contains(p.Key)).Select(p => p.Key).ToArray())
+                    foreach (string role in mappingPanel.draft.Map.Where(p => p.Value == node && !HumanoidRoles.Contains(p.Key)).Select(p => p.Key).ToArray())
                     {
-                        edj.draft.Map.Remove(role);
+                        mappingPanel.draft.Map.Remove(role);
                     }
-                    edj.draft.Map[HumanoidRoles[row]] = node;
-                    edj.selected = node;
-                    edj.ecy();
-                    edj.status.text = HumanoidDetection.ValidMap(edj.draft.Map, edj.draft.Parents, edj.draft.Positions) ?
+                    mappingPanel.draft.Map[HumanoidRoles[row]] = node;
+                    mappingPanel.selected = node;
+                    mappingPanel.RefreshMappingView();
+                    mappingPanel.status.text = HumanoidDetection.ValidMap(mappingPanel.draft.Map, mappingPanel.draft.Parents, mappingPanel.draft.Positions) ?
                         "Mapping is complete. Save to use it for retargeting." :
                         "Choose distinct joints in connected pelvis, spine, arm and leg chains.";
                 });
             }
         }
 
-        private sealed class lc
+        private sealed class MaterialLabeling
         {
             public List<ModelImportMaterialInspection> materials;
-            public lc()
+            public MaterialLabeling()
             {
             }
 
-            internal string egh(ModelImportMaterialInspection m, int index)
+            internal string MaterialLabel(ModelImportMaterialInspection m, int index)
             {
                 // A numeric suffix, counted from 1, is added only when another material shares the
                 // name ignoring case, so duplicates can be told apart.
                 return materials.Count(other => string.Equals(other.Name, m.Name, StringComparison.OrdinalIgnoreCase)) <= 1 ? m.Name : $"{m.Name} · {index + 1}";
             }
         }
-        private sealed class le
+        private sealed class TextureChannelMatch
         {
             public int i;
-            public le()
+            public TextureChannelMatch()
             {
             }
 
-            internal bool egj(ModelImportTextureInspection t)
+            internal bool IsChannelTexture(ModelImportTextureInspection t)
             {
                 return string.Equals(t.Channel, SPTVFXDemoController.ModelImportChannels[i], StringComparison.OrdinalIgnoreCase);
             }
         }
-        private sealed class lf
+        private sealed class CurrentPathMatch
         {
             public string current;
-            public lf()
+            public CurrentPathMatch()
             {
             }
 
-            internal bool egk(string p)
+            internal bool IsCurrentPath(string p)
             {
                 return string.Equals(p, current, StringComparison.OrdinalIgnoreCase);
             }
         }
-        private sealed class np
+        private sealed class AnimatorRestRotationCache
         {
-            public SPTVFXDemoController env;
+            public SPTVFXDemoController owner;
             public ReplayActor actor;
             public Dictionary<Transform, Quaternion> result;
             public Dictionary<Transform, DemoActorPoseBone> rest;
-            public np()
+            public AnimatorRestRotationCache()
             {
             }
 
-            internal bool enw(KeyValuePair<string, Transform> p)
+            internal bool IsMappedRestBone(KeyValuePair<string, Transform> p)
             {
-                return p.Value != null && env.AnimatorVisual.AnimatorRest.ContainsKey(p.Key);
+                return p.Value != null && owner.AnimatorVisual.AnimatorRest.ContainsKey(p.Key);
             }
-            internal DemoActorPoseBone enx(IGrouping<Transform, KeyValuePair<string, Transform>> g)
+            internal DemoActorPoseBone GroupRestBone(IGrouping<Transform, KeyValuePair<string, Transform>> g)
             {
-                return env.AnimatorVisual.AnimatorRest[g.First().Key];
+                return owner.AnimatorVisual.AnimatorRest[g.First().Key];
             }
-            internal Quaternion eny(Transform t)
+            internal Quaternion RestWorldRotation(Transform t)
             {
                 // Recursion stops at the proxy root or a missing parent, which counts as identity
                 // rotation.
@@ -664,69 +664,69 @@ namespace QUADENIA.MELVERIO
                 // World rotation is the parent's world rotation times the rest-pose local
                 // rotation, or the live local rotation when no rest pose exists; results are
                 // cached so each transform is computed once.
-                r = eny(t.parent) * (rest.TryGetValue(t, out DemoActorPoseBone pose) ? (Quaternion)pose.Rotation : t.localRotation);
+                r = RestWorldRotation(t.parent) * (rest.TryGetValue(t, out DemoActorPoseBone pose) ? (Quaternion)pose.Rotation : t.localRotation);
                 result[t] = r;
                 return r;
             }
         }
-        private sealed class oa
+        private sealed class RouteAudioButtons
         {
-            public SPTVFXDemoController eoy;
+            public SPTVFXDemoController owner;
             public string[] labels;
-            public oa()
+            public RouteAudioButtons()
             {
             }
 
-            internal void eoz()
+            internal void ToggleRouteSound()
             {
-                eoy.EditRouteSetting("Toggle route sound", r => r.Audio.Enabled = !r.Audio.Enabled);
+                owner.EditRouteSetting("Toggle route sound", r => r.Audio.Enabled = !r.Audio.Enabled);
             }
-            internal void epa()
+            internal void ToggleGearChanges()
             {
-                eoy.EditRouteSetting("Toggle sound gear changes", r => r.Audio.GearChanges = !r.Audio.GearChanges);
+                owner.EditRouteSetting("Toggle sound gear changes", r => r.Audio.GearChanges = !r.Audio.GearChanges);
             }
-            internal void epb()
+            internal void ShowMixPage()
             {
-                eoy.SetRouteSoundPage(false);
+                owner.SetRouteSoundPage(false);
             }
-            internal void epc()
+            internal void ShowGearingPage()
             {
-                eoy.SetRouteSoundPage(true);
+                owner.SetRouteSoundPage(true);
             }
         }
 
-        private sealed class ob
+        private sealed class RouteEnginePresetButton
         {
             public DemoRouteEngineProfile profile;
-            public SPTVFXDemoController.oa epd;
-            public Action<DemoRouteMotion> epe;
-            public ob()
+            public SPTVFXDemoController.RouteAudioButtons routeAudioButtons;
+            public Action<DemoRouteMotion> cachedApplyPreset;
+            public RouteEnginePresetButton()
             {
             }
 
-            internal void epf()
+            internal void ApplyGearingPreset()
             {
-                epd.eoy.EditRouteSetting("Apply " + RouteAudioData.ProfileName(profile) + " gearing preset", epe ?? (epe = new Action<DemoRouteMotion>(epg)));
+                routeAudioButtons.owner.EditRouteSetting("Apply " + RouteAudioData.ProfileName(profile) + " gearing preset", cachedApplyPreset ?? (cachedApplyPreset = new Action<DemoRouteMotion>(ApplyPresetToRoute)));
             }
-            internal void epg(DemoRouteMotion r)
+            internal void ApplyPresetToRoute(DemoRouteMotion r)
             {
                 RouteAudioData.ApplyPreset(r.Audio, profile);
             }
         }
 
-        private sealed class oc
+        private sealed class RouteGearRatioField
         {
             public int gear;
-            public SPTVFXDemoController.oa eph;
-            public oc()
+            public SPTVFXDemoController.RouteAudioButtons routeAudioButtons;
+            public RouteGearRatioField()
             {
             }
 
-            internal void epi(string value)
+            internal void OnGearRatioChanged(string value)
             {
                 // Ignores change events raised while the fields are being filled in by code, so
                 // syncing does not record edits.
-                if (eph.eoy._routeFieldsSyncing)
+                if (routeAudioButtons.owner._routeFieldsSyncing)
                 {
                     return;
                 }
@@ -734,22 +734,22 @@ namespace QUADENIA.MELVERIO
                 // ignored.
                 if (float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) && RouteMotionData.Finite(v))
                 {
-                    eph.eoy.EditRouteSetting("Change " + eph.labels[gear], r => RouteAudioData.SetGearRatio(r.Audio, gear, v));
+                    routeAudioButtons.owner.EditRouteSetting("Change " + routeAudioButtons.labels[gear], r => RouteAudioData.SetGearRatio(r.Audio, gear, v));
                 }
             }
         }
 
-        private sealed class od
+        private sealed class GearRatioEdit
         {
             public float v;
-            public SPTVFXDemoController.oc epj;
-            public od()
+            public SPTVFXDemoController.RouteGearRatioField gearRatioField;
+            public GearRatioEdit()
             {
             }
 
-            internal void epk(DemoRouteMotion r)
+            internal void ApplyGearRatio(DemoRouteMotion r)
             {
-                RouteAudioData.SetGearRatio(r.Audio, epj.gear, v);
+                RouteAudioData.SetGearRatio(r.Audio, gearRatioField.gear, v);
             }
         }
         private sealed partial class ot
