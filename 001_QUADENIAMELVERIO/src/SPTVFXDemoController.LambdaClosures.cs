@@ -752,7 +752,7 @@ namespace QUADENIA.MELVERIO
                 RouteAudioData.SetGearRatio(r.Audio, epj.gear, v);
             }
         }
-        private sealed partial class ot
+        private sealed partial class SceneTreeBuilder
         {
             public bool deleted;
             public string category;
@@ -764,32 +764,32 @@ namespace QUADENIA.MELVERIO
             public HashSet<string> shown;
             public bool expandAll;
             public List<SPTVFXDemoController.WorkspaceSceneEntry> result;
-            public Func<SPTVFXDemoController.WorkspaceSceneEntry, int> eqk;
-            public ot()
+            public Func<SPTVFXDemoController.WorkspaceSceneEntry, int> entryOrderKey;
+            public SceneTreeBuilder()
             {
             }
-            internal bool eql(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal bool InCategory(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
                 // Deleted entries show only in the deleted view, and there every category matches;
                 // "Objects" means world objects that are not lights.
                 return e.Deleted == deleted && (deleted || category == "All" || (category == "Actors" ? e.ActorId != null : category == "Lights" ? e.IsLight : e.WorldKey != null && !e.IsLight));
             }
-            internal bool eqm(string name)
+            internal bool MatchesQuery(string name)
             {
                 // An empty query matches everything, and a null name is treated as empty.
                 return query.Length == 0 || (name ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0;
             }
-            internal bool eqn(SPTVFXDemoController.WorkspaceSceneEntry e)
+            internal bool MatchesSearch(SPTVFXDemoController.WorkspaceSceneEntry e)
             {
-                SPTVFXDemoController.ou a = new SPTVFXDemoController.ou();
-                a.eqr = this;
+                SPTVFXDemoController.EntrySearch a = new SPTVFXDemoController.EntrySearch();
+                a.tree = this;
                 a.e = e;
                 // An entry also matches when a group or folder it belongs to matches the query.
-                return eqm(a.e.Name) ||
-                    org.Groups.Any(a.eqs) ||
-                    org.Folders.Any(a.eqt);
+                return MatchesQuery(a.e.Name) ||
+                    org.Groups.Any(a.IsInMatchingGroup) ||
+                    org.Folders.Any(a.IsInMatchingFolder);
             }
-            internal int eqo(string id)
+            internal int SavedOrder(string id)
             {
                 // Ids missing from the order map get int.MaxValue so they sort after all known
                 // ids.

@@ -368,17 +368,17 @@ namespace QUADENIA.MELVERIO
         }
         private List<WorkspaceSceneEntry> SceneTree(string search, string category, bool expandAll = false)
         {
-            // The tree is built by the closure class ot (folders, then groups with their members,
+            // The tree is built by the closure class SceneTreeBuilder (folders, then groups with their members,
             // then loose entries, level by level). In the Deleted category only deleted entries
             // pass; Actors, Lights and Objects keep their own kinds, All keeps everything live.
-            ot tree = new ot { query = (search ?? "").Trim(), category = category, deleted = category == "Deleted", org = Organization, expandAll = expandAll,
+            SceneTreeBuilder tree = new SceneTreeBuilder { query = (search ?? "").Trim(), category = category, deleted = category == "Deleted", org = Organization, expandAll = expandAll,
                 visited = new HashSet<string>(), result = new List<WorkspaceSceneEntry>() };
             // Saved organization order first; ids missing from it sort last.
             tree.order = tree.org.Order.Select((id, index) => new { id, index }).ToDictionary(x => x.id, x => x.index);
-            tree.subjects = _sceneSubjects.Where(tree.eql).ToArray();
+            tree.subjects = _sceneSubjects.Where(tree.InCategory).ToArray();
             // The search matches the entry's own name or the name of a group or folder holding it.
-            tree.shown = new HashSet<string>(tree.subjects.Where(tree.eqn).Select(e => e.Id));
-            tree.eqp(null, 0);
+            tree.shown = new HashSet<string>(tree.subjects.Where(tree.MatchesSearch).Select(e => e.Id));
+            tree.AppendLevel(null, 0);
             return tree.result;
         }
         private void RefreshOrganizedScene(bool force)

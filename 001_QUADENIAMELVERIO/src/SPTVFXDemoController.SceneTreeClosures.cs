@@ -7,14 +7,14 @@ namespace QUADENIA.MELVERIO
 {
     public sealed partial class SPTVFXDemoController : MonoBehaviour
     {
-        private sealed partial class ot
+        private sealed partial class SceneTreeBuilder
         {
             /// <summary>
             /// Appends one folder level of the workspace tree to result in display order, then
             /// recurses into expanded folders and groups. Depth is capped so a cyclic folder chain
             /// cannot recurse without end.
             /// </summary>
-            internal void eqp(string folder, int depth) {
+            internal void AppendLevel(string folder, int depth) {
                 FolderScope scope = new FolderScope();
                 scope.owner = this;
                 scope.folder = folder;
@@ -38,7 +38,7 @@ namespace QUADENIA.MELVERIO
                     }
                     // With no search, every folder is listed. With a search, a folder is listed if
                     // its name matches or it holds a shown entry.
-                    if (query.Length <= 0 || eqm(child.Name) || subjects.Any(folderScope.HasMatchingEntry)) {
+                    if (query.Length <= 0 || MatchesQuery(child.Name) || subjects.Any(folderScope.HasMatchingEntry)) {
                         level.Add(new WorkspaceSceneEntry() {
                             Id = "folder:" + child.Id,
                             Name = child.Name,
@@ -77,7 +77,7 @@ namespace QUADENIA.MELVERIO
                 }
                 // The level is sorted by entry kind first, then by the two secondary keys, so
                 // folders, groups and items stay together.
-                foreach (WorkspaceSceneEntry entry in level.OrderBy(eqk ?? (eqk = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(da.crj ?? (da.crj = new Func<WorkspaceSceneEntry, int>(da.bxi.dnr))).ThenBy(da.crk ?? (da.crk = new Func<WorkspaceSceneEntry, string>(da.bxi.dns)), StringComparer.OrdinalIgnoreCase)) {
+                foreach (WorkspaceSceneEntry entry in level.OrderBy(entryOrderKey ?? (entryOrderKey = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(da.crj ?? (da.crj = new Func<WorkspaceSceneEntry, int>(da.bxi.dnr))).ThenBy(da.crk ?? (da.crk = new Func<WorkspaceSceneEntry, string>(da.bxi.dns)), StringComparer.OrdinalIgnoreCase)) {
                     LinkedScope linkedScope = new LinkedScope();
                     linkedScope.parent = scope;
                     linkedScope.entry = entry;
@@ -87,7 +87,7 @@ namespace QUADENIA.MELVERIO
                         continue;
                     }
                     if (entry.Folder) {
-                        eqp(entry.ContainerId, depth + 1);
+                        AppendLevel(entry.ContainerId, depth + 1);
                     } else if (entry.ContainerId != null) {
                         // Group members are placed right under their group, one level deeper, and
                         // flagged Linked. Loose entries reset that flag, so an entry moved out of
@@ -101,31 +101,31 @@ namespace QUADENIA.MELVERIO
                 }
             }
             internal int EntryOrder(WorkspaceSceneEntry e) {
-                return eqo(e.Id);
+                return SavedOrder(e.Id);
             }
         }
-        private sealed class ou
+        private sealed class EntrySearch
         {
             public WorkspaceSceneEntry e;
-            public ot eqr;
-            public ou() {
+            public SceneTreeBuilder tree;
+            public EntrySearch() {
             }
-            internal bool eqs(SceneGroup g) {
+            internal bool IsInMatchingGroup(SceneGroup g) {
                 SceneMember member;
                 // Matches when the entry's group is this group and the group's name matches the
                 // search.
-                return eqr.org.Members.TryGetValue(e.Id, out member) && member.Group == g.Id && eqr.eqm(g.Name);
+                return tree.org.Members.TryGetValue(e.Id, out member) && member.Group == g.Id && tree.MatchesQuery(g.Name);
             }
-            internal bool eqt(SceneFolder f) {
+            internal bool IsInMatchingFolder(SceneFolder f) {
                 // Matches when the folder's name matches the search and the entry is inside this
                 // folder.
-                return eqr.eqm(f.Name) && eqr.org.InFolder(e.Id, f.Id);
+                return tree.MatchesQuery(f.Name) && tree.org.InFolder(e.Id, f.Id);
             }
         }
         private sealed class FolderScope
         {
             public string folder;
-            public ot owner;
+            public SceneTreeBuilder owner;
             public Func<SceneFolder, bool> folderFilter;
             public Func<SceneGroup, bool> groupFilter;
             public Func<WorkspaceSceneEntry, bool> looseFilter;
