@@ -187,32 +187,32 @@ namespace QUADENIA.MELVERIO
         }
 
 
-        private sealed class po
+        private sealed class SceneEntryRename
         {
             public WorkspaceSceneEntry entry;
-            public SPTVFXDemoController etv;
+            public SPTVFXDemoController owner;
             public string name;
-            public Func<SceneFolder, bool> etw;
-            public Func<SceneGroup, bool> etx;
-            public po() {
+            public Func<SceneFolder, bool> folderMatch;
+            public Func<SceneGroup, bool> groupMatch;
+            public SceneEntryRename() {
             }
-            internal bool ety(SceneFolder f) {
+            internal bool IsContainerFolder(SceneFolder f) {
                 return f.Id == entry.ContainerId;
             }
-            internal bool etz(SceneGroup g) {
+            internal bool IsContainerGroup(SceneGroup g) {
                 return g.Id == entry.ContainerId;
             }
-            internal void eua(string value) {
+            internal void Rename(string value) {
                 // The rename runs inside EditSceneOrganization so that it is recorded under the
                 // given label. The name is cleaned with the old name as fallback. A folder or
                 // group row renames its container, and any other row renames the member.
-                etv.EditSceneOrganization("Rename " + name, (Action<SceneOrganization>)((SceneOrganization o) => {
+                owner.EditSceneOrganization("Rename " + name, (Action<SceneOrganization>)((SceneOrganization o) => {
                     value = SceneOrganization.CleanName(value, name);
                     if (entry.Folder) {
                         System.Collections.Generic.List<SceneFolder> c = o.Folders;
-                        System.Func<SceneFolder, bool> d = etw;
+                        System.Func<SceneFolder, bool> d = folderMatch;
                         if (d == null) {
-                            d = etw = new System.Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == entry.ContainerId; });
+                            d = folderMatch = new System.Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == entry.ContainerId; });
                         }
                         // First throws if the container no longer exists in the edited
                         // organization.
@@ -221,9 +221,9 @@ namespace QUADENIA.MELVERIO
                     }
                     if (entry.ContainerId != null) {
                         System.Collections.Generic.List<SceneGroup> e = o.Groups;
-                        System.Func<SceneGroup, bool> j = etx;
+                        System.Func<SceneGroup, bool> j = groupMatch;
                         if (j == null) {
-                            j = etx = new System.Func<SceneGroup, bool>(delegate(SceneGroup g) {
+                            j = groupMatch = new System.Func<SceneGroup, bool>(delegate(SceneGroup g) {
                                 return g.Id == entry.ContainerId;
 
                             });
@@ -238,33 +238,33 @@ namespace QUADENIA.MELVERIO
                 );
             }
         }
-        private sealed class pp
+        private sealed class SceneEntryRenameEdit
         {
             public string value;
-            public po eud;
-            public pp() {
+            public SceneEntryRename rename;
+            public SceneEntryRenameEdit() {
             }
-            internal void eue(SceneOrganization o) {
-                value = SceneOrganization.CleanName(value, eud.name);
-                if (eud.entry.Folder) {
+            internal void ApplyRename(SceneOrganization o) {
+                value = SceneOrganization.CleanName(value, rename.name);
+                if (rename.entry.Folder) {
                     List<SceneFolder> folders = o.Folders;
-                    Func<SceneFolder, bool> folderMatch = eud.etw;
+                    Func<SceneFolder, bool> folderMatch = rename.folderMatch;
                     if (folderMatch == null) {
-                        folderMatch = eud.etw = new Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == eud.entry.ContainerId; });
+                        folderMatch = rename.folderMatch = new Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == rename.entry.ContainerId; });
                     }
                     folders.First(folderMatch).Name = value;
                     return;
                 }
-                if (eud.entry.ContainerId != null) {
+                if (rename.entry.ContainerId != null) {
                     List<SceneGroup> groups = o.Groups;
-                    Func<SceneGroup, bool> groupMatch = eud.etx;
+                    Func<SceneGroup, bool> groupMatch = rename.groupMatch;
                     if (groupMatch == null) {
-                        groupMatch = eud.etx = new Func<SceneGroup, bool>((SceneGroup g) => { return g.Id == eud.entry.ContainerId; });
+                        groupMatch = rename.groupMatch = new Func<SceneGroup, bool>((SceneGroup g) => { return g.Id == rename.entry.ContainerId; });
                     }
                     groups.First(groupMatch).Name = value;
                     return;
                 }
-                o.Member(eud.entry.Id).Name = value;
+                o.Member(rename.entry.Id).Name = value;
             }
         }
         private sealed class pv
