@@ -267,53 +267,53 @@ namespace QUADENIA.MELVERIO
                 o.Member(rename.entry.Id).Name = value;
             }
         }
-        private sealed class pv
+        private sealed class SceneSelectionLock
         {
-            public SPTVFXDemoController eus;
+            public SPTVFXDemoController owner;
             public string[] keys;
             public string[] sources;
-            public Action<SceneOrganization> eut;
-            public Action<SceneOrganization> euu;
-            public pv() {
+            public Action<SceneOrganization> lockEdit;
+            public Action<SceneOrganization> unlockEdit;
+            public SceneSelectionLock() {
             }
-            internal bool euv(string id) {
+            internal bool IsUnlocked(string id) {
                 // True for ids that are not yet locked.
-                return !eus.Organization.IsLocked(id);
+                return !owner.Organization.IsLocked(id);
             }
-            internal void euw() {
-                eus.EditSceneOrganization("Lock scene selection", eut ?? (eut = new Action<SceneOrganization>(eux)));
+            internal void LockSelection() {
+                owner.EditSceneOrganization("Lock scene selection", lockEdit ?? (lockEdit = new Action<SceneOrganization>(LockKeys)));
             }
-            internal void eux(SceneOrganization org) {
+            internal void LockKeys(SceneOrganization org) {
                 org.SetLocked(keys, true);
             }
-            internal void euy() {
-                eus.EditSceneOrganization("Unlock scene selection", euu ?? (euu = new Action<SceneOrganization>(euz)));
+            internal void UnlockSelection() {
+                owner.EditSceneOrganization("Unlock scene selection", unlockEdit ?? (unlockEdit = new Action<SceneOrganization>(UnlockSources)));
             }
-            internal void euz(SceneOrganization org) {
+            internal void UnlockSources(SceneOrganization org) {
                 org.SetLocked(sources, false);
             }
         }
-        private sealed class pw
+        private sealed class SceneEntryUnlock
         {
             public string id;
-            public pv eva;
-            public Action<SceneOrganization> evb;
-            public pw() {
+            public SceneSelectionLock selectionLock;
+            public Action<SceneOrganization> unlockEdit;
+            public SceneEntryUnlock() {
             }
-            internal bool evc(SceneFolder f) {
+            internal bool IsFolderOfId(SceneFolder f) {
                 // The id carries a seven-character kind prefix, which is stripped to compare
                 // against the folder id.
                 return f.Id == id.Substring(7);
             }
-            internal bool evd(SceneGroup g) {
+            internal bool IsGroupOfId(SceneGroup g) {
                 // The id carries a six-character kind prefix ("group:"), which is stripped to
                 // compare against the group id.
                 return g.Id == id.Substring(6);
             }
-            internal void eve() {
-                eva.eus.EditSceneOrganization("Unlock scene selection", evb ?? (evb = new Action<SceneOrganization>(evf)));
+            internal void UnlockEntry() {
+                selectionLock.owner.EditSceneOrganization("Unlock scene selection", unlockEdit ?? (unlockEdit = new Action<SceneOrganization>(UnlockId)));
             }
-            internal void evf(SceneOrganization org) {
+            internal void UnlockId(SceneOrganization org) {
                 org.SetLocked(new string[] { id }, false);
             }
         }
