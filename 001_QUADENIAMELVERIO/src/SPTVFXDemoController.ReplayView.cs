@@ -197,46 +197,46 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        // Closures of the timeline actor rig's menus (see qg).
-        private sealed class qp
+        // Closures of the timeline actor rig's menus (see TimelineActorRig).
+        private sealed class TimelineRigClipPick
         {
-            public qg ezi;
+            public TimelineActorRig rig;
             public ActorAnimationPlacement p;
 
-            internal void ezj()
+            internal void ShowClip()
             {
-                ezi.exa.ShowTimelineActorRig(ezi.actor, p, ezi.joint);
+                rig.owner.ShowTimelineActorRig(rig.actor, p, rig.joint);
             }
         }
 
-        private sealed class qv
+        private sealed class TimelineRigLimbPick
         {
-            public qg ezy;
+            public TimelineActorRig rig;
             public string id;
 
-            internal void ezz()
+            internal void ShowLimb()
             {
-                ezy.exa.ShowTimelineActorRig(ezy.actor, ezy.placement, id);
+                rig.owner.ShowTimelineActorRig(rig.actor, rig.placement, id);
             }
         }
 
-        private sealed class qw
+        private sealed class TimelineContactCapture
         {
-            public qg faa;
+            public TimelineActorRig rig;
             public ActorAnimationContact c;
 
             // A later contact on the same joint.
-            internal bool fab(ActorAnimationContact other)
+            internal bool IsLaterOnSameJoint(ActorAnimationContact other)
             {
                 return other.Joint == c.Joint && other.Start > c.Start;
             }
 
             // The captured contact replaces the one that covered the capture frame.
-            internal void fac()
+            internal void ReplaceCoveredContact()
             {
-                if (faa.placement.Clip.Contacts == null) faa.placement.Clip.Contacts = new List<ActorAnimationContact>();
-                faa.placement.Clip.Contacts.RemoveAll(faa.eyg);
-                faa.placement.Clip.Contacts.Add(c);
+                if (rig.placement.Clip.Contacts == null) rig.placement.Clip.Contacts = new List<ActorAnimationContact>();
+                rig.placement.Clip.Contacts.RemoveAll(rig.CoversFrame);
+                rig.placement.Clip.Contacts.Add(c);
             }
         }
     }

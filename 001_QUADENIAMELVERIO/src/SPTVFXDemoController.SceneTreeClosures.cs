@@ -318,9 +318,9 @@ namespace QUADENIA.MELVERIO
             }
         }
 
-        private sealed partial class qg
+        private sealed partial class TimelineActorRig
         {
-            public SPTVFXDemoController exa;
+            public SPTVFXDemoController owner;
             public DemoPoseActor actor;
             public ActorAnimationPlacement placement;
             public string joint;
@@ -338,32 +338,32 @@ namespace QUADENIA.MELVERIO
             public string[] names;
             public float frame;
             public ActorAnimationContact contact;
-            public Func<KeyValuePair<string, Transform>, bool> exj;
-            public Func<ActorAnimationPlacement, KeyValuePair<string, Action>> exb;
-            public Func<int, KeyValuePair<string, Action>> exc;
-            public Action exd;
-            public Action exe;
-            public Action exf;
-            public Action exg;
-            public Func<string, int, KeyValuePair<string, Action>> exh;
-            public Func<string, int, KeyValuePair<string, Action>> exi;
-            public Action exk;
-            public Func<ActorAnimationContact, bool> exl;
-            public Func<ActorAnimationContact, bool> exm;
-            public qg() {
+            public Func<KeyValuePair<string, Transform>, bool> jointBoneMatch;
+            public Func<ActorAnimationPlacement, KeyValuePair<string, Action>> clipChoices;
+            public Func<int, KeyValuePair<string, Action>> layerChoices;
+            public Action setOverride;
+            public Action chooseOverride;
+            public Action setAdditive;
+            public Action chooseAdditive;
+            public Func<string, int, KeyValuePair<string, Action>> maskChoices;
+            public Func<string, int, KeyValuePair<string, Action>> limbChoices;
+            public Action removeContactFromClip;
+            public Func<ActorAnimationContact, bool> contactFilter;
+            public Func<ActorAnimationContact, bool> secondContactFilter;
+            public TimelineActorRig() {
             }
-            internal void exn() {
-                exa.ShowTimelineActorRig(actor, placement, joint);
+            internal void ShowRig() {
+                owner.ShowTimelineActorRig(actor, placement, joint);
             }
-            internal void exo(string label, Action change) {
-                exa.EditAnimatorPlacement(placement, label, change);
+            internal void EditPlacement(string label, Action change) {
+                owner.EditAnimatorPlacement(placement, label, change);
                 // Every placement edit is followed by a refresh so that the panel shows the new
                 // values.
                 refresh();
             }
-            internal void exp(string label, string value, float y, float x, Action<float> apply) {
-                exa.Text(label, window, label, 11, FontStyle.Normal, Muted, x, y, 155f, 20f);
-                ((UnityEngine.Events.UnityEvent<string>)exa.TextInput(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
+            internal void NumberField(string label, string value, float y, float x, Action<float> apply) {
+                owner.Text(label, window, label, 11, FontStyle.Normal, Muted, x, y, 155f, 20f);
+                ((UnityEngine.Events.UnityEvent<string>)owner.TextInput(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
                     float a;
                     // Only finite numbers in invariant culture are applied. Any other text
                     // triggers a refresh, which puts the stored value back into the field.
@@ -376,24 +376,24 @@ namespace QUADENIA.MELVERIO
                 }
                 );
             }
-            internal void exq() {
-                SPTVFXChoiceMenu.Show((RectTransform)picker.transform, exa._font, (from p in actor.AnimationClips
+            internal void ShowClipMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)picker.transform, owner._font, (from p in actor.AnimationClips
                     orderby p.Layer, p.Start
-                    select p).Select(exb ?? (exb = new Func<ActorAnimationPlacement, KeyValuePair<string, Action>>(exr))).ToArray());
+                    select p).Select(clipChoices ?? (clipChoices = new Func<ActorAnimationPlacement, KeyValuePair<string, Action>>(ClipChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> exr(ActorAnimationPlacement p) {
-                qp pick = new qp();
-                pick.ezi = this;
+            internal KeyValuePair<string, Action> ClipChoice(ActorAnimationPlacement p) {
+                TimelineRigClipPick pick = new TimelineRigClipPick();
+                pick.rig = this;
                 pick.p = p;
                 // Each menu entry reads as layer, clip name and start time. The entries are
                 // ordered by layer and then by start.
-                return Choice("L" + pick.p.Layer.ToString() + " / " + pick.p.Clip.Name + " / " + number(pick.p.Start) + " s", new Action(pick.ezj));
+                return Choice("L" + pick.p.Layer.ToString() + " / " + pick.p.Clip.Name + " / " + number(pick.p.Start) + " s", new Action(pick.ShowClip));
             }
-            internal void exs() {
+            internal void ShowLayerMenu() {
                 // The menu offers the base layer and three overlay layers.
-                SPTVFXChoiceMenu.Show((RectTransform)layer.transform, exa._font, Enumerable.Range(0, 4).Select(exc ?? (exc = new Func<int, KeyValuePair<string, Action>>(ext))).ToArray());
+                SPTVFXChoiceMenu.Show((RectTransform)layer.transform, owner._font, Enumerable.Range(0, 4).Select(layerChoices ?? (layerChoices = new Func<int, KeyValuePair<string, Action>>(LayerChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> ext(int i) {
+            internal KeyValuePair<string, Action> LayerChoice(int i) {
                 return Choice(i == 0 ? "Base" : "Layer " + i.ToString(), new Action(delegate {
                     // The layer is changed on the live placement only for the CanPlace test and is
                     // restored at once, so a rejected choice leaves no trace and creates no undo
@@ -417,32 +417,32 @@ namespace QUADENIA.MELVERIO
                     }));
                 }));
             }
-            internal void exu() {
-                SPTVFXChoiceMenu.Show((RectTransform)mode.transform, exa._font, new KeyValuePair<string, Action>[] {
-                    Choice("Override", exe ?? (exe = new Action(exv))),
-                    Choice("Additive", exg ?? (exg = new Action(exx)))
+            internal void ShowModeMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)mode.transform, owner._font, new KeyValuePair<string, Action>[] {
+                    Choice("Override", chooseOverride ?? (chooseOverride = new Action(ChooseOverride))),
+                    Choice("Additive", chooseAdditive ?? (chooseAdditive = new Action(ChooseAdditive)))
                 });
             }
-            internal void exv() {
-                edit("Layer mode", exd ?? (exd = new Action(exw)));
+            internal void ChooseOverride() {
+                edit("Layer mode", setOverride ?? (setOverride = new Action(SetOverride)));
             }
-            internal void exw() {
+            internal void SetOverride() {
                 placement.Additive = false;
             }
-            internal void exx() {
+            internal void ChooseAdditive() {
                 // Additive mode and masks apply only to overlay layers; on the base layer the
                 // choice is ignored.
                 if (placement.Layer > 0) {
-                    edit("Layer mode", exf ?? (exf = new Action(exy)));
+                    edit("Layer mode", setAdditive ?? (setAdditive = new Action(SetAdditive)));
                 }
             }
-            internal void exy() {
+            internal void SetAdditive() {
                 placement.Additive = true;
             }
-            internal void exz() {
-                SPTVFXChoiceMenu.Show((RectTransform)mask.transform, exa._font, masks.Select(exh ?? (exh = new Func<string, int, KeyValuePair<string, Action>>(eya))).ToArray());
+            internal void ShowMaskMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)mask.transform, owner._font, masks.Select(maskChoices ?? (maskChoices = new Func<string, int, KeyValuePair<string, Action>>(MaskChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> eya(string name, int i) {
+            internal KeyValuePair<string, Action> MaskChoice(string name, int i) {
                 return Choice(name, new Action(delegate {
                     if (placement.Layer > 0) {
                         edit("Layer mask", new Action(delegate {
@@ -451,19 +451,19 @@ namespace QUADENIA.MELVERIO
                     }
                 }));
             }
-            internal void eyb(float v) {
+            internal void SetWeight(float v) {
                 edit("Layer weight", new Action(delegate {
                     // Weight is kept in 0..1 and fade-in in 0..10 seconds, whatever number was
                     // typed.
                     placement.Weight = Mathf.Clamp01(v);
                 }));
             }
-            internal void eyc(float v) {
+            internal void SetFadeIn(float v) {
                 edit("Layer fade", new Action(delegate {
                     placement.BlendIn = Mathf.Clamp(v, 0f, 10f);
                 }));
             }
-            internal void eyd() {
+            internal void DuplicateToFreeLayer() {
                 // The copy goes onto the first overlay layer (1 to 3) that is free at its time. It
                 // gets a fresh id and does not match root, so it cannot drive the actor's root
                 // motion.
@@ -481,32 +481,32 @@ namespace QUADENIA.MELVERIO
                 }
                 SPTVFXDemoController.ShowEditorNotification("No free overlay layer at this time.", true);
             }
-            internal void eye() {
-                SPTVFXChoiceMenu.Show((RectTransform)limb.transform, exa._font, joints.Select(exi ?? (exi = new Func<string, int, KeyValuePair<string, Action>>(eyf))).ToArray());
+            internal void ShowLimbMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)limb.transform, owner._font, joints.Select(limbChoices ?? (limbChoices = new Func<string, int, KeyValuePair<string, Action>>(LimbChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> eyf(string id, int i) {
-                qv pick = new qv();
-                pick.ezy = this;
+            internal KeyValuePair<string, Action> LimbChoice(string id, int i) {
+                TimelineRigLimbPick pick = new TimelineRigLimbPick();
+                pick.rig = this;
                 pick.id = id;
-                return Choice(names[i], new Action(pick.ezz));
+                return Choice(names[i], new Action(pick.ShowLimb));
             }
-            internal bool eyg(ActorAnimationContact c) {
+            internal bool CoversFrame(ActorAnimationContact c) {
                 // End is inclusive, so a frame in the range [Start, End + 1) counts as inside the
                 // contact. This also holds for fractional playhead frames after End.
                 return c.Joint == joint && frame >= c.Start && frame < c.End + 1;
             }
-            internal void eyh() {
-                qw capture = new qw();
-                capture.faa = this;
+            internal void CaptureContact() {
+                TimelineContactCapture capture = new TimelineContactCapture();
+                capture.rig = this;
                 PoseActorVisual visual;
                 // A contact is captured only while the playhead lies within this placement's time
                 // span and the actor has a spawned visual.
-                if (!exa._poseActorVisuals.TryGetValue(actor.Id, out visual) || exa._playhead < placement.Start || exa._playhead > placement.End) {
+                if (!owner._poseActorVisuals.TryGetValue(actor.Id, out visual) || owner._playhead < placement.Start || owner._playhead > placement.End) {
                     return;
                 }
-                Func<KeyValuePair<string, Transform>, bool> match = exj;
+                Func<KeyValuePair<string, Transform>, bool> match = jointBoneMatch;
                 if (match == null) {
-                    match = exj = new Func<KeyValuePair<string, Transform>, bool>(eyi);
+                    match = jointBoneMatch = new Func<KeyValuePair<string, Transform>, bool>(IsJointBone);
                 }
                 Transform end = visual.Actor.BoneMap.FirstOrDefault(match).Value;
                 Transform root;
@@ -537,20 +537,20 @@ namespace QUADENIA.MELVERIO
                     // The new contact runs until the next contact on the same joint that starts
                     // later. For example, a capture at frame 12 with a later contact starting at
                     // 40 ends at 39; with no later contact it runs to the clip's last frame.
-                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.fab)).OrderBy(da.csn ?? (da.csn = new Func<ActorAnimationContact, int>(da.bxi.dov))).FirstOrDefault();
+                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.IsLaterOnSameJoint)).OrderBy(da.csn ?? (da.csn = new Func<ActorAnimationContact, int>(da.bxi.dov))).FirstOrDefault();
                 }
                 if (next != null) {
                     capture.c.End = next.Start - 1;
                 }
-                edit("Capture timeline IK", new Action(capture.fac));
+                edit("Capture timeline IK", new Action(capture.ReplaceCoveredContact));
             }
-            internal bool eyi(KeyValuePair<string, Transform> p) {
+            internal bool IsJointBone(KeyValuePair<string, Transform> p) {
                 return ActorAnimationData.BoneId(p.Key) == joint;
             }
-            internal void eyj() {
-                edit("Remove timeline IK", exk ?? (exk = new Action(eyk)));
+            internal void RemoveContact() {
+                edit("Remove timeline IK", removeContactFromClip ?? (removeContactFromClip = new Action(RemoveContactFromClip)));
             }
-            internal void eyk() {
+            internal void RemoveContactFromClip() {
                 // Removes this exact contact instance from the clip, inside an undoable edit.
                 placement.Clip.Contacts.Remove(contact);
             }
