@@ -7,14 +7,14 @@ namespace QUADENIA.MELVERIO
 {
     public sealed partial class SPTVFXDemoController : MonoBehaviour
     {
-        private sealed partial class ot
+        private sealed partial class SceneTreeBuilder
         {
             /// <summary>
             /// Appends one folder level of the workspace tree to result in display order, then
             /// recurses into expanded folders and groups. Depth is capped so a cyclic folder chain
             /// cannot recurse without end.
             /// </summary>
-            internal void eqp(string folder, int depth) {
+            internal void AppendLevel(string folder, int depth) {
                 FolderScope scope = new FolderScope();
                 scope.owner = this;
                 scope.folder = folder;
@@ -38,7 +38,7 @@ namespace QUADENIA.MELVERIO
                     }
                     // With no search, every folder is listed. With a search, a folder is listed if
                     // its name matches or it holds a shown entry.
-                    if (query.Length <= 0 || eqm(child.Name) || subjects.Any(folderScope.HasMatchingEntry)) {
+                    if (query.Length <= 0 || MatchesQuery(child.Name) || subjects.Any(folderScope.HasMatchingEntry)) {
                         level.Add(new WorkspaceSceneEntry() {
                             Id = "folder:" + child.Id,
                             Name = child.Name,
@@ -77,7 +77,7 @@ namespace QUADENIA.MELVERIO
                 }
                 // The level is sorted by entry kind first, then by the two secondary keys, so
                 // folders, groups and items stay together.
-                foreach (WorkspaceSceneEntry entry in level.OrderBy(eqk ?? (eqk = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(Lambdas.EntryKindRankKey ?? (Lambdas.EntryKindRankKey = new Func<WorkspaceSceneEntry, int>(Lambdas.Instance.EntryKindRank))).ThenBy(Lambdas.EntryNameKey ?? (Lambdas.EntryNameKey = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.EntryName)), StringComparer.OrdinalIgnoreCase)) {
+                foreach (WorkspaceSceneEntry entry in level.OrderBy(entryOrderKey ?? (entryOrderKey = new Func<WorkspaceSceneEntry, int>(EntryOrder))).ThenBy(Lambdas.EntryKindRankKey ?? (Lambdas.EntryKindRankKey = new Func<WorkspaceSceneEntry, int>(Lambdas.Instance.EntryKindRank))).ThenBy(Lambdas.EntryNameKey ?? (Lambdas.EntryNameKey = new Func<WorkspaceSceneEntry, string>(Lambdas.Instance.EntryName)), StringComparer.OrdinalIgnoreCase)) {
                     LinkedScope linkedScope = new LinkedScope();
                     linkedScope.parent = scope;
                     linkedScope.entry = entry;
@@ -87,7 +87,7 @@ namespace QUADENIA.MELVERIO
                         continue;
                     }
                     if (entry.Folder) {
-                        eqp(entry.ContainerId, depth + 1);
+                        AppendLevel(entry.ContainerId, depth + 1);
                     } else if (entry.ContainerId != null) {
                         // Group members are placed right under their group, one level deeper, and
                         // flagged Linked. Loose entries reset that flag, so an entry moved out of
@@ -101,31 +101,31 @@ namespace QUADENIA.MELVERIO
                 }
             }
             internal int EntryOrder(WorkspaceSceneEntry e) {
-                return eqo(e.Id);
+                return SavedOrder(e.Id);
             }
         }
-        private sealed class ou
+        private sealed class EntrySearch
         {
             public WorkspaceSceneEntry e;
-            public ot eqr;
-            public ou() {
+            public SceneTreeBuilder tree;
+            public EntrySearch() {
             }
-            internal bool eqs(SceneGroup g) {
+            internal bool IsInMatchingGroup(SceneGroup g) {
                 SceneMember member;
                 // Matches when the entry's group is this group and the group's name matches the
                 // search.
-                return eqr.org.Members.TryGetValue(e.Id, out member) && member.Group == g.Id && eqr.eqm(g.Name);
+                return tree.org.Members.TryGetValue(e.Id, out member) && member.Group == g.Id && tree.MatchesQuery(g.Name);
             }
-            internal bool eqt(SceneFolder f) {
+            internal bool IsInMatchingFolder(SceneFolder f) {
                 // Matches when the folder's name matches the search and the entry is inside this
                 // folder.
-                return eqr.eqm(f.Name) && eqr.org.InFolder(e.Id, f.Id);
+                return tree.MatchesQuery(f.Name) && tree.org.InFolder(e.Id, f.Id);
             }
         }
         private sealed class FolderScope
         {
             public string folder;
-            public ot owner;
+            public SceneTreeBuilder owner;
             public Func<SceneFolder, bool> folderFilter;
             public Func<SceneGroup, bool> groupFilter;
             public Func<WorkspaceSceneEntry, bool> looseFilter;
@@ -187,32 +187,32 @@ namespace QUADENIA.MELVERIO
         }
 
 
-        private sealed class po
+        private sealed class SceneEntryRename
         {
             public WorkspaceSceneEntry entry;
-            public SPTVFXDemoController etv;
+            public SPTVFXDemoController owner;
             public string name;
-            public Func<SceneFolder, bool> etw;
-            public Func<SceneGroup, bool> etx;
-            public po() {
+            public Func<SceneFolder, bool> folderMatch;
+            public Func<SceneGroup, bool> groupMatch;
+            public SceneEntryRename() {
             }
-            internal bool ety(SceneFolder f) {
+            internal bool IsContainerFolder(SceneFolder f) {
                 return f.Id == entry.ContainerId;
             }
-            internal bool etz(SceneGroup g) {
+            internal bool IsContainerGroup(SceneGroup g) {
                 return g.Id == entry.ContainerId;
             }
-            internal void eua(string value) {
+            internal void Rename(string value) {
                 // The rename runs inside EditSceneOrganization so that it is recorded under the
                 // given label. The name is cleaned with the old name as fallback. A folder or
                 // group row renames its container, and any other row renames the member.
-                etv.EditSceneOrganization("Rename " + name, (Action<SceneOrganization>)((SceneOrganization o) => {
+                owner.EditSceneOrganization("Rename " + name, (Action<SceneOrganization>)((SceneOrganization o) => {
                     value = SceneOrganization.CleanName(value, name);
                     if (entry.Folder) {
                         System.Collections.Generic.List<SceneFolder> c = o.Folders;
-                        System.Func<SceneFolder, bool> d = etw;
+                        System.Func<SceneFolder, bool> d = folderMatch;
                         if (d == null) {
-                            d = etw = new System.Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == entry.ContainerId; });
+                            d = folderMatch = new System.Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == entry.ContainerId; });
                         }
                         // First throws if the container no longer exists in the edited
                         // organization.
@@ -221,9 +221,9 @@ namespace QUADENIA.MELVERIO
                     }
                     if (entry.ContainerId != null) {
                         System.Collections.Generic.List<SceneGroup> e = o.Groups;
-                        System.Func<SceneGroup, bool> j = etx;
+                        System.Func<SceneGroup, bool> j = groupMatch;
                         if (j == null) {
-                            j = etx = new System.Func<SceneGroup, bool>(delegate(SceneGroup g) {
+                            j = groupMatch = new System.Func<SceneGroup, bool>(delegate(SceneGroup g) {
                                 return g.Id == entry.ContainerId;
 
                             });
@@ -238,89 +238,89 @@ namespace QUADENIA.MELVERIO
                 );
             }
         }
-        private sealed class pp
+        private sealed class SceneEntryRenameEdit
         {
             public string value;
-            public po eud;
-            public pp() {
+            public SceneEntryRename rename;
+            public SceneEntryRenameEdit() {
             }
-            internal void eue(SceneOrganization o) {
-                value = SceneOrganization.CleanName(value, eud.name);
-                if (eud.entry.Folder) {
+            internal void ApplyRename(SceneOrganization o) {
+                value = SceneOrganization.CleanName(value, rename.name);
+                if (rename.entry.Folder) {
                     List<SceneFolder> folders = o.Folders;
-                    Func<SceneFolder, bool> folderMatch = eud.etw;
+                    Func<SceneFolder, bool> folderMatch = rename.folderMatch;
                     if (folderMatch == null) {
-                        folderMatch = eud.etw = new Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == eud.entry.ContainerId; });
+                        folderMatch = rename.folderMatch = new Func<SceneFolder, bool>((SceneFolder f) => { return f.Id == rename.entry.ContainerId; });
                     }
                     folders.First(folderMatch).Name = value;
                     return;
                 }
-                if (eud.entry.ContainerId != null) {
+                if (rename.entry.ContainerId != null) {
                     List<SceneGroup> groups = o.Groups;
-                    Func<SceneGroup, bool> groupMatch = eud.etx;
+                    Func<SceneGroup, bool> groupMatch = rename.groupMatch;
                     if (groupMatch == null) {
-                        groupMatch = eud.etx = new Func<SceneGroup, bool>((SceneGroup g) => { return g.Id == eud.entry.ContainerId; });
+                        groupMatch = rename.groupMatch = new Func<SceneGroup, bool>((SceneGroup g) => { return g.Id == rename.entry.ContainerId; });
                     }
                     groups.First(groupMatch).Name = value;
                     return;
                 }
-                o.Member(eud.entry.Id).Name = value;
+                o.Member(rename.entry.Id).Name = value;
             }
         }
-        private sealed class pv
+        private sealed class SceneSelectionLock
         {
-            public SPTVFXDemoController eus;
+            public SPTVFXDemoController owner;
             public string[] keys;
             public string[] sources;
-            public Action<SceneOrganization> eut;
-            public Action<SceneOrganization> euu;
-            public pv() {
+            public Action<SceneOrganization> lockEdit;
+            public Action<SceneOrganization> unlockEdit;
+            public SceneSelectionLock() {
             }
-            internal bool euv(string id) {
+            internal bool IsUnlocked(string id) {
                 // True for ids that are not yet locked.
-                return !eus.Organization.IsLocked(id);
+                return !owner.Organization.IsLocked(id);
             }
-            internal void euw() {
-                eus.EditSceneOrganization("Lock scene selection", eut ?? (eut = new Action<SceneOrganization>(eux)));
+            internal void LockSelection() {
+                owner.EditSceneOrganization("Lock scene selection", lockEdit ?? (lockEdit = new Action<SceneOrganization>(LockKeys)));
             }
-            internal void eux(SceneOrganization org) {
+            internal void LockKeys(SceneOrganization org) {
                 org.SetLocked(keys, true);
             }
-            internal void euy() {
-                eus.EditSceneOrganization("Unlock scene selection", euu ?? (euu = new Action<SceneOrganization>(euz)));
+            internal void UnlockSelection() {
+                owner.EditSceneOrganization("Unlock scene selection", unlockEdit ?? (unlockEdit = new Action<SceneOrganization>(UnlockSources)));
             }
-            internal void euz(SceneOrganization org) {
+            internal void UnlockSources(SceneOrganization org) {
                 org.SetLocked(sources, false);
             }
         }
-        private sealed class pw
+        private sealed class SceneEntryUnlock
         {
             public string id;
-            public pv eva;
-            public Action<SceneOrganization> evb;
-            public pw() {
+            public SceneSelectionLock selectionLock;
+            public Action<SceneOrganization> unlockEdit;
+            public SceneEntryUnlock() {
             }
-            internal bool evc(SceneFolder f) {
+            internal bool IsFolderOfId(SceneFolder f) {
                 // The id carries a seven-character kind prefix, which is stripped to compare
                 // against the folder id.
                 return f.Id == id.Substring(7);
             }
-            internal bool evd(SceneGroup g) {
+            internal bool IsGroupOfId(SceneGroup g) {
                 // The id carries a six-character kind prefix ("group:"), which is stripped to
                 // compare against the group id.
                 return g.Id == id.Substring(6);
             }
-            internal void eve() {
-                eva.eus.EditSceneOrganization("Unlock scene selection", evb ?? (evb = new Action<SceneOrganization>(evf)));
+            internal void UnlockEntry() {
+                selectionLock.owner.EditSceneOrganization("Unlock scene selection", unlockEdit ?? (unlockEdit = new Action<SceneOrganization>(UnlockId)));
             }
-            internal void evf(SceneOrganization org) {
+            internal void UnlockId(SceneOrganization org) {
                 org.SetLocked(new string[] { id }, false);
             }
         }
 
-        private sealed partial class qg
+        private sealed partial class TimelineActorRig
         {
-            public SPTVFXDemoController exa;
+            public SPTVFXDemoController owner;
             public DemoPoseActor actor;
             public ActorAnimationPlacement placement;
             public string joint;
@@ -338,32 +338,32 @@ namespace QUADENIA.MELVERIO
             public string[] names;
             public float frame;
             public ActorAnimationContact contact;
-            public Func<KeyValuePair<string, Transform>, bool> exj;
-            public Func<ActorAnimationPlacement, KeyValuePair<string, Action>> exb;
-            public Func<int, KeyValuePair<string, Action>> exc;
-            public Action exd;
-            public Action exe;
-            public Action exf;
-            public Action exg;
-            public Func<string, int, KeyValuePair<string, Action>> exh;
-            public Func<string, int, KeyValuePair<string, Action>> exi;
-            public Action exk;
-            public Func<ActorAnimationContact, bool> exl;
-            public Func<ActorAnimationContact, bool> exm;
-            public qg() {
+            public Func<KeyValuePair<string, Transform>, bool> jointBoneMatch;
+            public Func<ActorAnimationPlacement, KeyValuePair<string, Action>> clipChoices;
+            public Func<int, KeyValuePair<string, Action>> layerChoices;
+            public Action setOverride;
+            public Action chooseOverride;
+            public Action setAdditive;
+            public Action chooseAdditive;
+            public Func<string, int, KeyValuePair<string, Action>> maskChoices;
+            public Func<string, int, KeyValuePair<string, Action>> limbChoices;
+            public Action removeContactFromClip;
+            public Func<ActorAnimationContact, bool> contactFilter;
+            public Func<ActorAnimationContact, bool> secondContactFilter;
+            public TimelineActorRig() {
             }
-            internal void exn() {
-                exa.ShowTimelineActorRig(actor, placement, joint);
+            internal void ShowRig() {
+                owner.ShowTimelineActorRig(actor, placement, joint);
             }
-            internal void exo(string label, Action change) {
-                exa.EditAnimatorPlacement(placement, label, change);
+            internal void EditPlacement(string label, Action change) {
+                owner.EditAnimatorPlacement(placement, label, change);
                 // Every placement edit is followed by a refresh so that the panel shows the new
                 // values.
                 refresh();
             }
-            internal void exp(string label, string value, float y, float x, Action<float> apply) {
-                exa.Text(label, window, label, 11, FontStyle.Normal, Muted, x, y, 155f, 20f);
-                ((UnityEngine.Events.UnityEvent<string>)exa.TextInput(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
+            internal void NumberField(string label, string value, float y, float x, Action<float> apply) {
+                owner.Text(label, window, label, 11, FontStyle.Normal, Muted, x, y, 155f, 20f);
+                ((UnityEngine.Events.UnityEvent<string>)owner.TextInput(window, value, x, y + 22f, 150f, 28f).onEndEdit).AddListener(delegate(string t) {
                     float a;
                     // Only finite numbers in invariant culture are applied. Any other text
                     // triggers a refresh, which puts the stored value back into the field.
@@ -376,24 +376,24 @@ namespace QUADENIA.MELVERIO
                 }
                 );
             }
-            internal void exq() {
-                SPTVFXChoiceMenu.Show((RectTransform)picker.transform, exa._font, (from p in actor.AnimationClips
+            internal void ShowClipMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)picker.transform, owner._font, (from p in actor.AnimationClips
                     orderby p.Layer, p.Start
-                    select p).Select(exb ?? (exb = new Func<ActorAnimationPlacement, KeyValuePair<string, Action>>(exr))).ToArray());
+                    select p).Select(clipChoices ?? (clipChoices = new Func<ActorAnimationPlacement, KeyValuePair<string, Action>>(ClipChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> exr(ActorAnimationPlacement p) {
-                qp pick = new qp();
-                pick.ezi = this;
+            internal KeyValuePair<string, Action> ClipChoice(ActorAnimationPlacement p) {
+                TimelineRigClipPick pick = new TimelineRigClipPick();
+                pick.rig = this;
                 pick.p = p;
                 // Each menu entry reads as layer, clip name and start time. The entries are
                 // ordered by layer and then by start.
-                return Choice("L" + pick.p.Layer.ToString() + " / " + pick.p.Clip.Name + " / " + number(pick.p.Start) + " s", new Action(pick.ezj));
+                return Choice("L" + pick.p.Layer.ToString() + " / " + pick.p.Clip.Name + " / " + number(pick.p.Start) + " s", new Action(pick.ShowClip));
             }
-            internal void exs() {
+            internal void ShowLayerMenu() {
                 // The menu offers the base layer and three overlay layers.
-                SPTVFXChoiceMenu.Show((RectTransform)layer.transform, exa._font, Enumerable.Range(0, 4).Select(exc ?? (exc = new Func<int, KeyValuePair<string, Action>>(ext))).ToArray());
+                SPTVFXChoiceMenu.Show((RectTransform)layer.transform, owner._font, Enumerable.Range(0, 4).Select(layerChoices ?? (layerChoices = new Func<int, KeyValuePair<string, Action>>(LayerChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> ext(int i) {
+            internal KeyValuePair<string, Action> LayerChoice(int i) {
                 return Choice(i == 0 ? "Base" : "Layer " + i.ToString(), new Action(delegate {
                     // The layer is changed on the live placement only for the CanPlace test and is
                     // restored at once, so a rejected choice leaves no trace and creates no undo
@@ -417,32 +417,32 @@ namespace QUADENIA.MELVERIO
                     }));
                 }));
             }
-            internal void exu() {
-                SPTVFXChoiceMenu.Show((RectTransform)mode.transform, exa._font, new KeyValuePair<string, Action>[] {
-                    Choice("Override", exe ?? (exe = new Action(exv))),
-                    Choice("Additive", exg ?? (exg = new Action(exx)))
+            internal void ShowModeMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)mode.transform, owner._font, new KeyValuePair<string, Action>[] {
+                    Choice("Override", chooseOverride ?? (chooseOverride = new Action(ChooseOverride))),
+                    Choice("Additive", chooseAdditive ?? (chooseAdditive = new Action(ChooseAdditive)))
                 });
             }
-            internal void exv() {
-                edit("Layer mode", exd ?? (exd = new Action(exw)));
+            internal void ChooseOverride() {
+                edit("Layer mode", setOverride ?? (setOverride = new Action(SetOverride)));
             }
-            internal void exw() {
+            internal void SetOverride() {
                 placement.Additive = false;
             }
-            internal void exx() {
+            internal void ChooseAdditive() {
                 // Additive mode and masks apply only to overlay layers; on the base layer the
                 // choice is ignored.
                 if (placement.Layer > 0) {
-                    edit("Layer mode", exf ?? (exf = new Action(exy)));
+                    edit("Layer mode", setAdditive ?? (setAdditive = new Action(SetAdditive)));
                 }
             }
-            internal void exy() {
+            internal void SetAdditive() {
                 placement.Additive = true;
             }
-            internal void exz() {
-                SPTVFXChoiceMenu.Show((RectTransform)mask.transform, exa._font, masks.Select(exh ?? (exh = new Func<string, int, KeyValuePair<string, Action>>(eya))).ToArray());
+            internal void ShowMaskMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)mask.transform, owner._font, masks.Select(maskChoices ?? (maskChoices = new Func<string, int, KeyValuePair<string, Action>>(MaskChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> eya(string name, int i) {
+            internal KeyValuePair<string, Action> MaskChoice(string name, int i) {
                 return Choice(name, new Action(delegate {
                     if (placement.Layer > 0) {
                         edit("Layer mask", new Action(delegate {
@@ -451,19 +451,19 @@ namespace QUADENIA.MELVERIO
                     }
                 }));
             }
-            internal void eyb(float v) {
+            internal void SetWeight(float v) {
                 edit("Layer weight", new Action(delegate {
                     // Weight is kept in 0..1 and fade-in in 0..10 seconds, whatever number was
                     // typed.
                     placement.Weight = Mathf.Clamp01(v);
                 }));
             }
-            internal void eyc(float v) {
+            internal void SetFadeIn(float v) {
                 edit("Layer fade", new Action(delegate {
                     placement.BlendIn = Mathf.Clamp(v, 0f, 10f);
                 }));
             }
-            internal void eyd() {
+            internal void DuplicateToFreeLayer() {
                 // The copy goes onto the first overlay layer (1 to 3) that is free at its time. It
                 // gets a fresh id and does not match root, so it cannot drive the actor's root
                 // motion.
@@ -481,32 +481,32 @@ namespace QUADENIA.MELVERIO
                 }
                 SPTVFXDemoController.ShowEditorNotification("No free overlay layer at this time.", true);
             }
-            internal void eye() {
-                SPTVFXChoiceMenu.Show((RectTransform)limb.transform, exa._font, joints.Select(exi ?? (exi = new Func<string, int, KeyValuePair<string, Action>>(eyf))).ToArray());
+            internal void ShowLimbMenu() {
+                SPTVFXChoiceMenu.Show((RectTransform)limb.transform, owner._font, joints.Select(limbChoices ?? (limbChoices = new Func<string, int, KeyValuePair<string, Action>>(LimbChoice))).ToArray());
             }
-            internal KeyValuePair<string, Action> eyf(string id, int i) {
-                qv pick = new qv();
-                pick.ezy = this;
+            internal KeyValuePair<string, Action> LimbChoice(string id, int i) {
+                TimelineRigLimbPick pick = new TimelineRigLimbPick();
+                pick.rig = this;
                 pick.id = id;
-                return Choice(names[i], new Action(pick.ezz));
+                return Choice(names[i], new Action(pick.ShowLimb));
             }
-            internal bool eyg(ActorAnimationContact c) {
+            internal bool CoversFrame(ActorAnimationContact c) {
                 // End is inclusive, so a frame in the range [Start, End + 1) counts as inside the
                 // contact. This also holds for fractional playhead frames after End.
                 return c.Joint == joint && frame >= c.Start && frame < c.End + 1;
             }
-            internal void eyh() {
-                qw capture = new qw();
-                capture.faa = this;
+            internal void CaptureContact() {
+                TimelineContactCapture capture = new TimelineContactCapture();
+                capture.rig = this;
                 PoseActorVisual visual;
                 // A contact is captured only while the playhead lies within this placement's time
                 // span and the actor has a spawned visual.
-                if (!exa._poseActorVisuals.TryGetValue(actor.Id, out visual) || exa._playhead < placement.Start || exa._playhead > placement.End) {
+                if (!owner._poseActorVisuals.TryGetValue(actor.Id, out visual) || owner._playhead < placement.Start || owner._playhead > placement.End) {
                     return;
                 }
-                Func<KeyValuePair<string, Transform>, bool> match = exj;
+                Func<KeyValuePair<string, Transform>, bool> match = jointBoneMatch;
                 if (match == null) {
-                    match = exj = new Func<KeyValuePair<string, Transform>, bool>(eyi);
+                    match = jointBoneMatch = new Func<KeyValuePair<string, Transform>, bool>(IsJointBone);
                 }
                 Transform end = visual.Actor.BoneMap.FirstOrDefault(match).Value;
                 Transform root;
@@ -537,20 +537,20 @@ namespace QUADENIA.MELVERIO
                     // The new contact runs until the next contact on the same joint that starts
                     // later. For example, a capture at frame 12 with a later contact starting at
                     // 40 ends at 39; with no later contact it runs to the clip's last frame.
-                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.fab)).OrderBy(Lambdas.ContactStartKey ?? (Lambdas.ContactStartKey = new Func<ActorAnimationContact, int>(Lambdas.Instance.ContactStart))).FirstOrDefault();
+                    next = contacts.Where(new Func<ActorAnimationContact, bool>(capture.IsLaterOnSameJoint)).OrderBy(Lambdas.ContactStartKey ?? (Lambdas.ContactStartKey = new Func<ActorAnimationContact, int>(Lambdas.Instance.ContactStart))).FirstOrDefault();
                 }
                 if (next != null) {
                     capture.c.End = next.Start - 1;
                 }
-                edit("Capture timeline IK", new Action(capture.fac));
+                edit("Capture timeline IK", new Action(capture.ReplaceCoveredContact));
             }
-            internal bool eyi(KeyValuePair<string, Transform> p) {
+            internal bool IsJointBone(KeyValuePair<string, Transform> p) {
                 return ActorAnimationData.BoneId(p.Key) == joint;
             }
-            internal void eyj() {
-                edit("Remove timeline IK", exk ?? (exk = new Action(eyk)));
+            internal void RemoveContact() {
+                edit("Remove timeline IK", removeContactFromClip ?? (removeContactFromClip = new Action(RemoveContactFromClip)));
             }
-            internal void eyk() {
+            internal void RemoveContactFromClip() {
                 // Removes this exact contact instance from the clip, inside an undoable edit.
                 placement.Clip.Contacts.Remove(contact);
             }
