@@ -39,9 +39,9 @@ namespace QUADENIA.MELVERIO
     /// </summary>
     public partial class SPTMVMUI
     {
-        private sealed partial class aw
+        private sealed partial class DirectorShakeControls
         {
-            internal SPTMVMUI brs;
+            internal SPTMVMUI owner;
             internal DemoCameraRigState continuous;
             internal CanvasGroup shakePosition;
             internal CanvasGroup shakeRotation;

@@ -11,7 +11,7 @@ using TMPro;
 namespace QUADENIA.MELVERIO;
 
 public partial class SPTMVMUI : MonoBehaviour {
-    private sealed partial class aw {
+    private sealed partial class DirectorShakeControls {
         internal void ApplyShakePreset(string name) {
             DemoCameraRigState preset=CameraShakeNoise.Preset(name);
             continuous.ShakeRoughness=preset.ShakeRoughness;
@@ -25,14 +25,14 @@ public partial class SPTMVMUI : MonoBehaviour {
         internal void ApplyEngineVibrationPreset(){ApplyShakePreset("Engine vibration");}
         internal void OpenShakeInspector() {
             if(!SPTVFXDemoController.IsReplayWorldReady){
-                if(brs._statusText!=null)brs._statusText.text="Open a replay to key camera shake.";
+                if(owner._statusText!=null)owner._statusText.text="Open a replay to key camera shake.";
                 return;
             }
             SPTVFXDemoController.OpenShakeInspector();
         }
-        internal void ShowPostEffects(){brs.SelectEffectsSection(EffectsSection.Post);}
-        internal void ShowEnvironmentTab(){brs.SelectTab(SPTVFXTab.Environment);}
-        internal void ShowCameraKeyframes(){brs.SelectTab(SPTVFXTab.Camera);brs.SelectCameraSection(CameraSection.Keyframes);}
+        internal void ShowPostEffects(){owner.SelectEffectsSection(EffectsSection.Post);}
+        internal void ShowEnvironmentTab(){owner.SelectTab(SPTVFXTab.Environment);}
+        internal void ShowCameraKeyframes(){owner.SelectTab(SPTVFXTab.Camera);owner.SelectCameraSection(CameraSection.Keyframes);}
     }
     private enum CameraSection { Movement = 0, Lens = 1, Roll = 2, Keyframes = 3 }
     private enum DemoLibraryMode { Demos = 0, Projects = 1 }
