@@ -8,7 +8,7 @@ internal sealed class DriveCameraLook
     private double _idle, _yawVelocity, _pitchVelocity;
     internal void Step(double mouseX, double mouseY, double sensitivity, double dt)
     {
-        StepCore(mouseX, mouseY, sensitivity, dt, true, 1.0);
+        StepCore(mouseX, mouseY, sensitivity, dt, true, ReturnDelay);
     }
     internal const double ReturnDelay = 1.0;
     private static void ReturnToCenter(ref double angle, ref double velocity, double dt)
