@@ -47,7 +47,7 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
             hold=NewAnimatorHold(_animatorSelected,bone,reference);
             // Returning true still counts the gesture as handled, so callers do not apply the move
             // to the bone as a plain pose edit.
-            if(hold==null){((TMP_Text)_animatorStatus).text="No room for a hold before the next release; move to an earlier frame";return true;}
+            if(hold==null){_animatorStatus.text="No room for a hold before the next release; move to an earlier frame";return true;}
             // The list is created before the add because AnimatorContacts may hand back a list
             // that is not stored on the clip when Contacts is null.
             if(_animatorClip.Contacts==null)_animatorClip.Contacts=new List<ActorAnimationContact>();
@@ -58,7 +58,7 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
         // keeps its own rotation.
         if(worldRotation.HasValue){hold.Rotation=(DemoQuaternion)(Quaternion.Inverse(reference.rotation)*worldRotation.Value);hold.LockRotation=true;}
         _animatorContactId=hold.Id;_animatorMotionDirty=true;_animatorTimelineDirty=true;InvalidatePosePreviewHistory();RefreshAnimatorUi();
-        ((TMP_Text)_animatorStatus).text="Hold adjusted · frames "+hold.Start+"–"+hold.End;
+        _animatorStatus.text="Hold adjusted · frames "+hold.Start+"–"+hold.End;
         return true;
     }
     /// <summary>
@@ -74,7 +74,7 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
     /// Fields 0 to 2 are position and 3 to 5 are Euler angles, each clamped to ±1000; fields 6 and
     /// up have no meaning for a hold and only refresh the panel.
     /// </summary>
-    private bool SetAnimatorHoldTransform(int field,float value){ if(!AnimatorEditableHold(_animatorSelected,out _,out var bone,out var reference))return false; if(field>=6){RefreshAnimatorUi();((TMP_Text)_animatorStatus).text="Move or rotate the hold to adjust this hand or foot";return true;} var v=AnimatorInspectorValue(); Vector3 e=field<3?(Vector3)v.Position:SignedPoseEuler((Quaternion)v.Rotation); e[field%3]=Mathf.Clamp(value,-1000f,1000f); BeginAnimatorEdit(); TryMoveAnimatorHold(bone,field<3?reference.MultiplyPoint3x4(e):(Vector3?)null,field<3?(Quaternion?)null:reference.rotation*Quaternion.Euler(e)); EndAnimatorEdit(); RenderActorAnimator(); RefreshAnimatorUi(); return true; }
+    private bool SetAnimatorHoldTransform(int field,float value){ if(!AnimatorEditableHold(_animatorSelected,out _,out var bone,out var reference))return false; if(field>=6){RefreshAnimatorUi();_animatorStatus.text="Move or rotate the hold to adjust this hand or foot";return true;} var v=AnimatorInspectorValue(); Vector3 e=field<3?(Vector3)v.Position:SignedPoseEuler((Quaternion)v.Rotation); e[field%3]=Mathf.Clamp(value,-1000f,1000f); BeginAnimatorEdit(); TryMoveAnimatorHold(bone,field<3?reference.MultiplyPoint3x4(e):(Vector3?)null,field<3?(Quaternion?)null:reference.rotation*Quaternion.Euler(e)); EndAnimatorEdit(); RenderActorAnimator(); RefreshAnimatorUi(); return true; }
     /// <summary>
     /// Release is offered when a hold owns the hand or an automatic grip is active; a hand that
     /// carries the prop is labelled rather than toggled.
@@ -105,15 +105,15 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
             // Undo and redo are cleared because their entries refer to the clip before it got its
             // new Id.
             ActorAnimationLibrary.Save(AnimatorLibraryDirectory,copy,false);_animatorClip=copy;_animatorPlacement=null;_animatorUndo.Clear();_animatorRedo.Clear();_animatorDirty=false;
-            _animatorLibrarySnapshot=JsonConvert.SerializeObject(copy);_animatorSceneSnapshot=null;SaveAnimatorClipPreview();RefreshAnimatorDestinations(false);RefreshAnimatorLibrary();RefreshAnimatorUi();((TMP_Text)_animatorStatus).text="Saved a new library clip; original preserved";
-        }catch(Exception ex){((TMP_Text)_animatorStatus).text=ex.Message;}
+            _animatorLibrarySnapshot=JsonConvert.SerializeObject(copy);_animatorSceneSnapshot=null;SaveAnimatorClipPreview();RefreshAnimatorDestinations(false);RefreshAnimatorLibrary();RefreshAnimatorUi();_animatorStatus.text="Saved a new library clip; original preserved";
+        }catch(Exception ex){_animatorStatus.text=ex.Message;}
     }
     private void ShowAppendActorAnimation(RectTransform anchor){
         if(_animatorBusy||ImportedAnimatorOpen)return; Directory.CreateDirectory(AnimatorLibraryDirectory);
         // Files that fail to read turn into a default pair with a null action and are filtered
         // out, so one broken file does not empty the menu.
         var options=Directory.GetFiles(AnimatorLibraryDirectory,"*.animation.json").OrderBy(p=>p).Select(path=>{try{string name=ActorAnimationLibrary.Read(path).Name;return Choice(name,()=>AppendActorAnimation(path));}catch{return default(KeyValuePair<string,Action>);}}).Where(c=>c.Value!=null).ToArray();
-        if(options.Length==0){((TMP_Text)_animatorStatus).text="Save a clip to the library before appending";return;}
+        if(options.Length==0){_animatorStatus.text="Save a clip to the library before appending";return;}
         SPTVFXChoiceMenu.Show(anchor,_font,options);
     }
     private void AppendActorAnimation(string path){
@@ -126,14 +126,14 @@ namespace QUADENIA.MELVERIO{public sealed partial class SPTVFXDemoController:Mon
             // The old frame count is taken before the join so that the playhead lands on the first
             // frame of the appended part.
             var joined=ActorAnimationAppend.Join(_animatorClip,next,0.2f);float continueAt=_animatorClip.Frames;
-            BeginAnimatorEdit();_animatorClip=joined;EndAnimatorEdit();_animatorPlacement=null;_animatorFrame=continueAt;_animatorViewFrames=joined.Frames;_animatorViewStart=0;_animatorSelectedKeys.Clear();RefreshAnimatorDestinations(true);ResetAnimatorPreviewRange();RebuildAnimatorHierarchy();SampleActorAnimator();((TMP_Text)_animatorStatus).text="Appended with a 0.2 s transition; save as a new joined clip";
-        }catch(Exception ex){((TMP_Text)_animatorStatus).text=ex.Message;}
+            BeginAnimatorEdit();_animatorClip=joined;EndAnimatorEdit();_animatorPlacement=null;_animatorFrame=continueAt;_animatorViewFrames=joined.Frames;_animatorViewStart=0;_animatorSelectedKeys.Clear();RefreshAnimatorDestinations(true);ResetAnimatorPreviewRange();RebuildAnimatorHierarchy();SampleActorAnimator();_animatorStatus.text="Appended with a 0.2 s transition; save as a new joined clip";
+        }catch(Exception ex){_animatorStatus.text=ex.Message;}
     }
     /// <summary>
     /// The clip Id is the file name up to its first dot, matching the files saved under an Id; when
     /// the open clip is the one deleted, only its library link is dropped and the clip stays open.
     /// </summary>
-    private void RequestDeleteAnimatorLibraryClip(string path){ if(_animatorBusy)return; string id=Path.GetFileName(path).Split('.')[0], name; try{name=ActorAnimationLibrary.Read(path).Name;}catch{name=Path.GetFileName(path);} _animatorPlaying=false; EndPoseManipulation(); ConfirmWorkspaceAction("Delete animation","Delete “"+name+"” from the library?\nClips on the timeline stay.","Delete",()=>{try{ActorAnimationLibrary.Delete(AnimatorLibraryDirectory,id);if(_animatorClip?.Id==id){_animatorLibrarySnapshot=null;RefreshAnimatorDestinations(false);}RefreshAnimatorLibrary();((TMP_Text)_animatorStatus).text="Deleted from library";}catch(Exception ex){((TMP_Text)_animatorStatus).text="Could not delete: "+ex.Message;}});}
+    private void RequestDeleteAnimatorLibraryClip(string path){ if(_animatorBusy)return; string id=Path.GetFileName(path).Split('.')[0], name; try{name=ActorAnimationLibrary.Read(path).Name;}catch{name=Path.GetFileName(path);} _animatorPlaying=false; EndPoseManipulation(); ConfirmWorkspaceAction("Delete animation","Delete “"+name+"” from the library?\nClips on the timeline stay.","Delete",()=>{try{ActorAnimationLibrary.Delete(AnimatorLibraryDirectory,id);if(_animatorClip?.Id==id){_animatorLibrarySnapshot=null;RefreshAnimatorDestinations(false);}RefreshAnimatorLibrary();_animatorStatus.text="Deleted from library";}catch(Exception ex){_animatorStatus.text="Could not delete: "+ex.Message;}});}
     private void BuildAnimatorMenus(){
         void Secondary(Transform item){ item.SetParent(_animatorSecondaryControls,false); }
         _animatorSecondaryControls=StretchChild("Secondary animator actions",_animatorWindow,0,0,0,0);

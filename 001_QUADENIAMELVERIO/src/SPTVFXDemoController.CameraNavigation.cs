@@ -606,7 +606,7 @@ namespace QUADENIA.MELVERIO
             height = Mathf.Max(440f, height);
             SetPanelRect(_workspaceLibraryViewport, WorkspaceInspectorInset,
                 136f, 584f, height - WorkspaceTimelineHeight);
-            SetPanelRect(((TMP_Text)_workspaceLibraryStatus).rectTransform,
+            SetPanelRect(_workspaceLibraryStatus.rectTransform,
                 WorkspaceInspectorInset,
                 height - 196f, 584f, 44f);
             SetPanelRect(_workspaceLibraryName.transform as RectTransform,

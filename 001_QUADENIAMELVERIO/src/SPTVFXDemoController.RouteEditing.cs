@@ -315,7 +315,7 @@ namespace QUADENIA.MELVERIO
             drag.Begin = e => BeginSceneDrag(slot, large, e);
             drag.Drag = UpdateSceneDrag;
             drag.End = EndSceneDrag;
-            ((TMP_Text)row.GetComponentInChildren<TextMeshProUGUI>()).richText = false;
+            row.GetComponentInChildren<TextMeshProUGUI>().richText = false;
         }
         private Scrollbar BuildSceneScrollbar(RectTransform rows, bool large)
         {

@@ -29,7 +29,7 @@ namespace QUADENIA.MELVERIO
             TextMeshProUGUI pageLabel = large
                 ? _worldEditorExplorerPageLabel : _workspaceSceneCount;
             if (pageLabel != null)
-                ((TMP_Text)pageLabel).text = _sceneDragKeys != null
+                pageLabel.text = _sceneDragKeys != null
                     ? _sceneDragFooter
                     : _sceneSelected.Count > 1
                         ? _sceneSelected.Count + " selected  /  Shift: range · Ctrl: toggle"
@@ -419,7 +419,7 @@ namespace QUADENIA.MELVERIO
             _sceneNameCommit = commit; _sceneNameDialog.gameObject.SetActive(true); _sceneNameDialog.transform.SetAsLastSibling();
             _sceneNameInput.SetTextWithoutNotify(initial);
             if (_sceneNameInput.placeholder is TMP_Text placeholder) placeholder.text = fallback;
-            ((TMP_Text)_sceneNameDialog.transform.Find("Card/Header/Title").GetComponent<TextMeshProUGUI>()).text = title;
+            _sceneNameDialog.transform.Find("Card/Header/Title").GetComponent<TextMeshProUGUI>().text = title;
             _sceneNameInput.Select(); _sceneNameInput.ActivateInputField();
             // The whole initial text is selected, so typing replaces it.
             _sceneNameInput.selectionAnchorPosition = 0; _sceneNameInput.selectionFocusPosition = initial.Length;
