@@ -145,8 +145,8 @@ namespace QUADENIA.MELVERIO
         void EndAnimatorTimelineDrag(PointerEventData e)
         {
             _animatorEdgePointer = null; _animatorEdgeScrub = false;
-            if (_animatorOverrides.Count > 0) return;
             if (_animatorCurves) { EndAnimatorCurveDrag(); return; }
+            if (_animatorOverrides.Count > 0) return;
             // A row counts as inside the box when its centre (row + 0.5) falls between the two row
             // coordinates. Keys are added without clearing, so an additive press keeps the earlier
             // selection.
